@@ -1,0 +1,6 @@
+namespace PeakFortnite.Core;
+
+/// <summary>
+/// Shapes of buildable pieces.
+/// </summary>
+public enum PieceKind { Wall, Floor, Ramp, Roof }
