@@ -173,7 +173,7 @@ namespace PeakFortnite.Core
         public bool TrySetDoor(int actorId, int pieceId, bool open, int direction, out string reason)
         {
             if (!Editable(actorId, pieceId, out var piece, out reason)) return false;
-            if (piece.Spec.Kind != PieceKind.Half || (direction != -1 && direction != 1))
+            if (piece.Spec.Kind != PieceKind.Wall || (direction != -1 && direction != 1))
                 return Fail("Invalid door state.", out reason);
             if (piece.DoorOpen == open && piece.DoorDirection == direction) { reason = null; return true; }
             piece.DoorOpen = open;
@@ -364,7 +364,7 @@ namespace PeakFortnite.Core
                     piece.MaxHealth != BuildRules.MaxHealth(piece.Spec) || piece.Health > piece.MaxHealth) return Fail("Invalid piece in snapshot.", out reason);
                 if (!ValidLifecycle(piece, snapshot.Now, out reason)) return false;
                 if ((piece.DoorDirection != -1 && piece.DoorDirection != 1) ||
-                    (piece.DoorOpen && piece.Spec.Kind != PieceKind.Half)) return Fail("Invalid snapshot door state.", out reason);
+                    (piece.DoorOpen && piece.Spec.Kind != PieceKind.Wall)) return Fail("Invalid snapshot door state.", out reason);
                 // Two pieces may not share an id or a placement slot.
                 if (pieces.ContainsKey(piece.Id) || !slots.Add(SupportGeometry.SlotKey(piece.Spec))) return Fail("Duplicate piece in snapshot.", out reason);
                 pieces.Add(piece.Id, piece.Copy());

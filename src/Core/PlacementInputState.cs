@@ -42,7 +42,7 @@ namespace PeakFortnite.Core {
         public bool CompleteRequest(string slot, int requestId, out PieceSpec submitted,
                                     bool sent = true) {
             return CompleteRequest(slot, requestId, out submitted,
-                sent ? PlacementRequestOutcome.Accepted : PlacementRequestOutcome.Rejected);
+                sent ? PlacementRequestOutcome.Visible : PlacementRequestOutcome.Rejected);
         }
 
         public bool CompleteRequest(string slot, int requestId, out PieceSpec submitted,

@@ -58,7 +58,7 @@ public sealed class BuildDoor : MonoBehaviour
     /// </summary>
     public static BuildDoor Attach(GameObject pieceRoot, BuildPiece piece)
     {
-        if (pieceRoot == null || piece?.Spec == null || piece.Spec.Kind != BuildPieceKind.Door)
+        if (pieceRoot == null || piece?.Spec == null || piece.Spec.Kind != PieceKind.Wall)
             return null;
         if (!SourceBuildingAssets.TryResolve(piece.Spec, out var source)) return null;
         ReadCatalog();

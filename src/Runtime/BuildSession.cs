@@ -1263,7 +1263,7 @@ public sealed class BuildSession : IDisposable
             Visuals[id] = root; DestructionParticles.ScheduleWarmup(spec.Material);
             // Cones, and a placed piece that needs cone correction, receive a
             // local foot correction once every visible root exists.
-            if (spec.Kind is CorePieceKind.CornerCone or CorePieceKind.ReverseCornerCone ||
+            if (spec.Kind is CorePieceKind.Roof ||
                 (assistPlacedCone && id == observedPlacement))
                 _pendingFootAssists.Add(root);
             bool placed = id == observedPlacement || (remotePlacements?.Exists(piece => piece.Id == id) ?? false);

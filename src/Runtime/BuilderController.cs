@@ -338,7 +338,7 @@ public sealed class BuilderController
     {
         var outcome = PlacementRequestOutcome.Rejected;
         if (result.PieceId > 0) outcome = _session.World.Pieces.ContainsKey(result.PieceId)
-            ? PlacementRequestOutcome.Applied : PlacementRequestOutcome.ValidAuthorityUnavailable;
+            ? PlacementRequestOutcome.Visible : PlacementRequestOutcome.AwaitingVisibility;
         bool handled = _placementInput.CompleteRequest(result.Slot, result.RequestId,
                 out var acknowledgedSpec, outcome) ||
             _simpleWallInput.CompleteRequest(result.Slot, result.RequestId,

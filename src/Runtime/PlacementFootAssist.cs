@@ -145,12 +145,11 @@ namespace PeakFortnite.Runtime
                     == PeakFortnite.Core.BuildRules.FullMask(
                         PeakFortnite.Core.PieceKind.Roof);
                 var hadCorrection = false;
-                // Only floors and foundations may lift the local player; other kinds refuse on any
+                // Only floors may lift the local player; other kinds refuse on any
                 // real overlap, unless the own-cone case applies.
                 var assistable = allowAssist
                     && spec.Kind
-                    is PeakFortnite.Core.PieceKind.Floor
-                    or PeakFortnite.Core.PieceKind.Foundation;
+                    is PeakFortnite.Core.PieceKind.Floor;
                 foreach (var character in Character.AllCharacters)
                 {
                     if (!Live(character))
