@@ -4,6 +4,12 @@ using System.Numerics;
 namespace PeakFortnite.Core {
     public static class PlacementMath {
         /// <summary>
+        /// Grid cell width and depth, and the height of one level (one wall).
+        /// </summary>
+        public const float CellSize = 5.12f;
+        public const float WallHeight = 3.84f;
+
+        /// <summary>
         /// Moves the camera forward along the aim until it is level with the player on the
         /// horizontal aim axis; never moves it backward.
         /// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using PeakFortnite.Core;
 using UnityEngine;
 
@@ -26,6 +27,75 @@ namespace PeakFortnite.Runtime
                 Point = point;
                 Normal = normal.normalized;
             }
+        }
+
+        /// <summary>
+        /// Every interior sample of every kind and rotation is aimed at from outside along its
+        /// normal, with the piece's native visual present, and must select that piece and pass the
+        /// host's edit check at the selected point. Destroying each fixture must leave its shared
+        /// native collision mesh alive and unchanged. The turning-stair walls and the large-world
+        /// lookup follow. It throws on the first failure.
+        /// </summary>
+        internal static string Run()
+        {
+            int checks = 0, samples = 0;
+            void verify(bool value, string message)
+            {
+                checks++;
+                if (!value) throw new InvalidOperationException("Build aim regression: " + message);
+            }
+            Vector3 origin = Vector3.up * 3584f;
+            const float Cell = 5.12f;
+            const float ReachMeters = 12f;
+            Vector3 reference = new Vector3(Cell, 0f, Cell) * 0.5f;
+            foreach (PieceKind kind in new[] { PieceKind.Wall, PieceKind.Floor, PieceKind.Ramp, PieceKind.Roof })
+            {
+                for (int rotation = 0; rotation < 4; rotation++)
+                {
+                    string fixture = kind + " r" + rotation;
+                    BuildPiece piece = new BuildPiece
+                    {
+                        Id = 847000 + (int)kind * 4 + rotation, OwnerId = 1, Health = 100, MaxHealth = 100,
+                        Spec = new PieceSpec(new GridCell(), kind, rotation, BuildMaterial.Wood, -1, false),
+                    };
+                    // Samples are turned about the cell centre, as the piece is.
+                    Quaternion angle = Quaternion.Euler(0f, rotation * 90f, 0f);
+                    GameObject visual = null;
+                    MeshState state = null;
+                    try
+                    {
+                        visual = PieceVisuals.Create(piece, origin, false, true);
+                        Mesh native = visual.GetComponent<MeshCollider>().sharedMesh;
+                        verify(native != null, fixture + " has no native collision");
+                        state = new MeshState { Mesh = native, Vertices = native.vertices, Triangles = native.triangles };
+                        Physics.SyncTransforms();
+                        foreach (Sample sample in Samples(kind))
+                        {
+                            Vector3 point = origin + reference + angle * (sample.Point - reference);
+                            Vector3 eye = point + angle * sample.Normal * 2f;
+                            Ray ray = new Ray(eye, (point - eye).normalized);
+                            verify(BuildAimQuery.Logical(new[] { piece }, origin, ReachMeters, ray, null,
+                                out BuildPiece selected, out Vector3 anchor) && selected.Id == piece.Id,
+                                fixture + " lost its own surface at " + sample.Point);
+                            verify(BuildAimQuery.CanEdit(piece.Spec, origin, ReachMeters, eye, anchor, piece.Id),
+                                fixture + " host refused the selected anchor at " + sample.Point);
+                            samples++;
+                        }
+                    }
+                    finally
+                    {
+                        DestroyFixture(visual);
+                        Physics.SyncTransforms();
+                    }
+                    verify(state.Mesh != null && state.Mesh.vertices.SequenceEqual(state.Vertices) &&
+                        state.Mesh.triangles.SequenceEqual(state.Triangles),
+                        fixture + " fixture disposal destroyed or changed shared native collision");
+                }
+            }
+            int wallSelections = ValidateWallAcrossTurningStair(origin, verify);
+            string largeWorld = VerifyLargeWorldTargeting(verify);
+            return "PASS build aim: " + checks + " checks; " + samples + " surface samples over four kinds and rotations; "
+                + wallSelections + " walls selected across turning stairs. " + largeWorld;
         }
 
         private static string VerifyLargeWorldTargeting(Action<bool, string> verify)
@@ -333,7 +403,7 @@ namespace PeakFortnite.Runtime
                                             // piece's geometry as it was.
                                             verifyFixture(pieceToEdit.Spec.EditMask == complementMask &&
                                                     pieceToEdit.GeometryVersion == beforeVersion + 1 &&
-                                                    PieceGeometry.Matches(unchanged, beforeUnchanged),
+                                                    PieceGeometry.Matches(unchanged, beforeUnchanged, 0),
                                                 "commit changed a different piece");
                                             committedFixtures++;
 

@@ -213,8 +213,9 @@ public sealed class BuildDoor : MonoBehaviour
         _lod = SourceBuildingLods.ForMesh(filter,
             SourceModel,
             outerOffset,
+            0,
             mirror: _mirrored,
-            doubleSided: true);
+            moving: true);
     }
 
     void Update()
@@ -309,7 +310,7 @@ public sealed class BuildDoor : MonoBehaviour
             return false;
         var owner = solid.collider.GetComponentInParent<BuildDoor>();
         if (owner == null || !owner.IsLeaf(solid.collider) ||
-            !BuildAimQuery.Clear(ray, solid.distance, viewer))
+            !BuildAimQuery.Clear(ray, solid.distance, viewer, 0))
             return false;
         // The hit point is cached on the door and tried first by the next reach check.
         owner._aimPoint = solid.point;
@@ -335,7 +336,7 @@ public sealed class BuildDoor : MonoBehaviour
             return false;
         return ReferenceEquals(hit.collider, _collider) &&
                Vector3.Distance(hit.point, requested) < .22f &&
-               BuildAimQuery.Clear(ray, hit.distance, viewer);
+               BuildAimQuery.Clear(ray, hit.distance, viewer, 0);
     }
 
     /// <summary>Finds a nearby source collider point before committing a door action.</summary>

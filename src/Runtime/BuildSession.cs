@@ -1073,8 +1073,8 @@ public sealed class BuildSession : IDisposable
             // placements.
             var pendingAssists = _fixedTicking ? (IReadOnlyCollection<GameObject>)_pendingFootAssists : null;
             bool ok = PlacementFootAssist.CanPlace(spec, Origin, mesh, out var correction,
-                out coneCorrection, ignorePiece, validateDelivery: true, inputCorrection: input,
-                pendingAssists: pendingAssists);
+                out coneCorrection, ignorePiece, allowAssist: true, allowOwnCone: input,
+                pendingFootAssists: pendingAssists);
             PlacementRejection = correction;
             return ok;
         }

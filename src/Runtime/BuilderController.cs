@@ -323,7 +323,7 @@ public sealed class BuilderController
             input.TrackRequest(command.Spec, command.RequestId);
             if (!_session.Request(command))
             {
-                input.CompleteRequest(slot, command.RequestId, latched: false);
+                input.CompleteRequest(slot, command.RequestId, sent: false);
                 _session.Say("Could not send the placement. Try again.");
             }
         }
@@ -535,7 +535,7 @@ public sealed class BuilderController
                         rotation, wall, out var adjacentWall) ||
                     (tag == null && anyTerrainHit && PlacementMath.TryNearWallCell(Numerics(camera.position),
                         ceilingContact, Numerics(character.Center), Numerics(_session.Origin), Cell,
-                        Level, rotation, wall, out adjacentWall, verticalContact: true) &&
+                        Level, rotation, wall, out adjacentWall, allowAdjacentRow: true) &&
                         TryAdjacentPavementCell(camera, hit, new GridCell(x, Mathf.RoundToInt(fractional.y), z),
                             out var pavementWall)))
                     if (tag == null) terrainOccupiedSlot = adjacentWall;
@@ -721,7 +721,7 @@ public sealed class BuilderController
                 Mathf.FloorToInt(floorDelta.z / Cell));
         }
         if (standing.Y != aimedCell.Y) return false;
-        var forwardValue = PlacementMath.ViewRotation(camera.eulerAngles.y, turns: 0);
+        var forwardValue = PlacementMath.ViewRotation(camera.eulerAngles.y, manualTurns: 0);
         var forward = forwardValue switch { 0 => Vector2Int.up, 1 => Vector2Int.right,
             2 => Vector2Int.down, _ => Vector2Int.left };
         int offsetX = aimedCell.X - standing.X, offsetZ = aimedCell.Z - standing.Z;
@@ -829,7 +829,7 @@ public sealed class BuilderController
         var character = Character.localCharacter;
         if (character == null || !BuildAimQuery.PlacementInRange(
                 spec, _session.Origin, _session.Reach, character.Head)) { reason = "Out of building range"; return false; }
-        if (_session.PlacementClear(spec, actor, excluded: 0)) return true;
+        if (_session.PlacementClear(spec, actor, ignorePiece: 0)) return true;
         reason = _session.PlacementRejection;
         return false;
     }
@@ -1146,7 +1146,7 @@ public sealed class BuilderController
         // otherwise only the selection is updated.
         if (_simpleEditPreview.Id != piece.Id ||
             _simpleEditPreview.Version != piece.GeometryVersion)
-            _editSurface.Begin(piece, interactive: false);
+            _editSurface.Begin(piece, hideSource: false);
         _editSurface.ShowSimpleSelection(mask, code);
         _simpleEditPreview = (piece.Id, piece.GeometryVersion, mask, code);
     }

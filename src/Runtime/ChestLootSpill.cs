@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace PeakFortnite.Runtime
 {
+    using Player = Photon.Realtime.Player;
     /// <summary>
     /// A single <c>Item</c> spilled out of an opened chest or reboot van along a short kinematic arc
     /// to a clear landing spot. The master client starts the arc and relays it to the other players,

@@ -9,6 +9,7 @@ using PeakFortnite.Core;
 
 namespace PeakFortnite.Runtime
 {
+    using Player = Photon.Realtime.Player;
     internal sealed class ChestPresentation : MonoBehaviour, IDisposable
     {
         private static readonly FieldInfo NativeRendererCache = HarmonyLib.AccessTools.Field(typeof(Luggage), "_mr");

@@ -268,8 +268,8 @@ internal static class ChestSourceMaterials {
         EnsureAvailable();
         var shader = _bundle.LoadAsset<Shader>("reboot_closing_smoke");
         if (shader == null || !shader.isSupported) throw new System.IO.InvalidDataException("Closing smoke shader unavailable");
-        var shadow = SurfaceTexture("textures/RT4x4_1_Tex.png", true), normal = SurfaceTexture("textures/RT4x4_3_Tex.png", true);
-        var opacity = SurfaceTexture("textures/RT4x4_4_Tex.png", true), emission = SurfaceTexture("textures/RT4x4_5_Tex.png", true);
+        var shadow = SurfaceTexture("textures/RT4x4_1_Tex.png", true); var normal = SurfaceTexture("textures/RT4x4_3_Tex.png", true);
+        var opacity = SurfaceTexture("textures/RT4x4_4_Tex.png", true); var emission = SurfaceTexture("textures/RT4x4_5_Tex.png", true);
         Material Make(bool lit) {
             Material material = new Material(shader) { name = lit ? "MI_SmokeV2_Lit_Emissive_Particle_Color" : "MI_SmokeV2_Unlit_Emissive_Particle_Color" };
             Shared.Add(material);
@@ -388,7 +388,7 @@ internal static class ChestSourceMaterials {
     internal static Material MakeSupplySmoke(Vector4 color, Vector4 shading, Vector4 tones) {
         EnsureAvailable();
         if (_supplySmoke == null || !_supplySmoke.isSupported) throw new System.IO.InvalidDataException("Supply smoke shader unavailable");
-        var color8 = SurfaceTexture("textures/T_SmokePoof_8x8_01.png", true), normal8 = SurfaceTexture("textures/T_SmokePoof_8x8_Normal_01.png", true);
+        var color8 = SurfaceTexture("textures/T_SmokePoof_8x8_01.png", true); var normal8 = SurfaceTexture("textures/T_SmokePoof_8x8_Normal_01.png", true);
         color8.wrapMode = normal8.wrapMode = TextureWrapMode.Clamp;
         Material material = new Material(_supplySmoke) { name = "M_Smoke_Destruction_Cheap_01_Inst / Unity particle pass" };
         Shared.Add(material);

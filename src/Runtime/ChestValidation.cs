@@ -13,6 +13,105 @@ namespace PeakFortnite.Runtime;
 
 internal static class ChestValidation
 {
+    /// <summary>
+    /// Clones one native luggage prefab per replacement kind and drives each through its source
+    /// presentation: collision, targeting and interaction while closed, then the gold and rare
+    /// openings, the synchronized and fresh Underworld openings, the llama's hits and confetti,
+    /// and loot spills, replicas and pickup from the opened gold chest. Throws on the first
+    /// failure.
+    /// </summary>
+    internal static string Run()
+    {
+        var fixtures = new List<GameObject>();
+        try
+        {
+            var stateField = AccessTools.Field(typeof(Luggage), "state");
+            var kinds = new[] { "Gold", "Blue", "Supply", "Llama", "Ancient" };
+            var clones = new Dictionary<string, GameObject>();
+            for (var i = 0; i < kinds.Length; i++)
+            {
+                var kind = kinds[i];
+                var prefab = Resources.FindObjectsOfTypeAll<Luggage>().FirstOrDefault(luggage =>
+                    !luggage.gameObject.scene.IsValid() && ChestReplacement.KindFor(luggage) == kind);
+                Check(prefab != null, "native prefab available for " + kind);
+                // Fixtures stand 6 m apart, far from the playable area, so captures and rays of
+                // one never reach another.
+                var clone = UnityEngine.Object.Instantiate(prefab.gameObject,
+                    new Vector3(940f + 6f * i, 2485f, 940f), Quaternion.identity);
+                fixtures.Add(clone);
+                clones.Add(kind, clone);
+                var native = clone.GetComponent<Luggage>();
+                ChestReplacement.StateChanged(native, false);
+                var view = clone.GetComponent<ChestPresentation>();
+                Check(view != null && view.Kind == kind && view.ClosedActive,
+                    kind + " fixture starts closed behind its source presentation");
+                Physics.SyncTransforms();
+                ValidateChestCollision(native, view, Check);
+            }
+
+            var gold = clones["Gold"].GetComponent<Luggage>();
+            var goldView = clones["Gold"].GetComponent<ChestPresentation>();
+            Open(gold);
+            Check(goldView.OpeningParticles != null, "fresh gold search starts its opening burst");
+            ValidateGoldOpening(goldView.OpeningParticles, Check);
+
+            var blue = clones["Blue"].GetComponent<Luggage>();
+            var blueView = clones["Blue"].GetComponent<ChestPresentation>();
+            Open(blue);
+            var blueModel = "Fortnite source " + ChestReplacement.Definition("Blue").Model;
+            var blueChest = clones["Blue"].GetComponentsInChildren<MeshFilter>(true)
+                .Single(filter => filter.gameObject.name == blueModel).gameObject;
+            Check(blueView.RareRays != null, "fresh rare search starts its opening rays");
+            ValidateRareRays(blueChest, blueView.RareRays, Check);
+
+            // A synchronized open comes first; the Styx check then replays a fresh search.
+            var ancient = clones["Ancient"].GetComponent<Luggage>();
+            stateField.SetValue(ancient, Luggage.LuggageState.Open);
+            ChestReplacement.StateChanged(ancient, false);
+            ValidateStyxOpening(clones["Ancient"], ancient,
+                clones["Ancient"].GetComponent<ChestPresentation>(), stateField, Check);
+
+            ValidateLlama(clones["Llama"], clones["Llama"].GetComponent<ChestPresentation>(), Check);
+
+            // Spills need an open chest with an active presentation.
+            ValidateSpill(gold, fixtures, Check);
+            ValidateSpillBlockedLanding(gold, fixtures, Check);
+            ValidateSpillReplica(gold, fixtures, Check);
+            ValidateNativePickupDrop(gold, Check);
+            return "PASS original chests: gold, rare, supply, llama and Underworld collision, " +
+                "targeting and interaction; gold and rare opening bursts; synchronized and fresh " +
+                "Underworld openings; llama hits and confetti; loot spill landing, blocked " +
+                "landing, replica and native pickup and drop";
+        }
+        finally
+        {
+            // Deactivated first because Destroy is deferred to the end of the frame.
+            foreach (var fixture in fixtures)
+            {
+                if (fixture == null) continue;
+                fixture.SetActive(false);
+                UnityEngine.Object.Destroy(fixture);
+            }
+        }
+
+        // Resets to closed, then opens as a fresh local search, which is the only path that plays
+        // the opening effects.
+        void Open(Luggage luggage)
+        {
+            var state = AccessTools.Field(typeof(Luggage), "state");
+            state.SetValue(luggage, Luggage.LuggageState.Closed);
+            ChestReplacement.StateChanged(luggage, false);
+            state.SetValue(luggage, Luggage.LuggageState.Open);
+            ChestReplacement.StateChanged(luggage, true);
+        }
+
+        void Check(bool pass, string message)
+        {
+            if (!pass) throw new InvalidOperationException(
+                "Chest regression: " + message);
+        }
+    }
+
     // Requires the real Unity material path, not headless's no-op render graphics.
     internal static string RunMaterials()
     {

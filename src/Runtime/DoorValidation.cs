@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using HarmonyLib;
 using PeakFortnite.Core;
-using PeakFortnite.Protocol;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -53,7 +52,7 @@ namespace PeakFortnite.Runtime
             int[] materialCounts = new int[3];
             foreach (SourceBuildDefinition definition in SourceBuildingAssets.All)
             {
-                if (definition.Kind != PieceKind.Wall || !catalogued.Contains(definition.Actor)) continue;
+                if (definition.Kind != (int)PieceKind.Wall || !catalogued.Contains(definition.Actor)) continue;
                 doors.Add(definition);
                 // Material is used directly as an index, so it must be 0, 1 or 2; any other value
                 // throws out of range here.

@@ -4,7 +4,6 @@ using BepInEx;
 using HarmonyLib;
 using Newtonsoft.Json;
 using PeakFortnite.Core;
-using PeakFortnite.Protocol;
 using UnityEngine;
 using CuePlayback = PeakFortnite.Runtime.FortniteCuePlayer.CuePlayback;
 

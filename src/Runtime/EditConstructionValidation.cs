@@ -94,7 +94,7 @@ namespace PeakFortnite.Runtime
             try
             {
                 var spec = new PieceSpec(new GridCell(200, 1500, 200), PieceKind.Wall,
-                    TileShape.FullWall, BuildMaterial.Wood, -1, false);
+                    0, BuildMaterial.Wood, -1, false);
                 var piece = new BuildPiece
                 {
                     Id = 970001,
@@ -293,7 +293,7 @@ namespace PeakFortnite.Runtime
                     string label = sourceMesh.Model + (sourceMesh.Mirror ? " reflected" : "");
                     var material = (BuildMaterial)sourceMesh.Material;
                     bool brick = material == BuildMaterial.Brick;
-                    var metalSpec = new PieceSpec(piece.Spec.Cell, PieceKind.Wall, TileShape.FullWall,
+                    var metalSpec = new PieceSpec(piece.Spec.Cell, PieceKind.Wall, 0,
                         material, sourceMesh.Mask, false) { EditCode = sourceMesh.EditCode };
                     Require(SourceLifecycleProfiles.TryGet(metalSpec, out SourceLifecycleProfile metalProfile),
                         label + " actor profile is available");

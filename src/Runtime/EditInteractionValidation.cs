@@ -55,7 +55,7 @@ internal static class EditInteractionValidation
                 {
                     var spec = new PieceSpec(new GridCell(400, 800, 400),
                         (PieceKind)kindIndex, rotation,
-                        BuildMaterial.Wood, stateIndex: -1, targetVariant: false);
+                        BuildMaterial.Wood, editMask: -1, grounded: false);
                     var piece = new BuildPiece { Id = 998001, OwnerId = 1,
                         Spec = spec, Health = 150f, MaxHealth = 150f };
                     board.Begin(piece);

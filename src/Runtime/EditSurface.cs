@@ -97,7 +97,7 @@ public sealed class EditSurface : IDisposable
     }
 
     public void Tick(bool canAct, bool confirmOnRelease = true)
-        => Tick(canAct, confirmOnRelease ? AutoConfirmEdits.Default : AutoConfirmEdits.CreationOnly);
+        => Tick(canAct, confirmOnRelease ? AutoConfirmEdits.Edit : AutoConfirmEdits.None);
 
     internal void Tick(bool canAct, AutoConfirmEdits confirmation)
     {

@@ -200,7 +200,7 @@ internal sealed class FireworkFlarePresentation : MonoBehaviour
         _grip = ammo.transform.InverseTransformPoint(grip.position);
         // The bore is a physical muzzle, not a camera-forward ray with a fixed spawn.
         _muzzle = ammo.transform.InverseTransformPoint(flare.position);
-        var hull = FortniteModelLoader.MakeMesh(data);
+        var hull = FortniteModelLoader.MakeMesh(data, Vector3.zero);
         // Keep x/y at the flare bone and take z from the front of the collision hull.
         _muzzle.z = hull.bounds.min.z;
         var lifetime = ammo.GetComponent<ImportedModelLifetime>();

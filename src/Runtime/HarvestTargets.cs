@@ -629,22 +629,22 @@ public static class HarvestTargets
             rayOrigin.y / extents.y, rayOrigin.z / extents.z);
         Vector3 scaledDirection = new(direction.x / extents.x,
             direction.y / extents.y, direction.z / extents.z);
-        float a = Vector3.Dot(scaledDirection, scaledDirection);
-        float b = 2f * Vector3.Dot(scaledOrigin, scaledDirection);
-        float c = Vector3.Dot(scaledOrigin, scaledOrigin) - 1f;
-        float discriminant = b * b - 4f * a * c;
+        float qa = Vector3.Dot(scaledDirection, scaledDirection);
+        float qb = 2f * Vector3.Dot(scaledOrigin, scaledDirection);
+        float qc = Vector3.Dot(scaledOrigin, scaledOrigin) - 1f;
+        float discriminant = qb * qb - 4f * qa * qc;
         if (discriminant < 0f)
             return false;
         // Takes the near root, or the far root if the origin is inside the ellipsoid.
-        float distanceValue = (-b - Mathf.Sqrt(discriminant)) / (2f * a);
+        float distanceValue = (-qb - Mathf.Sqrt(discriminant)) / (2f * qa);
         if (distanceValue < 0.001f)
-            distanceValue = (-b + Mathf.Sqrt(discriminant)) / (2f * a);
+            distanceValue = (-qb + Mathf.Sqrt(discriminant)) / (2f * qa);
         if (distanceValue < 0.001f)
             return false;
         point = world.GetPoint(distanceValue);
-        Vector3 local = point - bounds.center;
-        normal = new Vector3(local.x / (extents.x * extents.x),
-            local.y / (extents.y * extents.y), local.z / (extents.z * extents.z)).normalized;
+        Vector3 offset = point - bounds.center;
+        normal = new Vector3(offset.x / (extents.x * extents.x),
+            offset.y / (extents.y * extents.y), offset.z / (extents.z * extents.z)).normalized;
         approximate = true;
         return true;
     }

@@ -111,7 +111,7 @@ namespace PeakFortnite.Runtime
                         }
                         Physics.SyncTransforms();
                         ToolCameraRig.Release();
-                        ToolCameraRig.Tick(refuseAiming: true, refuseArms: false);
+                        ToolCameraRig.Tick(active: true, editing: false);
                         // Yaw is fixed at 0, so forward is +Z toward the near (Z+1) and far (Z+2)
                         // walls. A negative Euler pitch tilts the view upward, which is why
                         // callers pass -pitch.

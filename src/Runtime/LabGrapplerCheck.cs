@@ -144,7 +144,7 @@ internal static class LabGrapplerCheck
                     "Right wrist is not behind the source grip");
 
                 MethodInfo lateUpdate = AccessTools.Method(typeof(GrapplerPresentation), "LateUpdate");
-                Mesh gripMesh = grip.Surface.sharedMesh, collisionMesh = ((MeshCollider)surface).sharedMesh;
+                Mesh gripMesh = ((SkinnedMeshRenderer)grip.Surface).sharedMesh, collisionMesh = ((MeshCollider)surface).sharedMesh;
                 hook.line.enabled = true;
                 // An enabled line and a claw placed 2 units out imitate a launched plunger for a
                 // single LateUpdate.
@@ -155,7 +155,7 @@ internal static class LabGrapplerCheck
                 Check(Vector3.Distance(hook.line.GetPosition(0), hook.firePoint.position) < .001f, "Rope does not start at the muzzle");
                 // In flight, the mounted plunger mesh and its collision mesh must both be swapped
                 // out. The retract step below checks that the same instances come back.
-                Check(grip.Surface.sharedMesh != gripMesh && ((MeshCollider)surface).sharedMesh != collisionMesh, "Launching left a mounted plunger or its collision in place");
+                Check(((SkinnedMeshRenderer)grip.Surface).sharedMesh != gripMesh && ((MeshCollider)surface).sharedMesh != collisionMesh, "Launching left a mounted plunger or its collision in place");
                 if (prefab.name == "RescueHook")
                     ChestValidationCapture.Run(networked, "Grappler-deployed", new Vector3(.8f, .45f, -1f),
                         6f, 640, 1500, 1.8f);
@@ -163,7 +163,7 @@ internal static class LabGrapplerCheck
                 hook.line.enabled = false;
                 lateUpdate.Invoke(grip, null);
                 Check(!flying.gameObject.activeSelf, "Retracted plunger left a stray projectile");
-                Check(grip.Surface.sharedMesh == gripMesh && ((MeshCollider)surface).sharedMesh == collisionMesh, "Retracting did not restore the mounted plunger and its collision");
+                Check(((SkinnedMeshRenderer)grip.Surface).sharedMesh == gripMesh && ((MeshCollider)surface).sharedMesh == collisionMesh, "Retracting did not restore the mounted plunger and its collision");
                 if (prefab.name == "RescueHook")
                     ChestValidationCapture.Run(grip.Surface.gameObject, "Grappler-dropped", null,
                         6f, 640, 1500, 1.8f);

@@ -174,7 +174,7 @@ internal static class LabHotbarInventoryCheck
 
             LabBuildingDemo.Walls(session, controller); construction = true; controller.StowTools();
             yield return new WaitForSecondsRealtime(0.5f);
-            var anchor = session.World.Pieces.Values.First(p => p.Spec.Kind == RuntimePieceKind.Floor && p.Spec.Material == BuildMaterial.Brick);
+            var anchor = session.World.Pieces.Values.First(p => p.Spec.Kind == PieceKind.Floor && p.Spec.Material == BuildMaterial.Brick);
             var editPosition = session.Origin + PieceVisuals.CellPosition(anchor.Spec.Cell);
             // Puts the camera at the player's head height and x, 1.5 units behind the brick floor
             // along z, looking forward so the edit can target that piece.

@@ -169,6 +169,163 @@ namespace PeakFortnite.Runtime
         }
 
         /// <summary>
+        /// Builds the 1001-piece structure beside the scout, waits for Break, strikes the support
+        /// wall from its strike head and follows the support collapse wave by wave. The original
+        /// world, camera and position are put back on every exit.
+        /// </summary>
+        private static IEnumerator Run(BuildSession session, BuilderController controller, bool muted,
+            string report, BuildMaterial material)
+        {
+            var scout = Character.localCharacter;
+            var camera = MainCamera.instance.GetComponent<Camera>();
+            var cameraPose = new Pose(camera.transform.position, camera.transform.rotation);
+            float fieldOfView = camera.fieldOfView;
+            var oldCenter = scout.Center;
+            var world = session.World;
+            var original = world.Snapshot();
+            int actor = session.Network.LocalActor;
+            var particles = session.DestructionParticles;
+            LabIslandProfile profile = null;
+            bool warped = false;
+            try
+            {
+                using (var shared = VerifySharedBreakPose(material))
+                    while (shared.MoveNext())
+                        yield return shared.Current;
+                if (world.Options.MaxPieces < Dependents + 1)
+                    throw new InvalidOperationException("The live world cannot hold the " + (Dependents + 1) + "-piece structure");
+                var site = FindSite(session, scout.Head, material)
+                    ?? throw new InvalidOperationException("No clear mass-collapse site near the Scout");
+                // The structure is assembled in a private world with free placement and brought
+                // into the live world in batches, so each Reconcile builds at most BatchSize new
+                // visuals.
+                var synthetic = new BuildWorld(new WorldOptions
+                {
+                    InitialResources = world.Options.InitialResources, ResourceCap = world.Options.ResourceCap,
+                    PlacementCost = 0, MaxPieces = Dependents + 1, MaxPiecesPerPlayer = Dependents + 1,
+                    TimedConstruction = true, DeferredSupportCollapse = true
+                });
+                var specs = Structure(site.Wall.Cell, site.Wall.Rotation, site.Side, material).ToArray();
+                // Only the bottom support wall stands on the ground; everything else hangs from it.
+                specs[0].Grounded = true;
+                string error;
+                for (int start = 0; start < specs.Length; start += BatchSize)
+                {
+                    for (int index = start; index < Math.Min(specs.Length, start + BatchSize); index++)
+                        if (!synthetic.TryPlace(actor, specs[index], out _, out error))
+                            throw new InvalidOperationException("Mass-collapse piece " + index + " rejected: " + error);
+                    // Timed construction finishes before each batch reaches the live world.
+                    synthetic.AdvanceTime(30d);
+                    var batch = synthetic.Snapshot();
+                    batch.Now = Math.Max(batch.Now, world.Now);
+                    if (!world.ApplySnapshot(batch, out error)) throw new InvalidOperationException(error);
+                    session.Reconcile();
+                    yield return new WaitForSecondsRealtime((float)BatchIntervalSeconds);
+                }
+                var support = world.Pieces.Values.Single(piece => piece.Spec.Kind == PieceKind.Wall && piece.Spec.Cell == site.Wall.Cell);
+                var waves = ExpectedWaves(world.Pieces.Values, support.Id);
+                if (world.Pieces.Count != Dependents + 1 || waves.Sum(wave => wave.Ids.Length) != Dependents)
+                    throw new InvalidOperationException("Only " + waves.Sum(wave => wave.Ids.Length) + " of " + Dependents
+                        + " dependents connect to the support wall");
+
+                var supportCentre = WallCentre(session, site.Wall);
+                FrameCamera(camera, site, supportCentre, new Vector3(5.12f * DeckSize, 3.84f * DeckSize, 5.12f * DeckSize));
+                var view = new Pose(camera.transform.position, camera.transform.rotation);
+                scout.photonView.RPC("WarpPlayerRPC", RpcTarget.All, site.StrikeHead + (scout.Center - scout.Head), false);
+                warped = true;
+                yield return new WaitUntil(() => !scout.warping, TimeSpan.FromSeconds(8), () => { });
+                var collider = session.Visuals.TryGetValue(support.Id, out var supportRoot) && supportRoot != null
+                    ? supportRoot.GetComponent<MeshCollider>() : null;
+                if (scout.warping || collider == null || !TryWallContact(collider, scout.Head, support.Id, out var impact))
+                    throw new InvalidOperationException("The Scout cannot reach the support wall from " + site.StrikeHead.ToString("F2"));
+                // Emitters are given time to warm so the collapse measures warm presentation.
+                double warmUntil = Time.realtimeSinceStartupAsDouble + 10d;
+                while (particles.LabWarmEmitters(material) is var warm && warm.Warm < warm.Expected
+                    && Time.realtimeSinceStartupAsDouble < warmUntil)
+                    yield return null;
+
+                _ready = true;
+                _result = "READY native mass collapse: " + (Dependents + 1) + " " + material + " pieces on "
+                    + site.Footing + ". " + site.Reference;
+                while (!_trigger)
+                {
+                    camera.transform.SetPositionAndRotation(view.position, view.rotation);
+                    yield return null;
+                }
+                _ready = false;
+                _result = "COLLAPSING native mass collapse";
+                if (muted)
+                {
+                    profile = new LabIslandProfile();
+                    profile.Begin("collapse");
+                }
+                particles.LabCounting = true;
+                var removed = new Dictionary<int, double>();
+                double started = Time.realtimeSinceStartupAsDouble, nextStrike = 0d;
+                // Pickaxe damage requests are repeated until the authority removes the support.
+                while (world.Pieces.ContainsKey(support.Id))
+                {
+                    if (Time.realtimeSinceStartupAsDouble - started > 20d)
+                        throw new InvalidOperationException("Pickaxe strikes did not break the support wall");
+                    if (Time.realtimeSinceStartupAsDouble >= nextStrike)
+                    {
+                        session.Request(new BuildCommand { Op = "damage", PieceId = support.Id, Point = impact });
+                        nextStrike = Time.realtimeSinceStartupAsDouble + 0.25d;
+                    }
+                    camera.transform.SetPositionAndRotation(view.position, view.rotation);
+                    yield return null;
+                }
+                double broken = Time.realtimeSinceStartupAsDouble;
+                int burstPixels = RenderParticleBurst(camera, particles.LabRoot,
+                    Vector3.Distance(view.position, supportCentre), "mass-collapse-" + material.ToString().ToLowerInvariant(),
+                    material == BuildMaterial.Brick, out int rockPixels, out string captures);
+                double limit = broken + waves.Length * world.Options.CollapseStepInterval + 10d;
+                while (removed.Count < Dependents && Time.realtimeSinceStartupAsDouble < limit)
+                {
+                    foreach (var wave in waves)
+                        foreach (int id in wave.Ids)
+                            if (!removed.ContainsKey(id) && !world.Pieces.ContainsKey(id))
+                                removed.Add(id, Time.realtimeSinceStartupAsDouble - broken);
+                    camera.transform.SetPositionAndRotation(view.position, view.rotation);
+                    yield return null;
+                }
+                if (removed.Count < Dependents)
+                    throw new InvalidOperationException("Only " + removed.Count + " of " + Dependents + " dependents collapsed");
+                // Every piece of a wave must fall no earlier than the last piece of the wave before.
+                for (int index = 1; index < waves.Length; index++)
+                    if (waves[index].Ids.Min(id => removed[id]) < waves[index - 1].Ids.Max(id => removed[id]))
+                        throw new InvalidOperationException("Support wave " + waves[index].Wave + " collapsed before wave " + waves[index - 1].Wave);
+                // Destroyed roots need a few frames to finish their breakup before the counts are read.
+                yield return new WaitForSecondsRealtime(3f);
+                var counts = particles.LabCounts;
+                var cold = particles.LabColdEmitters;
+                string saved = profile != null && report != null ? "\n" + profile.Save(report, "mass-collapse-" + material.ToString().ToLowerInvariant()) : "";
+                _result = "PASS native mass collapse: " + Dependents + " " + material + " dependents in " + waves.Length
+                    + " support waves over " + removed.Values.Max().ToString("F2") + "s; particles small-close/small/medium/large "
+                    + counts.SmallClose + "/" + counts.Small + "/" + counts.Medium + "/" + counts.Large + " (" + counts.Particles
+                    + " particles), cold emitters " + cold.Count + " in " + cold.Milliseconds.ToString("F1") + "ms; first burst "
+                    + burstPixels + " pixels" + (material == BuildMaterial.Brick ? ", rocks " + rockPixels : "") + "." + captures + saved;
+            }
+            finally
+            {
+                _ready = false;
+                particles.LabCounting = false;
+                profile?.Dispose();
+                controller.StowTools();
+                camera.fieldOfView = fieldOfView;
+                camera.transform.SetPositionAndRotation(cameraPose.position, cameraPose.rotation);
+                if (warped && !scout.warping) scout.photonView.RPC("WarpPlayerRPC", RpcTarget.All, oldCenter, false);
+                // The original build goes back only into the world it was taken from.
+                if (world == session.World)
+                {
+                    original.Now = world.Now;
+                    if (world.ApplySnapshot(original, out var restoreError)) session.Reconcile();
+                    else Debug.LogWarning("Mass collapse could not restore the world: " + restoreError);
+                }
+            }
+        }
+
+        /// <summary>
         /// Turns a local offset (x along the row, z forward) into a grid cell, rotated in quarter
         /// turns about the corner. Y is never rotated. For example, with rotation 1, local (2, 0,
         /// 3) maps to corner + (3, 0, -2).
@@ -442,7 +599,7 @@ namespace PeakFortnite.Runtime
                         Spec = spec,
                         Health = maxHealth,
                         MaxHealth = maxHealth,
-                    }, new Vector3(100000f, 200000f, 100000f));
+                    }, new Vector3(100000f, 200000f, 100000f), false, true);
                     filters[index] = roots[index].GetComponent<MeshFilter>();
                     var owner = SourceSectionVisuals.Attach(roots[index], spec, definition);
                     if (owner == null)

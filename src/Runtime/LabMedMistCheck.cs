@@ -113,7 +113,7 @@ internal static class LabMedMistCheck
             originalProbe.SetActive(false);
 
             ChestValidationCapture.Run(item.mainRenderer.gameObject, "Med-Mist-canister",
-                new Vector3(.5f, .16f, -1f), distanceLimit: 6f);
+                new Vector3(.5f, .16f, -1f), keyIntensity: 6f);
 
             // Only the canister's own hold attributes are queried afterwards.
             MethodInfo setItemState = AccessTools.Method(typeof(Item), "SetState");
@@ -161,7 +161,7 @@ internal static class LabMedMistCheck
             Check(voices.All(v => v.isPlaying && v.timeSamples > 0 && v.outputAudioMixerGroup != null),
                 "Original Med Mist loops did not advance through PEAK's mixer");
 
-            MeshRenderer dome = effect.DomeRenderer;
+            Renderer dome = effect.DomeRenderer;
             Check(dome != null && dome.enabled && !dome.forceRenderingOff &&
                 dome.sharedMaterial.shader.name == "PeakFortnite/MedMistDome",
                 "The original dome renderer is unavailable");
@@ -177,8 +177,8 @@ internal static class LabMedMistCheck
                 // With minPixels at int.MinValue, the pixel count never fails the test. It is only
                 // reported.
                 mistPixels = ChestValidationCapture.Run(
-                    dome.gameObject, "Med-Mist-cloud", objectLocal, distanceLimit: 6f,
-                    minPixels: int.MinValue);
+                    dome.gameObject, "Med-Mist-cloud", objectLocal, keyIntensity: 6f,
+                    minimumVisible: int.MinValue);
             } finally {
                 dome.gameObject.layer = oldLayer;
             }

@@ -128,7 +128,7 @@ internal static class LabMountainsideSupportCheck
                 Ray viewRay = new(view, toRock.normalized);
                 Expect(BuildAimQuery.Physical(viewRay, character, session.Reach, out RaycastHit blocked) &&
                     blocked.collider == rock.collider && Mathf.Abs(blocked.normal.y) < 0.35f &&
-                    !BuildAimQuery.Clear(viewRay, blocked.distance + 0.5f, character),
+                    !BuildAimQuery.Clear(viewRay, blocked.distance + 0.5f, character, 0),
                     "The real rock face did not occlude the reticle beyond its surface");
 
                 int woodBefore = world.EnsurePlayer(actor).Wood;

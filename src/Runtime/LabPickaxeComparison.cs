@@ -60,6 +60,82 @@ internal static partial class LabPickaxeComparison
                 yield return run.Current;
             }
     }
+    /// <summary>
+    /// Fells one stock palm (or willow) with real pickaxe swings through the authoritative harvest
+    /// path, then takes a released coconut through native pickup, equip, crack and eat. coconutOnly
+    /// skips the felling and uses the nearest whole coconut; willows drop no coconuts.
+    /// </summary>
+    private static IEnumerator Run(MonoBehaviour owner, BuildSession session, BuilderController controller,
+        bool willow, bool coconutOnly)
+    {
+        var scout = Character.localCharacter;
+        var camera = MainCamera.instance.GetComponent<Camera>();
+        var cameraPose = new Pose(camera.transform.position, camera.transform.rotation);
+        var world = session.World;
+        // The snapshot lets the finally block stand the felled tree back up through Reconcile.
+        var original = world.Snapshot();
+        string felled = "none", capture = "none";
+        Item coconut = null;
+        Item GroundCoconut(Vector3 near, float radius) => Item.ALL_ITEMS.Where(item => item != null
+                && item.itemState == ItemState.Ground && item.GetComponent<CoconutPresentation>() != null
+                && !CoconutPresentation.IsEdibleHalf(item) && Vector3.Distance(item.transform.position, near) < radius)
+            .OrderBy(item => Vector3.Distance(item.transform.position, near)).FirstOrDefault();
+        try
+        {
+            if (!coconutOnly)
+            {
+                if (!LabPickaxeTree.TryFind(scout, willow, out var site) ||
+                    !HarvestTreePresentation.TryIdentify(site.Hit, out var tree))
+                    throw new InvalidOperationException("No stock " + (willow ? "willow" : "palm") + " trunk is within pickaxe reach of the scout.");
+                controller.SelectPickaxe();
+                yield return TimedWait(() => controller.PickaxeEquipped);
+                if (!controller.PickaxeEquipped) throw new InvalidOperationException("The native pickaxe did not equip.");
+                // The view is held on the confirmed spot while the lab swing is held; every landed
+                // swing is one authoritative harvest request against the tree.
+                var deadline = Time.realtimeSinceStartup + 30f;
+                while (world.RemainingTreeHealth(tree.Key) > 0 && Time.realtimeSinceStartup < deadline)
+                {
+                    camera.transform.SetPositionAndRotation(site.RearCamera.position, site.RearCamera.rotation);
+                    controller.LabSwing();
+                    yield return null;
+                }
+                if (world.RemainingTreeHealth(tree.Key) > 0)
+                    throw new InvalidOperationException("Pickaxe swings did not fell " + site.TreeName + " (health " + world.RemainingTreeHealth(tree.Key) + ").");
+                felled = site.TreeName;
+                controller.StowTools();
+                if (!willow)
+                {
+                    // Released coconuts drop from their spawn spots beside the felled trunk.
+                    var root = tree.Root.position;
+                    yield return TimedWait(() => (coconut = GroundCoconut(root, 15f)) != null && !coconut.rig.isKinematic);
+                }
+            }
+            else coconut = GroundCoconut(scout.Center, 40f);
+            if (!willow)
+            {
+                if (coconut == null) throw new InvalidOperationException("No whole stock coconut is available near the scout.");
+                var equip = CheckCoconutEquip(coconut, scout, camera, !coconutOnly, path => capture = path);
+                using ((IDisposable)equip)
+                    while (equip.MoveNext())
+                        yield return equip.Current;
+            }
+            _result = "PASS native island pickaxe comparison: felled " + felled + ", coconut "
+                + (willow ? "not applicable" : "picked up, equipped, cracked and eaten") + ", capture " + capture;
+        }
+        finally
+        {
+            controller.StowTools();
+            camera.transform.SetPositionAndRotation(cameraPose.position, cameraPose.rotation);
+            // The original world goes back only into the world it came from.
+            if (world == session.World)
+            {
+                original.Now = world.Now;
+                if (world.ApplySnapshot(original, out var error)) session.Reconcile();
+                else Debug.LogWarning("Pickaxe comparison could not restore the world: " + error);
+            }
+        }
+    }
+
     internal static UnityEngine.WaitUntil TimedWait(Func<bool> condition)
     {
         // The wait gives up after 3 seconds. The empty timeout callback means a timeout just ends

@@ -284,7 +284,7 @@ internal sealed class LabPickaxeObserver : MonoBehaviour
                     if (trace.ClosestHit.Any(float.IsInfinity))
                         throw new InvalidOperationException(
                             $"The local camera did not sample both first-person impact approaches. {strikePath}");
-                    _captures.Add(FormattableString.Invariant(
+                    _captures.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"FIRST_PERSON_STRIKES point lead dot {trace.StrikeApproach[0].x:F3}/{trace.StrikeApproach[1].x:F3}, " +
                         $"point depth relative to shaft {trace.StrikeApproach[0].y:F3}/{trace.StrikeApproach[1].y:F3} m " +
                         $"at {trace.ClosestHit[0] * 1000:F1}/{trace.ClosestHit[1] * 1000:F1} ms from source contact.\nSTRIKE_CSV {strikePath}"));

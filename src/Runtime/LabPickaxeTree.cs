@@ -84,6 +84,25 @@ internal static class LabPickaxeTree
     }
 
     /// <summary>
+    /// Finds the first reachable chop spot on a willow or a palm from where the scout stands.
+    /// </summary>
+    internal static bool TryFind(Character scout, bool willow, out Site site)
+    {
+        site = default;
+        string prefix = willow ? "Jungle_Willow_" : "Jungle_PalmTree_";
+        float reach = Mathf.Clamp(PickaxeTool.Reach, 2f, 12f);
+        foreach (Candidate candidate in Candidates(scout.Head))
+        {
+            if (candidate.Tree.name.StartsWith(prefix, StringComparison.Ordinal) &&
+                TryAt(scout, scout.Head, candidate, reach, out site))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
     /// Yields physics colliders first, then visible renderers whose bounds lie within the radius. A
     /// tree with both can show up twice, once per part.
     /// </summary>

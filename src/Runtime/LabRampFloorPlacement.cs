@@ -145,7 +145,7 @@ namespace PeakFortnite.Runtime
                 for (int frame = 0; frame < 5; frame++)
                 {
                     ToolCameraRig.Release();
-                    ToolCameraRig.Tick(true);
+                    ToolCameraRig.Tick(true, false);
                     camera.SetPositionAndRotation(player.Head, Quaternion.LookRotation(point - head));
                     ToolCameraRig.AfterVanillaCamera(cameraMovement);
                     head = camera.position;
@@ -209,12 +209,12 @@ namespace PeakFortnite.Runtime
                         // Acknowledged clears profiledPieceId when the matching piece id arrives.
                         double eligible = Time.realtimeSinceStartupAsDouble + 1d;
                         profiledPieceId = nextId;
-                        appliedAction = ramp ? GameplayAction.RampPlacement : GameplayAction.FloorPlacement;
+                        appliedAction = ramp ? GameplayAction.RampApplied : GameplayAction.FloorApplied;
                         // Key down and key up are sent on separate frames so the game's own update
                         // samples each edge of Place.
                         InputSystem.QueueStateEvent(keyboard, new KeyboardState(Key.K)); yield return null;
                         Require(BuildBindings.Held("Fortnite_Place"), "The native frame did not sample Place down");
-                        profile.MarkGameplayAction(ramp ? GameplayAction.RampInput : GameplayAction.FloorInput);
+                        profile.MarkGameplayAction(ramp ? GameplayAction.RampTap : GameplayAction.FloorTap);
                         InputSystem.QueueStateEvent(keyboard, default(KeyboardState)); yield return null;
                         Require(!BuildBindings.Held("Fortnite_Place"), "The native frame did not sample Place up");
                         while (Time.realtimeSinceStartupAsDouble < eligible) yield return null;
@@ -231,7 +231,7 @@ namespace PeakFortnite.Runtime
                 // The committed piece must be owned by the local actor, match the preview's
                 // geometry and grounding, and cost exactly one placement from its material.
                 Require(world.Pieces.TryGetValue(nextId, out var committed) && committed.OwnerId == actor
-                    && PieceGeometry.Matches(committed, expected) && committed.Spec.Grounded == grounded
+                    && PieceGeometry.Matches(committed, expected, 0) && committed.Spec.Grounded == grounded
                     && world.Pieces.Count == startingCount + 1 && world.EnsurePlayer(actor).Get(expected.Material) == resources - world.Options.PlacementCost,
                     "Authority did not commit and debit exactly one piece matching the preview " + expected.Cell);
                 // Exactly one new reply must arrive, with a real request id, the new piece id and

@@ -63,6 +63,108 @@ namespace PeakFortnite.Runtime
         }
 
         /// <summary>
+        /// Builds a van on a private replica of a native revival statue, checks its screen and
+        /// closing flash, then revives the dead Scout through the native statue and captures each
+        /// arrival layer and the pawn's emissive warp as it plays.
+        /// </summary>
+        private static IEnumerator Run()
+        {
+            var scout = Character.localCharacter;
+            var returnPosition = scout.Center;
+            var native = UnityEngine.Object.FindObjectsByType<RespawnChest>(FindObjectsSortMode.None)
+                .FirstOrDefault(chest => chest.GetComponent<RebootVanPresentation>() != null);
+            if (native == null) throw new InvalidOperationException("No native revival statue in this scene");
+            var testPosition = new Vector3(1040f, 2571f, 980f);
+            var holder = new GameObject("Private revival replica holder");
+            holder.SetActive(false);
+            GameObject replica = null, floor = null, wall = null;
+            var captures = new System.Collections.Generic.List<string>();
+            bool revived = false;
+            try
+            {
+                // The floor carries the van's wheels; the wall is a control the captures hide.
+                floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                floor.layer = LayerMask.NameToLayer("Map");
+                floor.transform.position = testPosition + Vector3.down * 0.1f;
+                floor.transform.localScale = new Vector3(16f, 0.2f, 16f);
+                wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                wall.transform.position = testPosition + Vector3.back * 8f + Vector3.up * 4f;
+                wall.transform.localScale = new Vector3(16f, 8f, 0.2f);
+                Physics.SyncTransforms();
+                replica = Replica(native, testPosition, holder.transform);
+                var chest = replica.GetComponent<RespawnChest>();
+                var van = replica.GetComponent<RebootVanPresentation>();
+                if (van == null) throw new InvalidOperationException("The replica statue did not install a van");
+                float patience = Time.realtimeSinceStartup + 5f;
+                while (van.Surface == null && !van.FitResult.StartsWith("native statue retained", StringComparison.Ordinal)
+                    && Time.realtimeSinceStartup < patience) yield return null;
+                if (van.Surface == null) throw new InvalidOperationException("The replica van was not built: " + van.FitResult);
+                string screen = LabRebootScreenCheck.Run(van, floor, wall);
+                string flash = LabRebootScreenCheck.CheckClosingFlash(van, floor, wall);
+
+                // The native statue revives every dead player; the biome it would mark skipped is
+                // suppressed for this synthetic revival only.
+                scout.data.dead = true;
+                _suppressSyntheticBiome = true;
+                try
+                {
+                    object routine = HarmonyLib.AccessTools.Method(typeof(RespawnChest), "RespawnAllPlayersHere")
+                        .Invoke(chest, Array.Empty<object>());
+                    if (routine is IEnumerator step) van.StartCoroutine(step);
+                    revived = true;
+                }
+                finally
+                {
+                    _suppressSyntheticBiome = false;
+                }
+                patience = Time.realtimeSinceStartup + 15f;
+                RebootArrivalRift rift = null;
+                while ((rift = scout.GetComponent<RebootArrivalRift>()) == null && Time.realtimeSinceStartup < patience)
+                    yield return null;
+                if (rift == null) throw new InvalidOperationException("The native revival did not play the arrival rift at the van");
+                var pawn = scout.GetComponent<RebootPawnTeleport>();
+                // Each layer is captured on the first frame it shows, while the rift plays.
+                var taken = new System.Collections.Generic.HashSet<string>();
+                void Take(string name, Func<int> capture)
+                {
+                    if (!taken.Add(name)) return;
+                    int pixels = capture();
+                    captures.Add(name + " " + pixels);
+                    if (pixels <= 0) throw new InvalidOperationException("Arrival " + name + " rendered no pixels");
+                }
+                patience = Time.realtimeSinceStartup + 6f;
+                while (rift != null && Time.realtimeSinceStartup < patience)
+                {
+                    foreach (var sprite in rift.Sprites)
+                        if (sprite.enabled) Take(sprite.name, () => CaptureArrivalLayer(sprite));
+                    var fragments = rift.Fragments?.Root.GetComponentsInChildren<Renderer>().Where(r => r.enabled).ToArray();
+                    if (fragments?.Length > 0) Take("Frags1", () => CaptureArrivalFragments(rift.Fragments.Root, fragments));
+                    if (rift.PointLight != null && rift.PointLight.intensity > 0f) Take("light", () => CaptureArrivalLight(rift.PointLight));
+                    if (rift.ShockWave != null && rift.ShockWave.enabled) Take("ShockWave", () => CaptureShockWave(rift));
+                    if (pawn != null && pawn.EmissiveSurface != null)
+                        Take("emissive warp", () => CaptureEmissiveWarp(scout.refs.mainRenderer, null, pawn.EmissiveSurface));
+                    yield return null;
+                    rift = scout.GetComponent<RebootArrivalRift>();
+                }
+                if (!taken.Contains("Frags1") || !taken.Contains("ShockWave") || !taken.Contains("light") || taken.Count < 4)
+                    throw new InvalidOperationException("The arrival did not show every layer: " + string.Join(", ", captures));
+                _result = "PASS native Reboot Van: fit " + van.FitResult + "; " + screen + "; " + flash
+                    + "; arrival pixels " + string.Join(", ", captures);
+            }
+            finally
+            {
+                scout.data.dead = false;
+                _suppressSyntheticBiome = false;
+                scout.GetComponent<RebootArrivalRift>()?.Stop();
+                if (revived && !scout.warping) scout.photonView.RPC("WarpPlayerRPC", RpcTarget.All, returnPosition, false);
+                if (replica != null) UnityEngine.Object.Destroy(replica);
+                if (floor != null) UnityEngine.Object.Destroy(floor);
+                if (wall != null) UnityEngine.Object.Destroy(wall);
+                UnityEngine.Object.Destroy(holder);
+            }
+        }
+
+        /// <summary>
         /// Copies a respawn chest under an inactive parent, so its components do not wake up with
         /// the source's view ID. It then gives the copy a fresh network ID of its own.
         /// </summary>
@@ -116,10 +218,10 @@ namespace PeakFortnite.Runtime
                     sprite.gameObject,
                     "Reboot-arrival-" + sprite.name + suffix,
                     direction ?? new Vector3(0.8f, 0.1f, -1f),
-                    distance: 6f,
-                    maximumPixelDifference: 1024,
-                    divisions: 100,
-                    nearClip: 21f);
+                    keyIntensity: 6f,
+                    resolution: 1024,
+                    minimumVisible: 100,
+                    minimumDistance: 21f);
             }
             finally
             {
@@ -144,10 +246,10 @@ namespace PeakFortnite.Runtime
                     root,
                     "Reboot-arrival-Frags1",
                     new Vector3(0.6f, 0.24f, -1f),
-                    distance: 6f,
-                    maximumPixelDifference: 1024,
-                    divisions: 100,
-                    nearClip: 10f);
+                    keyIntensity: 6f,
+                    resolution: 1024,
+                    minimumVisible: 100,
+                    minimumDistance: 10f);
             }
             finally
             {
@@ -176,10 +278,10 @@ namespace PeakFortnite.Runtime
                     subject,
                     label,
                     new Vector3(0f, 0.8f, -1f),
-                    distance: 0f,
-                    maximumPixelDifference: 512,
-                    divisions: 0,
-                    nearClip: 3f);
+                    keyIntensity: 0f,
+                    resolution: 512,
+                    minimumVisible: 0,
+                    minimumDistance: 3f);
                 if (!ImageConversion.LoadImage(
                         image,
                         File.ReadAllBytes(
@@ -263,10 +365,10 @@ namespace PeakFortnite.Runtime
                         background,
                         label,
                         view,
-                        distance: 0f,
-                        maximumPixelDifference: 512,
-                        divisions: 0,
-                        nearClip: 1.8f);
+                        keyIntensity: 0f,
+                        resolution: 512,
+                        minimumVisible: 0,
+                        minimumDistance: 1.8f);
                     if (!ImageConversion.LoadImage(
                             image,
                             File.ReadAllBytes(
@@ -361,11 +463,11 @@ namespace PeakFortnite.Runtime
                     body.gameObject,
                     label,
                     direction,
-                    distance: 3f,
-                    maximumPixelDifference: 768,
-                    divisions: 200,
-                    nearClip: 2f,
-                    bounds: bounds);
+                    keyIntensity: 3f,
+                    resolution: 768,
+                    minimumVisible: 200,
+                    minimumDistance: 2f,
+                    framingBounds: bounds);
                 if (!ImageConversion.LoadImage(
                         image,
                         File.ReadAllBytes(

@@ -647,7 +647,7 @@ internal static partial class LabSimpleBuildCheck
                 reply.Slot == PlacementInputState.CanonicalSlot(expected),
                 $"The host did not acknowledge exactly one {kind} in the preview slot");
             Assert(world.Pieces.TryGetValue(nextId, out var placed) && placed.OwnerId == actor &&
-                PieceGeometry.Matches(placed, expected) && world.Pieces.Count == count + 1 &&
+                PieceGeometry.Matches(placed, expected, 0) && world.Pieces.Count == count + 1 &&
                 world.EnsurePlayer(actor).Get(expected.Material) == resources - world.Options.PlacementCost,
                 $"The host did not commit and charge exactly one matching {kind}");
             Assert(session.Visuals.TryGetValue(nextId, out var visual) &&
@@ -1784,7 +1784,7 @@ internal static partial class LabSimpleBuildCheck
             while (Time.realtimeSinceStartupAsDouble < fallbackDeadline);
             Assert(replies == repliesAtFallback + 1 &&
                 world.Pieces.TryGetValue(reply.PieceId, out var secondPlaced) &&
-                PieceGeometry.Matches(secondPlaced, fallbackSpec) &&
+                PieceGeometry.Matches(secondPlaced, fallbackSpec, 0) &&
                 resources.Get(fallback) == 0,
                 "Continuing to hold must place and debit the replacement material once in " + mode);
             Press();

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using PeakFortnite.Core;
-using PeakFortnite.Editing;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -681,7 +680,7 @@ internal static class LabValidation
                 if (action == null) continue;
                 var conflicts = false;
                 foreach (var control in action.controls)
-                    if (BuildBindings.UsesControl(control, BuildBindings.Crouch))
+                    if (BuildBindings.UsesControl(control, BuildBindingCatalog.Build))
                     {
                         conflicts = true; break;
                     }

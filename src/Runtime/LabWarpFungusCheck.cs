@@ -151,6 +151,15 @@ internal static partial class LabWarpFungusCheck {
     $"stock {fixture.StockPoofs.Count - start}/{fixture.Scout.poofSFX.Length} (" +
     string.Join(" | ", fixture.StockPoofs.Skip(start).Select(poof => poof.ToString())) + ")";
 
+  // A stock poof plays each of the Scout's poof sounds once, in order, at the warp target with the
+  // default arguments; with requireAdmission at least one of them must have been admitted.
+  static bool MatchesStockPoof(Fixture fixture, int start, Vector3 position, bool requireAdmission) {
+    var poofs = fixture.StockPoofs.Skip(start).ToList();
+    return poofs.Select(poof => poof.Sound).SequenceEqual(fixture.Scout.poofSFX) &&
+      poofs.All(poof => poof.StockArguments && Vector3.Distance(poof.Position, position) < 0.001f) &&
+      (!requireAdmission || poofs.Any(poof => poof.Admitted));
+  }
+
   static System.Collections.IEnumerable CheckUnrelatedWarp(Fixture fixture, Vector3 destination, string label, bool requireAdmission) {
     var scout = fixture.Scout;
     var cueCount = fixture.Cues.Count;

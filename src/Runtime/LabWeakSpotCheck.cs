@@ -31,13 +31,14 @@ internal static class LabWeakSpotCheck {
         // notice is attached for context.
         void Pass(bool pass,string reason){checks++;if(!pass)throw new System.InvalidOperationException(reason+"; "+session.Notice);}
         try{
-            var id=session.World.TryPlace("Wood_Wall",new Vector3(1040,-40,1040),0);Pass(id>0&&session.SyncExactSnapshot(),"Deterministic wall setup failed");
+            var origin=session.Origin;var spec=new PieceSpec(new GridCell(Mathf.FloorToInt((1040-origin.x)/5.12f),Mathf.RoundToInt((-40-origin.y)/3.84f),Mathf.FloorToInt((1040-origin.z)/5.12f)),PieceKind.Wall,0,BuildMaterial.Wood,-1,true);
+            var id=world.TryPlace(session.Network.LocalActor,spec,out var placed,out var placeReason)?placed.Id:0;session.Reconcile();Pass(id>0&&session.Visuals.ContainsKey(id),"Deterministic wall setup failed: "+placeReason);
             // The player's head must be more than 3 units from the wall (3 squared is 9).
-            var player=Character.localCharacter;var piece=session.World.Pieces[id];Pass(player!=null&&(piece.Position-player.Head).sqrMagnitude>9,"Wall overlaps the player");
+            var player=Character.localCharacter;var piece=session.World.Pieces[id];var wall=session.Visuals[id];Pass(player!=null&&(wall.transform.position-player.Head).sqrMagnitude>9,"Wall overlaps the player");
             System.Func<Vector3,bool> Hit=point=>session.Request(new BuildCommand{Op="damage",PieceId=id,Point=point});
             System.Func<bool> Present=()=>world.Pieces.ContainsKey(id);
             System.Func<bool> Visible=()=>session.LocalWeakSpotView!=null;
-            var collider=piece.gameObject.GetComponentInChildren<MeshCollider>();
+            var collider=wall.GetComponentInChildren<MeshCollider>();
             var randomState=Random.state;var reach=PickaxeTool.Reach;
             Vector3 Point(Vector3 avoid,float minimum){
                 var head=player.Head;var vertices=collider.sharedMesh.vertices;var triangles=collider.sharedMesh.triangles;
@@ -65,31 +66,31 @@ internal static class LabWeakSpotCheck {
             // That is why the restored spot can be expected to equal the first one.
             System.Func<BuildWeakSpot,BuildWeakSpot> Next=previous=>{Random.state=randomState;return BuildWeakSpot.Next(piece,player,restoredHit,previous,reach,t,0);};
             var first=Next(null);
-            Pass(first!=null&&BuildWeakSpot.IsCenter(id,first.CellX,first.CellY)&&first.CellX%6==0&&first.CellY%2==0&&first.Muzzle.y>first.Plane.y,"Absent hole is not centered muzzle metal");
+            Pass(first!=null&&first.PieceId==id&&Vector3.Dot(first.Normal,restoredHit.normal)>=.35f&&(first.Point-restoredHit.point).sqrMagnitude>BuildWeakSpot.Radius*BuildWeakSpot.Radius,"Next weak spot is not off-center on the struck face");
             yield return new WaitUntil(Visible);
             var crackAudio=SFX_Player.instance.GetAllAudioSources();
             Pass(crackAudio.Any(s=>s.clip.name=="crack_test_02"),"Weak crack did not use the configured metal crack sound");
             Pass(!crackAudio.Any(s=>s.clip.name.StartsWith("Crack_Spawn_",System.StringComparison.OrdinalIgnoreCase)),"Weak crack used a Bomb_console sound");
             var audio=crackAudio.Where(s=>s.spatialBlend==1&&s.outputAudioMixerGroup==SFX_Player.instance.defaultMixerGroup).ToArray();
             Pass(audio.Length!=0,"Weak crack did not use its configured source");
-            var remote=session.PresentedWeakSpot(session.World.Now);
-            var markerPoint=remote.transform.position;var markerView=session.SpawnedWeakSpot.OutsideWarning.bounds.center;var markerSize=CaptureMarkerSize(remote.gameObject,markerPoint,markerView,"weak-spot-screen");var mesh=piece.gameObject.GetComponentsInChildren<MeshFilter>().Select(x=>x.sharedMesh.name).FirstOrDefault(n=>n.StartsWith("Sm_Weakpoint",System.StringComparison.OrdinalIgnoreCase))??"not found";
+            var remote=session.LocalWeakSpotView;
+            var markerPoint=remote.transform.position;var markerView=player.Head-markerPoint;var markerSize=CaptureMarkerSize(remote.gameObject,markerPoint,markerView,"weak-spot-screen");var mesh=wall.GetComponentsInChildren<MeshFilter>().Select(x=>x.sharedMesh.name).FirstOrDefault(n=>n.StartsWith("Sm_Weakpoint",System.StringComparison.OrdinalIgnoreCase))??"not found";
             Pass(markerSize.x>=12&&markerSize.y>=6,$"Weak spot outline was not clearly rendered on the wall at {markerSize} px using {mesh}");
-            using(var recording=new ImpactRecording(piece.gameObject,first.Cell,first.Normal)){
+            using(var recording=new ImpactRecording(wall,first.Point,first.Normal)){
                 // Six frames are recorded before the hit as a baseline, then frames up to 24 after
                 // it.
                 while(recording.Frame<6){recording.Sample(recording.Frame,null,null);yield return null;}
-                Pass(Hit(markerPoint)&&session.SpawnedWeakSpot!=null&&session.SpawnedWeakSpot.Impact!=null,"Pickaxe weak hit did not create impact visualization");
-                var impact=session.SpawnedWeakSpot.Impact;
+                Pass(Hit(markerPoint)&&session.LocalWeakSpotImpact!=null,"Pickaxe weak hit did not create impact visualization");
+                var impact=session.LocalWeakSpotImpact;
                 while(recording.Frame<24){recording.Sample(recording.Frame,null,impact);yield return null;}
                 var weakAudio=SFX_Player.instance.GetAllAudioSources().Where(s=>s.clip.name=="crit_impact_secondpassNew_01"&&s.clip.channels==2&&s.spatialBlend==1&&s.outputAudioMixerGroup==SFX_Player.instance.defaultMixerGroup).ToArray();
                 Pass(weakAudio.Length!=0,"Weak hit did not use its configured impact sound");
             }
             yield return new WaitUntil(Visible);
             var restored=Next(first);
-            Pass(restored!=null&&restored.Plane==first.Plane,"Restored weak spot was not the same serialized presentation");
-            Pass(Hit(restored.Winner)&&Present(),"Restored weak shot did not repair the same wall");
-            Pass(piece.Health<425&&session.SnapshotSafe(out _),"Restored weak-wall repair was not final");
+            Pass(restored!=null&&restored.Normal==first.Normal,"Restored weak spot was not the same serialized presentation");
+            Pass(Hit(restored.Point)&&Present(),"Restored weak shot did not repair the same wall");
+            Pass(piece.Health<425&&!piece.IsRepairing,"Restored weak-wall repair was not final");
             _result="PASS native weak spot repair: "+checks+" checks";
         }finally{
             // Copying the live time into the snapshot means applying it restores the pieces

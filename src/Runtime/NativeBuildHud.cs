@@ -640,10 +640,10 @@ sealed class NativeBuildHud : IDisposable
         }
     }
 
-    Slot MakeSlot(InventoryItemUI template, string key, string icon)
+    Slot MakeSlot(InventoryItemUI template, string keyLabel, string icon)
     {
         var node = UnityEngine.Object.Instantiate(template.gameObject, _rect, false);
-        node.name = "Native tool slot " + key;
+        node.name = "Native tool slot " + keyLabel;
         var view = node.GetComponent<InventoryItemUI>();
         // Cloned slots keep only their graphics; native behaviours and animators are disabled so
         // the copy does not act as a live inventory slot.

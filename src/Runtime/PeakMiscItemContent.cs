@@ -158,7 +158,7 @@ namespace PeakFortnite.Runtime
             if (SFX_Player.instance == null || SFX_Player.instance.defaultMixerGroup == null) return false;
             try
             {
-                if (!FortniteCuePlayer.PlayTracked(action, _stockLoop.transform.position, FortniteAudio.MixVolume, out playback, loop: loop)) return false;
+                if (!FortniteCuePlayer.PlayTracked(action, _stockLoop.transform.position, FortniteAudio.MixVolume, out playback, loopOnly: loop)) return false;
                 playback.Attach(_stockLoop.transform);
                 return true;
             }

@@ -122,7 +122,7 @@ namespace PeakFortnite.Runtime {
             _aimed = Aim(out _target);
             float now = Time.unscaledTime;
             // After a stop, the combo is idle and must be re-equipped before it can swing again.
-            if (_combo.Phase == PeakFortnite.Core.MeleeComboPhase.Idle) _combo.Equip(now);
+            if (_combo.Phase == PeakFortnite.Core.MeleePhase.Idle) _combo.Equip(now);
             // A lab swing behaves like holding the button until its deadline.
             var melee = _combo.Tick(now, BuildBindings.Held("Fortnite_Swing") || now < _labSwingUntil, BuildBindings.Pressed("Fortnite_Swing"));
             if (melee.Contact) Contact();
@@ -398,7 +398,7 @@ namespace PeakFortnite.Runtime {
             if (Swinging) {
                 float window=PeakFortnite.Core.SourceMeleeTiming.SwingDuration(_combo.Variant), hitAt=PeakFortnite.Core.SourceMeleeTiming.HitTime(_combo.Variant);
                 float age=Mathf.Clamp(_combo.Age(now),0,window);
-                var backswing=new Vector3(-40,8,28), contactPose=new Vector3(61,-27,-56);
+                var backswing=new Vector3(-40,8,28); var contactPose=new Vector3(61,-27,-56);
                 // The swing has three eased phases: 0.075 into the backswing, then to contact at
                 // the hit time, then back to rest at the window's end.
                 Vector3 swing=age<.075f?Vector3.Lerp(Vector3.zero,backswing,Mathf.SmoothStep(0,1,age/.075f)) : age<hitAt?Vector3.Lerp(backswing,contactPose,Mathf.SmoothStep(0,1,(age-.075f)/(hitAt-.075f))) : Vector3.Lerp(contactPose,Vector3.zero,Mathf.SmoothStep(0,1,(age-hitAt)/(window-hitAt)));

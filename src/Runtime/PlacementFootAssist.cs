@@ -602,7 +602,7 @@ namespace PeakFortnite.Runtime
             int ignorePiece,
             float lift)
         {
-            using var _ = HashSetPool<Collider>.Get(out var own);
+            using var ownPool = HashSetPool<Collider>.Get(out var own);
             foreach (var shape in body) own.Add(shape.Collider);
             foreach (var held_collider in held ?? Array.Empty<Collider>())
                 if (held_collider != null) own.Add(held_collider);

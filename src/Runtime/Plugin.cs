@@ -392,7 +392,7 @@ namespace PeakFortnite.Runtime
                 else if (command == "pickaxeclearancecontrolstart") response = LabPickaxeRecovery.Start(this, Session, Controller, true);
                 else if (command == "pickaxeclearanceexamplestart") response = LabPickaxeRecovery.Start(this, Session, Controller, true, true);
                 else if (command == "pickaxeclearancecontrolprobe" || command == "pickaxeclearanceexampleprobe") response = LabPickaxeRecovery.Probe();
-                else if (command == "pickaxestrikesidestart") response = LabPickaxeRecovery.Start(this, Session, Controller, true, false, strikeSideDelta: true);
+                else if (command == "pickaxestrikesidestart") response = LabPickaxeRecovery.Start(this, Session, Controller, true, false, side: true);
                 else if (command == "pickaxestrikesideprobe") response = LabPickaxeRecovery.Probe();
                 else if (command == "pickaxeaviatorstart") response = LabPickaxeRecovery.Start(this, Session, Controller, true, false, "Aviator");
                 else if (command == "pickaxegothicstart") response = LabPickaxeRecovery.Start(this, Session, Controller, true, false, "Gothic");

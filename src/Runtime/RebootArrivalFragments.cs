@@ -51,6 +51,45 @@ internal sealed class RebootArrivalFragments
     /// </summary>
     private static float Range(float min, float span, ref SpawnState state) => min + (float)state.Random.NextDouble() * span;
 
+    internal RebootArrivalFragments(Transform parent, Profile profile, int seed)
+    {
+        _source = profile;
+        // Both fragment materials are built once and shared by every rift: one-sided for the tiny
+        // chips, double-sided for the open bits.
+        if (_materials == null || _materials[0] == null) _materials = ChestSourceMaterials.MakeRebootArrivalFragments();
+        _properties = new MaterialPropertyBlock();
+        Root = new GameObject("Frags1");
+        Root.transform.SetParent(parent, false);
+        var state = new SpawnState { Random = new System.Random(seed) };
+        _particles = new Fragment[Models.Length * profile.CountPerMesh];
+        for (int index = 0; index < _particles.Length; index++)
+        {
+            int model = index / profile.CountPerMesh;
+            Renderer renderer = ChestModelPool.Instantiate(Models[model], Root.transform, null).GetComponent<MeshRenderer>();
+            renderer.sharedMaterial = _materials[model == 0 ? 0 : 1];
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.receiveShadows = false;
+            renderer.enabled = false;
+            // Directions are uniform on the sphere; the draw order is fixed so a seed always
+            // gives the same burst.
+            float z = Range(-1f, 2f, ref state), angle = Range(0f, Mathf.PI * 2f, ref state);
+            float ring = Mathf.Sqrt(1f - z * z);
+            var direction = new Vector3(ring * Mathf.Cos(angle), z, ring * Mathf.Sin(angle));
+            _particles[index] = new Fragment
+            {
+                Renderer = renderer,
+                Lifetime = Range(profile.LifetimeMin, profile.LifetimeSpan, ref state),
+                Drag = Range(1.5f, 1.5f, ref state),
+                MaterialRandom = Range(0f, 1f, ref state),
+                Offset = direction * Range(.05f, .2f, ref state),
+                Velocity = direction * Range(1f, 2f, ref state),
+                Scale = Vector3.one * Range(.75f, .5f, ref state),
+                Spin = direction * Range(90f, 270f, ref state),
+                Rotation = Quaternion.Euler(Range(0f, 360f, ref state), Range(0f, 360f, ref state), Range(0f, 360f, ref state))
+            };
+        }
+    }
+
     internal void SetAge(float seconds)
     {
         // elapsed is negative before Start, and the fragments stay hidden until then.

@@ -82,7 +82,7 @@ namespace PeakFortnite.Runtime
             var bottle = ChestModelPool.Prepare(Bottle);
             if (bottle == null || !FortniteModelLoader.TryData(Collision, out var shape))
                 throw new InvalidOperationException("Original Slap Juice bottle is unavailable");
-            var hull = FortniteModelLoader.MakeMesh(shape);
+            var hull = FortniteModelLoader.MakeMesh(shape, Vector3.zero);
             // The hull's lifetime is tied to the bottle model's lifetime.
             bottle.GetComponent<ImportedModelLifetime>().Owned.Add(hull);
             // The hull is baked up front so that using it in a MeshCollider does not bake it at
@@ -126,7 +126,7 @@ namespace PeakFortnite.Runtime
                     result.transform.localPosition = __instance.transform.InverseTransformPoint(anchor) -
                         result.transform.localRotation * (_hull.bounds.center * BottleScale) + Vector3.up * 0.13f;
                     var collider = SourceItemCollider.Create(result, _hull, source);
-                    var liquid = ChestModelPool.Instantiate(Bottle + "_FullBottle", result.transform)
+                    var liquid = ChestModelPool.Instantiate(Bottle + "_FullBottle", result.transform, null)
                         .GetComponent<Renderer>();
                     liquid.sharedMaterial = _liquid;
 

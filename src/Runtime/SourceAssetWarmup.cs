@@ -294,6 +294,35 @@ internal sealed partial class SourceAssetWarmup
                 "Native Rocketpack audio failed to load " + name);
     }
 
+    // Loads one packaged wave into the FortniteAudio cache. Waves past their bank's byte budget
+    // are left cold; Validate then reports a destruction bank that did not fit.
+    private void PrepareWave(string name, bool destruction)
+    {
+        if (FortniteAudio.Cached(name))
+            return;
+        var path = Path.Combine(Path.GetDirectoryName(typeof(FortniteAudio).Assembly.Location),
+            "assets", "audio", name + ".wav");
+        var bytes = File.Exists(path) ? new FileInfo(path).Length : 0L;
+        if ((destruction ? _destructionWaveBytes : _waveBytes) + bytes >
+            (destruction ? DestructionWaveByteBudget : WaveByteBudget))
+            return;
+        var start = Stopwatch.GetTimestamp();
+        // A missing or unreadable file is cached as null by Find and counts as a failed step.
+        if (FortniteAudio.Find(name) == null)
+            throw new InvalidDataException("Source wave unavailable " + name);
+        if (destruction)
+        {
+            _destructionClips++;
+            _destructionWaveBytes += bytes;
+            _destructionLoadMs += Elapsed(start);
+        }
+        else
+        {
+            _clips++;
+            _waveBytes += bytes;
+        }
+    }
+
     private static IEnumerable<(string Label, Action Warm)> PrepareCenterWindows()
     {
         // Full wall mask with bit 4 cleared; the steps below label the result as the center-window

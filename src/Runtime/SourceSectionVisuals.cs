@@ -236,7 +236,7 @@ namespace PeakFortnite.Runtime
             if (WallForming.Supports(data))
             {
                 _wallFormingSource = data;
-                _hasWallCompletion = !_mirror || spec.Material != MaterialTier.Wood || WallForming.IsDoorFrame(data.Model);
+                _hasWallCompletion = !_mirror || spec.Material != BuildMaterial.Wood || WallForming.IsDoorFrame(data.Model);
             }
         }
 
@@ -587,7 +587,7 @@ namespace PeakFortnite.Runtime
                     if (_animated != null) { RestoreMesh(); }
                     try { _wallForming = WallForming.TryCreate(_filter, pending, _placementRotation,
                                                               id => _sections[id].Pivot,
-                                                              door: null, mirror: _mirror); }
+                                                              meshOwner: null, reflected: _mirror); }
                     catch (Exception exception)
                     {
                         Debug.LogWarning("Wall forming setup skipped: " + exception.Message);

@@ -241,6 +241,32 @@ public static partial class ToolPoseRig
         {
             return new Pose(_root.position + body * (Vector3.ClampMagnitude(hand, .985f) * _total), body * rotation * _restHandBody);
         }
+
+        /// <summary>
+        /// Writes an absolute wrist pose and the clip's elbow hint into the leased chain at full
+        /// weight; Restore puts back the values snapshotted by TryCreate.
+        /// </summary>
+        public void ApplyWorld(Quaternion body, Pose target, Vector3 elbow)
+        {
+            _target.SetPositionAndRotation(target.position, target.rotation);
+            if (_hint != null) _hint.position = ElbowHint(body, elbow);
+            Constraint.weight = 1f;
+            Constraint.data.targetPositionWeight = 1f;
+            Constraint.data.targetRotationWeight = 1f;
+            if (_hint != null) Constraint.data.hintWeight = 1f;
+        }
+
+        public void Restore()
+        {
+            // A destroyed chain (scene change) has nothing left to restore.
+            if (Constraint == null) return;
+            if (_target != null) { _target.localPosition = _targetPosition; _target.localRotation = _targetRotation; }
+            if (_hint != null) { _hint.localPosition = _hintPosition; _hint.localRotation = _hintRotation; }
+            Constraint.weight = _weight;
+            Constraint.data.targetPositionWeight = _positionWeight;
+            Constraint.data.targetRotationWeight = _rotationWeight;
+            Constraint.data.hintWeight = _hintWeight;
+        }
     }
 
     /// <summary>
