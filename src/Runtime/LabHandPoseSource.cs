@@ -39,7 +39,7 @@ internal static class LabHandPoseSource
 
     internal static string Run()
     {
-        string expected = Path.Combine(ItemManager.DevWorkspaceRoot, "lab", "BepInEx", "plugins",
+        string expected = Path.Combine(@"E:\Games\Modding\peak-fortnite-building", "lab", "BepInEx", "plugins",
             "PeakFortnite.Building", "PeakFortnite.Building.dll");
         // The probe writes into the dev workspace, so it runs only as the lab copy of the plugin
         // in batch mode.
@@ -85,7 +85,7 @@ internal static class LabHandPoseSource
         }
 
         string[] parts = me.refs.ragdoll.partDict.Keys.Select(p => p.ToString()).Where(Finger).ToArray();
-        string folder = Path.Combine(ItemManager.DevWorkspaceRoot, "private", "mesh-debug");
+        string folder = Path.Combine(@"E:\Games\Modding\peak-fortnite-building", "private", "mesh-debug");
         Directory.CreateDirectory(folder);
         string path = Path.Combine(folder, "peak-hand-anatomy.json");
         File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new Report{Skins = skins.ToArray(),
