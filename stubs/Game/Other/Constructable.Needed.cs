@@ -5,15 +5,11 @@ public partial class Constructable
 {
     public float maxConstructDistance = 4f, maxConstructVerticalAngle = 90f, angleToNormal;
 
-    /// <summary>Begins construction on the surface the holder looks at, within reach and not too steep.</summary>
+    /// <summary>Begins construction where the holder aims, if that spot is valid (see Aim).</summary>
     public void StartConstruction()
     {
-        constructing = false;
-        Character holder = item != null ? item.holderCharacter : null;
-        if (holder == null || !Physics.Raycast(holder.Head, holder.data.lookDirection, out RaycastHit hit, maxConstructDistance, ~0, QueryTriggerInteraction.Ignore)) return;
-        if (Vector3.Angle(Vector3.up, hit.normal) > maxConstructVerticalAngle) return;
-        currentConstructHit = hit;
-        constructing = true;
+        constructing = Aim(out RaycastHit hit, out bool valid) && valid;
+        if (constructing) currentConstructHit = hit;
     }
 
     /// <summary>Ends a started construction and returns what it built (null when nothing was started or built).</summary>
