@@ -99,6 +99,8 @@ namespace UnityEngine
             }
             if (componentType.IsAbstract || !typeof(Component).IsAssignableFrom(componentType))
                 throw new ArgumentException($"AddComponent with type '{componentType}' is not a concrete component type.");
+            foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(required.m_Type0) == null) AddComponent(required.m_Type0);
             var c = (Component)CreateBlank(componentType);
             AttachRaw(c);
             Lifecycle.ComponentAdded(c);
