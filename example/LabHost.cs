@@ -39,7 +39,7 @@ namespace PeakFortnite.Example
             var plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
 
             // Game: an offline room, its scene, ground on the terrain layer and the local character
-            // standing on it (a PhotonView first, so the character is the local player's).
+            // standing on it (first its PhotonView, owned by the local player, as the game spawns it).
             PhotonNetwork.OfflineMode = true;
             SceneManager.LoadSceneNow(SceneName);
             var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };
@@ -47,7 +47,7 @@ namespace PeakFortnite.Example
             ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
             var player = new GameObject("Character");
             player.transform.position = new Vector3(2.56f, 0f, 2.56f);
-            player.AddComponent<PhotonView>();
+            PhotonNetwork.AllocateViewID(player.AddComponent<PhotonView>());
             player.AddComponent<Character>();
             return plugin;
         }
