@@ -7,6 +7,7 @@ using System.Text;
 using BepInEx;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -38,8 +39,9 @@ namespace PeakFortnite.Example
             Object.DontDestroyOnLoad(_manager);
             var plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
 
-            // Game: an offline room, its scene, ground on the terrain layer and the local character
+            // Engine: the keyboard device. Game: an offline room, its scene, ground on the terrain layer and the local character
             // standing on it (first its PhotonView, owned by the local player, as the game spawns it).
+            InputSystem.AddDevice<Keyboard>();
             PhotonNetwork.OfflineMode = true;
             SceneManager.LoadSceneNow(SceneName);
             var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };

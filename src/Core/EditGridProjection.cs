@@ -3,7 +3,7 @@ using System.Numerics;
 
 namespace PeakFortnite.Core {
     /// <summary>
-    /// Projects an aim ray onto a piece's local plane and splits the hit into edit cells: floors in
+    /// Projects an aim ray onto a piece's local plane and splits the hit into edit cells: walls in
     /// a 3x3 grid, other kinds in 2x2.
     /// </summary>
     public static class EditGridProjection {
@@ -12,11 +12,11 @@ namespace PeakFortnite.Core {
         public const float WallSeparation = .15f;
 
         /// <summary>
-        /// Floors are pushed along Z and other kinds along Y; the deck offsets are asymmetric, 0.26
+        /// Walls are pushed along Z and other kinds along Y; the deck offsets are asymmetric, 0.26
         /// above and 0.20 below.
         /// </summary>
         public static Vector3 SurfaceOffset(PieceKind kind, bool positiveSide) {
-            return kind == PieceKind.Floor
+            return kind == PieceKind.Wall
                 ? new Vector3(0, 0, positiveSide ? WallSeparation : -WallSeparation)
                 : new Vector3(0, positiveSide ? AboveDeck : BelowDeck, 0);
         }
@@ -40,19 +40,19 @@ namespace PeakFortnite.Core {
             // comparable with the original target.
             origin -= surfaceOffset;
             direction = Vector3.Normalize(direction);
-            float normal = kind == PieceKind.Floor ? direction.Z : direction.Y;
+            float normal = kind == PieceKind.Wall ? direction.Z : direction.Y;
             // A ray parallel to the plane has no hit.
             if (Math.Abs(normal) < 1e-6f) return false;
-            distance = -(kind == PieceKind.Floor ? origin.Z : origin.Y) / normal;
+            distance = -(kind == PieceKind.Wall ? origin.Z : origin.Y) / normal;
             if (distance < 0 || !Finite(distance)) return false;
             point = origin + direction * distance;
-            float across = kind == PieceKind.Floor ? point.Y : point.Z;
-            float span = kind == PieceKind.Floor ? height : width;
+            float across = kind == PieceKind.Wall ? point.Y : point.Z;
+            float span = kind == PieceKind.Wall ? height : width;
             // A tolerance of 0.001 keeps hits on the exact edge inside the piece.
             if (point.X < -.001f || point.X > width + .001f ||
                 across < -.001f || across > span + .001f) return false;
-            int columns = kind == PieceKind.Floor ? 3 : 2;
-            // Clamping puts a hit at the far edge into the last cell; e.g. on a floor of width 2,
+            int columns = kind == PieceKind.Wall ? 3 : 2;
+            // Clamping puts a hit at the far edge into the last cell; e.g. on a wall of width 2,
             // X = 2 gives floor(3) = 3, clamped to column 2.
             int column = Math.Max(0, Math.Min(columns - 1,
                 (int)Math.Floor(point.X / width * columns)));

@@ -170,7 +170,7 @@ namespace PeakFortnite.Core {
         }
 
         /// <summary>
-        /// For a floor or roof aimed at an unedited full floor or ramp, picks
+        /// For a floor or roof aimed at an unedited full wall or ramp, picks
         /// the layer by which half of the blocking cell holds the contact.
         /// A contact at the exact middle of the cell is rejected.
         /// </summary>
@@ -180,8 +180,8 @@ namespace PeakFortnite.Core {
             layer = 0;
             if ((requested != PieceKind.Floor && requested != PieceKind.Roof) || blocking == null ||
                 !Finite(contact) || !Finite(gridOrigin) || !Finite(height) || height <= 0) return false;
-            // 511 sets all nine floor edit bits and 15 all four ramp bits, with no edit code.
-            bool foundationTop = blocking.Kind == PieceKind.Floor && blocking.EditMask == 511 &&
+            // 511 sets all nine wall edit bits and 15 all four ramp bits, with no edit code.
+            bool foundationTop = blocking.Kind == PieceKind.Wall && blocking.EditMask == 511 &&
                                  blocking.EditCode == 0;
             bool rampTop = blocking.Kind == PieceKind.Ramp && blocking.EditMask == 15 &&
                            blocking.EditCode == 0;

@@ -8,19 +8,19 @@ namespace PeakFortnite.Tests.Core
     public class RulesTests
     {
         [Fact]
-        public void Edit_grid_projection_splits_a_floor_in_three_and_misses_outside()
+        public void Edit_grid_projection_splits_a_wall_in_three_and_misses_outside()
         {
-            // Looking down the -Z axis onto a floor's plane, 2 wide and 2 high.
-            Assert.True(EditGridProjection.Intersect(PieceKind.Floor, 2, 2, new Vector3(1.9f, 1.9f, 5), new Vector3(0, 0, -1),
+            // Looking down the -Z axis onto a wall's plane, 2 wide and 2 high.
+            Assert.True(EditGridProjection.Intersect(PieceKind.Wall, 2, 2, new Vector3(1.9f, 1.9f, 5), new Vector3(0, 0, -1),
                 out var point, out var distance, out var cell));
             Assert.Equal(8, cell);
             Assert.Equal(5, distance, 3);
             Assert.Equal(0, point.Z, 3);
-            Assert.True(EditGridProjection.Intersect(PieceKind.Wall, 2, 2, new Vector3(0.1f, 5, 0.1f), new Vector3(0, -1, 0),
-                out _, out _, out var wallCell));
-            Assert.Equal(0, wallCell);
-            Assert.False(EditGridProjection.Intersect(PieceKind.Floor, 2, 2, new Vector3(3, 1, 5), new Vector3(0, 0, -1), out _, out _, out _));
-            Assert.False(EditGridProjection.Intersect(PieceKind.Floor, 2, 2, new Vector3(1, 1, 5), new Vector3(0, 0, 1), out _, out _, out _));
+            Assert.True(EditGridProjection.Intersect(PieceKind.Floor, 2, 2, new Vector3(1.9f, 5, 1.9f), new Vector3(0, -1, 0),
+                out _, out _, out var floorCell));
+            Assert.Equal(3, floorCell);
+            Assert.False(EditGridProjection.Intersect(PieceKind.Wall, 2, 2, new Vector3(3, 1, 5), new Vector3(0, 0, -1), out _, out _, out _));
+            Assert.False(EditGridProjection.Intersect(PieceKind.Wall, 2, 2, new Vector3(1, 1, 5), new Vector3(0, 0, 1), out _, out _, out _));
         }
 
         [Fact]
@@ -36,6 +36,11 @@ namespace PeakFortnite.Tests.Core
             Assert.True(PlacementMath.TryWallCell(new Vector3(1, 0, 7), Vector3.Zero, 5.12f, 3.84f, 0, out var nearest));
             Assert.Equal(new GridCell(0, 0, 1), nearest);
             Assert.False(PlacementMath.TryWallCell(new Vector3(1, 0, 7), Vector3.Zero, 0, 3.84f, 0, out _));
+            // A floor aimed at a full wall takes the layer of the half it touches.
+            var wall = new PieceSpec(new GridCell(0, 2, 0), PieceKind.Wall, 0, BuildMaterial.Wood);
+            Assert.True(PlacementMath.TryContactLayer(PieceKind.Floor, wall, new Vector3(1, 2.5f * 3.84f + 1, 0), Vector3.Zero, 3.84f, out var upper));
+            Assert.Equal(3, upper);
+            Assert.False(PlacementMath.TryContactLayer(PieceKind.Wall, wall, new Vector3(1, 9, 0), Vector3.Zero, 3.84f, out _));
         }
 
         [Fact]

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Threading;
+using PeakFortnite.Example;
+using Xunit;
+
+namespace PeakFortnite.Tests.Jobs
+{
+    /// <summary>
+    /// Starts the plug-in once for the whole test run, the way the start (example/) does, with its
+    /// mailbox in a fresh folder; the engine's state is static, so every job test shares it.
+    /// </summary>
+    public sealed class PluginHost : IDisposable
+    {
+        public readonly string RunDir = Path.Combine(Path.GetTempPath(), "peak-build-tests-" + Guid.NewGuid().ToString("N"));
+        public string Mailbox => Path.Combine(RunDir, "lab");
+        public string Log => File.ReadAllText(Path.Combine(RunDir, "BepInEx", "LogOutput.log"));
+
+        public PluginHost()
+        {
+            Environment.SetEnvironmentVariable("PEAK_BUILD_LAB", Mailbox);
+            LabHost.Start(RunDir);
+            LabHost.Step(10);
+        }
+
+        /// <summary>
+        /// Sends one mailbox command as a shell would (write, then move onto command.txt) and runs
+        /// frames until its reply lands in result.txt; returns the reply without its time line.
+        /// </summary>
+        public string Send(string command, double timeoutSeconds = 30)
+        {
+            string result = Path.Combine(Mailbox, "result.txt");
+            if (File.Exists(result)) File.Delete(result);
+            string temporary = Path.Combine(Mailbox, "cmd.tmp");
+            File.WriteAllText(temporary, command);
+            File.Move(temporary, Path.Combine(Mailbox, "command.txt"), true);
+            var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (DateTime.UtcNow < deadline)
+            {
+                LabHost.Step();
+                if (File.Exists(result))
+                {
+                    string text = File.ReadAllText(result);
+                    int newline = text.IndexOf('\n');
+                    return newline < 0 ? text : text.Substring(newline + 1);
+                }
+                Thread.Sleep(5);
+            }
+            throw new TimeoutException("No reply to " + command);
+        }
+
+        public void Dispose() { }
+    }
+
+    [CollectionDefinition("Plugin")]
+    public sealed class PluginCollection : ICollectionFixture<PluginHost> { }
+}
