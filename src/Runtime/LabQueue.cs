@@ -149,7 +149,7 @@ namespace PeakFortnite.Runtime {
     internal static class LabPassportMaterialCheck {
         static string _result;
 
-        internal static string Probe() => _result;
+        internal static string Probe() => _result ?? "FAIL passport material check was not started";
 
         internal static string Start(MonoBehaviour owner, BuilderController controller) {
             LabAudioSilence.Validate();

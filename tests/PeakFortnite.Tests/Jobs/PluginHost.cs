@@ -19,6 +19,9 @@ namespace PeakFortnite.Tests.Jobs
         public PluginHost()
         {
             Environment.SetEnvironmentVariable("PEAK_BUILD_LAB", Mailbox);
+            // A user's config with a value out of its range: the plug-in clamps it in memory.
+            Directory.CreateDirectory(Path.Combine(RunDir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(RunDir, "BepInEx", "config", "vellavan.peak.fortnitebuilding.cfg"), "[Tools]\nPickaxeScale = 5\n");
             LabHost.Start(RunDir);
             LabHost.Step(10);
         }
