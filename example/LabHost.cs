@@ -40,7 +40,7 @@ namespace PeakFortnite.Example
             var plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
 
             // Engine: the keyboard device. Game: an offline room, its scene, ground on the terrain layer and the local character
-            // standing on it (first its PhotonView, owned by the local player, as the game spawns it).
+            // standing on it (first its PhotonView, owned by the local player, as the game spawns it), the camera and the interface.
             InputSystem.AddDevice<Keyboard>();
             PhotonNetwork.OfflineMode = true;
             SceneManager.LoadSceneNow(SceneName);
@@ -51,6 +51,10 @@ namespace PeakFortnite.Example
             player.transform.position = new Vector3(2.56f, 0f, 2.56f);
             PhotonNetwork.AllocateViewID(player.AddComponent<PhotonView>());
             player.AddComponent<Character>();
+            // The level's camera that follows the local character, and its interface (HUD and pause menu, see GameInterface).
+            var camera = new GameObject("MainCamera");
+            camera.AddComponent<Camera>(); camera.AddComponent<MainCamera>(); camera.AddComponent<MainCameraMovement>();
+            GameInterface.Create();
             return plugin;
         }
 

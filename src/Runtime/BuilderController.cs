@@ -976,7 +976,7 @@ public sealed class BuilderController
             return;
         }
         var target = _session.World.Pieces.TryGetValue(_editingId, out var piece) ? piece : null;
-        if (_editCommit.Inspect(target) != EditViewState.AwaitingOwnCommit)
+        if (_editCommit.Inspect(target) != EditViewState.Unchanged)
         {
             CancelEdit(); _session.Say("The structure changed; reopen its edit grid"); return;
         }

@@ -1,4 +1,4 @@
-// Stand-in for the game's pause-menu controls pages and rebinding (PauseMenuHandler, PauseMenuControlsPage, PauseMenuRebindButton, PauseMenuRebindKeyPage, Rebinding): keeps state, draws nothing; see README.
+// Stand-in for the game's pause-menu controls pages and rebinding (PauseMenuHandler, PauseMenuControlsPage, PauseMenuRebindButton, PauseMenuRebindKeyPage, Rebinding): buttons wired to their pages, keys captured through the input system, draws nothing; see README.
 using System;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -22,6 +22,12 @@ public partial class PauseMenuControlsPage : UIPage
     private PauseMenuRebindButton[] controlsMenuButtons;
     private bool initializedButtons;
 
+    private void Awake()
+    {
+        if (backButton != null) backButton.onClick.AddListener(BackClicked);
+        if (restoreAllButton != null) restoreAllButton.onClick.AddListener(OnResetClicked);
+    }
+
     /// <summary>Finds the rebind rows under the page once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
@@ -35,8 +41,9 @@ public partial class PauseMenuControlsPage : UIPage
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDeviceChange() { }
 
+    /// <summary>Returns to the pause menu's main page.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void BackClicked() { }
+    private void BackClicked() => GetComponentInParent<UIPageHandler>(true)?.TransistionToPage<PauseMenuMainPage>();
 
     /// <summary>Removes every binding override of the game's actions.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -63,6 +70,12 @@ public partial class PauseMenuRebindButton : MonoBehaviour
     private InputAction inputAction;
     private UIPageHandler pageHandler;
 
+    private void Awake()
+    {
+        if (rebindButton != null) rebindButton.onClick.AddListener(OnRebindClicked);
+        if (resetButton != null) resetButton.onClick.AddListener(OnResetClicked);
+    }
+
     public void Init(UIPageHandler handler)
     {
         pageHandler = handler;
@@ -71,9 +84,20 @@ public partial class PauseMenuRebindButton : MonoBehaviour
 
     public InputAction GetInputAction() => inputAction ??= InputSystem.actions?.FindAction(inputActionName);
 
-    /// <summary>Opens the key capture for this row's action.</summary>
+    /// <summary>Opens the key capture page for this row's action.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnRebindClicked() => PauseMenuRebindKeyPage.inputAction = GetInputAction();
+    private void OnRebindClicked()
+    {
+        PauseMenuRebindKeyPage.inputAction = GetInputAction();
+        pageHandler?.TransistionToPage<PauseMenuRebindKeyPage>();
+    }
+
+    /// <summary>Removes this row's overrides and saves the rebinds.</summary>
+    private void OnResetClicked()
+    {
+        GetInputAction()?.RemoveAllBindingOverrides();
+        Rebinding.SaveRebindingsToFile();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBindingVisuals(PauseMenuRebindButton[] allButtons, InputScheme scheme)
@@ -89,13 +113,24 @@ public partial class PauseMenuRebindKeyPage : UIPage
     public TMP_Text promptText;
     private InputActionRebindingExtensions.RebindingOperation rebindOperation;
 
-    /// <summary>Starts an interactive rebind of the captured action.</summary>
+    /// <summary>Starts an interactive rebind of the captured action (disabled while it captures). A captured key is saved; on
+    /// completion or cancel the action is enabled again as it was and the controls page comes back.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnPageEnter()
+    protected internal override void OnPageEnter()
     {
         if (inputAction == null) return;
         rebindOperation?.Dispose();
-        rebindOperation = inputAction.PerformInteractiveRebinding();
+        InputAction action = inputAction;
+        bool wasEnabled = action.enabled;
+        action.Disable();
+        void Finish(bool captured)
+        {
+            if (wasEnabled) action.Enable();
+            if (captured) Rebinding.SaveRebindingsToFile();
+            GetComponentInParent<UIPageHandler>(true)?.TransistionToPage<PauseMenuControlsPage>();
+        }
+        rebindOperation = action.PerformInteractiveRebinding()
+            .OnComplete(_ => Finish(true)).OnCancel(_ => Finish(false));
         rebindOperation.Start();
     }
 }

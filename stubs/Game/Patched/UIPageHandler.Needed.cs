@@ -5,7 +5,7 @@ namespace Zorro.UI
     {
         public UIPage currentPage;
 
-        /// <summary>Shows the page of type T under this handler and hides the current one.</summary>
+        /// <summary>Shows the page of type T under this handler, hides the current one, and tells the page it was entered.</summary>
         public T TransistionToPage<T>() where T : UIPage
         {
             T page = GetComponentInChildren<T>(true);
@@ -13,7 +13,14 @@ namespace Zorro.UI
             if (currentPage != null && currentPage != page) currentPage.gameObject.SetActive(false);
             currentPage = page;
             page.gameObject.SetActive(true);
+            page.OnPageEnter();
             return page;
         }
+    }
+
+    public partial class UIPage
+    {
+        /// <summary>Called by the page handler each time it shows this page.</summary>
+        protected internal virtual void OnPageEnter() { }
     }
 }

@@ -381,11 +381,12 @@ public partial class MainCameraMovement : MonoBehaviour
     public static bool IsSpectating;
     private bool isGodCam, isRocketing;
 
-    /// <summary>The camera sits at the local character's head and looks along its look direction.</summary>
+    /// <summary>The camera observes the local character: it sits at its head and looks along its look direction.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
         Character character = Character.localCharacter;
+        Character.observedCharacter = character;
         if (character == null || isGodCam) return;
         transform.SetPositionAndRotation(character.Head, Quaternion.LookRotation(character.data.lookDirection, character.data.lookDirection_Up));
     }

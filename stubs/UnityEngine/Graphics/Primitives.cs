@@ -8,6 +8,7 @@ namespace UnityEngine
     internal static class PrimitiveMeshes
     {
         static readonly Dictionary<PrimitiveType, Mesh> Cache = new();
+        static Material _default;
 
 #pragma warning disable CA2255
         [ModuleInitializer]
@@ -16,6 +17,10 @@ namespace UnityEngine
         {
             var filter = go.GetComponent<MeshFilter>();
             if (filter != null) filter.sharedMesh = Get(type);
+            // The engine gives every primitive's renderer its one built-in default material.
+            var renderer = go.GetComponent<MeshRenderer>();
+            if (_default == null) _default = new Material(Shader.Find("Standard")) { name = "Default-Material", hideFlags = HideFlags.HideAndDontSave };
+            if (renderer != null) renderer.sharedMaterial = _default;
         };
 
         internal static Mesh Get(PrimitiveType type)
