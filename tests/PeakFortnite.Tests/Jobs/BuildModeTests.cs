@@ -21,19 +21,11 @@ namespace PeakFortnite.Tests.Jobs
         static BuilderController Controller => Plugin.Instance.Controller;
         static ResourceInventory Inventory => Session.World.Inventories[Session.Network.LocalActor];
 
-        /// <summary>One key press as the player gives it: down for a frame's input update, then up.</summary>
-        static void Press(Key key)
-        {
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(key));
-            LabHost.Step(2);
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-            LabHost.Step(2);
-        }
 
         /// <summary>Place (rebound to G), then the frames for the host's fixed step to answer.</summary>
         static void Place()
         {
-            Press(Key.G);
+            PluginHost.Press(Key.G);
             LabHost.Step(3);
         }
 
@@ -49,23 +41,35 @@ namespace PeakFortnite.Tests.Jobs
             while (!done() && clock.Elapsed.TotalSeconds < seconds) { LabHost.Step(); Thread.Sleep(5); }
         }
 
+        /// <summary>Picks a piece by its key, then steps the material with M until it is the one asked for.</summary>
+        static void Choose(PieceKind kind, BuildMaterial material)
+        {
+            PluginHost.Press(kind switch { PieceKind.Wall => Key.Z, PieceKind.Floor => Key.X, PieceKind.Ramp => Key.C, _ => Key.V });
+            for (int step = 0; step < 3 && Controller.SelectedMaterial != material; step++) PluginHost.Press(Key.M);
+            Assert.Equal((kind, material), (Controller.SelectedKind, Controller.SelectedMaterial));
+        }
+
         /// <summary>
         /// Place rebound from the mouse (the stand-in has no mouse) to G, as the bindings menu lets
-        /// a player do. Afterwards build mode is closed, the binding and look restored and the world put back.
+        /// a player do. Afterwards the world, the builder's choice, the binding and the look are put
+        /// back and build mode is closed.
         /// </summary>
         static void WithBuildInput(Action body)
         {
             var place = BuildBindings.GetAction(BuildBindings.Place);
             place.ApplyBindingOverride(0, "<Keyboard>/g");
             WorldSnapshot before = Session.World.Snapshot();
+            var (kind, material) = (Controller.SelectedKind, Controller.SelectedMaterial);
             try { body(); }
             finally
             {
                 InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+                Restore(before);
+                if (!Controller.Active) PluginHost.Press(Key.B);
+                Choose(kind, material);
                 Controller.StowTools();
                 place.RemoveAllBindingOverrides();
                 Look(0f, 0f);
-                Restore(before);
             }
         }
 
@@ -85,19 +89,20 @@ namespace PeakFortnite.Tests.Jobs
         {
             WithBuildInput(() =>
             {
-                Press(Key.B);
+                PluginHost.Press(Key.B);
                 Assert.True(Controller.Active);
                 Assert.StartsWith("Builder ready", Session.Notice);
 
-                // Wall (selected on entry) in wood, looking ahead and down: a preview, then G places it.
+                // A wood wall, looking ahead and down: a preview, then G places it.
+                Choose(PieceKind.Wall, BuildMaterial.Wood);
                 Look(0f, -20f);
                 Assert.Equal(PieceKind.Wall, Assert.Single(Tags(preview: true)).Kind);
                 Assert.True(Controller.PlacementValid, Controller.PlacementReason);
                 Place();
-                // Floor in brick (M steps the material), ramp in metal to the side, roof overhead.
-                Press(Key.X); Press(Key.M); Place();
-                Press(Key.C); Press(Key.M); Look(90f, -10f); Place();
-                Press(Key.V); Look(0f, 30f); Place();
+                // A brick floor underfoot, a metal ramp to the side, a metal roof overhead.
+                Choose(PieceKind.Floor, BuildMaterial.Brick); Place();
+                Choose(PieceKind.Ramp, BuildMaterial.Metal); Look(90f, -10f); Place();
+                Choose(PieceKind.Roof, BuildMaterial.Metal); Look(0f, 30f); Place();
                 Assert.Equal("Placed Roof", Session.Notice);
 
                 var placed = Session.World.Pieces.Values.OrderBy(piece => piece.Id)
@@ -113,7 +118,7 @@ namespace PeakFortnite.Tests.Jobs
                 }
                 Assert.Equal(4, Session.Visuals.Count);
 
-                Press(Key.B);
+                PluginHost.Press(Key.B);
                 Assert.False(Controller.Active);
                 Assert.Empty(Tags(preview: true));
             });
@@ -124,14 +129,14 @@ namespace PeakFortnite.Tests.Jobs
         {
             WithBuildInput(() =>
             {
-                Press(Key.B);
+                PluginHost.Press(Key.B);
                 // A floor up in the air, with nothing under it.
-                Press(Key.X); Look(0f, 40f); Place();
+                PluginHost.Press(Key.X); Look(0f, 40f); Place();
                 Assert.Equal("Piece needs terrain or a connected supported structure.", Session.Notice);
                 Assert.False(Controller.PlacementValid);
 
                 // The builder turns to a material the player can pay for; with none, it refuses.
-                Press(Key.Z); Look(0f, -20f);
+                PluginHost.Press(Key.Z); Look(0f, -20f);
                 Inventory.Wood = 0; Inventory.Metal = 9;
                 LabHost.Step(2);
                 Assert.Equal(BuildMaterial.Brick, Controller.SelectedMaterial);

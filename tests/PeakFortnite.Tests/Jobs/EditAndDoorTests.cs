@@ -17,14 +17,6 @@ namespace PeakFortnite.Tests.Jobs
     [Collection("Plugin")]
     public class EditAndDoorTests(PluginHost host)
     {
-        static void Hold(params Key[] keys)
-        {
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(keys));
-            LabHost.Step(2);
-        }
-
-        static void Press(params Key[] keys) { Hold(keys); Hold(); }
-
         static void Look(float yaw, float pitch)
         {
             Character.localCharacter.data.lookValues = new Vector2(yaw, pitch);
@@ -83,19 +75,19 @@ namespace PeakFortnite.Tests.Jobs
             public void EditToDoor()
             {
                 Look(0f, 0f);
-                Press(Key.F);
+                PluginHost.Press(Key.F);
                 Assert.True(Controller.Editing, Session.Notice);
                 Assert.Equal(4, Controller.EditHoverCell);
-                Hold(Key.G);
+                PluginHost.Hold(Key.G);
                 Look(0f, -20f);
                 Assert.Equal(1, Controller.EditHoverCell);
-                Hold();
+                PluginHost.Hold();
                 LabHost.Step(3);
             }
 
             public void Dispose()
             {
-                Hold();
+                PluginHost.Hold();
                 if (Controller.Editing) Controller.CancelEdit();
                 Controller.StowTools();
                 if (_moved != 0f) MoveForward(-_moved);
@@ -117,13 +109,13 @@ namespace PeakFortnite.Tests.Jobs
             Assert.Equal("Edit confirmed", wall.Session.Notice);
             Assert.Equal(493, wall.WorldMask);
 
-            Press(Key.F);
+            PluginHost.Press(Key.F);
             Assert.True(wall.Controller.Editing);
             Assert.Equal(493, wall.Controller.EditedMask);
-            Press(Key.R);
+            PluginHost.Press(Key.R);
             Assert.Equal(511, wall.Controller.EditedMask);
             Assert.Equal(493, wall.WorldMask);
-            Press(Key.F);
+            PluginHost.Press(Key.F);
             LabHost.Step(3);
             Assert.False(wall.Controller.Editing);
             Assert.Equal("Edit confirmed", wall.Session.Notice);
@@ -138,12 +130,12 @@ namespace PeakFortnite.Tests.Jobs
             wall.EditToDoor();
             BuildDoor door = wall.Door;
             Assert.NotNull(door);
-            Press(Key.Digit5);
+            PluginHost.Press(Key.Digit5);
             Assert.True(wall.Controller.PickaxeEquipped);
             wall.MoveForward(1.5f);
 
             AimAt(door.HandleWorldPosition);
-            Press(Key.E);
+            PluginHost.Press(Key.E);
             LabHost.Step(30);
             Assert.Equal("door complete", wall.Session.Notice);
             Assert.True(wall.Session.World.Pieces[wall.Piece.Id].DoorOpen);
@@ -152,7 +144,7 @@ namespace PeakFortnite.Tests.Jobs
             Assert.True(door.HandleWorldPosition.z > door.HingeWorldPosition.z + 0.5f);
 
             AimAt(door.HandleWorldPosition);
-            Press(Key.E);
+            PluginHost.Press(Key.E);
             LabHost.Step(30);
             Assert.False(wall.Session.World.Pieces[wall.Piece.Id].DoorOpen);
             Assert.False(door.IsOpen);
@@ -163,8 +155,8 @@ namespace PeakFortnite.Tests.Jobs
         public void Edits_that_are_no_pattern_stay_open_and_a_wall_changed_by_the_host_closes_its_grid()
         {
             using var wall = new PlacedWall();
-            Press(Key.F);
-            Press(Key.G);
+            PluginHost.Press(Key.F);
+            PluginHost.Press(Key.G);
             LabHost.Step(2);
             Assert.True(wall.Controller.Editing);
             Assert.Equal("Invalid edit; reset the selection", wall.Controller.EditStatus);
@@ -187,9 +179,9 @@ namespace PeakFortnite.Tests.Jobs
             Assert.Equal("This edit has no door", wall.Session.Notice);
 
             wall.EditToDoor();
-            Press(Key.Digit5);
+            PluginHost.Press(Key.Digit5);
             AimAt(wall.Door.HandleWorldPosition);
-            Press(Key.E);
+            PluginHost.Press(Key.E);
             LabHost.Step(10);
             Assert.False(wall.Door.IsOpen);
             Assert.False(wall.Session.World.Pieces[wall.Piece.Id].DoorOpen);

@@ -15,14 +15,6 @@ namespace PeakFortnite.Tests.Jobs
     [Collection("Plugin")]
     public class HudAndBindingsTests(PluginHost host)
     {
-        static void Press(Key key)
-        {
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(key));
-            LabHost.Step(2);
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-            LabHost.Step(2);
-        }
-
         /// <summary>The plug-in's tool HUD, built on the game's HUD canvas.</summary>
         static GameObject HudRoot() => GUIManager.instance.hudCanvas.transform.Cast<Transform>()
             .Single(child => child.name == "Fortnite tools - native PEAK HUD").gameObject;
@@ -54,7 +46,7 @@ namespace PeakFortnite.Tests.Jobs
             Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
             try
             {
-                if (!controller.Active) Press(Key.B);
+                if (!controller.Active) PluginHost.Press(Key.B);
                 Assert.True(controller.Active);
                 Assert.Equal(Held(), Materials());
                 Assert.DoesNotContain("300", Materials());
@@ -71,7 +63,7 @@ namespace PeakFortnite.Tests.Jobs
             }
             finally
             {
-                if (controller.Active) Press(Key.B);
+                if (controller.Active) PluginHost.Press(Key.B);
                 host.Send("demoreset");
                 host.Send("stow");
             }

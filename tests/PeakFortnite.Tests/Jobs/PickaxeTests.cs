@@ -21,14 +21,6 @@ namespace PeakFortnite.Tests.Jobs
         static Transform View => MainCamera.instance.transform;
         static int Stock(BuildMaterial material) => Session.World.Inventories[Session.Network.LocalActor].Get(material);
 
-        static void Press(Key key)
-        {
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(key));
-            LabHost.Step(2);
-            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-            LabHost.Step(2);
-        }
-
         /// <summary>Runs frames until the condition holds, at most the given number.</summary>
         static bool StepUntil(Func<bool> done, int frames)
         {
@@ -73,15 +65,15 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.Equal("Pickaxe selected", host.Send("pickaxe"));
                 Assert.True(Controller.PickaxeEquipped);
                 Assert.Equal(Ready, Session.Notice);
-                Press(Key.P);
+                PluginHost.Press(Key.P);
                 Assert.False(Controller.PickaxeEquipped);
-                Press(Key.Digit5);
+                PluginHost.Press(Key.Digit5);
                 Assert.True(Controller.PickaxeEquipped);
                 // From the builder, the pickaxe key closes it and hands the pickaxe back.
-                Press(Key.B);
+                PluginHost.Press(Key.B);
                 Assert.True(Controller.Active);
                 Assert.False(Controller.PickaxeEquipped);
-                Press(Key.Digit5);
+                PluginHost.Press(Key.Digit5);
                 Assert.False(Controller.Active);
                 Assert.True(Controller.PickaxeEquipped);
             }
@@ -207,6 +199,7 @@ namespace PeakFortnite.Tests.Jobs
         [Fact]
         public void Host_refuses_harvests_out_of_reach_too_fast_or_from_a_spent_patch_and_off_target_damage()
         {
+            host.Send("stow");
             var before = Session.World.Snapshot();
             GameObject palm = Scenery("PalmTree");
             try
@@ -232,7 +225,7 @@ namespace PeakFortnite.Tests.Jobs
 
                 // Damage must land on the piece it names.
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
-                int piece = Session.World.Pieces.Keys.Min();
+                int piece = Session.World.Pieces.Keys.Except(before.Pieces.Select(p => p.Id)).Min();
                 LabHost.Step(30);
                 Assert.True(Session.Request(new BuildCommand { Op = "damage", PieceId = piece, Point = hit.point }));
                 LabHost.Step(2);

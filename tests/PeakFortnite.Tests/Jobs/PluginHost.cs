@@ -52,6 +52,16 @@ namespace PeakFortnite.Tests.Jobs
             throw new TimeoutException("No reply to " + command);
         }
 
+        /// <summary>Keys held as the player gives them, for a frame's input update (none: all released).</summary>
+        public static void Hold(params UnityEngine.InputSystem.Key[] keys)
+        {
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Keyboard.current, new UnityEngine.InputSystem.LowLevel.KeyboardState(keys));
+            LabHost.Step(2);
+        }
+
+        /// <summary>One key press: down for a frame's input update, then up.</summary>
+        public static void Press(params UnityEngine.InputSystem.Key[] keys) { Hold(keys); Hold(); }
+
         public void Dispose() { }
     }
 
