@@ -39,9 +39,10 @@ namespace PeakFortnite.Example
             Object.DontDestroyOnLoad(_manager);
             var plugin = (BaseUnityPlugin)_manager.AddComponent(pluginType);
 
-            // Engine: the keyboard device. Game: an offline room, its scene, ground on the terrain layer and the local character
+            // Engine: the keyboard and mouse. Game: an offline room, its scene, ground on the terrain layer and the local character
             // standing on it (first its PhotonView, owned by the local player, as the game spawns it), the camera and the interface.
             InputSystem.AddDevice<Keyboard>();
+            InputSystem.AddDevice<Mouse>();
             PhotonNetwork.OfflineMode = true;
             SceneManager.LoadSceneNow(SceneName);
             var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Terrain") };

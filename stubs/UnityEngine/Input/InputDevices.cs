@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Utilities;
@@ -165,6 +166,35 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    /// <summary>A mouse: its buttons, which the bindings "&lt;Mouse&gt;/leftButton" and "&lt;Mouse&gt;/rightButton" read.</summary>
+    public class Mouse : InputDevice
+    {
+        public static Mouse current { get; private set; }
+        readonly ButtonControl[] buttons;
+
+        protected Mouse()
+        {
+            buttons = new[] { "leftButton", "rightButton", "middleButton" }.Select(controlName =>
+                new ButtonControl { name = controlName, displayName = Names.Human(controlName), device = this }).ToArray();
+            children.AddRange(buttons);
+        }
+
+        public ButtonControl leftButton => buttons[(int)MouseButton.Left];
+        public ButtonControl rightButton => buttons[(int)MouseButton.Right];
+
+        internal override void MakeCurrent() => current = this;
+        internal override void OnRemoved() { if (current == this) current = null; }
+
+        internal override void ApplyState(IInputStateTypeInfo state, List<ButtonControl> pressed)
+        {
+            if (state is not MouseState mouseState) throw new ArgumentException("Mouse takes a MouseState", nameof(state));
+            for (int button = 0; button < buttons.Length; button++)
+                if (buttons[button].SetPressed((mouseState.buttons & (1 << button)) != 0)) pressed.Add(buttons[button]);
+        }
+    }
+
+    public enum MouseButton { Left, Right, Middle }
+
     /// <summary>Keys of a keyboard, in the engine's order (None first).</summary>
     public enum Key
     {
@@ -254,6 +284,17 @@ namespace UnityEngine.InputSystem.LowLevel
             else high = state ? high | mask : high & ~mask;
         }
         internal bool IsKeyDown(Key key) { int bit = (int)key; return ((bit < 64 ? low : high) & (1UL << (bit & 63))) != 0; }
+    }
+
+    /// <summary>Which mouse buttons are down, one bit a button; default has none.</summary>
+    public struct MouseState : IInputStateTypeInfo
+    {
+        public ushort buttons;
+        public MouseState WithButton(MouseButton button, bool state = true)
+        {
+            buttons = (ushort)(state ? buttons | (1 << (int)button) : buttons & ~(1 << (int)button));
+            return this;
+        }
     }
 }
 

@@ -22,10 +22,11 @@ namespace PeakFortnite.Tests.Jobs
         static ResourceInventory Inventory => Session.World.Inventories[Session.Network.LocalActor];
 
 
-        /// <summary>Place (rebound to G), then the frames for the host's fixed step to answer.</summary>
+        /// <summary>Place (the left mouse button), then the frames for the host's fixed step to answer.</summary>
         static void Place()
         {
-            PluginHost.Press(Key.G);
+            PluginHost.HoldLeftButton(true);
+            PluginHost.HoldLeftButton(false);
             LabHost.Step(3);
         }
 
@@ -50,14 +51,11 @@ namespace PeakFortnite.Tests.Jobs
         }
 
         /// <summary>
-        /// Place rebound from the mouse (the stand-in has no mouse) to G, as the bindings menu lets
-        /// a player do. Afterwards the world, the builder's choice, the binding and the look are put
-        /// back and build mode is closed.
+        /// Afterwards the world, the builder's choice and the look are put back and build mode is
+        /// closed.
         /// </summary>
         static void WithBuildInput(Action body)
         {
-            var place = BuildBindings.GetAction(BuildBindings.Place);
-            place.ApplyBindingOverride(0, "<Keyboard>/g");
             WorldSnapshot before = Session.World.Snapshot();
             var (kind, material) = (Controller.SelectedKind, Controller.SelectedMaterial);
             try { body(); }
@@ -68,7 +66,6 @@ namespace PeakFortnite.Tests.Jobs
                 if (!Controller.Active) PluginHost.Press(Key.B);
                 Choose(kind, material);
                 Controller.StowTools();
-                place.RemoveAllBindingOverrides();
                 Look(0f, 0f);
             }
         }

@@ -11,8 +11,7 @@ namespace PeakFortnite.Tests.Jobs
 {
     /// <summary>
     /// Edits of a placed wall and its door, as a player gives them: F opens the edit grid on the
-    /// aimed wall, the select key paints cells (rebound from the mouse to G: the host has a
-    /// keyboard only), releasing it confirms, R resets, F confirms; E opens and closes a door.
+    /// aimed wall, the left mouse button paints cells, releasing it confirms, R resets, F confirms; E opens and closes a door.
     /// </summary>
     [Collection("Plugin")]
     public class EditAndDoorTests(PluginHost host)
@@ -53,7 +52,6 @@ namespace PeakFortnite.Tests.Jobs
             public PlacedWall()
             {
                 _before = Session.World.Snapshot();
-                BuildBindings.GetAction(BuildBindings.EditSelect).ApplyBindingOverride(0, "<Keyboard>/g");
                 var spec = new PieceSpec(new GridCell(0, 0, 1), PieceKind.Wall, 0, BuildMaterial.Wood, -1, true);
                 Assert.True(Session.Request(Session.CreatePlacementRequest(spec)));
                 LabHost.Step(3);
@@ -78,21 +76,21 @@ namespace PeakFortnite.Tests.Jobs
                 PluginHost.Press(Key.F);
                 Assert.True(Controller.Editing, Session.Notice);
                 Assert.Equal(4, Controller.EditHoverCell);
-                PluginHost.Hold(Key.G);
+                PluginHost.HoldLeftButton(true);
                 Look(0f, -20f);
                 Assert.Equal(1, Controller.EditHoverCell);
-                PluginHost.Hold();
+                PluginHost.HoldLeftButton(false);
                 LabHost.Step(3);
             }
 
             public void Dispose()
             {
                 PluginHost.Hold();
+                PluginHost.HoldLeftButton(false);
                 if (Controller.Editing) Controller.CancelEdit();
                 Controller.StowTools();
                 if (_moved != 0f) MoveForward(-_moved);
                 Look(0f, 0f);
-                BuildBindings.GetAction(BuildBindings.EditSelect).RemoveAllBindingOverrides();
                 _before.Now = Session.World.Now;
                 Assert.True(Session.World.ApplySnapshot(_before, out _));
                 Session.Reconcile();
@@ -156,7 +154,8 @@ namespace PeakFortnite.Tests.Jobs
         {
             using var wall = new PlacedWall();
             PluginHost.Press(Key.F);
-            PluginHost.Press(Key.G);
+            PluginHost.HoldLeftButton(true);
+            PluginHost.HoldLeftButton(false);
             LabHost.Step(2);
             Assert.True(wall.Controller.Editing);
             Assert.Equal("Invalid edit; reset the selection", wall.Controller.EditStatus);

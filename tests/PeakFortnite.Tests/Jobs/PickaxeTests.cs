@@ -84,8 +84,6 @@ namespace PeakFortnite.Tests.Jobs
         [Fact]
         public void Pickaxe_swings_for_the_lab_and_while_the_swing_binding_is_held()
         {
-            var swing = BuildBindings.GetAction("Fortnite_Swing");
-            string overrides = swing.SaveBindingOverridesAsJson();
             try
             {
                 Assert.Equal("Four-second local swing validation started", host.Send("testswing"));
@@ -94,17 +92,15 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(StepUntil(() => Controller.PickaxeCombo.Sequence >= sequence + 2, 240));
                 Assert.True(StepUntil(() => Controller.PickaxeCombo.Phase == MeleePhase.Equip, 360));
 
-                // The player's own binding (rebound to a key, since the host has no mouse).
-                swing.ApplyBindingOverride("<Keyboard>/j");
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.J));
+                // The player's own binding: the left mouse button held.
+                PluginHost.HoldLeftButton(true);
                 Assert.True(StepUntil(() => Controller.PickaxeCombo.Swinging, 60));
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+                PluginHost.HoldLeftButton(false);
                 Assert.True(StepUntil(() => !Controller.PickaxeCombo.Swinging, 120));
             }
             finally
             {
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-                swing.LoadBindingOverridesFromJson(overrides);
+                PluginHost.HoldLeftButton(false);
                 host.Send("stow");
             }
         }
@@ -143,8 +139,6 @@ namespace PeakFortnite.Tests.Jobs
         [Fact]
         public void Swinging_at_a_wall_damages_it_and_its_weak_spot_doubles_the_damage()
         {
-            var swing = BuildBindings.GetAction("Fortnite_Swing");
-            string overrides = swing.SaveBindingOverridesAsJson();
             Vector3 feet = Scout.transform.position;
             bool third = ToolCameraRig.ThirdPersonEnabled;
             try
@@ -159,8 +153,7 @@ namespace PeakFortnite.Tests.Jobs
                 BuildPiece wall = Session.World.Pieces[id];
                 Assert.Equal(BuildMaterial.Brick, wall.Spec.Material);
 
-                swing.ApplyBindingOverride("<Keyboard>/j");
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.J));
+                PluginHost.HoldLeftButton(true);
                 Assert.True(StepUntil(() => wall.Health < 300f, 120));
                 Assert.Equal(225f, wall.Health);
                 Assert.Equal("damage complete", Session.Notice);
@@ -173,8 +166,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(StepUntil(() => wall.Health < 225f, 120));
                 Assert.Equal(75f, wall.Health);
                 Assert.True(Session.LocalWeakSpot?.Critical);
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-                LabHost.Step(2);
+                PluginHost.HoldLeftButton(false);
 
                 // demodamage takes 45% of each wall's full health: the weakened brick wall breaks.
                 string damaged = host.Send("demodamage");
@@ -185,8 +177,7 @@ namespace PeakFortnite.Tests.Jobs
             }
             finally
             {
-                InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
-                swing.LoadBindingOverridesFromJson(overrides);
+                PluginHost.HoldLeftButton(false);
                 Scout.data.lookValues = Vector2.zero;
                 Scout.transform.position = feet;
                 host.Send("demoreset");

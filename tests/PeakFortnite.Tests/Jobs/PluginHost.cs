@@ -62,6 +62,14 @@ namespace PeakFortnite.Tests.Jobs
         /// <summary>One key press: down for a frame's input update, then up.</summary>
         public static void Press(params UnityEngine.InputSystem.Key[] keys) { Hold(keys); Hold(); }
 
+        /// <summary>The left mouse button held or released, for a frame's input update.</summary>
+        public static void HoldLeftButton(bool down)
+        {
+            UnityEngine.InputSystem.InputSystem.QueueStateEvent(UnityEngine.InputSystem.Mouse.current,
+                new UnityEngine.InputSystem.LowLevel.MouseState().WithButton(UnityEngine.InputSystem.MouseButton.Left, down));
+            LabHost.Step(2);
+        }
+
         public void Dispose() { }
     }
 
