@@ -14,7 +14,7 @@ namespace PeakFortnite.Runtime
         static GameObject _root;
 
         /// <summary>Clones the chest model, throwing when the model cannot be loaded.</summary>
-        internal static GameObject Instantiate(string model, Transform parent, ChestSourceDefinition entry)
+        internal static GameObject Instantiate(string model, Transform parent, ChestSourceDefinition entry = null)
         {
             GameObject template = Prepare(model, entry);
             if (template == null) throw new InvalidOperationException(

@@ -353,7 +353,7 @@ internal sealed class CozyCampfirePresentation : MonoBehaviour
                 // base is placed there, or at 0 when none are active.
                 float floor = floorColliders.Length == 0 ? 0f : floorColliders.Min(c =>
                     __instance.transform.InverseTransformPoint(c.bounds.min).y);
-                child = ChestModelPool.Instantiate("CozyCampfire", __instance.transform, null);
+                child = ChestModelPool.Instantiate("CozyCampfire", __instance.transform);
                 var physicalChild = new GameObject("Source campfire physical surface")
                 { layer = collider.gameObject.layer };
                 physicalChild.transform.SetParent(child.transform, false);

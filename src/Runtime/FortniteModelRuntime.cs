@@ -315,7 +315,7 @@ namespace PeakFortnite.Runtime
             _previousWarpTime = character.timeLastWarped; _xzDrag = parasol.extraXZDrag;
             _parasol = parasol.GetComponent<Item>();
             // The canopy is created hidden and shown only on arrival.
-            _canopy = ChestModelPool.Instantiate("VictoryUmbrella_Open", character.transform, null);
+            _canopy = ChestModelPool.Instantiate("VictoryUmbrella_Open", character.transform);
             _canopy.name = "Automatically deployed Victory Umbrella"; _canopy.SetActive(false);
             _character.WarpCompleted += WarpFinished;
         }
@@ -504,7 +504,7 @@ namespace PeakFortnite.Runtime
             holo._interactDuration = _profile.InteractDurationDefault;
             try
             {
-                GameObject instance = ChestModelPool.Instantiate("SM_SCMachine_Logo3D_Z", owner.transform, null);
+                GameObject instance = ChestModelPool.Instantiate("SM_SCMachine_Logo3D_Z", owner.transform);
                 holo._logo = instance.transform;
                 instance.transform.localPosition = _profile.Position.Direction * 0.01f;
                 holo._surface = instance.GetComponent<Renderer>();

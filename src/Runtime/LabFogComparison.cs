@@ -47,7 +47,7 @@ internal static class LabFogComparison
             string[] chestSources = {"Chest_Mark_III","SM_Lama_Pinata_InGame","Rare_Chest_Mark_II"};
             for (int i=0;i<chestSources.Length;i++)
             {
-                GameObject chest = ChestModelPool.Instantiate(chestSources[i], subjects.transform, null);
+                GameObject chest = ChestModelPool.Instantiate(chestSources[i], subjects.transform);
                 Renderer renderer = chest.GetComponent<Renderer>(); MeshCollider collider = chest.AddComponent<MeshCollider>(); collider.sharedMesh = chest.GetComponent<MeshFilter>().sharedMesh; colliders.Add(collider);
                 // With i from 0 to 2, chests sit 1.6 apart across the view at -1.6, 0 and 1.6, 6
                 // units ahead and 0.65 below eye level.

@@ -112,7 +112,7 @@ namespace PeakFortnite.Runtime
             var lifetime = root.GetComponentsInChildren<RemoveAfterSeconds>(true).FirstOrDefault();
             var aoe = root.GetComponentsInChildren<AOE>(true).FirstOrDefault();
             if (lifetime == null || aoe == null) throw new InvalidOperationException("Native remedy lifetime or healing area is missing");
-            GameObject dome = ChestModelPool.Instantiate(Dome, lifetime.transform, null);
+            GameObject dome = ChestModelPool.Instantiate(Dome, lifetime.transform);
             Renderer renderer = dome.GetComponent<Renderer>();
             renderer.sharedMaterial = _material;
             renderer.shadowCastingMode = ShadowCastingMode.Off;

@@ -116,7 +116,7 @@ internal sealed class RebootArrivalArcs
         Arc row = _pool.Find(entry => !entry.Renderer.enabled);
         if (row == null)
         {
-            var renderer = ChestModelPool.Instantiate(Model, Root.transform, null).GetComponent<MeshRenderer>();
+            var renderer = ChestModelPool.Instantiate(Model, Root.transform).GetComponent<MeshRenderer>();
             renderer.sharedMaterial = _material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;

@@ -65,7 +65,7 @@ internal sealed class RebootArrivalFragments
         for (int index = 0; index < _particles.Length; index++)
         {
             int model = index / profile.CountPerMesh;
-            Renderer renderer = ChestModelPool.Instantiate(Models[model], Root.transform, null).GetComponent<MeshRenderer>();
+            Renderer renderer = ChestModelPool.Instantiate(Models[model], Root.transform).GetComponent<MeshRenderer>();
             renderer.sharedMaterial = _materials[model == 0 ? 0 : 1];
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;

@@ -380,7 +380,7 @@ namespace PeakFortnite.Runtime
 			{
 				_shockWaveMaterial = ChestSourceMaterials.MakeRebootArrivalShockWave(source.MaskSrgb);
 			}
-			var mesh = ChestModelPool.Instantiate("SM_Plasma_Mesh", _worldRoot.transform, null);
+			var mesh = ChestModelPool.Instantiate("SM_Plasma_Mesh", _worldRoot.transform);
 			mesh.name = "Arrival ShockWave";
 			mesh.transform.localRotation = source.Rotation;
 			ShockWave = mesh.GetComponent<MeshRenderer>();
@@ -416,7 +416,7 @@ namespace PeakFortnite.Runtime
 
 		private Renderer CreateArrivalMesh(string model, string name, AnimatedMeshLayer source)
 		{
-			var mesh = ChestModelPool.Instantiate(model, _worldRoot.transform, null);
+			var mesh = ChestModelPool.Instantiate(model, _worldRoot.transform);
 			mesh.name = name;
 			mesh.transform.SetLocalPositionAndRotation(source.Offset, source.Rotation);
 			Renderer renderer = mesh.GetComponent<MeshRenderer>();

@@ -49,7 +49,7 @@ internal sealed class RebootCardPresentation : MonoBehaviour
             try
             {
                 Prepare();
-                visual = ChestModelPool.Instantiate(Model, __instance.transform, null);
+                visual = ChestModelPool.Instantiate(Model, __instance.transform);
                 visual.transform.localScale *= CardScale;
                 visual.transform.localPosition = __instance.transform.InverseTransformPoint(original.bounds.center)
                     - _hull.bounds.center * CardScale + Vector3.up * .045f;
@@ -105,7 +105,7 @@ internal sealed class RebootCardPreview : MonoBehaviour
         {
             var renderers = target.GetComponentsInChildren<Renderer>(true);
             var material = renderers.Select(r => r.sharedMaterial).FirstOrDefault(m => m != null);
-            var visual = ChestModelPool.Instantiate("RebootCard", target.transform, null);
+            var visual = ChestModelPool.Instantiate("RebootCard", target.transform);
             var filter = visual.GetComponent<MeshFilter>();
             // Rest the card on the preview origin at the same absolute scale as the held item.
             visual.transform.SetPositionAndRotation(preview.transform.position + Vector3.up * (-filter.sharedMesh.bounds.min.y * RebootCardPresentation.CardScale),

@@ -121,7 +121,7 @@ namespace PeakFortnite.Runtime
         {
             // Pooled models are created already under the root, while plain quads are parented
             // here.
-            GameObject child = model == null ? new GameObject(name) : ChestModelPool.Instantiate(model, _root, null);
+            GameObject child = model == null ? new GameObject(name) : ChestModelPool.Instantiate(model, _root);
             child.name = name;
             if (model == null)
             {

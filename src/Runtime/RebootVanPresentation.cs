@@ -231,7 +231,7 @@ namespace PeakFortnite.Runtime
                 // The native renderers list is handed to Luggage before new renderers are added
                 // under the statue, so the van's own meshes are kept out of it.
                 AccessTools.Field(typeof(Luggage), "_mr").SetValue(_native, nativeRenderers);
-                surface = ChestModelPool.Instantiate(Model, _native.transform, null);
+                surface = ChestModelPool.Instantiate(Model, _native.transform);
                 surface.transform.SetPositionAndRotation(pose.position, pose.rotation);
                 Vector3 scale = surface.transform.lossyScale;
                 if (scale.x == 0f || scale.y == 0f || scale.z == 0f || !ChestReplacement.Finite(scale.x) || !ChestReplacement.Finite(scale.y) || !ChestReplacement.Finite(scale.z))

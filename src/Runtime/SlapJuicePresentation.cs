@@ -126,7 +126,7 @@ namespace PeakFortnite.Runtime
                     result.transform.localPosition = __instance.transform.InverseTransformPoint(anchor) -
                         result.transform.localRotation * (_hull.bounds.center * BottleScale) + Vector3.up * 0.13f;
                     var collider = SourceItemCollider.Create(result, _hull, source);
-                    var liquid = ChestModelPool.Instantiate(Bottle + "_FullBottle", result.transform, null)
+                    var liquid = ChestModelPool.Instantiate(Bottle + "_FullBottle", result.transform)
                         .GetComponent<Renderer>();
                     liquid.sharedMaterial = _liquid;
 
