@@ -7,6 +7,7 @@ using System.Text;
 using BepInEx;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
@@ -56,6 +57,9 @@ namespace PeakFortnite.Example
             var camera = new GameObject("MainCamera");
             camera.AddComponent<Camera>(); camera.AddComponent<MainCamera>(); camera.AddComponent<MainCameraMovement>();
             GameInterface.Create();
+            // The game's handler of settings and services, which outlives scene loads, and the level's sound player with its mixer group.
+            Object.DontDestroyOnLoad(new GameObject("GameHandler").AddComponent<GameHandler>().gameObject);
+            new GameObject("SFX_Player").AddComponent<SFX_Player>().defaultMixerGroup = new AudioMixerGroup { name = "SFX" };
             return plugin;
         }
 
