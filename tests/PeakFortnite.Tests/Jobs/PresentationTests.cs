@@ -54,9 +54,9 @@ namespace PeakFortnite.Tests.Jobs
         [Fact]
         public void Chests_keep_the_native_luggage_without_their_art_and_the_reboot_van_attaches()
         {
-            // No assets/chests: the catalog is refused at start, and every luggage stays native.
-            const string refused = "source chests=0 catalog=source catalog unavailable; native luggage retained";
-            Assert.Equal(refused, host.Send("chestprobe"));
+            // Gold (and Blue) are not ready in assets/chests (their glow needs the chest material bundle): the luggage stays native.
+            const string unattached = "source chests=0 catalog=3 ready source variants; incomplete variants retain native luggage";
+            Assert.Equal(unattached, host.Send("chestprobe"));
 
             var luggage = new GameObject("Luggage");
             luggage.transform.position = new Vector3(40f, 0.5f, 40f);
@@ -75,7 +75,7 @@ namespace PeakFortnite.Tests.Jobs
                 native.Interact_CastFinished(null); // the opening RPC and its patch
                 Assert.True(native.IsOpen);
                 Assert.Null(luggage.GetComponent<ChestPresentation>());
-                Assert.Equal(refused, host.Send("chestprobe"));
+                Assert.Equal(unattached, host.Send("chestprobe"));
 
                 // The respawn chest gets its van presentation on Awake; its fit then finds no art and keeps the statue.
                 var presentation = van.GetComponent<RebootVanPresentation>();
