@@ -73,7 +73,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.False(made[3].GetComponentInChildren<MeshRenderer>().forceRenderingOff);
 
                 // The Ancient chest: its cue, its lid swinging about the hinge, its loot arcing out to the ground.
-                ancient.Interact_CastFinished(null);
+                ancient.Interact_CastFinished(null); // no opener: the curse would otherwise stay on the shared character
                 var spill = Object.FindObjectsByType<ChestLootSpill>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single();
                 Assert.True(View(ancient).OpeningStarts == 1 && View(ancient).OpeningActive && View(ancient).HingeOpeningActive);
                 Assert.NotNull(spill.GetComponent<PhotonView>());
