@@ -184,7 +184,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.Equal(290, Inventory.Wood);
 
                 Assert.Equal("Out of building range", Ask(Place(6, PieceKind.Wall)).Reason);
-                Assert.Equal("That selection is not a Fortnite building pattern", Ask(Place(-1, PieceKind.Wall, mask: 1)).Reason);
+                Assert.Equal("That selection is not a Fortnite building pattern", Ask(Place(-1, PieceKind.Floor, mask: 16)).Reason);
                 Assert.Equal("A player is inside this piece", Ask(Place(0, PieceKind.Ramp)).Reason);
                 Assert.Single(Session.World.Pieces);
                 Assert.Equal(290, Inventory.Wood);

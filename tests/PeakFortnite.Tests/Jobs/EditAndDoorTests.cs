@@ -37,9 +37,9 @@ namespace PeakFortnite.Tests.Jobs
         }
 
         /// <summary>
-        /// A wood wall placed through the host one cell ahead of the character (its face 2.56 in
-        /// front of the head) and G as the select key; Dispose puts the world, keys, tools, view
-        /// and character back.
+        /// A wood wall (or the kind given) placed through the host one cell ahead of the character
+        /// (its face 2.56 in front of the head) and G as the select key; Dispose puts the world,
+        /// keys, tools, view and character back.
         /// </summary>
         sealed class PlacedWall : IDisposable
         {
@@ -47,12 +47,12 @@ namespace PeakFortnite.Tests.Jobs
             public readonly BuilderController Controller = Plugin.Instance.Controller;
             public readonly BuildPiece Piece;
             readonly WorldSnapshot _before;
-            float _moved;
+            Vector3 _moved;
 
-            public PlacedWall()
+            public PlacedWall(PieceKind kind = PieceKind.Wall)
             {
                 _before = Session.World.Snapshot();
-                var spec = new PieceSpec(new GridCell(0, 0, 1), PieceKind.Wall, 0, BuildMaterial.Wood, -1, true);
+                var spec = new PieceSpec(new GridCell(0, 0, 1), kind, 0, BuildMaterial.Wood, -1, true);
                 Assert.True(Session.Request(Session.CreatePlacementRequest(spec)));
                 LabHost.Step(3);
                 Assert.True(Session.World.TryGetPieceInSlot(spec, out Piece), Session.Notice);
@@ -62,10 +62,24 @@ namespace PeakFortnite.Tests.Jobs
             public int WorldMask => Session.World.Pieces[Piece.Id].Spec.EditMask;
             public BuildDoor Door => Session.Visuals[Piece.Id].GetComponent<BuildDoor>();
 
-            public void MoveForward(float metres)
+            public void MoveForward(float metres) => Move(Vector3.forward * metres);
+
+            public void Move(Vector3 by)
             {
-                Character.localCharacter.refs.ragdoll.MoveAllRigsInDirection(Vector3.forward * metres);
-                _moved += metres;
+                Character.localCharacter.refs.ragdoll.MoveAllRigsInDirection(by);
+                _moved += by;
+                LabHost.Step(3);
+            }
+
+            /// <summary>F aimed at the first point (from the grid origin), select held along the rest, released.</summary>
+            public void Drag(params Vector3[] path)
+            {
+                AimAt(Session.Origin + path[0]);
+                PluginHost.Press(Key.F);
+                Assert.True(Controller.Editing, Session.Notice);
+                PluginHost.HoldLeftButton(true);
+                foreach (var point in path[1..]) AimAt(Session.Origin + point);
+                PluginHost.HoldLeftButton(false);
                 LabHost.Step(3);
             }
 
@@ -89,7 +103,7 @@ namespace PeakFortnite.Tests.Jobs
                 PluginHost.HoldLeftButton(false);
                 if (Controller.Editing) Controller.CancelEdit();
                 Controller.StowTools();
-                if (_moved != 0f) MoveForward(-_moved);
+                if (_moved != Vector3.zero) Move(-_moved);
                 Look(0f, 0f);
                 _before.Now = Session.World.Now;
                 Assert.True(Session.World.ApplySnapshot(_before, out _));
@@ -149,17 +163,54 @@ namespace PeakFortnite.Tests.Jobs
             Assert.True(Mathf.Abs(door.HandleWorldPosition.z - door.HingeWorldPosition.z) < 0.01f);
         }
 
+        /// <summary>
+        /// Each kind takes the edits its grid makes: a wall window, a floor and a roof with a
+        /// quarter off, a stair path dragged over a ramp, and a side door that E opens and closes.
+        /// </summary>
         [Fact]
-        public void Edits_that_are_no_pattern_stay_open_and_a_wall_changed_by_the_host_closes_its_grid()
+        public void Windows_floors_roofs_ramps_and_side_doors_are_confirmed()
+        {
+            foreach (var (kind, mask, path) in new (PieceKind, int, Vector3[])[]
+            {
+                (PieceKind.Wall, 495, [new(2.56f, 1.92f, 5.12f)]),
+                (PieceKind.Floor, 14, [new(1.28f, 0f, 6.4f)]),
+                (PieceKind.Roof, 14, [new(1.28f, .26f, 6.4f)]),
+                (PieceKind.Ramp, 0, [new(1.28f, .26f, 6.4f), new(3.84f, .26f, 6.4f)]),
+                (PieceKind.Wall, 502, [new(.853f, 1.92f, 5.12f), new(.853f, .64f, 5.12f)]),
+            })
+            {
+                using var piece = new PlacedWall(kind);
+                piece.Drag(path);
+                Assert.Equal("Edit confirmed", piece.Session.Notice);
+                Assert.False(piece.Controller.Editing);
+                if (kind == PieceKind.Ramp) Assert.NotEqual(0, piece.Session.World.Pieces[piece.Piece.Id].Spec.EditCode);
+                else Assert.Equal(mask, piece.WorldMask);
+                if (mask != 502) continue;
+
+                BuildDoor door = piece.Door;
+                PluginHost.Press(Key.Digit5);
+                piece.Move(new Vector3(door.HandleWorldPosition.x - 2.56f, 0f, 1.5f));
+                AimAt(door.HandleWorldPosition);
+                PluginHost.Press(Key.E);
+                LabHost.Step(30);
+                Assert.True(door.IsOpen, piece.Session.Notice);
+                Assert.True(door.HandleWorldPosition.z > door.HingeWorldPosition.z + 0.5f);
+                AimAt(door.HandleWorldPosition);
+                PluginHost.Press(Key.E);
+                LabHost.Step(30);
+                Assert.False(door.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void Edits_that_keep_no_tile_stay_open_and_a_wall_changed_by_the_host_closes_its_grid()
         {
             using var wall = new PlacedWall();
-            PluginHost.Press(Key.F);
-            PluginHost.HoldLeftButton(true);
-            PluginHost.HoldLeftButton(false);
-            LabHost.Step(2);
+            // Every cell cleared in one drag along the rows.
+            wall.Drag(Array.ConvertAll(new[] { 6, 8, 5, 3, 0, 2 }, cell => new Vector3(.853f + 1.7067f * (cell % 3), .64f + 1.28f * (cell / 3), 5.12f)));
             Assert.True(wall.Controller.Editing);
-            Assert.Equal("Invalid edit; reset the selection", wall.Controller.EditStatus);
-            Assert.Equal(495, wall.Controller.EditedMask);
+            Assert.Equal("Keep at least one tile", wall.Controller.EditStatus);
+            Assert.Equal(0, wall.Controller.EditedMask);
             Assert.Equal(511, wall.WorldMask);
 
             Assert.True(wall.Session.World.TryEdit(1, wall.Piece.Id, 509, out _));
