@@ -318,6 +318,42 @@ namespace PeakFortnite.Runtime
         internal Renderer Surface { get; private set; }
 
         [HarmonyPatch(typeof(Item), nameof(Item.Awake))]
+        private static class Install
+        {
+            /// <summary>
+            /// Runs before Item.Awake so that Awake registers the one source hull as the item's
+            /// collider; any failure removes the folded model and keeps the native umbrella.
+            /// </summary>
+            private static void Prefix(Item __instance)
+            {
+                if (!__instance.TryGetComponent(out Parasol parasol) || __instance.TryGetComponent(out UmbrellaPresentation _)) return;
+                Collider[] originals = __instance.GetComponentsInChildren<Collider>(true);
+                // A solid collider is preferred as the template for layer and material.
+                Collider original = originals.FirstOrDefault(c => !c.isTrigger) ?? originals.FirstOrDefault();
+                if (original == null) return;
+                GameObject model = null;
+                try
+                {
+                    Prepare();
+                    model = ChestModelPool.Instantiate("VictoryUmbrella_Closed", __instance.transform);
+                    MeshCollider collider = SourceItemCollider.Create(model, Hull[0], original);
+                    UmbrellaPresentation body = __instance.gameObject.AddComponent<UmbrellaPresentation>();
+                    body._native = parasol; body._filter = model.GetComponent<MeshFilter>(); body._collider = collider; body.Surface = model.GetComponent<Renderer>();
+                    body.Apply(parasol.isOpen);
+                    // Stock renderers are hidden, not destroyed; hand visuals keep rendering.
+                    foreach (Renderer renderer in __instance.GetComponentsInChildren<Renderer>(true))
+                        if (renderer != body.Surface && renderer.name != "Hand" && renderer.GetComponentInParent<HandVisual>() == null) renderer.forceRenderingOff = true;
+                    SourceItemCollider.Replace(__instance, originals, collider);
+                }
+                catch (Exception error)
+                {
+                    if (__instance.TryGetComponent(out UmbrellaPresentation partial)) Destroy(partial);
+                    if (model != null) Destroy(model); Debug.LogWarning("Original Victory Umbrella unavailable: " + error.Message);
+                }
+            }
+        }
+
+        [HarmonyPatch(typeof(Item), nameof(Item.Awake))]
         private static class PickupCenter
         {
             private static void Postfix(Item __instance)
