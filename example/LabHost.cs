@@ -57,9 +57,10 @@ namespace PeakFortnite.Example
             var camera = new GameObject("MainCamera");
             camera.AddComponent<Camera>(); camera.AddComponent<MainCamera>(); camera.AddComponent<MainCameraMovement>();
             GameInterface.Create();
-            // The game's handler of settings and services, which outlives scene loads, and the level's sound player with its mixer group.
+            // The game's handler of settings and services, which outlives scene loads, the level's sound player with its mixer group, and its game utilities.
             Object.DontDestroyOnLoad(new GameObject("GameHandler").AddComponent<GameHandler>().gameObject);
             new GameObject("SFX_Player").AddComponent<SFX_Player>().defaultMixerGroup = new AudioMixerGroup { name = "SFX" };
+            new GameObject("GameUtils").AddComponent<GameUtils>();
             return plugin;
         }
 

@@ -64,6 +64,14 @@ public partial class Character : MonoBehaviourPunCallbacks
         if (refs.ragdoll.partList.Count == 0) CharacterBody.Build(this);
         refs.hip = refs.ragdoll.partDict.TryGetValue(BodypartType.Hip, out var hip) ? hip : null;
         refs.head = refs.ragdoll.partDict.TryGetValue(BodypartType.Head, out var head) ? head : null;
+        // The animated skeleton's hip and head follow the body; its look transform turns with the look (Update).
+        if (refs.animationHipTransform == null) refs.animationHipTransform = refs.hip != null ? refs.hip.transform : transform;
+        if (refs.animationHeadTransform == null) refs.animationHeadTransform = refs.head != null ? refs.head.transform : transform;
+        if (refs.animationLookTransform == null)
+        {
+            refs.animationLookTransform = new GameObject("Look").transform;
+            refs.animationLookTransform.SetParent(refs.animationHeadTransform, false);
+        }
         if (!AllCharacters.Contains(this)) AllCharacters.Add(this);
         if (IsLocal && !isBot) localCharacter = this;
     }
@@ -85,6 +93,7 @@ public partial class Character : MonoBehaviourPunCallbacks
         data.lookDirection = look * Vector3.forward;
         data.lookDirection_Up = look * Vector3.up;
         data.lookDirection_Right = look * Vector3.right;
+        if (refs?.animationLookTransform != null) refs.animationLookTransform.rotation = look;
     }
 
     private T GetOrAdd<T>() where T : Component

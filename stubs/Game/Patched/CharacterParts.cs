@@ -242,6 +242,7 @@ public partial class CharacterItems : MonoBehaviourPun
         if (dropped.rig != null)
             dropped.rig.linearVelocity = velocity + character.data.lookDirection * (throwCharge * maxThrowForce);
         dropped.SetItemInstanceDataRPC(itemInstanceData ?? new ItemInstanceData(Guid.NewGuid()));
+        if (throwCharge > 0f) foreach (Peak.WarpOnThrow warp in dropped.GetComponents<Peak.WarpOnThrow>()) warp.OnItemThrown();
     }
 
     /// <summary>Drops the item of a slot at spawnPosition without a throw.</summary>
@@ -317,6 +318,7 @@ public partial class CharacterMovement : MonoBehaviour
             _verticalVelocity = 0f;
         }
         transform.position = next;
+        Jetpack(dt);
         data.isGrounded = grounded;
         if (grounded) { data.sinceGrounded = 0f; data.isJumping = false; data.jumpsRemaining = 1; data.fallSeconds = 0f; }
         else { data.sinceGrounded += dt; if (_verticalVelocity < 0f) data.fallSeconds += dt; }
@@ -324,6 +326,28 @@ public partial class CharacterMovement : MonoBehaviour
         Vector3 velocity = (next - before) / dt;
         data.avarageVelocity = Vector3.Lerp(data.avarageVelocity, velocity, 0.5f);
     }
+
+    /// <summary>
+    /// A worn jetpack (not the one in hand) thrusts while jump is held and fuel is left: the fuel drains, the
+    /// character climbs, and every client is told the fuel left; on release the thrust stops.
+    /// </summary>
+    private void Jetpack(float dt)
+    {
+        BackpackSlot slot = character.player != null ? character.player.backpackSlot : null;
+        Peak.Jetpack jetpack = character.refs.backpackHandler != null ? character.refs.backpackHandler.jetpack : null;
+        Zorro.Core.Optionable<byte> selected = character.refs.items.currentSelectedSlot;
+        if (jetpack == null || slot == null || slot.IsEmpty() || slot.backpackType != BackpackSlot.BackpackType.Jetpack
+            || (selected.IsSome && selected.Value == slot.itemSlotID) || character.input == null) return;
+        if (!slot.data.TryGetDataEntry(DataEntryKey.FuelInventory, out FloatItemData fuel)) return;
+        if (character.input.jumpIsPressed && fuel.Value > 0f)
+        {
+            fuel.Value = Mathf.Max(0f, fuel.Value - jetpackDrain * dt);
+            _verticalVelocity = jetpackSpeed;
+            character.photonView.RPC(nameof(JetpackRPC), RpcTarget.All, fuel.Value);
+        }
+        else jetpack.SetThrust(false);
+    }
+    public float jetpackDrain = 10f, jetpackSpeed = 3f;
 
     /// <summary>The worn jetpack thrusts while it has fuel.</summary>
     [PunRPC]

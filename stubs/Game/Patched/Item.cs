@@ -129,6 +129,15 @@ public partial class Item : MonoBehaviourPunCallbacks
 
     public void SetKinematicNetworked(bool value) => SetKinematic(value);
 
+    /// <summary>Marks the item as thrown just now by the character of the view.</summary>
+    [PunRPC]
+    public void RPC_SetThrownData(int characterViewID, float throwCharge)
+    {
+        PhotonView view = PhotonView.Find(characterViewID);
+        lastThrownCharacter = view != null ? view.GetComponent<Character>() : null;
+        lastThrownTime = Time.time;
+    }
+
     public void WasActive() { }
 
     [PunRPC]

@@ -114,14 +114,14 @@ public partial class Dynamite : ItemComponent
         GetData<BoolItemData>(DataEntryKey.Lit).Value = true;
     }
 
-    /// <summary>The burning fuse effect follows the item.</summary>
+    /// <summary>The burning fuse effect tracks the item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EnableFlareVisuals()
     {
         _visuals = true;
         if (sparks == null) return;
         TrackNetworkedObject spawned = Instantiate(sparks, transform.position, transform.rotation);
-        spawned.transform.SetParent(transform, true);
+        spawned.SetObject(GetComponent<TrackableNetworkObject>());
     }
 
     [PunRPC]
@@ -250,6 +250,13 @@ public partial class RescueHook : ItemComponent
     private bool isPulling;
     private Vector3 targetPos;
 
+    /// <summary>The rope is drawn only from a shot until the hook lets go.</summary>
+    protected override void Awake()
+    {
+        base.Awake();
+        if (line != null) line.enabled = false;
+    }
+
     /// <summary>Fires along the holder's look: a character hit is rescued, a wall hit pulls the holder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Fire()
@@ -277,11 +284,17 @@ public partial class RescueHook : ItemComponent
     {
         isPulling = true;
         this.targetPos = targetPos;
+        if (line != null) line.enabled = true;
+        if (claw != null) claw.transform.position = targetPos;
         foreach (SFX_Instance sound in rescueHit) if (sound != null) sound.Play(targetPos);
     }
 
     [PunRPC]
-    private void RPCA_LetGo() => isPulling = false;
+    private void RPCA_LetGo()
+    {
+        isPulling = false;
+        if (line != null) line.enabled = false;
+    }
 }
 
 public partial class Constructable : ItemComponent
@@ -405,7 +418,7 @@ public partial class Action_Balloon : ItemAction
     public TiedBalloon balloonPrefab;
     public Balloon balloon;
 
-    /// <summary>Ties a new balloon to the holder, who hears the tie sounds.</summary>
+    /// <summary>Ties a new networked balloon to the holder, who hears the tie sounds; every client initialises it for the holder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void RunAction()
     {
@@ -413,9 +426,8 @@ public partial class Action_Balloon : ItemAction
         if (refs == null) return;
         foreach (SFX_Instance sound in refs.balloonTie) if (sound != null) sound.Play(refs.transform.position);
         if (balloonPrefab == null) return;
-        TiedBalloon tied = Instantiate(balloonPrefab, refs.transform.position + Vector3.up, Quaternion.identity);
-        tied.characterBalloons = refs;
-        refs.TieBalloon(tied);
+        TiedBalloon tied = Item.NetworkClone(balloonPrefab.gameObject, refs.transform.position + Vector3.up, Quaternion.identity).GetComponent<TiedBalloon>();
+        tied.photonView.RPC(nameof(TiedBalloon.RPC_Init), RpcTarget.All, item.holderCharacter.photonView.ViewID);
     }
 }
 
