@@ -47,8 +47,8 @@ namespace PeakFortnite.Tests.Jobs
                     .Where(patch => patch.owner == Owner).Select(patch => patch.PatchMethod.DeclaringType).Distinct().ToArray()))
                 .Where(p => p.classes.Length > 0).ToArray();
             Assert.Equal(Targets.OrderBy(t => t), owned.Select(p => Key(p.method)).OrderBy(t => t));
-            // Each patch class on each of its targets: 142 bindings (three classes serve two targets each).
-            Assert.Equal(142, owned.Sum(p => p.classes.Length));
+            // Each patch class on each of its targets: 143 bindings (three classes serve two targets each).
+            Assert.Equal(143, owned.Sum(p => p.classes.Length));
         }
 
         [Fact]
@@ -114,7 +114,7 @@ namespace PeakFortnite.Tests.Jobs
             berry.itemID = 4;
             fruit.SetActive(true);
 
-            // Dynamite wants its Fortnite meshes; without them the patch keeps the stock bomb.
+            // Dynamite fits its Fortnite meshes to the native wick and grip anchors; without them the patch keeps the stock bomb.
             var bomb = new GameObject("Dynamite");
             bomb.SetActive(false);
             var body = new GameObject("Body");
@@ -128,14 +128,14 @@ namespace PeakFortnite.Tests.Jobs
             {
                 var eating = fruit.GetComponent<ForagedFruitEatingAudio>();
                 Assert.NotNull(eating);
-                // Biting it in hand asks for the Fortnite cue, which is missing: no playback, the stock sound stays.
+                // Biting it in hand plays the placeholder eating cue.
                 berry.itemState = ItemState.Held;
                 berry.OnPrimaryStarted();
-                Assert.Null(eating.Playback);
+                Assert.NotNull(eating.Playback);
 
                 Assert.Null(bomb.GetComponent<DynamitePresentation>());
                 Assert.False(stock.forceRenderingOff);
-                Assert.Contains("[Warning] Original Dynamite unavailable: Original Dynamite held or pickup mesh could not load", host.Log.Substring(logStart));
+                Assert.Contains("[Warning] Original Dynamite unavailable: Native Dynamite wick or grip anchors are unavailable", host.Log.Substring(logStart));
 
                 // The lab's item survey is gated on the author's muted lab and refuses here.
                 Assert.Contains("Private batch audio output mute is not active", host.Send("itemrecon"));
