@@ -133,6 +133,7 @@ namespace PeakFortnite.Tests.Jobs
                 berry.OnPrimaryStarted();
                 Assert.NotNull(eating.Playback);
 
+                LabHost.Step(); // the refused presentation is destroyed at the end of the frame
                 Assert.Null(bomb.GetComponent<DynamitePresentation>());
                 Assert.False(stock.forceRenderingOff);
                 Assert.Contains("[Warning] Original Dynamite unavailable: Native Dynamite wick or grip anchors are unavailable", host.Log.Substring(logStart));
