@@ -42,6 +42,13 @@ namespace PeakFortnite.Tests.Jobs
             while (!done() && clock.Elapsed.TotalSeconds < seconds) { LabHost.Step(); Thread.Sleep(5); }
         }
 
+        /// <summary>Runs until no piece is under construction (on the world's clock, metal takes 25 s).</summary>
+        static void RunBuilt()
+        {
+            RunUntil(() => !Session.World.Pieces.Values.Any(piece => piece.IsConstructing), 30);
+            Assert.DoesNotContain(Session.World.Pieces.Values, piece => piece.IsConstructing);
+        }
+
         /// <summary>Picks a piece by its key, then steps the material with M until it is the one asked for.</summary>
         static void Choose(PieceKind kind, BuildMaterial material)
         {
@@ -204,6 +211,8 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.StartsWith("Alternating-wall support demo started", host.Send("demotower"));
                 int[] ids = Session.World.Pieces.Keys.OrderBy(id => id).ToArray();
                 Assert.Equal(6, ids.Length);
+                // The tower's wood pieces stand after their 4 s build.
+                RunBuilt();
                 var roots = ids.ToDictionary(id => id, id => Session.Visuals[id]);
                 // Straight down through the tower's floors: the top floor is hit first.
                 Bounds top = roots[ids[5]].GetComponent<Collider>().bounds;
@@ -235,6 +244,59 @@ namespace PeakFortnite.Tests.Jobs
         }
 
         [Fact]
+        public void A_placed_wall_builds_up_over_its_time_a_repair_with_H_takes_time_and_destroying_it_breaks_it_into_sections_with_its_cue()
+        {
+            WithBuildInput(() =>
+            {
+                PluginHost.Press(Key.B);
+                Choose(PieceKind.Wall, BuildMaterial.Wood);
+                Look(0f, -20f);
+                Place();
+                BuildPiece wall = Assert.Single(Session.World.Pieces.Values);
+                GameObject root = Session.Visuals[wall.Id];
+                var sections = root.GetComponent<SourceSectionVisuals>();
+                var filter = root.GetComponent<MeshFilter>();
+                Assert.True(SourceBuildingAssets.TrySharedRender(wall.Spec, out Mesh whole, out _));
+                // Wood builds in 4 s (on the world's clock) from 60% of its 150 HP; its sections
+                // form one after another.
+                Assert.True(wall.IsConstructing);
+                Assert.Equal((4f, 3), (wall.ConstructionDuration, sections.SectionCount));
+                RunUntil(() => wall.ConstructionProgress >= 0.5f);
+                Assert.InRange(wall.ConstructionProgress, 0.5f, 0.6f);
+                Assert.Equal(90f + 60f * wall.ConstructionProgress, wall.Health, 0.5f);
+                Assert.Equal(wall.ConstructionProgress, sections.ConstructionProgress, 0.05f);
+                Assert.True(filter.sharedMesh.bounds.size.magnitude < whole.bounds.size.magnitude - 0.5f);
+                RunUntil(() => !wall.IsConstructing);
+                Assert.InRange(Session.World.Now - wall.ConstructionStartedAt, 4d, 4.5d);
+                Assert.Equal((150f, 1f), (wall.Health, sections.ConstructionProgress));
+                Assert.Same(whole, filter.sharedMesh);
+
+                // Half its health lost, H repairs it over 2 s back to full.
+                Assert.True(Session.World.TryDamage(0, wall.Id, 75f, out _));
+                Session.Reconcile();
+                PluginHost.Press(Key.H);
+                LabHost.Step(3);
+                Assert.True(wall.IsRepairing);
+                Assert.Equal(2d, wall.RepairDuration, 3);
+                Assert.True(wall.Health < 150f);
+                RunUntil(() => !wall.IsRepairing);
+                Assert.Equal(150f, wall.Health);
+
+                // Destroyed: its wood cue plays and its sections fly apart before the piece goes.
+                var voices = UnityEngine.Object.FindObjectsByType<FortniteCuePlayer.CueRunner>(FindObjectsSortMode.None).Single();
+                Assert.True(Session.World.TryDamage(0, wall.Id, 1000f, out _));
+                Session.Reconcile();
+                Assert.Equal(1, voices.CountAction("BuildDestroyWood"));
+                Assert.True(sections.Destroying);
+                LabHost.Step(30);
+                Assert.NotSame(whole, filter.sharedMesh);
+                Assert.NotEqual(whole.vertices, filter.sharedMesh.vertices);
+                RunUntil(() => root == null);
+                Assert.True(root == null);
+            });
+        }
+
+        [Fact]
         public void Demo_damage_and_destroy_act_on_the_demo_walls_and_the_demos_refuse_out_of_turn()
         {
             try
@@ -249,7 +311,9 @@ namespace PeakFortnite.Tests.Jobs
                 var walls = Session.World.Pieces.Values.OrderBy(piece => piece.Id).ToArray();
                 Assert.Equal(new[] { BuildMaterial.Wood, BuildMaterial.Brick, BuildMaterial.Metal }, walls.Select(piece => piece.Spec.Material));
                 Assert.Equal((290, 290, 290), (Inventory.Wood, Inventory.Brick, Inventory.Metal));
+                Assert.Contains("Wait for construction to finish before damage comparison", host.Send("demodamage"));
 
+                RunBuilt();
                 Assert.StartsWith("Source-section damage applied", host.Send("demodamage"));
                 Assert.All(walls, wall => Assert.Equal(wall.MaxHealth * 0.55f, Session.World.Pieces[wall.Id].Health, 0.01f));
                 Assert.Equal(3, Session.Visuals.Count);

@@ -217,7 +217,9 @@ namespace PeakFortnite.Tests.Jobs
                 // Damage must land on the piece it names.
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
                 int piece = Session.World.Pieces.Keys.Except(before.Pieces.Select(p => p.Id)).Min();
-                LabHost.Step(30);
+                // The wood wall stands after its 4 s build, on the world's clock.
+                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && Session.World.Pieces[piece].IsConstructing; System.Threading.Thread.Sleep(5)) LabHost.Step();
+                Assert.False(Session.World.Pieces[piece].IsConstructing);
                 Assert.True(Session.Request(new BuildCommand { Op = "damage", PieceId = piece, Point = hit.point }));
                 LabHost.Step(2);
                 Assert.Equal("Aim directly at a visible structure within reach", Session.Notice);

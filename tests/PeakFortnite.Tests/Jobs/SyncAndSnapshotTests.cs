@@ -133,6 +133,8 @@ namespace PeakFortnite.Tests.Jobs
             try
             {
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
+                // The backup is taken once the wood wall stands (it builds in 4 s, on the world's clock).
+                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && Session.World.Pieces.Values.Any(piece => piece.Spec.Material == BuildMaterial.Wood && piece.IsConstructing); Thread.Sleep(5)) LabHost.Step();
                 string built = host.Send("probe");
                 Assert.Contains(" pieces=3 ", built);
                 var saved = BuildSerializer.Deserialize<WorldSnapshot>(SnapshotLine(built));
