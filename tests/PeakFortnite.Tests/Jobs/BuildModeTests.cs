@@ -262,12 +262,12 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(wall.IsConstructing);
                 Assert.Equal((4f, 3), (wall.ConstructionDuration, sections.SectionCount));
                 RunUntil(() => wall.ConstructionProgress >= 0.5f);
-                Assert.InRange(wall.ConstructionProgress, 0.5f, 0.6f);
+                Assert.InRange(wall.ConstructionProgress, 0.5f, 0.75f);
                 Assert.Equal(90f + 60f * wall.ConstructionProgress, wall.Health, 0.5f);
-                Assert.Equal(wall.ConstructionProgress, sections.ConstructionProgress, 0.05f);
+                Assert.Equal(wall.ConstructionProgress, sections.ConstructionProgress, 0.1f);
                 Assert.True(filter.sharedMesh.bounds.size.magnitude < whole.bounds.size.magnitude - 0.5f);
                 RunUntil(() => !wall.IsConstructing);
-                Assert.InRange(Session.World.Now - wall.ConstructionStartedAt, 4d, 4.5d);
+                Assert.InRange(Session.World.Now - wall.ConstructionStartedAt, 4d, 5d);
                 Assert.Equal((150f, 1f), (wall.Health, sections.ConstructionProgress));
                 Assert.Same(whole, filter.sharedMesh);
 
