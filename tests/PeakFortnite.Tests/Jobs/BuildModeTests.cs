@@ -36,16 +36,10 @@ namespace PeakFortnite.Tests.Jobs
             LabHost.Step(2);
         }
 
-        static void RunUntil(Func<bool> done, double seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed.TotalSeconds < seconds) { LabHost.Step(); Thread.Sleep(5); }
-        }
-
         /// <summary>Runs until no piece is under construction (on the world's clock, metal takes 25 s).</summary>
         static void RunBuilt()
         {
-            RunUntil(() => !Session.World.Pieces.Values.Any(piece => piece.IsConstructing), 30);
+            PluginHost.RunUntil(() => !Session.World.Pieces.Values.Any(piece => piece.IsConstructing), 30);
             Assert.DoesNotContain(Session.World.Pieces.Values, piece => piece.IsConstructing);
         }
 
@@ -174,7 +168,7 @@ namespace PeakFortnite.Tests.Jobs
                 {
                     int count = replies.Count;
                     Assert.True(Session.Request(command));
-                    RunUntil(() => replies.Count > count, 5);
+                    PluginHost.RunUntil(() => replies.Count > count, 5);
                     return Assert.Single(replies.Skip(count));
                 }
                 Vector3 at = Character.localCharacter.Center - Session.Origin;
@@ -228,10 +222,10 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(due[0] > Session.World.Now);
                 Assert.False(Session.World.Pieces[ids[0]].IsCollapsePending);
 
-                RunUntil(() => Session.World.Pieces.Count == 1);
+                PluginHost.RunUntil(() => Session.World.Pieces.Count == 1);
                 Assert.Equal(ids[0], Assert.Single(Session.World.Pieces.Keys));
                 Assert.Equal(ids[0], Assert.Single(Session.Visuals.Keys));
-                RunUntil(() => ids.Skip(1).All(id => roots[id] == null));
+                PluginHost.RunUntil(() => ids.Skip(1).All(id => roots[id] == null));
                 Assert.All(ids.Skip(1), id => Assert.True(roots[id] == null));
                 Assert.True(Physics.Raycast(down, out hit, 40f));
                 Assert.Null(hit.collider.GetComponentInParent<BuildPieceTag>());
@@ -261,12 +255,12 @@ namespace PeakFortnite.Tests.Jobs
                 // form one after another.
                 Assert.True(wall.IsConstructing);
                 Assert.Equal((4f, 3), (wall.ConstructionDuration, sections.SectionCount));
-                RunUntil(() => wall.ConstructionProgress >= 0.5f);
+                PluginHost.RunUntil(() => wall.ConstructionProgress >= 0.5f);
                 Assert.InRange(wall.ConstructionProgress, 0.5f, 0.75f);
                 Assert.Equal(90f + 60f * wall.ConstructionProgress, wall.Health, 0.5f);
                 Assert.Equal(wall.ConstructionProgress, sections.ConstructionProgress, 0.1f);
                 Assert.True(filter.sharedMesh.bounds.size.magnitude < whole.bounds.size.magnitude - 0.5f);
-                RunUntil(() => !wall.IsConstructing);
+                PluginHost.RunUntil(() => !wall.IsConstructing);
                 Assert.InRange(Session.World.Now - wall.ConstructionStartedAt, 4d, 5d);
                 Assert.Equal((150f, 1f), (wall.Health, sections.ConstructionProgress));
                 Assert.Same(whole, filter.sharedMesh);
@@ -279,7 +273,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(wall.IsRepairing);
                 Assert.Equal(2d, wall.RepairDuration, 3);
                 Assert.True(wall.Health < 150f);
-                RunUntil(() => !wall.IsRepairing);
+                PluginHost.RunUntil(() => !wall.IsRepairing);
                 Assert.Equal(150f, wall.Health);
 
                 // Destroyed: its wood cue plays and its sections fly apart before the piece goes.
@@ -291,7 +285,7 @@ namespace PeakFortnite.Tests.Jobs
                 LabHost.Step(30);
                 Assert.NotSame(whole, filter.sharedMesh);
                 Assert.NotEqual(whole.vertices, filter.sharedMesh.vertices);
-                RunUntil(() => root == null);
+                PluginHost.RunUntil(() => root == null);
                 Assert.True(root == null);
             });
         }
@@ -322,7 +316,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.StartsWith("Source-section destruction started", host.Send("demodestroy"));
                 Assert.Empty(Session.World.Pieces);
                 Assert.Empty(Session.Visuals);
-                RunUntil(() => roots.All(root => root == null));
+                PluginHost.RunUntil(() => roots.All(root => root == null));
                 Assert.All(roots, root => Assert.True(root == null));
 
                 Assert.Equal("Original pre-demo world/resources restored", host.Send("demoreset"));

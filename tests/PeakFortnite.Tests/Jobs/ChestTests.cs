@@ -15,12 +15,6 @@ namespace PeakFortnite.Tests.Jobs
     {
         static Character Scout => Character.localCharacter;
 
-        static bool StepUntil(Func<bool> done, int frames)
-        {
-            for (int i = 0; i < frames; i++) { if (done()) return true; LabHost.Step(); }
-            return done();
-        }
-
         /// <summary>
         /// A luggage as the game makes it: its kind (display name, tag or cursed type) is set before Awake, with its
         /// view, its body (renderer and collider) and one spawn spot filled with the loot prefab.
@@ -80,9 +74,9 @@ namespace PeakFortnite.Tests.Jobs
                 LabHost.Step(30);
                 var lid = ancient.GetComponentsInChildren<MeshFilter>().Single(filter => filter.sharedMesh?.name == "chest opening mesh");
                 Assert.True(lid.sharedMesh.bounds.max.y > 0.9f); // the lid's front edge is up, half-way through the swing
-                Assert.True(StepUntil(() => !View(ancient).HingeOpeningActive, 60));
+                Assert.True(PluginHost.StepUntil(() => !View(ancient).HingeOpeningActive, 60));
                 Assert.True(View(ancient).OpenedActive && !View(ancient).ClosedActive);
-                Assert.True(StepUntil(() => (spill.transform.position - spill.Landing).sqrMagnitude < 1e-4f, 120));
+                Assert.True(PluginHost.StepUntil(() => (spill.transform.position - spill.Landing).sqrMagnitude < 1e-4f, 120));
 
                 // The Supply crate: a 0.8 s search, then it bursts into its panels and chips and is gone.
                 Assert.Equal(ChestReplacement.SupplySearchSeconds, supply.GetInteractTime(Scout));
@@ -92,14 +86,9 @@ namespace PeakFortnite.Tests.Jobs
 
                 // The Llama: five pickaxe hits break it, and it opens with its cue.
                 Assert.Equal("Pickaxe selected", host.Send("pickaxe"));
-                for (int i = 0; i < 3; i++) // the over-shoulder camera moves with the look: settle it on the llama
-                {
-                    Vector3 d = (llama.transform.position + Vector3.up * 0.35f - MainCamera.instance.transform.position).normalized;
-                    Scout.data.lookValues = new Vector2(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, Mathf.Asin(d.y) * Mathf.Rad2Deg);
-                    LabHost.Step();
-                }
+                PluginHost.LookAt(llama.transform.position + Vector3.up * 0.35f); // the over-shoulder camera moves with the look: settle it on the llama
                 PluginHost.HoldLeftButton(true);
-                Assert.True(StepUntil(() => llama.IsOpen, 600));
+                Assert.True(PluginHost.StepUntil(() => llama.IsOpen, 600));
                 PluginHost.HoldLeftButton(false);
                 Assert.True(View(llama).Broken && View(llama).OpeningStarts == 1 && !View(llama).ClosedActive && !View(llama).OpenedActive);
             }

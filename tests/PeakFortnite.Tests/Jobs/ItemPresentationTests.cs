@@ -82,11 +82,6 @@ namespace PeakFortnite.Tests.Jobs
             Me.data.currentItem = item;
         }
 
-        static void Until(Func<bool> done, int frames = 300)
-        {
-            for (int i = 0; i < frames && !done(); i++) LabHost.Step();
-        }
-
         static bool Sounding(string action) => Object.FindObjectsByType<FortniteCuePlayer.CueRunner>(FindObjectsSortMode.None)
             .Any(runner => runner.ActionSources(action).Length > 0);
 
@@ -115,9 +110,9 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.NotNull(dynamite.GetComponent<DynamitePresentation>());
                 Hold(dynamite);
                 dynamite.GetComponent<Dynamite>().LightFlare();
-                Until(() => Object.FindObjectsByType<DynamiteFuseAudio>(FindObjectsSortMode.None).Any(fuse => fuse.WarningPlayback != null));
+                PluginHost.StepUntil(() => Object.FindObjectsByType<DynamiteFuseAudio>(FindObjectsSortMode.None).Any(fuse => fuse.WarningPlayback != null));
                 Assert.Equal("DynamiteHeldFuse", Object.FindObjectsByType<DynamiteFuseAudio>(FindObjectsSortMode.None).Single().Cue);
-                Until(() => dynamite == null);
+                PluginHost.StepUntil(() => dynamite == null);
                 var explosion = Object.FindObjectsByType<DynamiteExplosionAudioProof>(FindObjectsSortMode.None).Single();
                 Assert.True(explosion.Playback.Active);
                 Object.Destroy(explosion.gameObject);
@@ -153,7 +148,7 @@ namespace PeakFortnite.Tests.Jobs
                     healing.usingTimePrimary = 0.5f;
                     healing.StartUsePrimary();
                     Assert.NotNull(presentation.UsePlayback);
-                    Until(() => healing.finishedCast);
+                    PluginHost.StepUntil(() => healing.finishedCast);
                     Assert.NotNull(presentation.FinishPlayback);
                     spent.Add(healing);
                 }
@@ -246,7 +241,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.NotNull(pickup.AttachPlayback);
                 var tiedView = Object.FindObjectsByType<TiedBalloonPresentation>(FindObjectsSortMode.None).Single();
                 Assert.Equal(14, tiedView.RopeJoints);
-                Until(() => tiedView == null);
+                PluginHost.StepUntil(() => tiedView == null);
                 Assert.Equal(BalloonPopPresentation.ExpiryCue, Object.FindObjectsByType<BalloonPopPresentation>(FindObjectsSortMode.None).Single().Cue);
                 Me.refs.balloons.popParticle = null;
                 spent.Add(balloonItem);
@@ -344,10 +339,10 @@ namespace PeakFortnite.Tests.Jobs
                 var charge = rocketpack.rocketFX.GetComponent<RocketpackChargeAudio>();
                 Assert.NotNull(charge?.Charge);
                 Assert.False(rocketpack.rocketFX.litSFX.activeSelf);
-                Until(() => rocketpack.flying);
+                PluginHost.StepUntil(() => rocketpack.flying);
                 var flight = rocketpack.rocketFX.GetComponent<RocketpackAudio>();
                 Assert.NotNull(flight.Launch); Assert.NotNull(flight.Flight); Assert.NotNull(flight.FlightWind);
-                Until(() => rocketpack == null);
+                PluginHost.StepUntil(() => rocketpack == null);
 
                 // Umbrella: one source hull registered for pickup; opening swaps to the wider open canopy and back.
                 Prefab("Parasol", 220, go => { go.AddComponent<Parasol>(); Part("Canopy", go, Vector3.zero, new Vector3(0.1f, 1f, 0.1f), solid: true); });

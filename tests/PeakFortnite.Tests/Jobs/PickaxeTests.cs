@@ -21,13 +21,6 @@ namespace PeakFortnite.Tests.Jobs
         static Transform View => MainCamera.instance.transform;
         static int Stock(BuildMaterial material) => Session.World.Inventories[Session.Network.LocalActor].Get(material);
 
-        /// <summary>Runs frames until the condition holds, at most the given number.</summary>
-        static bool StepUntil(Func<bool> done, int frames)
-        {
-            for (int i = 0; i < frames; i++) { if (done()) return true; LabHost.Step(); }
-            return done();
-        }
-
         /// <summary>Scenery named as the game names it, a capsule on the view's line of sight within reach.</summary>
         static GameObject Scenery(string name)
         {
@@ -36,17 +29,6 @@ namespace PeakFortnite.Tests.Jobs
             scenery.transform.position = View.position + View.forward * 4.5f;
             Physics.SyncTransforms();
             return scenery;
-        }
-
-        /// <summary>Turns the character's look (yaw, pitch) until the view's centre falls on the point.</summary>
-        static void LookAt(Vector3 point)
-        {
-            for (int i = 0; i < 3; i++)
-            {
-                Vector3 d = (point - View.position).normalized;
-                Scout.data.lookValues = new Vector2(Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, Mathf.Asin(d.y) * Mathf.Rad2Deg);
-                LabHost.Step();
-            }
         }
 
         /// <summary>Puts back the world (inventories, harvest patches) as it was before a test harvested.</summary>
@@ -89,14 +71,14 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.Equal("Four-second local swing validation started", host.Send("testswing"));
                 Assert.True(Controller.PickaxeEquipped);
                 int sequence = Controller.PickaxeCombo.Sequence;
-                Assert.True(StepUntil(() => Controller.PickaxeCombo.Sequence >= sequence + 2, 240));
-                Assert.True(StepUntil(() => Controller.PickaxeCombo.Phase == MeleePhase.Equip, 360));
+                Assert.True(PluginHost.StepUntil(() => Controller.PickaxeCombo.Sequence >= sequence + 2, 240));
+                Assert.True(PluginHost.StepUntil(() => Controller.PickaxeCombo.Phase == MeleePhase.Equip, 360));
 
                 // The player's own binding: the left mouse button held.
                 PluginHost.HoldLeftButton(true);
-                Assert.True(StepUntil(() => Controller.PickaxeCombo.Swinging, 60));
+                Assert.True(PluginHost.StepUntil(() => Controller.PickaxeCombo.Swinging, 60));
                 PluginHost.HoldLeftButton(false);
-                Assert.True(StepUntil(() => !Controller.PickaxeCombo.Swinging, 120));
+                Assert.True(PluginHost.StepUntil(() => !Controller.PickaxeCombo.Swinging, 120));
             }
             finally
             {
@@ -118,12 +100,12 @@ namespace PeakFortnite.Tests.Jobs
                 int wood = Stock(BuildMaterial.Wood), metal = Stock(BuildMaterial.Metal), brick = Stock(BuildMaterial.Brick);
                 palm = Scenery("PalmTree");
                 host.Send("testswing");
-                Assert.True(StepUntil(() => Stock(BuildMaterial.Wood) > wood, 120));
+                Assert.True(PluginHost.StepUntil(() => Stock(BuildMaterial.Wood) > wood, 120));
                 Assert.Equal(wood + BuildWorld.HarvestPerHit, Stock(BuildMaterial.Wood));
                 Assert.Equal("+10 Wood", Session.Notice);
                 UnityEngine.Object.DestroyImmediate(palm);
                 pipe = Scenery("SteelPipe");
-                Assert.True(StepUntil(() => Stock(BuildMaterial.Metal) > metal, 120));
+                Assert.True(PluginHost.StepUntil(() => Stock(BuildMaterial.Metal) > metal, 120));
                 Assert.Equal("+10 Metal", Session.Notice);
                 Assert.Equal(brick, Stock(BuildMaterial.Brick));
             }
@@ -145,7 +127,8 @@ namespace PeakFortnite.Tests.Jobs
             {
                 // demowalls: wood, brick and metal walls in a row 7.7 m ahead; step up to them.
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
-                Assert.True(StepUntil(() => !host.Send("demoprobe").Contains("build=0"), 1800));
+                PluginHost.RunUntil(() => !Session.World.Pieces.Values.Any(piece => piece.IsConstructing), 30);
+                Assert.DoesNotContain("build=0", host.Send("demoprobe"));
                 Scout.transform.position = new Vector3(feet.x, feet.y, 6.5f);
                 LabHost.Step(2);
                 Assert.True(PickaxeTool.TryAimFromView(new Ray(View.position, View.forward), Scout.Head, PickaxeTool.Reach, out var aim));
@@ -154,7 +137,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.Equal(BuildMaterial.Brick, wall.Spec.Material);
 
                 PluginHost.HoldLeftButton(true);
-                Assert.True(StepUntil(() => wall.Health < 300f, 120));
+                Assert.True(PluginHost.StepUntil(() => wall.Health < 300f, 120));
                 Assert.Equal(225f, wall.Health);
                 Assert.Equal("damage complete", Session.Notice);
                 WeakSpotUpdate spot = Session.LocalWeakSpot;
@@ -162,8 +145,8 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(Vector3.Dot(spot.Normal, aim.normal) > 0.9f && Mathf.Abs(spot.Point.z - aim.point.z) < 0.05f);
 
                 // Aiming at the marker: the next hit is critical and takes 150.
-                LookAt(spot.Point);
-                Assert.True(StepUntil(() => wall.Health < 225f, 120));
+                PluginHost.LookAt(spot.Point);
+                Assert.True(PluginHost.StepUntil(() => wall.Health < 225f, 120));
                 Assert.Equal(75f, wall.Health);
                 Assert.True(Session.LocalWeakSpot?.Critical);
                 PluginHost.HoldLeftButton(false);
@@ -218,7 +201,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
                 int piece = Session.World.Pieces.Keys.Except(before.Pieces.Select(p => p.Id)).Min();
                 // The wood wall stands after its 4 s build, on the world's clock.
-                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && Session.World.Pieces[piece].IsConstructing; System.Threading.Thread.Sleep(5)) LabHost.Step();
+                PluginHost.RunUntil(() => !Session.World.Pieces[piece].IsConstructing);
                 Assert.False(Session.World.Pieces[piece].IsConstructing);
                 Assert.True(Session.Request(new BuildCommand { Op = "damage", PieceId = piece, Point = hit.point }));
                 LabHost.Step(2);

@@ -70,6 +70,31 @@ namespace PeakFortnite.Tests.Jobs
             LabHost.Step(2);
         }
 
+        /// <summary>Runs frames until the condition holds, at most the given number.</summary>
+        public static bool StepUntil(Func<bool> done, int frames = 300)
+        {
+            for (int i = 0; i < frames; i++) { if (done()) return true; LabHost.Step(); }
+            return done();
+        }
+
+        /// <summary>Runs frames in real time, which the world's clock follows, until the condition holds or the seconds pass.</summary>
+        public static void RunUntil(Func<bool> done, double seconds = 10)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < seconds) { LabHost.Step(); Thread.Sleep(5); }
+        }
+
+        /// <summary>Turns the local character's look (yaw, pitch) until the view's centre falls on the point.</summary>
+        public static void LookAt(UnityEngine.Vector3 point)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                UnityEngine.Vector3 d = (point - MainCamera.instance.transform.position).normalized;
+                Character.localCharacter.data.lookValues = new UnityEngine.Vector2(UnityEngine.Mathf.Atan2(d.x, d.z) * UnityEngine.Mathf.Rad2Deg, UnityEngine.Mathf.Asin(d.y) * UnityEngine.Mathf.Rad2Deg);
+                LabHost.Step();
+            }
+        }
+
         public void Dispose() { }
     }
 

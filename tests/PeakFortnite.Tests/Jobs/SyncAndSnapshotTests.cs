@@ -134,7 +134,7 @@ namespace PeakFortnite.Tests.Jobs
             {
                 Assert.StartsWith("Original-material construction demo started", host.Send("demowalls"));
                 // The backup is taken once the wood wall stands (it builds in 4 s, on the world's clock).
-                for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && Session.World.Pieces.Values.Any(piece => piece.Spec.Material == BuildMaterial.Wood && piece.IsConstructing); Thread.Sleep(5)) LabHost.Step();
+                PluginHost.RunUntil(() => !Session.World.Pieces.Values.Any(piece => piece.Spec.Material == BuildMaterial.Wood && piece.IsConstructing));
                 string built = host.Send("probe");
                 Assert.Contains(" pieces=3 ", built);
                 var saved = BuildSerializer.Deserialize<WorldSnapshot>(SnapshotLine(built));
