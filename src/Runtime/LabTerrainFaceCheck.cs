@@ -54,7 +54,7 @@ namespace PeakFortnite.Runtime
                 Check(Contact(anchoredWall) && !BuildGrounding.Grounded(anchoredWall, origin), "full wall is anchored through its midsection");
                 Check(!Contact(windowWall), "rock passing through a center window must leave that edited wall unsupported");
                 PeakFortnite.Core.PieceSpec sideRamp = new PeakFortnite.Core.PieceSpec(default(GridCell), PieceKind.Ramp, 0, BuildMaterial.Wood, -1, false);
-                PutRock(origin + new Vector3(1.1f, 1.74f, 2.05f), new Vector3(0.16f, 0.18f, 0.16f), Quaternion.identity);
+                PutRock(origin + new Vector3(1.1f, 1.54f, 2.05f), new Vector3(0.16f, 0.18f, 0.16f), Quaternion.identity);
                 Check(!BuildGrounding.Grounded(sideRamp, origin) && Contact(sideRamp), "a small rock intersecting the interior of the ramp surface must anchor it");
                 // Same x and z as the previous rock but raised to 2.05, above the sloped surface
                 // while still inside the ramp's bounds.
@@ -69,7 +69,7 @@ namespace PeakFortnite.Runtime
                 rock.name = "Lab static cliff rock";
 
                 PeakFortnite.Core.PieceSpec floor = new PeakFortnite.Core.PieceSpec(default(GridCell), PieceKind.Floor, 0, BuildMaterial.Wood, -1, false);
-                PutRock(origin + new Vector3(middle.x, 0.25f, middle.z), new Vector3(0.35f, 0.38f, 0.35f), Quaternion.identity);
+                PutRock(origin + new Vector3(middle.x, 0.15f, middle.z), new Vector3(0.35f, 0.38f, 0.35f), Quaternion.identity);
                 Check(Contact(floor), "rock touching the top of a floor must count as terrain contact");
                 PeakFortnite.Core.PieceSpec roof = new PeakFortnite.Core.PieceSpec(default(GridCell), PieceKind.Roof, 0, BuildMaterial.Wood, -1, false);
                 PutRock(origin + new Vector3(-0.15f, 0.3f, middle.z), new Vector3(0.5f, 0.5f, 0.8f), Quaternion.identity);

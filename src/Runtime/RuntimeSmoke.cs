@@ -160,13 +160,13 @@ public static class RuntimeSmoke
 
     /// <summary>
     /// Aims at a point 1.28 in from the cell corner, turned with the piece, and expects floors at
-    /// 0, ramps at 0.96 and roofs at 1.92 within 0.025.
+    /// 0, and ramps and roofs (halfway up to the cone's 1.92 apex) at 0.96, within 0.025.
     /// </summary>
     private static void CheckTop(MeshCollider collider, Vector3 origin, PieceSpec spec, ref int checks)
     {
         var yaw = Quaternion.Euler(0f, spec.Rotation * 90f, 0f);
         Vector3 local = Rotate(new Vector3(1.28f, 0f, 1.28f), yaw);
-        float expected = spec.Kind == PieceKind.Floor ? 0f : spec.Kind == PieceKind.Ramp ? 0.96f : 1.92f;
+        float expected = spec.Kind == PieceKind.Floor ? 0f : 0.96f;
 
         var ray = new Ray(origin + new Vector3(local.x, 8f, local.z), Vector3.down);
         Assert(collider.Raycast(ray, out var hit, 10f), "Standable top " + spec.Kind + " r" + spec.Rotation, ref checks);

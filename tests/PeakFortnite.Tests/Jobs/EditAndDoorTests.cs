@@ -185,6 +185,20 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.False(piece.Controller.Editing);
                 if (kind == PieceKind.Ramp) Assert.NotEqual(0, piece.Session.World.Pieces[piece.Piece.Id].Spec.EditCode);
                 else Assert.Equal(mask, piece.WorldMask);
+                // The edited piece is open where its cell was removed, from either side, and solid beside it.
+                var collider = piece.Session.Visuals[piece.Piece.Id].GetComponent<MeshCollider>();
+                bool Hits(Vector3 from, Vector3 direction) => collider.Raycast(new Ray(piece.Session.Origin + from, direction), out _, 2f);
+                if (mask == 495)
+                {
+                    Assert.False(Hits(new(2.56f, 1.92f, 4.12f), Vector3.forward));
+                    Assert.False(Hits(new(2.56f, 1.92f, 6.12f), Vector3.back));
+                    Assert.True(Hits(new(.853f, 1.92f, 4.12f), Vector3.forward));
+                }
+                if (kind == PieceKind.Floor)
+                {
+                    Assert.False(Hits(new(1.28f, 1f, 6.4f), Vector3.down));
+                    Assert.True(Hits(new(3.84f, 1f, 6.4f), Vector3.down));
+                }
                 if (mask != 502) continue;
 
                 BuildDoor door = piece.Door;
@@ -266,6 +280,14 @@ namespace PeakFortnite.Tests.Jobs
             Look(180f, 0f);
             Assert.Equal("Automatic lab edit: active=False", host.Send("labedit"));
             Assert.Equal("Aim at a structure, then press F", wall.Session.Notice);
+        }
+
+        /// <summary>The plug-in's own checks of every edit's shape: meshes, collision, aim, overlaps, terrain contact and footing.</summary>
+        [Fact]
+        public void The_shape_lab_checks_pass()
+        {
+            foreach (var command in new[] { "smoke", "editoverlapcheck", "aimcheck", "terrainfacecheck", "groundcheck" })
+                Assert.StartsWith("PASS", host.Send(command, 120));
         }
     }
 }
