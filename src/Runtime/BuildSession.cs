@@ -189,9 +189,10 @@ public sealed class BuildSession : IDisposable
         Network.Tick();
         var scene = SceneManager.GetActiveScene();
         string sceneName = _scene;
-        // A changed handle only reloads the name; Reset runs below only when the name differs.
-        if (scene.handle != _sceneHandle) (_sceneHandle, sceneName) = (scene.handle, scene.name);
-        if (sceneName != _scene)
+        // A changed handle reloads the name; Reset runs below when the handle or the name differs.
+        bool sceneChanged = scene.handle != _sceneHandle;
+        if (sceneChanged) (_sceneHandle, sceneName) = (scene.handle, scene.name);
+        if (sceneChanged || sceneName != _scene)
         {
             _scene = sceneName;
             Reset();
@@ -358,8 +359,9 @@ public sealed class BuildSession : IDisposable
             Network.Tick();
             var scene = SceneManager.GetActiveScene();
             string sceneName = _scene;
-            if (scene.handle != _sceneHandle) (_sceneHandle, sceneName) = (scene.handle, scene.name);
-            if (sceneName != _scene)
+            bool sceneChanged = scene.handle != _sceneHandle;
+            if (sceneChanged) (_sceneHandle, sceneName) = (scene.handle, scene.name);
+            if (sceneChanged || sceneName != _scene)
             {
                 _scene = sceneName;
                 Reset();

@@ -11,6 +11,7 @@ using PeakFortnite.Core;
 using PeakFortnite.Example;
 using PeakFortnite.Runtime;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace PeakFortnite.Tests.Jobs
@@ -234,6 +235,32 @@ namespace PeakFortnite.Tests.Jobs
                 LabHost.Step();
                 File.Delete(deadline);
                 File.Delete(written);
+            }
+        }
+
+        /// <summary>A scene loaded again under its name is a new scene: the session drops the old world and its pieces.</summary>
+        [Fact]
+        public void A_scene_loaded_again_under_its_name_starts_a_new_world()
+        {
+            var session = Session;
+            var before = session.World.Snapshot();
+            var scene = SceneManager.GetActiveScene();
+            var again = SceneManager.LoadSceneNow(scene.name, LoadSceneMode.Additive);
+            try
+            {
+                Assert.True(session.Request(session.CreatePlacementRequest(new PieceSpec(new GridCell(0, 0, 1), PieceKind.Wall, 0, BuildMaterial.Wood))));
+                LabHost.Step(5);
+                Assert.NotEmpty(session.Visuals);
+                SceneManager.SetActiveScene(again);
+                LabHost.Step(2);
+                Assert.Empty(session.World.Pieces);
+                Assert.Empty(session.Visuals);
+            }
+            finally
+            {
+                SceneManager.SetActiveScene(scene);
+                SceneManager.UnloadSceneAsync(again);
+                Restore(session, before);
             }
         }
 
