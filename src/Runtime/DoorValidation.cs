@@ -217,9 +217,10 @@ namespace PeakFortnite.Runtime
                             // Handle motion must point away from the viewer by more than 0.1, so a
                             // door that opens toward the player fails.
                             Verify(Vector3.Dot(handleMotion, forward * side) < -0.1f, "leaf must swing away from the viewed side: " + view);
-                            // This reassigns leafHit but only on a miss, which the check requires;
-                            // the occlusion block below therefore still has the closed hit point.
-                            Verify(!leaf.Raycast(crossing, out leafHit, 4f),
+                            // This uses its own hit so leafHit is left untouched; the occlusion
+                            // block below therefore still has the closed hit point.
+                            RaycastHit openHit;
+                            Verify(!leaf.Raycast(crossing, out openHit, 4f),
                                 "opened leaf must vacate the center of the doorway: " + view);
                             Verify(door.TryVisibleInteractionPoint(probeOrigin, 3.5f, out samplePoint)
                                    && door.CanInteractFrom(probeOrigin, samplePoint, 3.5f),
