@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace PeakFortnite.Runtime {
@@ -174,8 +175,8 @@ namespace PeakFortnite.Runtime {
                 // Row y of the decoded file must equal row (height - 1 - y) of the bound logo. A
                 // logo bound without the vertical flip, or flipped twice, fails here.
                 Check(Enumerable.Range(0, logo.height).All(y =>
-                        sourcePixels.AsSpan(y * logo.width, logo.width).SequenceEqual(
-                            screenPixels.AsSpan((logo.height - 1 - y) * logo.width, logo.width))),
+                        MemoryMarshal.Cast<Color32, int>(sourcePixels.AsSpan(y * logo.width, logo.width)).SequenceEqual(
+                            MemoryMarshal.Cast<Color32, int>(screenPixels.AsSpan((logo.height - 1 - y) * logo.width, logo.width)))),
                     "Screen logo samples must use the same top-left origin as the original sweep");
             } finally {
                 UnityEngine.Object.DestroyImmediate(decoded);
