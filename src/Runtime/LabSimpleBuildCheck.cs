@@ -1114,7 +1114,7 @@ internal static partial class LabSimpleBuildCheck
 
         /// <summary>
         /// A lone wall supports only the first-storey floor. At 70 and 54 degrees up, both modes
-        /// must place that supported floor for a debit of 10. A stacked wall shifts the preview to
+        /// must place that supported floor for a debit of one placement cost. A stacked wall shifts the preview to
         /// the two-storey floor. With no walls at all, every case must preview an invalid
         /// second-storey floor and send nothing.
         /// </summary>
@@ -1187,7 +1187,7 @@ internal static partial class LabSimpleBuildCheck
                 int debit = beforeBalance - world.EnsurePlayer(actor).Get(BuildMaterial.Wood);
                 bool placed = world.Pieces.TryGetValue(id, out var piece);
                 bool passed = valid && preview?.Kind == PieceKind.Floor && preview.Cell == ceilingCell &&
-                    placed && piece.Spec.Kind == PieceKind.Floor && piece.Spec.Cell == ceilingCell && debit == 10;
+                    placed && piece.Spec.Kind == PieceKind.Floor && piece.Spec.Cell == ceilingCell && debit == world.Options.PlacementCost;
                 evidence += string.Format(" Replies={0}, placed={1}/{2}, debit={3}.",
                     replies - beforeReplies, piece?.Spec.Kind, piece?.Spec.Cell, debit);
                 Debug.Log(evidence);
