@@ -72,7 +72,7 @@ namespace PeakFortnite.Runtime
                     }
                     // Nested enumerators such as Cast are driven in place rather than handed to
                     // Unity, so their exceptions are also caught here.
-                    if (current.Current is IEnumerator nested)
+                    if (current.Current is IEnumerator nested && !(nested is CustomYieldInstruction))
                     {
                         current = nested;
                         continue;
