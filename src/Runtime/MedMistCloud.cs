@@ -134,7 +134,7 @@ namespace PeakFortnite.Runtime
 
         internal void SetElapsed(float seconds)
         {
-            if (_visual == null) return;
+            if (_visual == null || _frames == null) return;
             // A minimum duration of 0.01 avoids dividing by zero. Frame indices are capped at
             // Length-2 so first+1 stays valid. At 50% of the duration with 65 frames, source is
             // 32, which gives frame 32 blended with 33 at 0.
