@@ -89,7 +89,14 @@ internal sealed class RebootCardPresentation : MonoBehaviour
             // The marker component prevents installing the card twice on the same preview.
             if (!(__instance is ScoutEffigy) || __instance.currentPreview == null
                 || __instance.currentPreview.GetComponent<RebootCardPreview>() != null) return;
-            RebootCardPreview.Install(__instance.currentPreview);
+            try
+            {
+                RebootCardPreview.Install(__instance.currentPreview);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"Original Reboot Card unavailable: {ex.Message}");
+            }
         }
     }
 }
@@ -98,6 +105,8 @@ internal sealed class RebootCardPreview : MonoBehaviour
 {
     internal static void Install(ConstructablePreview preview)
     {
+        // The marker is added first so an install that fails partway is not repeated every frame.
+        preview.gameObject.AddComponent<RebootCardPreview>();
         RebootCardPresentation.Prepare();
         // Both targets may be the same object, and Distinct avoids two cards on it.
         var targets = new[] { preview.enableIfValid, preview.enableIfInvalid }.Distinct();
@@ -124,6 +133,5 @@ internal sealed class RebootCardPreview : MonoBehaviour
             collider.enabled = false;
             UnityEngine.Object.Destroy(collider);
         }
-        preview.gameObject.AddComponent<RebootCardPreview>();
     }
 }
