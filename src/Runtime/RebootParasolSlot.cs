@@ -69,7 +69,8 @@ internal static class RebootParasolSlot
         /// different slot is blocked while the parasol is held.
         /// </summary>
         static bool Prefix(Character ___character, Optionable<byte> slotID) =>
-            slotID.IsNone || !IsOccupied(___character?.player?.GetItemSlot(slotID.Value));
+            slotID.IsNone || IsOccupied(___character?.player?.GetItemSlot(slotID.Value))
+            || ___character?.player?.itemSlots.Any(IsOccupied) != true;
     }
 
     [HarmonyPatch]

@@ -8,6 +8,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using Zorro.Core;
 using Object = UnityEngine.Object;
 
 namespace PeakFortnite.Tests.Jobs
@@ -361,6 +362,17 @@ namespace PeakFortnite.Tests.Jobs
                 toggle.Invoke(parasolItem.GetComponent<Parasol>(), null);
                 LabHost.Step();
                 Assert.Equal(closedWidth, hull.bounds.size.x, 3);
+                // The parasol handed out on a reboot keeps its slot in hand: it and no slot may be chosen, another slot not.
+                var items = Me.refs.items;
+                items.EquipSlot(Optionable<byte>.None);
+                Assert.True(RebootParasolSlot.TryOccupy(Me, parasolItem));
+                items.EquipSlot(Optionable<byte>.Some(1));
+                Assert.True(items.currentSelectedSlot.IsNone);
+                items.EquipSlot(Optionable<byte>.Some(0));
+                Assert.Equal(0, items.currentSelectedSlot.Value);
+                items.EquipSlot(Optionable<byte>.None);
+                RebootParasolSlot.Release(Me);
+                Assert.True(Me.player.itemSlots[0].IsEmpty());
                 spent.Add(parasolItem);
 
                 string log = host.Log.Substring(logStart);
