@@ -173,9 +173,9 @@ internal sealed class RebootSquares : MonoBehaviour
             return;
         }
         // A one-shot layer keeps a sliding window of the last Capacity spawn indices; e.g. Rate 20
-        // at 1.5 s gives latest 29, and with Capacity 20 the window starts at 10. A continuous
+        // and no burst at 1.5 s gives latest 29, and with Capacity 20 the window starts at 10. A continuous
         // layer always walks the whole ring from 0.
-        int latest = continuous ? Capacity - 1 : Mathf.FloorToInt(elapsed * _layer.Rate) - 1;
+        int latest = continuous ? Capacity - 1 : _layer.Burst + Mathf.FloorToInt(elapsed * _layer.Rate) - 1;
         int first = continuous ? 0 : Math.Max(0, latest - Capacity + 1);
         ActiveCount = 0;
         var bounds = new Bounds(Vector3.zero, Vector3.zero);
