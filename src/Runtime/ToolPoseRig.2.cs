@@ -130,10 +130,12 @@ public static class ToolVisualArmMath
             var cost = System.Numerics.Vector3.DistanceSquared(candidate, desired);
             if (cost < best) { best = cost; chosen = candidate; found = true; }
         }
-        // Only the two minimum-radius spheres are tried. If neither gives a point that fits, the
-        // method returns false and origin falls back to desired.
+        // The minimum- and maximum-radius spheres of both hands are tried. If none gives a point
+        // that fits, the method returns false and origin falls back to desired.
         Candidate(leftCenter, leftMinimum, rightCenter, rightMinimum, rightMaximum);
         Candidate(rightCenter, rightMinimum, leftCenter, leftMinimum, leftMaximum);
+        Candidate(leftCenter, leftMaximum, rightCenter, rightMinimum, rightMaximum);
+        Candidate(rightCenter, rightMaximum, leftCenter, leftMinimum, leftMaximum);
         origin = chosen;
         return found;
     }
