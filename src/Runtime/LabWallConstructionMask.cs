@@ -93,8 +93,8 @@ internal static class LabWallConstructionMask
 
         (MeshRenderer Renderer, WallForming Forming) MakeDoor(bool reflected)
         {
-            // The copy is shifted 5.12 units along x. The pixel test depends only on the mirrored
-            // silhouette, not on where the copy sits.
+            // The copy is shifted 5.12 units along x, which cancels the mirror's reflection across
+            // the 5.12-wide cell, so it mirrors the original about x = 0, as the pixel test reads it.
             var offset = reflected ? Vector3.right * 5.12f : Vector3.zero;
             var mesh = FortniteModelLoader.MakeMesh(source, offset, 0, reflected);
             var renderer = AddSurface(parent.transform, mesh, SourceBuildingAssets.SharedMaterials(source));
