@@ -66,21 +66,21 @@ internal sealed class ChestHingeMotion : IDisposable
         var damping = 1f;
         if (rebound)
         {
-            var reflection = Mathf.Pow(progress, _profile.HingePower);
+            var hinge = Mathf.Pow(progress, _profile.HingePower);
             var remaining = 1f - time;
             // The vertical wobble fades with the square of the remaining time, so at time 0.5 and
             // amplitude 0.2 it is at most 0.2 times 0.25, which is 0.05.
             damping += _profile.ReboundAmplitude * remaining * remaining *
-                reflection * Mathf.Sin(Mathf.PI * 2f * _profile.ReboundCycles * reflection);
+                hinge * Mathf.Sin(Mathf.PI * 2f * _profile.ReboundCycles * hinge);
         }
-        for (var value = 0; value < _positions.Length; value++)
+        for (var vertex = 0; vertex < _positions.Length; vertex++)
         {
             // Vertex colour marks the lid: the red channel in jump mode, the blue channel in
             // rebound mode.
-            var moves = (rebound ? _colors[value].b : _colors[value].r) > 0f;
-            var local = _basePositions[value] - _pivot;
-            var normal = _baseNormals[value];
-            var tangent = _baseTangents[value];
+            var moves = (rebound ? _colors[vertex].b : _colors[vertex].r) > 0f;
+            var local = _basePositions[vertex] - _pivot;
+            var normal = _baseNormals[vertex];
+            var tangent = _baseTangents[vertex];
             var axis = new Vector3(tangent.x, tangent.y, tangent.z);
             if (moves)
             {
@@ -98,9 +98,9 @@ internal sealed class ChestHingeMotion : IDisposable
                 axis.y *= damping;
                 axis.Normalize();
             }
-            _positions[value] = _pivot + local + liftAmount;
-            _normals[value] = normal;
-            _tangents[value] = new(axis.x, axis.y, axis.z, tangent.w);
+            _positions[vertex] = _pivot + local + liftAmount;
+            _normals[vertex] = normal;
+            _tangents[vertex] = new(axis.x, axis.y, axis.z, tangent.w);
         }
         _animated.vertices = _positions;
         _animated.normals = _normals;
