@@ -61,10 +61,10 @@ internal static class ChestHitFeedback
         var mesh = surface == BuildMaterial.Wood
             ? ChestModelPool.Prepare("S_Wood_Chip_01", null).GetComponent<MeshFilter>().sharedMesh
             : FragmentMesh();
-        var value = new GameObject("Container impact debris");
-        value.transform.SetParent(container, false);
-        value.transform.position = point;
-        var particles = value.AddComponent<ParticleSystem>();
+        var debris = new GameObject("Container impact debris");
+        debris.transform.SetParent(container, false);
+        debris.transform.position = point;
+        var particles = debris.AddComponent<ParticleSystem>();
         // A new ParticleSystem may already be playing; it is stopped and cleared so that only the
         // manual Emit calls below produce particles.
         particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -80,7 +80,7 @@ internal static class ChestHitFeedback
         emission.enabled = false;
         var shape = particles.shape;
         shape.enabled = false;
-        var renderer = value.GetComponent<ParticleSystemRenderer>();
+        var renderer = debris.GetComponent<ParticleSystemRenderer>();
         renderer.renderMode = ParticleSystemRenderMode.Mesh;
         renderer.mesh = mesh;
         renderer.sharedMaterial = material;
@@ -107,7 +107,7 @@ internal static class ChestHitFeedback
             }, 1);
         // The object is destroyed just after the longest possible particle lifetime, 0.7 or 0.38
         // seconds.
-        Object.Destroy(value, broken ? 0.75f : 0.43f);
+        Object.Destroy(debris, broken ? 0.75f : 0.43f);
     }
 
     private static Mesh FragmentMesh()
