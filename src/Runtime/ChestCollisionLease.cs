@@ -102,13 +102,13 @@ internal sealed class ChestCollisionLease : IDisposable
     }
     private GameObject ShapeObject(Transform model, Collider native, Vector3 centre)
     {
-        var value = new GameObject("Fortnite container collision") { layer = native.gameObject.layer };
+        var root = new GameObject("Fortnite container collision") { layer = native.gameObject.layer };
         // Stays inactive until the collider has been added and set up.
-        value.SetActive(false);
-        value.transform.SetParent(model, false);
-        value.transform.localPosition = centre;
-        _roots.Add(value);
-        return value;
+        root.SetActive(false);
+        root.transform.SetParent(model, false);
+        root.transform.localPosition = centre;
+        _roots.Add(root);
+        return root;
     }
     private Collider[] Build(Transform model, Collider native, Profile profile)
     {
@@ -119,7 +119,7 @@ internal sealed class ChestCollisionLease : IDisposable
         for (var index = 0; index < result.Length; index++)
         {
             var shape = profile.Shapes[index];
-            var value = ShapeObject(model, native, Vector(shape.Center));
+            var root = ShapeObject(model, native, Vector(shape.Center));
             Collider typed;
             if (shape.Size != null)
             {
@@ -130,14 +130,14 @@ internal sealed class ChestCollisionLease : IDisposable
                     shape.Rotation.Any(v => !ChestReplacement.Finite(v)) ||
                     Math.Abs(shape.Rotation.Sum(v => v * v) - 1f) > 0.001f)
                     throw new InvalidDataException("Invalid chest collision box");
-                value.transform.localRotation = new Quaternion(shape.Rotation[0], shape.Rotation[1], shape.Rotation[2], shape.Rotation[3]);
-                var box = value.AddComponent<BoxCollider>();
+                root.transform.localRotation = new Quaternion(shape.Rotation[0], shape.Rotation[1], shape.Rotation[2], shape.Rotation[3]);
+                var box = root.AddComponent<BoxCollider>();
                 box.size = size;
                 typed = box;
             }
             else
             {
-                var mesh = value.AddComponent<MeshCollider>();
+                var mesh = root.AddComponent<MeshCollider>();
                 // A convex hull needs no further checks here.
                 mesh.convex = true;
                 mesh.sharedMesh = Hull(shape);
@@ -146,7 +146,7 @@ internal sealed class ChestCollisionLease : IDisposable
             typed.sharedMaterial = native.sharedMaterial;
             // Shapes are built disabled, and only Apply turns them on.
             typed.enabled = false;
-            value.SetActive(true);
+            root.SetActive(true);
             result[index] = typed;
         }
         return result;
@@ -156,13 +156,13 @@ internal sealed class ChestCollisionLease : IDisposable
     {
         var filter = model.GetComponentInChildren<MeshFilter>(true);
         if (filter == null || filter.sharedMesh == null) throw new InvalidDataException("Opened gold mesh unavailable");
-        var value = ShapeObject(filter.transform, native, Vector3.zero);
-        var mesh = value.AddComponent<MeshCollider>();
+        var root = ShapeObject(filter.transform, native, Vector3.zero);
+        var mesh = root.AddComponent<MeshCollider>();
         // Not marked convex, so this collider keeps the exact concave shape of the mesh.
         mesh.sharedMesh = filter.sharedMesh;
         mesh.sharedMaterial = native.sharedMaterial;
         mesh.enabled = false;
-        value.SetActive(true);
+        root.SetActive(true);
         return new Collider[] { mesh };
     }
     private static Mesh Hull(Shape shape)
@@ -180,8 +180,8 @@ internal sealed class ChestCollisionLease : IDisposable
             shape.Triangles.Any(index => index < 0 || index >= coordinates.Length / 3))
             throw new InvalidDataException("Invalid source convex chest mesh");
         var positions = new Vector3[coordinates.Length / 3];
-        for (var value = 0; value < positions.Length; value++)
-            positions[value] = new Vector3(coordinates[value * 3], coordinates[value * 3 + 1], coordinates[value * 3 + 2]);
+        for (var vertex = 0; vertex < positions.Length; vertex++)
+            positions[vertex] = new Vector3(coordinates[vertex * 3], coordinates[vertex * 3 + 1], coordinates[vertex * 3 + 2]);
         shape.Mesh = new Mesh { name = "Fortnite container hull", vertices = positions, triangles = shape.Triangles };
         return shape.Mesh;
     }
@@ -228,8 +228,8 @@ internal sealed class ChestCollisionLease : IDisposable
     /// </summary>
     public void Dispose()
     {
-        foreach (var value in _roots)
-            if (value != null) { value.SetActive(false); UnityEngine.Object.Destroy(value); }
+        foreach (var root in _roots)
+            if (root != null) { root.SetActive(false); UnityEngine.Object.Destroy(root); }
         _roots.Clear();
         Restore();
     }
