@@ -189,21 +189,21 @@ internal sealed class FireworkFlarePresentation : MonoBehaviour
     {
         // Runs once; later calls reuse the static meshes.
         if (_hull != null) return;
-        var ammo = ChestModelPool.Prepare(Model);
-        if (ammo == null || !FortniteModelLoader.TryData(Collision, out var data))
+        var gun = ChestModelPool.Prepare(Model);
+        if (gun == null || !FortniteModelLoader.TryData(Collision, out var data))
             throw new InvalidOperationException("Original Firework Flare Gun is unavailable");
-        var renderer = ammo.GetComponent<SkinnedMeshRenderer>();
+        var renderer = gun.GetComponent<SkinnedMeshRenderer>();
         var grip = Array.Find(renderer.bones, bone => bone.name == "Handle");
         var flare = Array.Find(renderer.bones, bone => bone.name == "Flare");
         if (grip == null || flare == null)
             throw new InvalidOperationException("Original Firework Flare Gun grip or bore marker is unavailable");
-        _grip = ammo.transform.InverseTransformPoint(grip.position);
+        _grip = gun.transform.InverseTransformPoint(grip.position);
         // The bore is a physical muzzle, not a camera-forward ray with a fixed spawn.
-        _muzzle = ammo.transform.InverseTransformPoint(flare.position);
+        _muzzle = gun.transform.InverseTransformPoint(flare.position);
         var hull = FortniteModelLoader.MakeMesh(data, Vector3.zero);
         // Keep x/y at the flare bone and take z from the front of the collision hull.
         _muzzle.z = hull.bounds.min.z;
-        var lifetime = ammo.GetComponent<ImportedModelLifetime>();
+        var lifetime = gun.GetComponent<ImportedModelLifetime>();
         lifetime.Owned.Add(hull);
         // The spent model drops the faces skinned to the flare bone.
         _emptyMesh = MakeEmptyMesh(renderer, Array.IndexOf(renderer.bones, flare));
@@ -255,22 +255,22 @@ internal sealed class FireworkFlarePresentation : MonoBehaviour
             var hand = __instance.transform.Find("Hand_R");
             if (hand == null) return;
             var stockRenderers = __instance.GetComponentsInChildren<MeshRenderer>(true);
-            GameObject ammo = null;
+            GameObject gun = null;
             try
             {
                 Prepare();
-                if (!ChestModelPool.TryInstantiateTool(Model, __instance.transform, out ammo)) return;
+                if (!ChestModelPool.TryInstantiateTool(Model, __instance.transform, out gun)) return;
                 // Turn the source model to face forward and place its grip in the hand.
-                ammo.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
-                ammo.transform.localScale *= GunScale;
+                gun.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
+                gun.transform.localScale *= GunScale;
                 // The grip is placed 0.075 up along the hand and offset 0.02 to the left. The
                 // offset is scaled with the gun so the handle stays in the palm.
-                ammo.transform.localPosition = hand.localPosition + hand.localRotation * (Vector3.up * 0.075f) -
-                    ammo.transform.localRotation * ((_grip + Vector3.left * 0.02f) * GunScale);
-                var hull = SourceItemCollider.Create(ammo, _hull, collider);
+                gun.transform.localPosition = hand.localPosition + hand.localRotation * (Vector3.up * 0.075f) -
+                    gun.transform.localRotation * ((_grip + Vector3.left * 0.02f) * GunScale);
+                var hull = SourceItemCollider.Create(gun, _hull, collider);
                 var view = __instance.gameObject.AddComponent<FireworkFlarePresentation>();
                 view._item = __instance;
-                view.Surface = ammo.GetComponent<SkinnedMeshRenderer>();
+                view.Surface = gun.GetComponent<SkinnedMeshRenderer>();
                 view._loadedMesh = view.Surface.sharedMesh;
                 foreach (var renderer in stockRenderers)
                     if (renderer.GetComponentInParent<HandVisual>() == null && renderer.name != "Hand")
@@ -284,7 +284,7 @@ internal sealed class FireworkFlarePresentation : MonoBehaviour
             }
             catch (Exception e)
             {
-                if (ammo != null) Object.Destroy(ammo);
+                if (gun != null) Object.Destroy(gun);
                 Debug.LogWarning("Original Firework Flare Gun unavailable: " + e.Message);
             }
         }
