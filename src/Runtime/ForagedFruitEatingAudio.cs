@@ -34,9 +34,9 @@ namespace PeakFortnite.Runtime
         private static bool IsForagedFruit(Item item)
         {
             if (item == null) return false;
-            var root = item.itemID == RedCrispberryId ? RedCrispberryPrefab
+            var prefab = item.itemID == RedCrispberryId ? RedCrispberryPrefab
                 : item.itemID == YellowBerrynanaId ? YellowBerrynanaPrefab : null;
-            return root != null && (item.name == root || item.name == root + "(Clone)");
+            return prefab != null && (item.name == prefab || item.name == prefab + "(Clone)");
         }
         private void Initialize(Item item)
         {
