@@ -70,7 +70,7 @@ namespace PeakFortnite.Runtime
         /// When a collision lease exists, only its closed colliders count as hit boxes. Without
         /// one, the llama trigger box or the native luggage surfaces are accepted instead.
         /// </summary>
-        internal bool IsHitBox(Collider collider) => this.Breakable && collider != null && collider.enabled && (_collision?.IsClosedCollider(collider) ?? collider == _llamaHitBox || ChestCollisionLease.IsNativeSurface(collider, _native));
+        internal bool IsHitBox(Collider collider) => Breakable && collider != null && collider.enabled && (_collision?.IsClosedCollider(collider) ?? collider == _llamaHitBox || ChestCollisionLease.IsNativeSurface(collider, _native));
         /// <summary>
         /// Reach is a vertical cylinder around the head. 8.2944 is 2.88 squared, so the horizontal
         /// radius is 2.88 m, and the vertical allowance is 3.84 m either way.
@@ -92,7 +92,7 @@ namespace PeakFortnite.Runtime
             // Only the master client, or a player outside a room, decides hits, so every peer
             // follows one health value. A non-finite point or one outside pickaxe reach is
             // rejected before any state changes.
-            if (!this.Breakable || interactor == null || (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) || !ChestReplacement.Finite(hit) || !ChestReplacement.Finite(normal) || !InPickaxeReach(interactor.Head, hit)) return false;
+            if (!Breakable || interactor == null || (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) || !ChestReplacement.Finite(hit) || !ChestReplacement.Finite(normal) || !InPickaxeReach(interactor.Head, hit)) return false;
             // Each accepted hit removes a fixed 50 health and clamps at zero. A 500-health chest
             // opens on the tenth hit, a 250-health llama on the fifth. The value sent to peers is
             // the new absolute health, not the damage dealt.
