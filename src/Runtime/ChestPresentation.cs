@@ -96,18 +96,18 @@ namespace PeakFortnite.Runtime
             // Each accepted hit removes a fixed 50 health and clamps at zero. A 500-health chest
             // opens on the tenth hit, a 250-health llama on the fifth. The value sent to peers is
             // the new absolute health, not the damage dealt.
-            int damage = Math.Max(0, _health - 50);
+            int health = Math.Max(0, _health - 50);
             // A killing blow with no network view is refused here, because opening the broken
             // container later sends an RPC through that view.
-            if (damage == 0 && (_view == null || _view.ViewID == 0)) return false;
-            ApplyHit(damage, hit, normal, true);
+            if (health == 0 && (_view == null || _view.ViewID == 0)) return false;
+            ApplyHit(health, hit, normal, true);
             // Peers receive the same absolute health, and ReceiveContainerHit accepts only values
             // strictly below their own. Repeated or out-of-order messages therefore cannot restore
             // health.
-            if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode && _view != null && _view.ViewID != 0) _view.RPC("ReceiveContainerHit", RpcTarget.Others, damage, hit, normal, true);
+            if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode && _view != null && _view.ViewID != 0) _view.RPC("ReceiveContainerHit", RpcTarget.Others, health, hit, normal, true);
             // Feedback and the peer broadcast happen before the open, so everyone sees the final
             // hit before the container switches to its broken state.
-            if (damage == 0) OpenBrokenContainer(interactor);
+            if (health == 0) OpenBrokenContainer(interactor);
             reason = null;
             return true;
         }
