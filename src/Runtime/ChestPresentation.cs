@@ -265,9 +265,9 @@ namespace PeakFortnite.Runtime
             // The first observed state never plays an opening, so containers that were already
             // open when loaded stay quiet. Effects also need an explicit opening event and an
             // active component.
-            bool playOpening = _observedState && !_open && open && openingEvent; _observedState = true; bool muteLoop = playOpening && base.isActiveAndEnabled; _open = open;
+            bool playOpening = _observedState && !_open && open && openingEvent; _observedState = true; bool startOpening = playOpening && base.isActiveAndEnabled; _open = open;
             if (!open) { StopHingeOpening(); StopChestOpeningParticles(); }
-            else if (muteLoop && !Broken && _hingeFilter != null) _hingeMotion = new ChestHingeMotion(_hingeFilter, _entry.HingeOpening);
+            else if (startOpening && !Broken && _hingeFilter != null) _hingeMotion = new ChestHingeMotion(_hingeFilter, _entry.HingeOpening);
             RefreshOpenModels();
             if (_glow != null) _glow.SetActive(!open);
             if (_emissive != null) foreach (var renderer in _emissive) { renderer.GetPropertyBlock(_emissionBlock); _emissionBlock.SetColor(EmissionColor, open ? Color.black : _closedEmission); renderer.SetPropertyBlock(_emissionBlock); }
@@ -277,7 +277,7 @@ namespace PeakFortnite.Runtime
                 if (open) { if (_loop.isPlaying) _loop.Stop(); _loop.volume = 0f; }
                 else if (base.isActiveAndEnabled && !_loop.isPlaying) { RefreshAudio(); _loop.Play(); }
             }
-            if (muteLoop)
+            if (startOpening)
             {
                 if (_entry.Kind == "Supply") OpeningBurst = SupplyChestBurst.Play(_closed.transform, _owned.transform, _entry);
                 if (_entry.Kind == "Blue" && !Broken) RareRays = RareChestRays.Play(_closed.transform, _entry);
