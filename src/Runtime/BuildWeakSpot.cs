@@ -126,7 +126,7 @@ namespace PeakFortnite.Runtime
             score = 0f;
             var from = character.Head;
             bool local = character == Character.localCharacter;
-            var body = local && MainCamera.instance != null
+            var camera = local && MainCamera.instance != null
                 ? MainCamera.instance.GetComponent<Camera>() : null;
             // Aims 4 cm behind the surface so the ray reaches the face rather than stopping just
             // short of it.
@@ -134,10 +134,10 @@ namespace PeakFortnite.Runtime
             // First person on the local player aims from the camera position, or from the head
             // when there is no camera. Otherwise the predicted third-person shoulder pose is used.
             var shoulder = local && !ToolCameraRig.ThirdPersonEnabled
-                ? new Pose(body != null ? body.transform.position : from,
+                ? new Pose(camera != null ? camera.transform.position : from,
                     Quaternion.identity)
                 : ToolCameraRig.PredictShoulderAim(
-                    character, from, target, body);
+                    character, from, target, camera);
             var direction = (target - shoulder.position).normalized;
             float incidence = Vector3.Dot(normal, -direction);
             // Rejects grazing angles of about 68 degrees or more from the normal.
@@ -150,21 +150,21 @@ namespace PeakFortnite.Runtime
                     from, reach, out projectileHit)) return false;
             if (!SameTree(projectileHit, key)
                 || !SameSurface(projectileHit, point, normal)) return false;
-            var bodyForward = body != null
-                ? body.transform.forward : character.data.lookDirection;
-            var projectileStart = body != null
-                ? body.transform.position : shoulder.position;
+            var viewForward = camera != null
+                ? camera.transform.forward : character.data.lookDirection;
+            var projectileStart = camera != null
+                ? camera.transform.position : shoulder.position;
             var targetDirection = (target - projectileStart).normalized;
-            float alignment = Vector3.Dot(bodyForward, targetDirection);
+            float alignment = Vector3.Dot(viewForward, targetDirection);
             if (alignment < 0.8f) return false;
             // View alignment is weighted three times the surface incidence. For example, alignment
             // 0.9 and incidence 0.5 gives 3.2.
             score = alignment * 3f + incidence;
-            if (body != null)
+            if (camera != null)
             {
                 // The spot must lie in front of the camera and inside a margin of 10% horizontally
                 // and 12% vertically, so markers near the screen edge are rejected.
-                var view = body.WorldToViewportPoint(point);
+                var view = camera.WorldToViewportPoint(point);
                 if (view.z <= 0f || view.x < 0.1f || view.x > 0.9f
                     || view.y < 0.12f || view.y > 0.88f)
                     return false;
@@ -189,11 +189,11 @@ namespace PeakFortnite.Runtime
             float reach, float now, int level)
         {
             var from = character.Head;
-            var body = character == Character.localCharacter
+            var camera = character == Character.localCharacter
                 && MainCamera.instance != null
                 ? MainCamera.instance.GetComponent<Camera>() : null;
-            bool alignToAim = body != null && body.isActiveAndEnabled;
-            var aim = alignToAim ? body.transform.position : from;
+            bool alignToAim = camera != null && camera.isActiveAndEnabled;
+            var aim = alignToAim ? camera.transform.position : from;
             var normal = hit.normal.normalized;
             // A zero hit normal normalizes to zero, so this returns null instead of building axes
             // from nothing.
