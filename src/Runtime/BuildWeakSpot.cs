@@ -75,7 +75,7 @@ namespace PeakFortnite.Runtime
         {
             var from = character.Head;
             var faceNormal = hit.normal.normalized;
-            // The axis is horizontal and in the face plane. It is null when the normal points
+            // The axis is horizontal and in the face plane. It is zero when the normal points
             // straight up or down, and then no tree spot is produced.
             var axis = Vector3.Cross(Vector3.up, faceNormal).normalized;
             if (axis.sqrMagnitude < 0.5f) return null;
