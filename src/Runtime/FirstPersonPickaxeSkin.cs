@@ -150,7 +150,7 @@ internal sealed class FirstPersonPickaxeSkin : System.IDisposable
         var indices16 = shortIndices ? Read<ushort>(indexBuffer) : default;
         var subMeshes = source.subMeshCount;
         var lists = new System.Collections.Generic.List<int>[subMeshes * 2];
-        var addedVertices = 0;
+        var armIndices = 0;
         for (var sub = 0; sub < subMeshes; sub++)
         {
             var range = source.GetSubMesh(sub);
@@ -174,9 +174,9 @@ internal sealed class FirstPersonPickaxeSkin : System.IDisposable
             }
             // This counts arm indices, not vertices. Zero means there are no arm triangles, so no
             // view copy is needed.
-            addedVertices += armList.Count;
+            armIndices += armList.Count;
         }
-        if (addedVertices == 0)
+        if (armIndices == 0)
             return null;
 
         var data = Mesh.AllocateWritableMeshData(1);
