@@ -41,10 +41,10 @@ namespace PeakFortnite.Runtime
                 !Finite(origin)) return false;
             Vector3 worldOrigin = origin + PieceVisuals.CellPosition(spec.Cell);
             if (!Finite(worldOrigin)) return false;
-            bool borrowed;
-            Mesh collision = PieceVisuals.BorrowCollision(spec, out borrowed);
+            bool owned;
+            Mesh collision = PieceVisuals.BorrowCollision(spec, out owned);
             try { return BuildTerrainContact.Touches(collision, worldOrigin); }
-            finally { if (borrowed && collision != null) UnityEngine.Object.Destroy(collision); }
+            finally { if (owned && collision != null) UnityEngine.Object.Destroy(collision); }
         }
 
         /// <summary>
