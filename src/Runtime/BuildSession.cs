@@ -1068,7 +1068,7 @@ public sealed class BuildSession : IDisposable
         bool input = ignorePiece == 0 && spec.Kind == CorePieceKind.Roof && spec.EditCode == 0 &&
             spec.EditMask == BuildRules.FullMask(CorePieceKind.Roof) && Network.IsAuthority && actor == Network.LocalActor;
         // Always return any rented collision mesh.
-        var mesh = PieceVisuals.BorrowCollision(spec, out bool shared);
+        var mesh = PieceVisuals.BorrowCollision(spec, out bool owned);
         try
         {
             // During a fixed step the assists queued in this batch count as obstacles for later
@@ -1080,7 +1080,7 @@ public sealed class BuildSession : IDisposable
             PlacementRejection = correction;
             return ok;
         }
-        finally { if (shared) Object.Destroy(mesh); }
+        finally { if (owned) Object.Destroy(mesh); }
     }
 
     internal static bool HarvestEqual(HarvestPatch[] first, HarvestPatch[] second) =>
