@@ -239,10 +239,10 @@ namespace PeakFortnite.Runtime
                 }
                 if (boundedLogical)
                 {
-                    var ancestor = piece.Spec.Cell;
-                    if (ancestor.X < minCell.x || ancestor.X > maxCell.x
-                        || ancestor.Y < minCell.y || ancestor.Y > maxCell.y
-                        || ancestor.Z < minCell.z || ancestor.Z > maxCell.z)
+                    var cell = piece.Spec.Cell;
+                    if (cell.X < minCell.x || cell.X > maxCell.x
+                        || cell.Y < minCell.y || cell.Y > maxCell.y
+                        || cell.Z < minCell.z || cell.Z > maxCell.z)
                         continue;
                 }
                 if (!BuildAimGeometry.Intersect(piece.Spec, origin,
