@@ -81,9 +81,9 @@ internal static class BuildTerrainContact {
         if (part.IsBox) {
           // A box part is tested with its own overlap query because an overlap box over its bounds
           // is exactly its shape, so no hull or penetration test is needed.
-          var cylinderCount = Overlap(partBounds, BoxContacts, out var cylinderHits);
-          for (var j = 0; j < cylinderCount; j++)
-            if (IsStaticTerrain(cylinderHits[j]))
+          var boxCount = Overlap(partBounds, BoxContacts, out var boxHits);
+          for (var j = 0; j < boxCount; j++)
+            if (IsStaticTerrain(boxHits[j]))
               return true;
           continue;
         }
