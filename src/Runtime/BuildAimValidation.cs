@@ -287,13 +287,13 @@ namespace PeakFortnite.Runtime
                                     // Aim points are stepped on a 9x9 grid across the face. Both
                                     // loops stop once an opening route and a solid route have each
                                     // been found once.
-                                    for (int ampleIndex = 1; ampleIndex < 10 && !(openingWasValid && solidWasValid); ampleIndex++)
+                                    for (int across = 1; across < 10 && !(openingWasValid && solidWasValid); across++)
                                     for (int along = 1; along < 10 && !(openingWasValid && solidWasValid); along++)
                                     {
                                         Vector3 target = roof
-                                            ? new Vector3(along * Cell / 10f, Height * ampleIndex / 20f, Cell * 0.5f)
-                                            : kind == PieceKind.Wall ? new Vector3(along * Cell / 10f, Height * ampleIndex / 10f, 0f)
-                                            : new Vector3(along * Cell / 10f, 0f, ampleIndex * Cell / 10f);
+                                            ? new Vector3(along * Cell / 10f, Height * across / 20f, Cell * 0.5f)
+                                            : kind == PieceKind.Wall ? new Vector3(along * Cell / 10f, Height * across / 10f, 0f)
+                                            : new Vector3(along * Cell / 10f, 0f, across * Cell / 10f);
                                         // Each face-local target is rotated about the cell centre
                                         // (semiReference) and not the cell corner, so all four
                                         // rotations stay inside the same cell.
@@ -503,7 +503,7 @@ namespace PeakFortnite.Runtime
                         {
                             BuildPiece[] again = { stair, wall };
                             verify(BuildAimQuery.Logical(again, origin, ReachMeters, ray, null,
-                                out BuildPiece bAgain, out Vector3 wallAnchor) && bAgain.Id == wall.Id,
+                                out BuildPiece selectedWall, out Vector3 wallAnchor) && selectedWall.Id == wall.Id,
                                 "a visible wall across a turning stair wins over the absent straight slope");
                             verify(BuildAimQuery.Logical(new[] { wall, stair }, origin, ReachMeters, ray, null,
                                 out BuildPiece reverse, out Vector3 reverseAnchor) && reverse.Id == wall.Id,
