@@ -223,41 +223,41 @@ namespace PeakFortnite.Runtime {
                 || _unavailable || MainCamera.instance == null)
                 return;
             int tier = Tier((position - MainCamera.instance.transform.position).sqrMagnitude);
-            int before = 0;
+            int emitted = 0;
             try {
                 EnsureRoot();
                 // The box spread is 0.6 of the piece size, held between 0.1 and 3 on each axis.
                 // For example, a size of (6, 0.1, 2) gives (3, 0.1, 1.2).
                 var spread = Vector3.Max(Vector3.one * 0.1f,
                     Vector3.Min(boundsSize * 0.6f, Vector3.one * 3f));
-                before += Emit(GetEmitter(Emitter.Flash), position, Vector3.zero, 1);
+                emitted += Emit(GetEmitter(Emitter.Flash), position, Vector3.zero, 1);
                 switch (material) {
                     case BuildMaterial.Wood:
-                        before += Emit(GetEmitter(Emitter.WoodSmoke), position, Vector3.zero, 3);
+                        emitted += Emit(GetEmitter(Emitter.WoodSmoke), position, Vector3.zero, 3);
                         // Random.Next excludes its upper bound, so this gives 1 to 12 chunks,
                         // spread over a third of the box.
-                        before += Emit(GetEmitter(Emitter.WoodChunks), position, spread / 3, _random.Next(1, 13));
+                        emitted += Emit(GetEmitter(Emitter.WoodChunks), position, spread / 3, _random.Next(1, 13));
                         // Wood chips are only added in the two nearest tiers.
                         if (tier < 2)
-                            before += Emit(GetEmitter(Emitter.WoodChips), position, spread,
+                            emitted += Emit(GetEmitter(Emitter.WoodChips), position, spread,
                                 tier == 0 ? _random.Next(8, 16) : 10);
                         break;
                     case BuildMaterial.Brick:
-                        before += Emit(GetEmitter(Emitter.BrickSmoke), position, Vector3.zero, 3);
+                        emitted += Emit(GetEmitter(Emitter.BrickSmoke), position, Vector3.zero, 3);
                         // A piece with no rotation uses the identity, so the rock boxes stay
                         // aligned with the world axes.
-                        before += EmitBrickDebris(tier, position, boundsSize, spread, rotation ?? Quaternion.identity);
+                        emitted += EmitBrickDebris(tier, position, boundsSize, spread, rotation ?? Quaternion.identity);
                         break;
                     default:
                         // Beyond the nearest tier, the slow sparks and dark chunks stay within 1.6
                         // on each axis even for large pieces.
                         var dark = tier == 0 ? spread : Vector3.Min(spread, Vector3.one * 1.6f);
-                        before += Emit(GetEmitter(Emitter.MetalSmoke), position, Vector3.zero, 3);
-                        before += Emit(GetEmitter(Emitter.Sparks), position, spread,
+                        emitted += Emit(GetEmitter(Emitter.MetalSmoke), position, Vector3.zero, 3);
+                        emitted += Emit(GetEmitter(Emitter.Sparks), position, spread,
                             tier < 2 ? _random.Next(8, 17) : _random.Next(6, 19));
-                        before += Emit(GetEmitter(Emitter.SlowSparks), position, dark,
+                        emitted += Emit(GetEmitter(Emitter.SlowSparks), position, dark,
                             tier < 2 ? _random.Next(15, 36) : _random.Next(6, 19));
-                        before += Emit(GetEmitter(Emitter.DarkChunks), position, dark,
+                        emitted += Emit(GetEmitter(Emitter.DarkChunks), position, dark,
                             tier < 2 ? _random.Next(35, 71) : _random.Next(6, 19));
                         break;
                 }
@@ -282,7 +282,7 @@ namespace PeakFortnite.Runtime {
                     _labCounts.Large++;
                     break;
             }
-            _labCounts.Particles += before;
+            _labCounts.Particles += emitted;
         }
 
         private static bool IsBrickRock(Emitter id) => id is Emitter.BrickClayRocks
