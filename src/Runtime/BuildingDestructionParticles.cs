@@ -504,16 +504,16 @@ namespace PeakFortnite.Runtime {
             // to 1. So black gives 95 and white gives 95 + 0.6 × 255 = 248, which always fits in a
             // byte.
             const int baseValue = 95;
-            const float emission = .6f;
-            const float firstKeyEmissionLuminance = .2126f;
-            const float secondKeyEmissionLuminance = .7152f;
-            const float rearEmissionLuminance = .0722f;
+            const float luminanceScale = .6f;
+            const float redWeight = .2126f;
+            const float greenWeight = .7152f;
+            const float blueWeight = .0722f;
             var pixels = rock.GetPixels32();
             for (int i = 0; i < pixels.Length; i++) {
                 var pixel = pixels[i];
-                byte value = (byte)Mathf.RoundToInt(baseValue + emission *
-                    (firstKeyEmissionLuminance * pixel.r + secondKeyEmissionLuminance * pixel.g +
-                     rearEmissionLuminance * pixel.b));
+                byte value = (byte)Mathf.RoundToInt(baseValue + luminanceScale *
+                    (redWeight * pixel.r + greenWeight * pixel.g +
+                     blueWeight * pixel.b));
                 pixels[i] = new Color32(value, value, value, 255);
             }
             rock.SetPixels32(pixels);
