@@ -628,9 +628,9 @@ namespace PeakFortnite.Runtime {
                 rise == 0f ? new[] { new GradientAlphaKey(opacity, 0), new GradientAlphaKey(0, 1f) }
                     : new[] { new GradientAlphaKey(0, 0), new GradientAlphaKey(opacity, rise),
                         new GradientAlphaKey(0, 1f) });
-            var by = system.colorOverLifetime;
-            by.enabled = true;
-            by.color = gradient;
+            var colorOverLifetime = system.colorOverLifetime;
+            colorOverLifetime.enabled = true;
+            colorOverLifetime.color = gradient;
         }
 
         internal void Clear() {
