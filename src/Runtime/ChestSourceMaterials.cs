@@ -250,15 +250,15 @@ internal static class ChestSourceMaterials {
     internal static Material MakeRebootClosingGlass(bool portal) {
         EnsureAvailable();
         var shader = _bundle.LoadAsset<Shader>("reboot_closing_glass");
-        var cloudsTexture = _bundle.LoadAsset<Texture2D>("reboot_arrival_portal_skylight");
-        if (shader == null || !shader.isSupported || cloudsTexture == null) throw new System.IO.InvalidDataException("Closing glass shader or source skylight unavailable");
+        var sky = _bundle.LoadAsset<Texture2D>("reboot_arrival_portal_skylight");
+        if (shader == null || !shader.isSupported || sky == null) throw new System.IO.InvalidDataException("Closing glass shader or source skylight unavailable");
         Material material = new Material(shader) { name = portal ? "M_Shard_Portal" : "M_Geode_Floating_Frags" };
         Shared.Add(material);
         material.SetTexture("_Cracks", SurfaceTexture("textures/T_Glass_Cracks_M.png", false));
         material.SetTexture("_CrackNormal", SurfaceTexture("textures/T_Glass_Cracks_N.png", true));
         material.SetTexture("_Clouds", SurfaceTexture("textures/T_Inky_Smoke_Tile_Chromatic_Closing.png", false));
-        cloudsTexture.wrapModeU = TextureWrapMode.Repeat; cloudsTexture.wrapModeV = TextureWrapMode.Clamp;
-        material.SetTexture("_Skylight", cloudsTexture);
+        sky.wrapModeU = TextureWrapMode.Repeat; sky.wrapModeV = TextureWrapMode.Clamp;
+        material.SetTexture("_Skylight", sky);
         // The portal variant culls back faces (2). The floating fragments draw both faces (0).
         material.SetFloat("_Portal", portal ? 1f : 0f); material.SetFloat("_Cull", portal ? 2f : 0f);
         return material;
