@@ -610,16 +610,16 @@ internal static class ChestSourceMaterials {
             Color maskValue = mapped ? maskColors[i] :
                 mask.GetPixelBilinear((i % diffuse.width + .5f) / diffuse.width, (i / diffuse.width + .5f) / diffuse.height);
             // Mask channels are read as R = specular level, G = metallic, B = roughness. The
-            // non-metal F0 is 0.08 × R, so R = 0.5 gives 0.04. diffuseR/G/B are the F0 colour,
+            // non-metal F0 is 0.08 × R, so R = 0.5 gives 0.04. specularR/G/B are the F0 colour,
             // which lerps from that grey to the linear base colour by metallic. With G = 0 and R =
             // 0.5, F0 is 0.04 on every channel.
-            float metallic = maskValue.g, oneMinusReflectivity = 0.08f * maskValue.r, invMetallic = 1f - metallic;
-            float diffuseR = oneMinusReflectivity * invMetallic + sourceToLinear[baseColors[i].r] * metallic;
-            float diffuseG = oneMinusReflectivity * invMetallic + sourceToLinear[baseColors[i].g] * metallic;
-            float diffuseB = oneMinusReflectivity * invMetallic + sourceToLinear[baseColors[i].b] * metallic;
+            float metallic = maskValue.g, dielectricF0 = 0.08f * maskValue.r, invMetallic = 1f - metallic;
+            float specularR = dielectricF0 * invMetallic + sourceToLinear[baseColors[i].r] * metallic;
+            float specularG = dielectricF0 * invMetallic + sourceToLinear[baseColors[i].g] * metallic;
+            float specularB = dielectricF0 * invMetallic + sourceToLinear[baseColors[i].b] * metallic;
             // Reflectivity is one minus the strongest F0 channel. Continuing the example, F0 =
             // 0.04 gives reflectivity 0.96.
-            float reflectivity = 1f - Mathf.Max(diffuseR, Mathf.Max(diffuseG, diffuseB));
+            float reflectivity = 1f - Mathf.Max(specularR, Mathf.Max(specularG, specularB));
             // The scale keeps the diffuse energy at (1 - metallic) once URP's specular workflow
             // divides it down by (1 - max F0). In the example, scale = 1 / 0.96 ≈ 1.0417. When an
             // F0 channel reaches 1 the reflectivity is 0, so the scale is forced to 0 to avoid
@@ -629,9 +629,9 @@ internal static class ChestSourceMaterials {
             linearBaseBytes[i * 4 + 1] = Mathf.FloatToHalf(sourceToLinear[baseColors[i].g] * scale);
             linearBaseBytes[i * 4 + 2] = Mathf.FloatToHalf(sourceToLinear[baseColors[i].b] * scale);
             linearBaseBytes[i * 4 + 3] = Mathf.FloatToHalf(1f);
-            specularBytes[i * 4] = Mathf.FloatToHalf(diffuseR);
-            specularBytes[i * 4 + 1] = Mathf.FloatToHalf(diffuseG);
-            specularBytes[i * 4 + 2] = Mathf.FloatToHalf(diffuseB);
+            specularBytes[i * 4] = Mathf.FloatToHalf(specularR);
+            specularBytes[i * 4 + 1] = Mathf.FloatToHalf(specularG);
+            specularBytes[i * 4 + 2] = Mathf.FloatToHalf(specularB);
             // Alpha holds smoothness as 1 - roughness, because the material reads smoothness from
             // the specular map's alpha (_SmoothnessTextureChannel 0).
             specularBytes[i * 4 + 3] = Mathf.FloatToHalf(1f - maskValue.b);
