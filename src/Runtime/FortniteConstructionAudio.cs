@@ -278,14 +278,14 @@ namespace PeakFortnite.Runtime
             // A piece gets its start sound once per voice; a fresh voice after removal allows
             // another.
             if (_runner.StartWasPlayed(pieceId)) return false;
-            string name2 = source.Clips[UnityEngine.Random.Range(0, source.Clips.Length)];
+            string clipName = source.Clips[UnityEngine.Random.Range(0, source.Clips.Length)];
             float gainDb = Random(source.VolumeDbBase, source.VolumeDbRange);
             float pitchSemitones = Random(source.PitchSemitonesBase, source.PitchSemitonesRange);
             // Decibels to amplitude: -6 dB gives about 0.5. Semitones to pitch ratio: +12 gives 2.
             float gain = source.BaseGain * Mathf.Pow(10f, gainDb / 20f) *
                 Mathf.Clamp01(volume) * FortniteAudio.MixVolume;
             FortniteCuePlayer.CuePlayback playback;
-            if (!FortniteCuePlayer.PlaySourceWaveTracked(name2, position, gain,
+            if (!FortniteCuePlayer.PlaySourceWaveTracked(clipName, position, gain,
                 Mathf.Pow(2f, pitchSemitones / 12f), source.Attenuation, out playback)) return false;
             _runner.SetStart(pieceId, playback);
             return true;
