@@ -283,7 +283,7 @@ namespace PeakFortnite.Runtime
             if (ValidateAction(action) != 5)
                 throw new InvalidDataException("Chest opening must retain all five original wave leaves");
             var cue = Cues[action];
-            var selectedLatch = new HashSet<string>();
+            var selectedRewards = new HashSet<string>();
             var openingSamples = 0;
             var key = action + ":SoundNodeRandom_6";
             // The random-without-replacement state for this node is saved and restored, so
@@ -311,10 +311,10 @@ namespace PeakFortnite.Runtime
                         sweet.Pitch < 1f || sweet.Pitch > 1.5f ||
                         latch.Attenuation == null || sweet.Attenuation == null)
                         throw new InvalidDataException("Original chest opening layer/gain/pitch/delay composition differs");
-                    selectedLatch.Add(sweet.Clip.name);
+                    selectedRewards.Add(sweet.Clip.name);
                     openingSamples++;
                 }
-                if (selectedLatch.Count != 4)
+                if (selectedRewards.Count != 4)
                     throw new InvalidDataException("Original chest reward alternatives were lost");
                 return openingSamples;
             }
