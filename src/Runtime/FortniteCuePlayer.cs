@@ -1337,9 +1337,9 @@ namespace PeakFortnite.Runtime
                 // assumes the slowest rate; Update instead removes such voices once the source
                 // stops playing. Example: a 2 s clip at pitch 1 ends at Start + 2.1 without an
                 // envelope, but at Start + 40.1 with one.
-                var maximumPitch = leaf.PitchEnvelope?.Length > 1 ? 0.05f : source.pitch;
+                var slowestPitch = leaf.PitchEnvelope?.Length > 1 ? 0.05f : source.pitch;
                 voice.End = leaf.Loop ? double.PositiveInfinity :
-                    voice.Start + leaf.Clip.length / maximumPitch + 0.1;
+                    voice.Start + leaf.Clip.length / slowestPitch + 0.1;
                 if (filtered)
                 {
                     voice.LowPass = filter != null ? filter : go.AddComponent<AudioLowPassFilter>();
