@@ -597,9 +597,9 @@ public sealed class BuilderController
         }
         var spec = new PieceSpec(new GridCell(x, y, z), kind, rotation, _material);
         if (tag == null && kind is PieceKind.Floor or PieceKind.Ramp or PieceKind.Roof &&
-            TryAdjacentPavementCell(camera, hit, spec.Cell, out var pavementSpec))
+            TryAdjacentPavementCell(camera, hit, spec.Cell, out var pavementCell))
         {
-            var pavement = new PieceSpec(pavementSpec, kind, rotation, _material);
+            var pavement = new PieceSpec(pavementCell, kind, rotation, _material);
             if (ValidatePlacementPreview(pavement, out var pavementReason)) return (pavement, true, null);
             if (_session.World.IsPlacementSlotOccupied(pavement)) return (pavement, false, pavementReason);
         }
