@@ -911,8 +911,7 @@ public sealed class BuilderController
     {
         using var profile = new LabIslandProfile.EditSample(LabIslandProfile.EditStep.Entry, true);
         if (MainCamera.instance == null) return;
-        var cameraTransform = MainCamera.instance.transform;
-        var camera = cameraTransform;
+        var camera = MainCamera.instance.transform;
         var ray = new Ray(camera.position, camera.forward);
         if (!TryGetEditTarget(ray, Character.localCharacter,
             out var piece, out var anchor, out bool floorFocus))
