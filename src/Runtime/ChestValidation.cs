@@ -1088,18 +1088,17 @@ internal static class ChestValidation
               Vector3.Distance(light.transform.position,
                   rays.transform.position + Vector3.up * 0.5f) < 0.001f,
             "Empty has the original point light position, range and initial darkness");
-        var flareNear = flare;
-        check(flareNear.sharedMaterial.name == "M_Flare" &&
-              flareNear.sharedMaterial.GetTexture("_MainTex")?.name == "T_Flare3" &&
-              Mathf.Abs(flareNear.transform.localScale.x - 3.093615f) < 0.0001f,
+        check(flare.sharedMaterial.name == "M_Flare" &&
+              flare.sharedMaterial.GetTexture("_MainTex")?.name == "T_Flare3" &&
+              Mathf.Abs(flare.transform.localScale.x - 3.093615f) < 0.0001f,
             "Empty006 uses T_Flare3 and the source opening size");
         rays.SetElapsed(0.25f);
-        check(Mathf.Abs(flareNear.transform.localScale.x - 4.44192f) < 0.001f &&
-              Mathf.Abs(flareNear.transform.localScale.y - 3.06796f) < 0.001f,
+        check(Mathf.Abs(flare.transform.localScale.x - 4.44192f) < 0.001f &&
+              Mathf.Abs(flare.transform.localScale.y - 3.06796f) < 0.001f,
             "Empty006 grows horizontally with its source size curve");
         rays.SetElapsed(0.125f);
         CaptureRareSprite(center, "Blue-opening-hot-center");
-        CaptureRareSprite(flareNear, "Blue-opening-flare3");
+        CaptureRareSprite(flare, "Blue-opening-flare3");
         rays.SetElapsed(0.425f);
         sand.GetPropertyBlock(block);
         // The atlas is 8x8, so a valid frame is a whole number in the open range from 0 to 64.
@@ -1110,13 +1109,13 @@ internal static class ChestValidation
         var flipbookColor = CaptureRareFlipbooks(tail);
         check(flipbookColor > 100,
             $"the ten source flipbooks add color to {flipbookColor} pixels in native PEAK");
-        check(!center.enabled && flareNear.enabled &&
+        check(!center.enabled && flare.enabled &&
               Mathf.Abs(light.intensity - 3f) < 0.01f &&
               Mathf.Abs(light.color.r - 0.1f) < 0.002f &&
               Mathf.Abs(light.color.g - 0.25f) < 0.002f,
             "the hot center expires at .4s and the point light reaches its source blue pulse");
         rays.SetElapsed(0.5f);
-        check(!flareNear.enabled && light.enabled && tail.ActiveFlipbooks == 10,
+        check(!flare.enabled && light.enabled && tail.ActiveFlipbooks == 10,
             "the wide flare expires at .5s while the point light and flipbooks continue");
         rays.SetElapsed(0.851f);
         check(!light.enabled && tail.ActiveFlipbooks is > 0 and < 10 &&
