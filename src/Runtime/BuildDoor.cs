@@ -85,8 +85,8 @@ public sealed class BuildDoor : MonoBehaviour
                 2.56f + door.Offset[0],
                 door.Offset[1],
                 door.Offset[2]);
-            // Mirroring reflects the hinge across the far cell edge at 5.12: a hinge at x 3.0
-            // becomes 7.24 - 3.0 = 2.12 locally, giving 5.12 - x.
+            // Mirroring reflects the hinge across the cell centre at 2.56, giving 5.12 - x: a
+            // hinge at x 3.0 becomes 5.12 - 3.0 = 2.12 locally.
             if (source.Mirror) hinge.x = 2.56f * 2 - hinge.x;
             behaviour._closedRotation = Quaternion.Euler(0f,
                 (piece.Spec.Rotation + source.Rotation) % 4 * 90, 0f);
