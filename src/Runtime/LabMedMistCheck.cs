@@ -58,7 +58,7 @@ internal static class LabMedMistCheck
         PhotonView cloud = null;
         try {
             // Places a copy of the original collider at the spawn point, in item-local terms. This
-            // assumes the spawned item has identity rotation, as it does at line 62.
+            // assumes the spawned item has identity rotation, as it does below.
             originalProbe.transform.position = location + item.transform.InverseTransformPoint(originalBody.transform.position);
             originalProbe.transform.rotation = Quaternion.Inverse(item.transform.rotation) * originalBody.transform.rotation;
             originalProbe.transform.localScale = originalBody.transform.lossyScale;
