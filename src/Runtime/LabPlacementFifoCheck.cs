@@ -85,7 +85,7 @@ internal static class LabPlacementFifoCheck
         int originX = Mathf.FloorToInt(relative.x / 5.12f);
         int originZ = Mathf.FloorToInt(relative.z / 5.12f);
         int candidateCount = 0;
-        // Searches only rings 1 and 2 (16 cells), stopping at two floors. Each floor is placed on
+        // Searches only rings 1 and 2 (24 cells), stopping at two floors. Each floor is placed on
         // the probe, so the second is checked against the first.
         for (int ring = 1; ring <= 2 && fixture.Count < 2; ring++)
         {
