@@ -66,9 +66,8 @@ namespace PeakFortnite.Runtime
                     if (!session.World.ApplySnapshot(scene, out string failed)) throw new InvalidOperationException(failed);
                     session.Reconcile();
                     Physics.SyncTransforms();
-                    // Index 2 assumes Reconcile creates visuals in piece order, so this is the
-                    // Ramp built second; toggling it gives the paired flat and on-stair runs over
-                    // one scene.
+                    // Visuals are keyed by piece id, and id 2 is the Ramp added second; toggling it
+                    // gives the paired flat and on-stair runs over one scene.
                     GameObject stairVisual = session.Visuals[2];
                     foreach (bool onStair in new[]{false,true})
                     {
