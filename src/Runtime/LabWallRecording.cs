@@ -184,7 +184,7 @@ namespace PeakFortnite.Runtime
                         // samples 1.5 seconds.
                         clock?.Sample(written / 30d);
                         // Placement waits for frame 15, which is 0.5 seconds at 30 FPS, so the
-                        // capture starts with a clear aim. The check at 272 depends on this.
+                        // capture starts with a clear aim. The check after the loop depends on this.
                         if (!placed && simulatedFrame >= 15) // 0.5 s of a static clear aim first
                         {
                             // The ragdoll is moved back onto the footing just before placing,
