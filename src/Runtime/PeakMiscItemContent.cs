@@ -204,8 +204,8 @@ namespace PeakFortnite.Runtime
             float traversal = Mathf.Lerp(.4f, 1.3f, Mathf.InverseLerp(.4f, 600, _smoothedVelocity));
             float motion = Mathf.Lerp(turn, 1.5f, Time.deltaTime * 10);
             MotionSpeed = Mathf.Max(traversal, motion);
-            // Pitch is limited to 0.6–1.5 but volume only to 0.95–1.1, so motion mostly shifts
-            // pitch.
+            // Volume is limited to 0.6–1.5 but pitch only to 0.95–1.1, so motion mostly shifts
+            // volume.
             Loop.SetModulation(Mathf.Clamp(MotionSpeed, .6f, 1.5f), Mathf.Clamp(MotionSpeed, .95f, 1.1f));
         }
         private void AdoptThrow(TorchAudio previous)
