@@ -330,7 +330,7 @@ namespace PeakFortnite.Runtime
                     {
                         // The player's renderers are hidden for the capture, and the finally block
                         // puts back each renderer's own earlier flag.
-                        var visibility = ((Component)player).GetComponentsInChildren<Renderer>(true).Select(renderer => (renderer, renderer.forceRenderingOff)).ToArray();
+                        var visibility = player.GetComponentsInChildren<Renderer>(true).Select(renderer => (renderer, renderer.forceRenderingOff)).ToArray();
                         try { foreach (var renderer in visibility) renderer.renderer.forceRenderingOff = true; shot = "\n" + LabSceneCapture.Run(null, "placement-ramp-floor-slope"); }
                         finally { foreach (var renderer in visibility) renderer.renderer.forceRenderingOff = renderer.forceRenderingOff; }
                     }
