@@ -89,7 +89,7 @@ namespace PeakFortnite.Runtime
                     collider.sharedMesh.triangles.Length / 3 != 80)
                     throw new InvalidOperationException("Card does not use its source-fitted convex hull");
                 checks++;
-                if (!cardObject.GetComponentsInChildren<Collider>(true).All(c => c == (Collider)collider ||
+                if (!cardObject.GetComponentsInChildren<Collider>(true).All(c => c == collider ||
                     !c.enabled))
                     throw new InvalidOperationException("An old effigy collider remains active");
                 checks++;
