@@ -508,7 +508,7 @@ namespace PeakFortnite.Runtime {
                 yield return Until(() => slot.data?.guid == guid && movement.rocketLit && worn.litSFX.activeSelf, 2.0);
                 // The expected normalized value is 1 / 1.5, about 0.667, so the stock fuse must
                 // restart at a one-second remainder rather than the sub-second one carried over.
-                Check((UnityEngine.Object)pack == null && slot.data?.guid == guid && _transferLight.Calls == 1 &&
+                Check(pack == null && slot.data?.guid == guid && _transferLight.Calls == 1 &&
                     Mathf.Abs(_transferLight.NormalizedValue - (1f / 1.5f)) < .0001f && worn.litSFX.activeSelf &&
                     IsSilent(Charge(worn)) && IsSilent(worn.GetComponent<RocketpackAudio>()),
                     $"The same Rocketpack did not transfer to one stock worn fuse at the native one-second clamp (normalized {_transferLight.NormalizedValue:F3}, {_transferLight.Calls} calls).");
@@ -648,7 +648,7 @@ namespace PeakFortnite.Runtime {
                     float thrust = Time.time - fireAt;
                     // The pack disappears when it explodes; its flight must last 3 s, within 0.45
                     // s.
-                    Check((UnityEngine.Object)pack == null && Mathf.Abs(thrust - 3f) < .45f,
+                    Check(pack == null && Mathf.Abs(thrust - 3f) < .45f,
                         $"The native ground Rocketpack flew for {thrust:F3}s instead of its stock three seconds.");
                     yield return Until(() => IsSilent(flight) && IsSilent(launch) && IsSilent(wind), 1.5);
                     Check(IsSilent(flight) && IsSilent(launch) && IsSilent(wind) && spawnedEffects().Length == 1,
