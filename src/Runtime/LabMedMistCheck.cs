@@ -172,12 +172,12 @@ internal static class LabMedMistCheck
                 dome.gameObject.layer = 31;
                 effect.SetElapsed(effect.Duration * .5f);
                 // View direction follows the dome's own orientation.
-                Vector3 objectLocal = dome.transform.TransformDirection(
+                Vector3 viewDirection = dome.transform.TransformDirection(
                     new Vector3(.5f, .3f, -1f));
                 // With minPixels at int.MinValue, the pixel count never fails the test. It is only
                 // reported.
                 mistPixels = ChestValidationCapture.Run(
-                    dome.gameObject, "Med-Mist-cloud", objectLocal, keyIntensity: 6f,
+                    dome.gameObject, "Med-Mist-cloud", viewDirection, keyIntensity: 6f,
                     minimumVisible: int.MinValue);
             } finally {
                 dome.gameObject.layer = oldLayer;
