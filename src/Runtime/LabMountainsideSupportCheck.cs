@@ -144,8 +144,8 @@ internal static class LabMountainsideSupportCheck
 
                 // Same face direction that FindCases used; a positive offset puts the rock on the
                 // scout's side of the wall plane.
-                Vector3 up = Quaternion.Euler(0f, wall.Rotation * 90f, 0f) * Vector3.back;
-                float rockOffset = Vector3.Dot(rock.point - rockWall.WallCentre, up);
+                Vector3 face = Quaternion.Euler(0f, wall.Rotation * 90f, 0f) * Vector3.back;
+                float rockOffset = Vector3.Dot(rock.point - rockWall.WallCentre, face);
                 string row =
                     $"{rock.collider.name} at {rock.point:F2}, normal={rock.normal:F2}, " +
                     $"wall={wall.Cell}/r{wall.Rotation}, rock offset from wall plane={rockOffset:F2} m toward scout";
