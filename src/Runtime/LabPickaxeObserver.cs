@@ -117,9 +117,9 @@ internal sealed class LabPickaxeObserver : MonoBehaviour
             if (_failure is not null) throw new InvalidOperationException(_failure);
             if (_label is not null) throw new TimeoutException("Missing observer capture " + _label);
         }
-        var shootAction = BuildBindings.GetAction("Fortnite_Swing");
-        var savedShootBinding = shootAction.actionMap.SaveBindingOverridesAsJson();
-        var originalMotion = _scout.data.lookValues;
+        var swingAction = BuildBindings.GetAction("Fortnite_Swing");
+        var savedSwingBinding = swingAction.actionMap.SaveBindingOverridesAsJson();
+        var originalLook = _scout.data.lookValues;
         var originalPosition = _scout.Center;
         var originalThirdPerson = ToolCameraRig.ThirdPersonEnabled;
         var originalOrbitYaw = ToolCameraRig.LabOrbitYaw;
@@ -135,7 +135,7 @@ internal sealed class LabPickaxeObserver : MonoBehaviour
         controller.StowTools();
         // Swing is rebound to J so that a queued J press drives the native swing action whatever
         // binding the player has; the saved overrides are restored in the outer finally.
-        shootAction.ApplyBindingOverride("<Keyboard>/j");
+        swingAction.ApplyBindingOverride("<Keyboard>/j");
         // The runway sits away from the player's current position, and its top face is 1.15 m
         // below the warp target (1.4 down minus half of the 0.5 thickness), so the scout drops
         // onto it.
@@ -303,8 +303,8 @@ internal sealed class LabPickaxeObserver : MonoBehaviour
             cameraState?.Invoke();
             controller.StowTools(); ToolCameraRig.Release();
             ToolCameraRig.ThirdPersonEnabled = originalThirdPerson; ToolCameraRig.LabOrbitYaw = originalOrbitYaw;
-            _scout.data.lookValues = originalMotion;
-            shootAction.actionMap.LoadBindingOverridesFromJson(savedShootBinding, true);
+            _scout.data.lookValues = originalLook;
+            swingAction.actionMap.LoadBindingOverridesFromJson(savedSwingBinding, true);
             InputSystem.QueueStateEvent(keyboard, new KeyboardState(keys), -1);
             if (observerObject) Destroy(observerObject);
             // The warp back is skipped while a warp is still running, so two warps are never
@@ -382,11 +382,11 @@ internal sealed class LabPickaxeObserver : MonoBehaviour
                 _firstPerson.AddStrike(_combo, _axe);
             else
             {
-                var localY = camera.transform;
+                var cameraTransform = camera.transform;
                 // Heights are in camera space, so the rows show how the axe and wrists bob on
                 // screen rather than in the world.
-                _firstPerson.Add(new Vector3(localY.InverseTransformPoint(_axe.position).y,
-                    localY.InverseTransformPoint(left).y, localY.InverseTransformPoint(right).y),
+                _firstPerson.Add(new Vector3(cameraTransform.InverseTransformPoint(_axe.position).y,
+                    cameraTransform.InverseTransformPoint(left).y, cameraTransform.InverseTransformPoint(right).y),
                     _scout.input.movementInput.y);
             }
         }
