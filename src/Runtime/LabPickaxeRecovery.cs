@@ -81,7 +81,7 @@ internal static class LabPickaxeRecovery
     {
         // Keys held at start are recorded so the finally block can restore that keyboard state
         // after the injected keys.
-        var scout=Character.localCharacter;var camera=MainCamera.instance.GetComponent<Camera>();var keyboard=Keyboard.current!;var all=keyboard.allKeys.Where(key=>key.isPressed).Select(key=>key.keyCode).ToArray();
+        var scout=Character.localCharacter;var camera=MainCamera.instance.GetComponent<Camera>();var keyboard=Keyboard.current!;var heldKeys=keyboard.allKeys.Where(key=>key.isPressed).Select(key=>key.keyCode).ToArray();
         var swing=BuildBindings.GetAction("Fortnite_Swing");var oldOverrides=swing.actionMap.SaveBindingOverridesAsJson();
         var combo=controller.PickaxeCombo;var oldLook=scout.data.lookValues;var oldThird=ToolCameraRig.ThirdPersonEnabled;var oldOrbit=ToolCameraRig.LabOrbitYaw;
         var oldShoulder=ToolCameraRig.ShoulderOffset;var oldCenter=scout.Center;GameObject? runway=null;Action? restoreVariant=null;Transform? model=null;bool walking=false;
@@ -121,7 +121,7 @@ internal static class LabPickaxeRecovery
                 if(model==null || combo.Sequence==0)return;
                 var clip=ToolPoseRig.ActiveClip;var grounded=scout.data.isGrounded;var moving=scout.input.movementInput.sqrMagnitude>.05f;
                 bool valid=ToolPoseRig.MeasurePickaxeGrip(model,out var left,out var right,out float error);
-                float leftAlignment=valid?ToolPoseRig.RightGripAlignment:0,wristRoll=valid?ToolPoseRig.RightWristRoll:180;
+                float rightAlignment=valid?ToolPoseRig.RightGripAlignment:0,wristRoll=valid?ToolPoseRig.RightWristRoll:180;
                 float clearance=ToolPoseRig.PickaxeClearance(scout,model);
                 var aim=Quaternion.Euler(0,scout.data.lookValues.x,0)*Vector3.forward;
                 var toCamera=Vector3.ProjectOnPlane(camera.transform.position-ToolCameraRig.PivotPosition,Vector3.up);
@@ -133,7 +133,7 @@ internal static class LabPickaxeRecovery
                 largestHeadTurn=Mathf.Max(largestHeadTurn,headTurn);largestCollarError=Mathf.Max(largestCollarError,collarError);fewestHeadMeshes=Math.Min(fewestHeadMeshes,headMeshes);minimumClearance=Mathf.Min(minimumClearance,clearance);maximumWristRoll=Mathf.Max(maximumWristRoll,wristRoll);
                 if(valid)
                 {
-                    maxError=Mathf.Max(maxError,error);minimumRightAlignment=Mathf.Min(minimumRightAlignment,leftAlignment);validSamples++;
+                    maxError=Mathf.Max(maxError,error);minimumRightAlignment=Mathf.Min(minimumRightAlignment,rightAlignment);validSamples++;
                     // Phase and head-follow evidence count only while grounded with walking input
                     // matching the current leg, so settling frames before or after movement cannot
                     // fill either set.
@@ -143,7 +143,7 @@ internal static class LabPickaxeRecovery
                 // Grip fails on the first frame with no measurement, palm error above 2 mm, right
                 // forearm alignment at or below zero, or wrist roll above 5 degrees; only that
                 // first frame is described.
-                if(!valid || error>.002f || leftAlignment<=0 || wristRoll>5)firstGripFailure??=$"frame {frame} {clip} at {combo.Age(Time.unscaledTime):F3} s, right forearm alignment {leftAlignment:F3}, wrist roll {wristRoll:F1}: {ToolPoseRig.Describe()}";
+                if(!valid || error>.002f || rightAlignment<=0 || wristRoll>5)firstGripFailure??=$"frame {frame} {clip} at {combo.Age(Time.unscaledTime):F3} s, right forearm alignment {rightAlignment:F3}, wrist roll {wristRoll:F1}: {ToolPoseRig.Describe()}";
                 var rotation=model.rotation;float scale=model.lossyScale.x;var position=model.position;var body=scout.Center;float age=combo.Age(Time.unscaledTime);
                 bool hasHitLine=PickaxeTool.GetHeadPoints(model,out var point,out var toolTip);
                 float? contactLead=null;
@@ -181,7 +181,7 @@ internal static class LabPickaxeRecovery
                 // moves 5 cm records a zero step.
                 if(previousAxe.HasValue){largestAxeStep=Mathf.Max(largestAxeStep,Quaternion.Angle(previousAxe.Value,rotation));bodyRelativeAxeStep=(position-previousOrigin-(body-previousBody)).magnitude;largestOriginStep=Mathf.Max(largestOriginStep,bodyRelativeAxeStep);largestScaleStep=Mathf.Max(largestScaleStep,Mathf.Abs(scale-previousScale));}
                 previousAxe=rotation;previousOrigin=position;previousBody=body;previousScale=scale;
-                rows.Add(FormattableString.Invariant($"{frame},{Time.realtimeSinceStartupAsDouble:F6},{walking},{grounded},{scout.input.movementInput.magnitude:F3},{combo.Sequence},{combo.Phase},{age:F6},{clip},{(valid?error:-1):F5},{left.x:F4},{left.y:F4},{left.z:F4},{right.x:F4},{right.y:F4},{right.z:F4},{rotation.x:F6},{rotation.y:F6},{rotation.z:F6},{rotation.w:F6},{leftAlignment:F4},{wristRoll:F2},{clearance:F5},{scale:F4},{bodyRelativeAxeStep:F4},{ToolPoseRig.RenderedTorsoAngle:F2},{ToolPoseRig.RenderedHipDrop:F5},{ToolPoseRig.RenderedFootError:F5},{cameraAngle:F3},{headTravel:F5},{headTurn:F2},{headMeshes},{collarError:F5},{point.x:F5},{point.y:F5},{point.z:F5},{toolTip.x:F5},{toolTip.y:F5},{toolTip.z:F5},{body.x:F5},{body.y:F5},{body.z:F5},{contactLead:F5}"));
+                rows.Add(FormattableString.Invariant($"{frame},{Time.realtimeSinceStartupAsDouble:F6},{walking},{grounded},{scout.input.movementInput.magnitude:F3},{combo.Sequence},{combo.Phase},{age:F6},{clip},{(valid?error:-1):F5},{left.x:F4},{left.y:F4},{left.z:F4},{right.x:F4},{right.y:F4},{right.z:F4},{rotation.x:F6},{rotation.y:F6},{rotation.z:F6},{rotation.w:F6},{rightAlignment:F4},{wristRoll:F2},{clearance:F5},{scale:F4},{bodyRelativeAxeStep:F4},{ToolPoseRig.RenderedTorsoAngle:F2},{ToolPoseRig.RenderedHipDrop:F5},{ToolPoseRig.RenderedFootError:F5},{cameraAngle:F3},{headTravel:F5},{headTurn:F2},{headMeshes},{collarError:F5},{point.x:F5},{point.y:F5},{point.z:F5},{toolTip.x:F5},{toolTip.y:F5},{toolTip.z:F5},{body.x:F5},{body.y:F5},{body.z:F5},{contactLead:F5}"));
             }
             IEnumerator<object?> PressSwing(bool move)
             {
@@ -240,7 +240,7 @@ internal static class LabPickaxeRecovery
             controller.StowTools();ToolCameraRig.Release();
             if(restoreVariant!=null){ToolPoseRig.Release();restoreVariant();}
             ToolCameraRig.ThirdPersonEnabled=oldThird;ToolCameraRig.LabOrbitYaw=oldOrbit;ToolCameraRig.ShoulderOffset=oldShoulder;scout.data.lookValues=oldLook;
-            swing.actionMap.LoadBindingOverridesFromJson(oldOverrides,true);InputSystem.QueueStateEvent(keyboard,new KeyboardState(all));
+            swing.actionMap.LoadBindingOverridesFromJson(oldOverrides,true);InputSystem.QueueStateEvent(keyboard,new KeyboardState(heldKeys));
             if(runway!=null)
             {
                 // Warp back is skipped while a warp is still in progress.
