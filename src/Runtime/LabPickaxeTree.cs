@@ -210,13 +210,13 @@ internal static class LabPickaxeTree
         }
         // This is the horizontal axis across the line of sight. Diameter is the bounds width along
         // that axis, so a side ratio of 0.18 on a 1 m wide trunk moves the point 0.18 m across.
-        Vector3 away = Vector3.Cross(Vector3.up, bounds.center - head).normalized;
-        float diameter = Mathf.Abs(away.x) * bounds.size.x + Mathf.Abs(away.z) * bounds.size.z;
+        Vector3 across = Vector3.Cross(Vector3.up, bounds.center - head).normalized;
+        float diameter = Mathf.Abs(across.x) * bounds.size.x + Mathf.Abs(across.z) * bounds.size.z;
         foreach (float heightRatio in Heights)
         {
         foreach (float sideRatio in SideOffsets)
         {
-            Vector3 point = bounds.center + away * (sideRatio * diameter);
+            Vector3 point = bounds.center + across * (sideRatio * diameter);
             // Aim height stays within 1 m of the head, so a tall tree's 0.46 ratio still gives a
             // swing a standing player could make.
             point.y = Mathf.Clamp(
