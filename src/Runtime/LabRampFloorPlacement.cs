@@ -263,15 +263,15 @@ namespace PeakFortnite.Runtime
                 {
                     // Each sample moves 4 cells along X, so neighbouring ramps, floors and slopes
                     // stay apart.
-                    var z = new GridCell(180 + sample * 4, 40, 180);
-                    var above = new GridCell(z.X, z.Y + 1, z.Z);
+                    var rampCell = new GridCell(180 + sample * 4, 40, 180);
+                    var above = new GridCell(rampCell.X, rampCell.Y + 1, rampCell.Z);
                     int heading = profile == null ? sample : 0;
                     orientation = Quaternion.Euler(0, heading * 90, 0);
                     var forward = orientation * Vector3.forward;
                     // The landing cell is one step forward and one level up from the ramp cell. At
-                    // heading 1, forward rounds to (1, 0, 0), so its X is z.X + 1.
-                    var cell = new GridCell(z.X + Mathf.RoundToInt(forward.x), z.Y + 1, z.Z + Mathf.RoundToInt(forward.z));
-                    basis = session.Origin + PieceVisuals.CellPosition(z);
+                    // heading 1, forward rounds to (1, 0, 0), so its X is rampCell.X + 1.
+                    var cell = new GridCell(rampCell.X + Mathf.RoundToInt(forward.x), rampCell.Y + 1, rampCell.Z + Mathf.RoundToInt(forward.z));
+                    basis = session.Origin + PieceVisuals.CellPosition(rampCell);
 
                     hill[sample] = new GameObject("Lab ramp approach terrain") { layer = LayerMask.NameToLayer("Map") };
                     var slope = orientation * Quaternion.Euler(-8f, 0f, 0f);
@@ -293,7 +293,7 @@ namespace PeakFortnite.Runtime
                     Require(BuildAimQuery.Physical(CameraRay(), player, session.Reach, out var reticle) && reticle.collider == collider,
                         "The ramp reticle did not physically hit the sloped terrain");
                     Press(new[] { Key.U });
-                    var ramp = Preview(PieceKind.Ramp, z);
+                    var ramp = Preview(PieceKind.Ramp, rampCell);
                     Require(ramp.Rotation == heading && ramp.Grounded, "Expected a forward ramp with native ground support at heading " + heading);
                     Press(Array.Empty<Key>());
                     foreach (var item in Commit(ramp, point, true)) yield return item;
@@ -301,7 +301,7 @@ namespace PeakFortnite.Runtime
                     Locate(Voxel(2.4575999f, 4.3008f, -.85f));
                     int rampId = reply.PieceId;
                     (float fraction, GridCell expected)[] contact = profile == null
-                        ? new[] { (.26f, z), (.44f, z), (.56f, above), (.78f, above) } : new[] { (.26f, z), (.78f, above) };
+                        ? new[] { (.26f, rampCell), (.44f, rampCell), (.56f, above), (.78f, above) } : new[] { (.26f, rampCell), (.78f, above) };
                     foreach (var (fraction, expected) in contact)
                     {
                         var target = Strand(5.12f * fraction);
