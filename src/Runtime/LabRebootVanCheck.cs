@@ -421,7 +421,7 @@ namespace PeakFortnite.Runtime
             Renderer overlay)
         {
             const int captureLayer = 31;
-            var vanGhost = Shader.PropertyToID("_VertexGhost");
+            var vertexGhost = Shader.PropertyToID("_VertexGhost");
             var subjects = new[] { body, head }
                 .Where(renderer => renderer != null)
                 .Distinct()
@@ -443,12 +443,12 @@ namespace PeakFortnite.Runtime
             var materialGhosts = subjects
                 .SelectMany(renderer => renderer.sharedMaterials)
                 .Where(material => material != null &&
-                                   material.HasProperty(vanGhost))
+                                   material.HasProperty(vertexGhost))
                 .Distinct()
                 .Select(material => (material,
-                    material.GetFloat(vanGhost)))
+                    material.GetFloat(vertexGhost)))
                 .ToArray();
-            var disabledRenderers = overlays
+            var overlaysEnabled = overlays
                 .Select(renderer => renderer.enabled)
                 .ToArray();
             var blocks =
@@ -480,7 +480,7 @@ namespace PeakFortnite.Runtime
             {
                 foreach (var item in layers) item.Item1.layer = captureLayer;
                 foreach (var item in materialGhosts)
-                    item.material.SetFloat(vanGhost, 0f);
+                    item.material.SetFloat(vertexGhost, 0f);
                 foreach (var renderer in overlays)
                     for (var materialIndex = 0;
                          materialIndex < renderer.sharedMaterials.Length;
@@ -493,7 +493,7 @@ namespace PeakFortnite.Runtime
                         renderer.GetPropertyBlock(original, materialIndex);
                         renderer.GetPropertyBlock(aliased, materialIndex);
                         blocks.Add((renderer, materialIndex, original));
-                        aliased.SetFloat(vanGhost, 0f);
+                        aliased.SetFloat(vertexGhost, 0f);
                         renderer.SetPropertyBlock(aliased, materialIndex);
                     }
                 bounds = body.bounds;
@@ -514,10 +514,10 @@ namespace PeakFortnite.Runtime
                 foreach (var entry in blocks)
                     entry.Item1.SetPropertyBlock(entry.Item3, entry.Item2);
                 foreach (var item in materialGhosts)
-                    item.material.SetFloat(vanGhost, item.Item2);
+                    item.material.SetFloat(vertexGhost, item.Item2);
                 foreach (var item in layers) item.gameObject.layer = item.layer;
                 for (var i = 0; i < overlays.Length; i++)
-                    overlays[i].enabled = disabledRenderers[i];
+                    overlays[i].enabled = overlaysEnabled[i];
                 UnityEngine.Object.DestroyImmediate(image);
             }
         }
