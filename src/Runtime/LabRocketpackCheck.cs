@@ -337,10 +337,10 @@ namespace PeakFortnite.Runtime {
                 mutator.Patch(sourceVoice, prefix: new HarmonyMethod(typeof(LabRocketpackCheck), nameof(BeforeSourceVoice)));
                 controller.StowTools();
                 FortniteAudio.MixVolume = 1f;
-                Vector3 headMorgue = scout.Center + openSky;
-                wornFooting = Footing(headMorgue + Vector3.down * 1.4f);
-                Vector3 groundMorgue = headMorgue + Vector3.right * 26f;
-                groundFooting = Footing(groundMorgue + Vector3.down * 1.4f);
+                Vector3 wornLane = scout.Center + openSky;
+                wornFooting = Footing(wornLane + Vector3.down * 1.4f);
+                Vector3 groundLane = wornLane + Vector3.right * 26f;
+                groundFooting = Footing(groundLane + Vector3.down * 1.4f);
                 placeScout(openSky, false);
                 yield return Until(grounded);
                 Check(scout.data.isGrounded && !scout.refs.afflictions.isStruggling, "The Scout could not stand under the private open-air Rocketpack lane.");
@@ -428,14 +428,14 @@ namespace PeakFortnite.Runtime {
                 // waves already loaded.
                 foreach (string wave in _rocketWaves) FortniteAudio.Find(wave);
                 string warmFire = "", stockFire = "", transfer = "";
-                foreach (object step in CheckGround(groundMorgue, false, true, value => warmFire = value)) yield return step;
-                foreach (object step in CheckGround(groundMorgue, false, false)) yield return step;
-                foreach (object step in CheckAbortedFuse(groundMorgue)) yield return step;
+                foreach (object step in CheckGround(groundLane, false, true, value => warmFire = value)) yield return step;
+                foreach (object step in CheckGround(groundLane, false, false)) yield return step;
+                foreach (object step in CheckAbortedFuse(groundLane)) yield return step;
                 // The stock fallback run zeroes the mix, so the mix is reset to 1 for the transfer
                 // check below.
-                foreach (object step in CheckGround(groundMorgue, true, false, value => stockFire = value, !coldRocketLab)) yield return step;
+                foreach (object step in CheckGround(groundLane, true, false, value => stockFire = value, !coldRocketLab)) yield return step;
                 FortniteAudio.MixVolume = 1f;
-                foreach (object step in CheckTransfer(scout, groundMorgue, value => transfer = value)) yield return step;
+                foreach (object step in CheckTransfer(scout, groundLane, value => transfer = value)) yield return step;
                 LabAudioSilence.Validate();
                 _result = $"PASS native Rocketpack: automatic silent charge preparation {coldCharge}/{_chargeWaves.Length} before spawn to {preparedChargeCount}/{_chargeWaves.Length} before worn ignition, slowest wave step {slowestPreparationMs:F3} ms ({slowestPreparationCollections} gen-0 collections). " +
                     $"Worn fuse {wornFuse:F3}s and thrust {wornThrust:F3}s, {coldRockets}/{_rocketWaves.Length} active waves cached before RocketLight. Worn {preparedLight}. First source call {firstFire}. " +
