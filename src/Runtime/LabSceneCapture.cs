@@ -111,7 +111,7 @@ namespace PeakFortnite.Runtime
                 throw new InvalidOperationException("Native camera already has a render target");
 
             var previousTarget = RenderTexture.active;
-            var previousCamera = camera.targetTexture;
+            var previousCameraTarget = camera.targetTexture;
             RenderTexture render = null;
             Texture2D pixels = null;
             try
@@ -138,7 +138,7 @@ namespace PeakFortnite.Runtime
             {
                 // The temporary texture and the Texture2D are released on every path, including a
                 // failed save.
-                camera.targetTexture = previousCamera;
+                camera.targetTexture = previousCameraTarget;
                 RenderTexture.active = previousTarget;
                 if (pixels != null)
                     UnityEngine.Object.DestroyImmediate(pixels);
