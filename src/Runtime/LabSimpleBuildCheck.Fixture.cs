@@ -147,8 +147,8 @@ internal static partial class LabSimpleBuildCheck
             int missing = 2 * world.Options.PlacementCost - world.EnsurePlayer(actor).Get(material);
             if (missing > 0) world.GrantResources(actor, material, missing);
             var expected = new GridCell(stand.X - 1, stand.Y, stand.Z);
-            var delivery = ToolCameraRig.ShoulderOffset;
-            var head = session.Origin + PieceVisuals.CellPosition(stand) + new Vector3(2.25f, 1.8f, 2.56f - delivery.x);
+            var shoulderOffset = ToolCameraRig.ShoulderOffset;
+            var head = session.Origin + PieceVisuals.CellPosition(stand) + new Vector3(2.25f, 1.8f, 2.56f - shoulderOffset.x);
             float floorHeight = head.y - pavement.bounds.max.y;
             var key = simple ? Key.K : Key.J;
             string action = simple ? "Fortnite_SimpleTraversal" : "Fortnite_Place";
@@ -160,9 +160,9 @@ internal static partial class LabSimpleBuildCheck
             {
                 // The pitch puts the shoulder ray on the pavement at the marker distance from the
                 // head, as in the reach cutoff lane.
-                float planar = Mathf.Sqrt(markers[marker] * markers[marker] - floorHeight * floorHeight - delivery.x * delivery.x);
+                float planar = Mathf.Sqrt(markers[marker] * markers[marker] - floorHeight * floorHeight - shoulderOffset.x * shoulderOffset.x);
                 float pitch = (Mathf.Atan2(floorHeight, planar) +
-                    Mathf.Asin(delivery.y / new Vector2(planar, floorHeight).magnitude)) * Mathf.Rad2Deg;
+                    Mathf.Asin(shoulderOffset.y / new Vector2(planar, floorHeight).magnitude)) * Mathf.Rad2Deg;
                 var view = Quaternion.Euler(pitch, 270, 0);
                 SetView(head, view, true);
                 if (!simple) Press(Key.F9);

@@ -1525,8 +1525,8 @@ internal static partial class LabSimpleBuildCheck
         {
             var material = controller.SelectedMaterial;
             var basis = session.Origin + PieceVisuals.CellPosition(stand);
-            var delivery = ToolCameraRig.ShoulderOffset;
-            var head = basis + new Vector3(0.4f, 1.8f, 2.56f - delivery.x);
+            var shoulderOffset = ToolCameraRig.ShoulderOffset;
+            var head = basis + new Vector3(0.4f, 1.8f, 2.56f - shoulderOffset.x);
             var expected = new PieceSpec(new GridCell(stand.X - 1, stand.Y, stand.Z), PieceKind.Floor, 3, material, -1);
             var farFloor = new PieceSpec(new GridCell(stand.X - 2, stand.Y, stand.Z), PieceKind.Floor, 3, material, -1);
             var inventory = world.EnsurePlayer(actor);
@@ -1545,9 +1545,9 @@ internal static partial class LabSimpleBuildCheck
                 // distance. The drop and the shoulder's across offset are removed from the 3D
                 // distance by Pythagoras. Where these exceed the cutoff, the square root is NaN.
                 float planarRange = Mathf.Sqrt(cutoff * cutoff -
-                    floorHeight * floorHeight - delivery.x * delivery.x);
+                    floorHeight * floorHeight - shoulderOffset.x * shoulderOffset.x);
                 float pitch = (Mathf.Atan2(floorHeight, planarRange) +
-                    Mathf.Asin(delivery.y / new Vector2(planarRange, floorHeight).magnitude)) *
+                    Mathf.Asin(shoulderOffset.y / new Vector2(planarRange, floorHeight).magnitude)) *
                     Mathf.Rad2Deg;
                 string measurement = mode + (insideReach ? " inside reach" : " outside reach");
                 controller.SetActive(false);
@@ -1626,7 +1626,7 @@ internal static partial class LabSimpleBuildCheck
             {
                 // Stands at the far end of the pavement facing +X with a 10-degree downward aim,
                 // where the ray finds nothing within reach.
-                var voidHead = basis + new Vector3(9.84f, 1.8f, 2.56f + delivery.x);
+                var voidHead = basis + new Vector3(9.84f, 1.8f, 2.56f + shoulderOffset.x);
                 SetView(voidHead, Quaternion.Euler(10, 90, 0), true);
                 Press();
                 var voidRay = new Ray(camera.position, camera.forward);
