@@ -665,7 +665,7 @@ internal static partial class LabSimpleBuildCheck
         {
             var seed = new PieceSpec(cell, kind, rotation, material, editMask);
             session.ResolveTerrainSupport(seed);
-            bool recordCatalog = world.Options.TimedConstruction;
+            bool wasTimedConstruction = world.Options.TimedConstruction;
             world.Options.TimedConstruction = false;
             try
             {
@@ -675,7 +675,7 @@ internal static partial class LabSimpleBuildCheck
             }
             finally
             {
-                world.Options.TimedConstruction = recordCatalog;
+                world.Options.TimedConstruction = wasTimedConstruction;
             }
         }
 
