@@ -174,7 +174,7 @@ internal static class LabSlapBerryCheck
         Affliction_InfiniteStamina? stamina = null;
         Affliction_AdjustDrowsyOverTime? drowsiness = null;
         SFX_Instance? cue = null;
-        float originalCueTime = 0, mouthAt = 0, cancelledAt = 0, held = 0;
+        float originalCueTime = 0, mouthAt = 0, biteAt = 0, held = 0;
         FortniteCuePlayer.CuePlayback? playback = null;
 
         try
@@ -276,7 +276,7 @@ internal static class LabSlapBerryCheck
             equipped.StartUsePrimary();
             playback = view.Playback;
             Check(playback?.Anchor == equipped.transform, "The original sound did not follow the held fruit.");
-            cancelledAt = 0;
+            biteAt = 0;
             var startedAt = Time.realtimeSinceStartup;
             var deadline = startedAt + 7f;
             // Runs the use frame by frame, with a 7 s real-time limit, and records the first frame
@@ -284,13 +284,13 @@ internal static class LabSlapBerryCheck
             while (equipped != null && !check.Done && Time.realtimeSinceStartup < deadline)
             {
                 equipped.ContinueUsePrimary();
-                if (cancelledAt == 0)
+                if (biteAt == 0)
                 {
                     var sources = FortniteCuePlayer.PlaybackSources(playback);
                     if (sources.Length == 2 && sources.All(source => source.isPlaying && source.timeSamples > 0 && source.outputAudioMixerGroup != null)
                         && sources.Any(source => source.clip.name == "Item_Durrable_Fruit_01") && sources.Any(source => source.clip.name == "new_health_get"))
                     {
-                        cancelledAt = Time.realtimeSinceStartup - startedAt;
+                        biteAt = Time.realtimeSinceStartup - startedAt;
                     }
                 }
                 yield return null;
@@ -304,9 +304,9 @@ internal static class LabSlapBerryCheck
             // early and 0.5 s late. The stock cue's last-played time must not change, meaning the
             // stock sound never played.
             Check(check.Done && reserve!.IsEmpty() && scout.infiniteStam && Mathf.Abs(held - eaten - hunger.restorationAmount) <= 0.027f
-                && cancelledAt >= mouthAt - 0.1f && cancelledAt <= mouthAt + 0.5f
+                && biteAt >= mouthAt - 0.1f && biteAt <= mouthAt + 0.5f
                 && LastPlayed(cue) == originalCueTime,
-                $"Native cast, original bite ({cancelledAt:F3}s), hunger ({held:F3} to {eaten:F3}) or stamina differed.");
+                $"Native cast, original bite ({biteAt:F3}s), hunger ({held:F3} to {eaten:F3}) or stamina differed.");
             Check(afflictions.HasAfflictionType(Affliction.AfflictionType.InfiniteStamina, out var immediate) && Mathf.Approximately(immediate.totalTime, stamina.totalTime), "Immediate native stamina or its duration differs.");
 
             // Waits for the stamina duration plus 3 s of unscaled time for the effect to expire.
@@ -320,7 +320,7 @@ internal static class LabSlapBerryCheck
                 "Native stamina did not expire into the original drowsiness.");
             LabAudioSilence.Validate();
             LabSlapBerryCheck._result = $"PASS native Slap Berry: Big Lollipop ID {(ushort)44}, 3.00 s cast, "
-                + $"source bite {cancelledAt:F3} s and cancelled cleanly, no duplicate stock cue, {held - eaten:F3} hunger, "
+                + $"source bite {biteAt:F3} s and cancelled cleanly, no duplicate stock cue, {held - eaten:F3} hunger, "
                 + $"{stamina.totalTime:F2} s native stamina followed by drowsiness; native pickup/colliders, cooking, and Follypop isolation; "
                 + $"palm gaps {leftGap:F3}/{rightGap:F3} m{palmReport}.";
         }
