@@ -89,14 +89,14 @@ namespace PeakFortnite.Runtime
                             // CellPosition gives the cell's minimum corner, so rotations 2 and 3
                             // push the plane one cell run (5.12) along +Z or +X to reach the face
                             // those walls occupy.
-                            Vector3 trailedPlane = session.Origin + PieceVisuals.CellPosition(value.Cell);
-                            if (value.Rotation == 2) trailedPlane.z += run;
-                            if (value.Rotation == 3) trailedPlane.x += run;
+                            Vector3 wallPlane = session.Origin + PieceVisuals.CellPosition(value.Cell);
+                            if (value.Rotation == 2) wallPlane.z += run;
+                            if (value.Rotation == 3) wallPlane.x += run;
                             Vector3 normal = Quaternion.Euler(0, value.Rotation*90f, 0) * Vector3.forward;
                             // A negative dot product means the wall plane lies on the back side of
                             // the character along the wall normal; the -0.002 margin lets a plane
                             // through the center pass.
-                            if (Vector3.Dot(trailedPlane - character.Center, normal) < -.002f)
+                            if (Vector3.Dot(wallPlane - character.Center, normal) < -.002f)
                                 throw new InvalidOperationException($"Wall preview behind player: stair={onStair}, edit={code}, depth={depth}, rise={rise}, pitch={pitch}, cell={value.Cell}");
                             samples++;
                             // Placement against the real rules is checked only in level views with
