@@ -256,9 +256,9 @@ internal static class LabStructuralSupportCheck {
 				var footing = SourceBuildingAssets.ReadGeometry(collision).GroundSamples()
 					.OrderBy(point => (point - localCentre).sqrMagnitude)
 					.First();
-				var space = session.Origin + PieceVisuals.CellPosition(spec.Cell) + footing;
-				var slab = Floor("Lab support footing " + spec.Cell, space, new Vector3(1.2f, 0.4f, 1.2f));
-				Check(Physics.Raycast(space + Vector3.up * 0.4f, Vector3.down, out var groundHit, 0.75f,
+				var padTop = session.Origin + PieceVisuals.CellPosition(spec.Cell) + footing;
+				var slab = Floor("Lab support footing " + spec.Cell, padTop, new Vector3(1.2f, 0.4f, 1.2f));
+				Check(Physics.Raycast(padTop + Vector3.up * 0.4f, Vector3.down, out var groundHit, 0.75f,
 					BuildSession.TerrainMask, QueryTriggerInteraction.Ignore) && groundHit.collider == slab &&
 					session.TerrainGrounded(spec), "Source wall foot did not contact its terrain pad: " + spec.Cell);
 				return slab;
@@ -268,7 +268,7 @@ internal static class LabStructuralSupportCheck {
 		}
 		// A piece counts as physically present only if its stored ray still hits its own collider
 		// through the terrain mask.
-		static bool Required(NativePiece piece) =>
+		static bool PhysicallyPresent(NativePiece piece) =>
 			Physics.RaycastAll(piece.SurfaceRay, 5, BuildSession.TerrainMask, QueryTriggerInteraction.Ignore)
 				.Any(hit => hit.collider == piece.Collider);
 		// Sends one placement and runs a single fixed tick. Returns null if no reply with this
@@ -306,10 +306,10 @@ internal static class LabStructuralSupportCheck {
 			return native;
 		}
 		void NativePresent(NativePiece piece) => Check(world.Pieces.ContainsKey(piece.Id) && session.Visuals.TryGetValue(piece.Id, out var root) && root == piece.Root &&
-			piece.Collider.enabled && piece.Collider.sharedMesh == piece.Hull && !piece.Sections.Destroying && Required(piece),
+			piece.Collider.enabled && piece.Collider.sharedMesh == piece.Hull && !piece.Sections.Destroying && PhysicallyPresent(piece),
 			"Queued or supported piece lost its original collider: " + piece.Id);
 		void Missing(NativePiece piece) => Check(!world.Pieces.ContainsKey(piece.Id) && !session.Visuals.ContainsKey(piece.Id) &&
-			piece.Root != null && piece.Sections.Destroying && !piece.Collider.enabled && !Required(piece) &&
+			piece.Root != null && piece.Sections.Destroying && !piece.Collider.enabled && !PhysicallyPresent(piece) &&
 			FortniteConstructionAudio.LoopSource(piece.Id) == null,
 			"Removed piece kept collision, live visual ownership or construction audio: " + piece.Id);
 		// Cuts a support with two pickaxe hits of 75 HP each, SwingDelay apart. The first hit only
@@ -469,11 +469,11 @@ internal static class LabStructuralSupportCheck {
 		var mesh = collider.sharedMesh;
 		var vertices = mesh.vertices; var triangles = mesh.triangles;
 		for (int index = 0; index < triangles.Length; index += 3) {
-			var first0 = collider.transform.TransformPoint(vertices[triangles[index]]);
-			var second = collider.transform.TransformPoint(vertices[triangles[index + 1]]);
-			var third = collider.transform.TransformPoint(vertices[triangles[index + 2]]);
-			var normal = Vector3.Cross(second - first0, third - first0).normalized;
-			var ray = new Ray((first0 + second + third) / 3 + normal, -normal);
+			var firstCorner = collider.transform.TransformPoint(vertices[triangles[index]]);
+			var secondCorner = collider.transform.TransformPoint(vertices[triangles[index + 1]]);
+			var thirdCorner = collider.transform.TransformPoint(vertices[triangles[index + 2]]);
+			var normal = Vector3.Cross(secondCorner - firstCorner, thirdCorner - firstCorner).normalized;
+			var ray = new Ray((firstCorner + secondCorner + thirdCorner) / 3 + normal, -normal);
 			if (collider.Raycast(ray, out var hit, 5)) return ray;
 		}
 		throw new InvalidOperationException("No ray hit the original collision mesh for " + spec.Cell);
