@@ -126,7 +126,7 @@ namespace PeakFortnite.Runtime
 
             // Counts every check, passing or not, for the PASS summary; a failed check throws and
             // ends the run with the current ground, crouch and combo state in the message.
-            void Fail(bool condition, string message)
+            void Expect(bool condition, string message)
             {
                 checks++;
                 if (!condition)
@@ -223,7 +223,7 @@ namespace PeakFortnite.Runtime
                         scout.Center.y > initialHeight + 0.15f &&
                         Ready(clip),
                     2f);
-                Fail(
+                Expect(
                     !scout.data.isGrounded &&
                         scout.Center.y > initialHeight + 0.15f &&
                         Ready(clip) && Model(model),
@@ -242,7 +242,7 @@ namespace PeakFortnite.Runtime
                     yield return null;
                 }
 
-                Fail(
+                Expect(
                     !scout.data.isGrounded && scout.Center.y < peak - 0.09f &&
                         Ready(clip) && Model(model),
                     $"Native jump lost {clip} or its visible tool on descent");
@@ -256,7 +256,7 @@ namespace PeakFortnite.Runtime
                 yield return Wait(
                     () => scout.data.isGrounded && scout.data.sinceJump > 0.3f,
                     2f);
-                Fail(scout.data.isGrounded, "Native jump did not land");
+                Expect(scout.data.isGrounded, "Native jump did not land");
             }
 
             try
@@ -282,7 +282,7 @@ namespace PeakFortnite.Runtime
                 yield return Wait(
                     () => scout.data.isGrounded && scout.data.sinceJump > 0.3f,
                     2f);
-                Fail(
+                Expect(
                     scout.data.isGrounded && !scout.data.isCrouching,
                     "The Scout must begin standing on native Airport ground");
 
@@ -291,7 +291,7 @@ namespace PeakFortnite.Runtime
                     () => controller.Active && Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)"),
                     2f);
-                Fail(
+                Expect(
                     controller.Active && !controller.PickaxeEquipped &&
                         Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)"),
@@ -299,7 +299,7 @@ namespace PeakFortnite.Runtime
 
                 Key(Keyboard.current.leftCtrlKey.keyCode);
                 yield return Wait(() => scout.data.isCrouching, 2f);
-                Fail(
+                Expect(
                     scout.data.isCrouching &&
                         Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)") &&
@@ -307,7 +307,7 @@ namespace PeakFortnite.Runtime
                     "Native crouch lost the blueprint or pencil source pose");
                 Key();
                 yield return Wait(() => !scout.data.isCrouching, 2f);
-                Fail(
+                Expect(
                     !scout.data.isCrouching && Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)"),
                     "Standing lost the blueprint");
@@ -321,7 +321,7 @@ namespace PeakFortnite.Runtime
                 }
 
                 yield return Wait(() => scout.data.isGrounded, 2f);
-                Fail(
+                Expect(
                     Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)"),
                     "Blueprint was lost on landing");
@@ -331,14 +331,14 @@ namespace PeakFortnite.Runtime
                     () => controller.PickaxeEquipped &&
                         Ready("Melee_WideGrip_Equip_CMM"),
                     2f);
-                Fail(
+                Expect(
                     !controller.Active && controller.PickaxeEquipped &&
                         Ready("Melee_WideGrip_Equip_CMM") &&
                         !Model("Blueprint view model (local only)"),
                     "Pickaxe equip did not replace the builder's paper");
                 Key();
                 yield return Wait(() => Ready(PickaxeIdle), 2f);
-                Fail(
+                Expect(
                     Ready(PickaxeIdle) &&
                         Model("Original mountaineer pickaxe (local visual)"),
                     "Source equip did not reach standing pickaxe idle");
@@ -355,13 +355,13 @@ namespace PeakFortnite.Runtime
                 }
 
                 yield return Wait(() => Ready(PickaxeIdle), 2f);
-                Fail(Ready(PickaxeIdle), "Landing did not recover the standing pickaxe pose");
+                Expect(Ready(PickaxeIdle), "Landing did not recover the standing pickaxe pose");
 
                 Key(Keyboard.current.leftCtrlKey.keyCode);
                 yield return Wait(
                     () => scout.data.isCrouching && Ready(PickaxeCrouch),
                     2f);
-                Fail(
+                Expect(
                     scout.data.isCrouching && Ready(PickaxeCrouch),
                     "Native crouch did not select the authored pickaxe hold");
                 // Crouch stays held together with the swing key, because releasing it would stand
@@ -371,7 +371,7 @@ namespace PeakFortnite.Runtime
                     () => combo.Swinging && Ready(
                         "TwoHanded_Loop_Swing1_InMotionCrouch_120fps"),
                     2f);
-                Fail(
+                Expect(
                     combo.Swinging && combo.Sequence == 1 &&
                         combo.Variant == 1 &&
                         Ready("TwoHanded_Loop_Swing1_InMotionCrouch_120fps"),
@@ -381,7 +381,7 @@ namespace PeakFortnite.Runtime
                     () => combo.Recovering &&
                         Ready("TwoHanded_Loop_Swing1_2Idle_InMotionCrouch"),
                     2f);
-                Fail(
+                Expect(
                     combo.Recovering &&
                         Ready("TwoHanded_Loop_Swing1_2Idle_InMotionCrouch"),
                     "First crouched swing lost its source recovery");
@@ -392,7 +392,7 @@ namespace PeakFortnite.Runtime
                     () => combo.Swinging && combo.Variant == 2 && Ready(
                         "TwoHanded_Loop_Swing2_InMotionCrouch_120fps"),
                     2f);
-                Fail(
+                Expect(
                     combo.Swinging && combo.Sequence == 2 && Ready(
                         "TwoHanded_Loop_Swing2_InMotionCrouch_120fps"),
                     "Recovery click did not select the second crouched swing");
@@ -406,7 +406,7 @@ namespace PeakFortnite.Runtime
                         Ready(
                             "TwoHanded_Loop_Swing2_InMotion_120fps"),
                     2f);
-                Fail(
+                Expect(
                     !scout.data.isCrouching && combo.Swinging &&
                         combo.Sequence == 2 &&
                         combo.PhaseStarted == startedAt &&
@@ -415,7 +415,7 @@ namespace PeakFortnite.Runtime
                     "Standing restarted or lost the in-progress swing");
                 yield return Wait(
                     () => combo.Phase == MeleePhase.Idle, 2f);
-                Fail(
+                Expect(
                     combo.Phase == MeleePhase.Idle,
                     "The second swing did not recover to idle");
 
@@ -428,7 +428,7 @@ namespace PeakFortnite.Runtime
                     cameraMovement.enabled = false;
                 }
                 var wallSpec = LabBuildLifecycle.FindWall(session, true);
-                Fail(
+                Expect(
                     wallSpec != null &&
                         session.Request(new BuildCommand { Op = "place", Spec = wallSpec }),
                     "Could not place the interruption target");
@@ -439,18 +439,18 @@ namespace PeakFortnite.Runtime
                     () => world.Pieces.TryGetValue(wallId, out var placed) &&
                         !placed.IsConstructing,
                     7f);
-                Fail(
+                Expect(
                     world.Pieces.TryGetValue(wallId, out var wall) && !wall.IsConstructing,
                     "Interruption target did not finish");
                 var health = wall.Health;
                 // Half of a cell edge; with a rotation of 1, the local offset (0, 1.92, -2.56)
                 // turns 90 degrees about y before it is added to the cell center.
-                var hs = 2.56f;
+                var half = 2.56f;
                 var center = session.Origin +
                              PieceVisuals.CellPosition(wallSpec!.Cell) +
-                             new Vector3(hs, 0f, hs) +
+                             new Vector3(half, 0f, half) +
                              Quaternion.Euler(0f, wallSpec.Rotation * 90f, 0f) *
-                             new Vector3(0f, 1.92f, -hs);
+                             new Vector3(0f, 1.92f, -half);
                 var wallCollider = session.Visuals[wallId].GetComponent<MeshCollider>();
                 var mesh = wallCollider.sharedMesh;
                 var vertices = mesh.vertices;
@@ -492,7 +492,7 @@ namespace PeakFortnite.Runtime
                 // Looking almost straight up must hit no structure, so this edit press is invalid
                 // and must leave the swing running.
                 LookAt(new Vector3(0f, 1f, 0.1f));
-                Fail(
+                Expect(
                     !BuildAimQuery.Logical(
                         session,
                         new Ray(scout.Head, camera.transform.forward),
@@ -501,18 +501,18 @@ namespace PeakFortnite.Runtime
                         out _),
                     "Invalid edit control still aims at a structure");
                 Tick();
-                Fail(
+                Expect(
                     !controller.Editing && controller.PickaxeEquipped &&
                         combo.Swinging && combo.Sequence == 1,
                     "Invalid edit cancelled a valid active swing");
                 Key();
                 yield return Wait(() => combo.Phase == MeleePhase.Idle, 2f);
-                Fail(
+                Expect(
                     combo.Phase == MeleePhase.Idle && wall.Health == health,
                     "The invalid edit test changed the target wall");
 
                 LookAt(hitPoint - scout.Head);
-                Fail(
+                Expect(
                     BuildAimQuery.Logical(
                         session,
                         new Ray(scout.Head, hitPoint - scout.Head),
@@ -521,7 +521,7 @@ namespace PeakFortnite.Runtime
                         out _) && wallHit.Id == wallId,
                     "Interruption target did not accept logical edit aim");
                 Tick();
-                Fail(
+                Expect(
                     controller.Editing && !controller.PickaxeEquipped &&
                         combo.Phase == 0 &&
                         GameObject.Find(
@@ -535,7 +535,7 @@ namespace PeakFortnite.Runtime
                     () => Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)"),
                     2f);
-                Fail(
+                Expect(
                     Ready(BlueprintClip) &&
                         Model("Blueprint view model (local only)") &&
                         wall.Health == health,
@@ -544,7 +544,7 @@ namespace PeakFortnite.Runtime
                 yield return Wait(() => !controller.Active && controller.PickaxeEquipped, 2f);
                 Key();
                 yield return Wait(() => combo.Phase == MeleePhase.Idle, 2f);
-                Fail(
+                Expect(
                     !controller.Active && controller.PickaxeEquipped &&
                         combo.Phase == MeleePhase.Idle && combo.Sequence == 0 &&
                         !Model("Blueprint view model (local only)"),
@@ -553,7 +553,7 @@ namespace PeakFortnite.Runtime
                 yield return Wait(() => combo.Swinging, 2f);
                 // The swing must still be before its contact time when P is pressed, so this test
                 // covers stowing during windup.
-                Fail(
+                Expect(
                     combo.Swinging &&
                         combo.Age(Time.unscaledTime) < 0.16025792f,
                     "Stow test did not reach windup before contact");
@@ -561,7 +561,7 @@ namespace PeakFortnite.Runtime
                 yield return Wait(
                     () => !controller.OwnsInput && !ToolPoseRig.IsDriving,
                     2f);
-                Fail(
+                Expect(
                     !controller.OwnsInput && !ToolPoseRig.IsDriving &&
                         !Model("Original mountaineer pickaxe (local visual)") &&
                         combo.Phase == MeleePhase.Unequipped,
@@ -570,12 +570,12 @@ namespace PeakFortnite.Runtime
                 // Waits long enough that any delayed damage from the stowed windup would already
                 // have arrived.
                 yield return new WaitForSecondsRealtime(0.5333f);
-                Fail(wall.Health == health, "Stowed windup sent delayed damage");
+                Expect(wall.Health == health, "Stowed windup sent delayed damage");
                 Key(Keyboard.current.pKey.keyCode);
                 yield return Wait(() => controller.PickaxeEquipped, 2f);
                 Key();
                 yield return Wait(() => combo.Phase == MeleePhase.Idle, 2f);
-                Fail(
+                Expect(
                     combo.Phase == MeleePhase.Idle && combo.Sequence == 0,
                     "The fresh pickaxe did not reach idle");
                 // Press and release are queued before one update, so the sampled state shows a
@@ -584,17 +584,17 @@ namespace PeakFortnite.Runtime
                 Key();
                 // Never split the source one-frame press into two fixed ticks.
                 InputSystem.Update();
-                Fail(
+                Expect(
                     BuildBindings.Pressed("Fortnite_Swing") &&
                         !BuildBindings.Held("Fortnite_Swing"),
                     "The lab did not sample a press and release in one input update");
                 controller.Tick();
-                Fail(
+                Expect(
                     combo.Swinging && combo.Sequence == 1 &&
                         combo.Variant == 1,
                     "The short tap did not start swing one");
                 yield return Wait(() => controller.ContactMarked, 2f);
-                Fail(
+                Expect(
                     controller.ContactMarked,
                     "The short tap did not reach ordinary contact");
                 // Stow and re-equip right after contact is marked; the marker must not carry into
@@ -603,13 +603,13 @@ namespace PeakFortnite.Runtime
                 controller.SelectPickaxe();
                 controller.Tick();
                 controller.UpdatePose();
-                Fail(
+                Expect(
                     controller.PickaxeEquipped && combo.Phase == MeleePhase.Equip &&
                         combo.Sequence == 0 && !controller.ContactMarked,
                     "A fresh equip revived the previous contact marker");
                 yield return Wait(() => wall.Health < health, 2f);
                 // Exactly 75 lost proves one ordinary hit, not zero and not two.
-                Fail(
+                Expect(
                     wall.Health == health - 75f,
                     "The short tap did not send exactly one ordinary contact");
 
