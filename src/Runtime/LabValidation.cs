@@ -14,10 +14,10 @@ internal static class LabValidation
 {
     public static string HarvestCheck(BuildSession session)
     {
-        // Every assertion goes through Gwt, so the count in the PASS message matches the
+        // Every assertion goes through Verify, so the count in the PASS message matches the
         // assertions actually made.
         int checks = 0;
-        void Gwt(bool value, string note) { Check(value, note); checks++; }
+        void Verify(bool value, string note) { Check(value, note); checks++; }
 
         (string Name, BuildMaterial Material)[] classification =
         {
@@ -32,7 +32,7 @@ internal static class LabValidation
         // A name that does not classify is treated as passing only when brick is expected, meaning
         // brick is the fallback for unrecognised scenery.
         foreach (var item in classification)
-            Gwt(HarvestTargets.ClassifyName(item.Name, out var resource)
+            Verify(HarvestTargets.ClassifyName(item.Name, out var resource)
                     ? resource == item.Material
                     : item.Material == BuildMaterial.Brick, "Classification " + item.Name);
 
@@ -69,7 +69,7 @@ internal static class LabValidation
             // Passing true discards the CPU copy, which makes the mesh unreadable; the check after
             // this makes sure that really happened.
             temporaryMesh.UploadMeshData(true);
-            Gwt(!temporaryMesh.isReadable, "Foliage fixture must exercise material-only unreadable visual targeting");
+            Verify(!temporaryMesh.isReadable, "Foliage fixture must exercise material-only unreadable visual targeting");
 
             // Local material names take precedence over parent object names.
             var metal = new GameObject("GenericSurface");
@@ -78,7 +78,7 @@ internal static class LabValidation
             temporaryMaterials.Add(metalMaterial);
             var metalRenderer = metal.AddComponent<MeshRenderer>();
             metalRenderer.sharedMaterial = metalMaterial;
-            Gwt(HarvestTargets.GetMaterial(metalRenderer) == BuildMaterial.Metal,
+            Verify(HarvestTargets.GetMaterial(metalRenderer) == BuildMaterial.Metal,
                 "Local metal material must precede Tree parent name");
             var wood = new GameObject("GenericSurface");
             wood.transform.SetParent(plane.transform, false);
@@ -86,7 +86,7 @@ internal static class LabValidation
             temporaryMaterials.Add(woodMaterial);
             var woodRenderer = wood.AddComponent<MeshRenderer>();
             woodRenderer.sharedMaterial = woodMaterial;
-            Gwt(HarvestTargets.GetMaterial(woodRenderer) == BuildMaterial.Wood,
+            Verify(HarvestTargets.GetMaterial(woodRenderer) == BuildMaterial.Wood,
                 "Local wood material must precede Plane parent name");
 
             // Colliders were parented and moved during this frame; syncing makes raycasts see
@@ -99,22 +99,22 @@ internal static class LabValidation
             for (var index = 0; index < 3; index++)
             {
                 var cameraOrigin = root.transform.position + new Vector3(index * 4f, 0f, -3f);
-                Gwt(HarvestTargets.TryAim(
+                Verify(HarvestTargets.TryAim(
                         new Ray(cameraOrigin, Vector3.forward), 6f, out var hit, cameraOrigin),
                     "Harvest target " + index);
-                Gwt(hit.material == (index == 1 ? BuildMaterial.Metal : BuildMaterial.Wood),
+                Verify(hit.material == (index == 1 ? BuildMaterial.Metal : BuildMaterial.Wood),
                     "Harvest resource " + index);
-                Gwt(HarvestTargets.ValidatePoint(cameraOrigin, hit, 6f, out var authorityHit)
+                Verify(HarvestTargets.ValidatePoint(cameraOrigin, hit, 6f, out var authorityHit)
                         && authorityHit.TargetId == hit.TargetId,
                     "Authority hit and target roundtrip " + index);
                 var hitKey = HarvestTargets.PatchKey(hit);
                 // A patch key must be 64 characters and the same from the client hit and the
                 // authority hit, so depletion survives a change of host.
-                Gwt(hitKey?.Length == 64 && hitKey == HarvestTargets.PatchKey(authorityHit),
+                Verify(hitKey?.Length == 64 && hitKey == HarvestTargets.PatchKey(authorityHit),
                     "Stable host-migration harvest key " + index);
                 if (index == 2)
                 {
-                    Gwt(hit.approximate
+                    Verify(hit.approximate
                             && ReferenceEquals(hit.renderer, bush.GetComponent<Renderer>()),
                         "Material-only unreadable foliage must use bounded visual fallback");
                 }
@@ -124,10 +124,10 @@ internal static class LabValidation
                     var visualOnly = hit;
                     visualOnly.collider = null;
                     visualOnly.renderer = palmCollider.GetComponent<Renderer>();
-                    Gwt(HarvestTargets.SameTarget(visualOnly, hit)
+                    Verify(HarvestTargets.SameTarget(visualOnly, hit)
                             && visualOnly.TargetId == hit.TargetId,
                         "Collider and visual surface share a logical resource identity");
-                    Gwt(hitKey == HarvestTargets.PatchKey(visualOnly),
+                    Verify(hitKey == HarvestTargets.PatchKey(visualOnly),
                         "Collider/visual depletion keys agree");
                     // The clone gets a new collider instance, so TargetId changes, but at the same
                     // position its patch key must not.
@@ -136,13 +136,13 @@ internal static class LabValidation
                     {
                         var duplicated = hit;
                         duplicated.collider = duplicate.GetComponentInChildren<Collider>();
-                        Gwt(duplicated.TargetId != hit.TargetId
+                        Verify(duplicated.TargetId != hit.TargetId
                                 && HarvestTargets.PatchKey(duplicated) == hitKey,
                             "Reloaded scenery retains depletion despite a different Unity instance ID");
                         // Moving the clone by 0.1 must change its key, so keys depend on the world
                         // anchor and not on the name or prefab.
                         duplicate.transform.position += Vector3.right * 0.1f;
-                        Gwt(HarvestTargets.PatchKey(duplicated) != hitKey,
+                        Verify(HarvestTargets.PatchKey(duplicated) != hitKey,
                             "Separate scenery anchors do not share depletion");
                     }
                     finally { UnityEngine.Object.DestroyImmediate(duplicate); }
@@ -155,10 +155,10 @@ internal static class LabValidation
                     var lodVisual = new GameObject("Generic LOD surface");
                     lodVisual.transform.SetParent(lodGroup.transform, false);
                     visualOnly.renderer = lodVisual.AddComponent<MeshRenderer>();
-                    Gwt(HarvestTargets.SameTarget(visualOnly, hit)
+                    Verify(HarvestTargets.SameTarget(visualOnly, hit)
                             && visualOnly.TargetId == hit.TargetId,
                         "LOD visuals and separate prefab colliders share resource depletion identity");
-                    Gwt(hitKey == HarvestTargets.PatchKey(visualOnly),
+                    Verify(hitKey == HarvestTargets.PatchKey(visualOnly),
                         "LOD and physical depletion keys agree");
                 }
             }
@@ -175,7 +175,7 @@ internal static class LabValidation
             Physics.SyncTransforms();
             var adjacentRay = new Ray(
                 root.transform.position + new Vector3(12f, 0f, -3f), Vector3.forward);
-            Gwt(targetA.GetComponent<Collider>().Raycast(
+            Verify(targetA.GetComponent<Collider>().Raycast(
                     adjacentRay, out var adjacentHit, 6f),
                 "Expected wood surface oracle");
             var adjacentClick = new HarvestHit
@@ -183,13 +183,13 @@ internal static class LabValidation
                 collider = targetA.GetComponent<Collider>(), point = adjacentHit.point,
                 normal = adjacentHit.normal, material = BuildMaterial.Wood
             };
-            Gwt(!HarvestTargets.ValidatePoint(
+            Verify(!HarvestTargets.ValidatePoint(
                     adjacentRay.origin, adjacentClick, 6f, out _),
                 "A different nearby metal surface cannot validate a camera-selected wood target");
             // After the rename both cubes classify as wood, so only object identity, not matching
             // material, can tell them apart.
             targetB.name = "WoodTargetB";
-            Gwt(!HarvestTargets.ValidatePoint(
+            Verify(!HarvestTargets.ValidatePoint(
                     adjacentRay.origin, adjacentClick, 6f, out _),
                 "Adjacent wood objects cannot validate as the same target merely because their materials match");
             var blocker = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -199,11 +199,11 @@ internal static class LabValidation
             // an unclassified solid.
             blocker.transform.localPosition = new Vector3(4f, 0f, -1.5f);
             Physics.SyncTransforms();
-            Gwt(!HarvestTargets.TryAim(
+            Verify(!HarvestTargets.TryAim(
                     new Ray(root.transform.position + new Vector3(4f, 0f, -3f), Vector3.forward),
                     6f, out _, root.transform.position + new Vector3(4f, 0f, -3f)),
                 "Unknown solid must occlude metal harvesting");
-            CheckSaturatedHarvestAim(root.transform, Gwt);
+            CheckSaturatedHarvestAim(root.transform, Verify);
 
             var migrationWorld = new BuildWorld(new WorldOptions { InitialResources = 0 });
             // Sixty-four characters matches the length PatchKey produces, so this stands in for a
@@ -212,7 +212,7 @@ internal static class LabValidation
             // Ten harvests on one key are expected to exhaust the patch and leave player 1 holding
             // 100 wood; the destination world checks both facts.
             for (var index = 0; index < 10; index++)
-                Gwt(migrationWorld.TryHarvest(
+                Verify(migrationWorld.TryHarvest(
                     1, migratedKey, BuildMaterial.Wood, out _, out _),
                     "Deplete migration fixture");
             var migratedSnapshot = migrationWorld.Snapshot();
@@ -221,24 +221,24 @@ internal static class LabValidation
             var migratedState = BuildSerializer.Deserialize<BuildState>(
                 BuildSerializer.Serialize(new BuildState { Full = true, World = migratedSnapshot }))!;
             var migrationDestination = new BuildWorld(new WorldOptions { InitialResources = 0 });
-            Gwt(migrationDestination.ApplySnapshot(migratedState.World, out _)
+            Verify(migrationDestination.ApplySnapshot(migratedState.World, out _)
                 && !migrationDestination.TryHarvest(
                     2, migratedKey, BuildMaterial.Wood, out _, out _)
                 && migrationDestination.EnsurePlayer(1).Wood == 100,
                 "Real JSON state preserves exhaustion and inventories on another authority");
-            Gwt(BuildSession.HarvestEqual(
+            Verify(BuildSession.HarvestEqual(
                     migratedSnapshot.HarvestPatches, migratedState.World.HarvestPatches),
                 "Unchanged depletion is omitted from ordinary structure deltas");
             // Modifying the deserialized copy proves HarvestEqual compares Used values and not
             // just keys or list references.
             migratedState.World.HarvestPatches[0].Used = 99;
-            Gwt(!BuildSession.HarvestEqual(
+            Verify(!BuildSession.HarvestEqual(
                     migratedSnapshot.HarvestPatches, migratedState.World.HarvestPatches),
                 "Changed depletion is included in the next structure delta");
 
             // Creative and normal sessions use different material stack caps.
             var expectedCap = session.Creative ? 999 : 500;
-            Gwt(session.World.Options.ResourceCap == expectedCap,
+            Verify(session.World.Options.ResourceCap == expectedCap,
                 "Native session applies the material stack cap for its mode");
             // Players start two short of the cap, so one harvest can grant at most 2 even when the
             // patch would allow more.
@@ -254,14 +254,14 @@ internal static class LabValidation
                 // Each material gets its own 64-character patch key built from a repeated letter,
                 // so the three harvests draw on separate allowances.
                 var capPatch = new string((char)('a' + (int)capMaterial), 64);
-                Gwt(cappedWorld.TryHarvest(
+                Verify(cappedWorld.TryHarvest(
                         1, capPatch, capMaterial, out var granted, out _)
                     && granted == 2
                     && cappedWorld.EnsurePlayer(1).Get(capMaterial) == expectedCap,
                     "Harvest only grants room remaining in the material stack");
                 // When a harvest is refused because the stack is full, the patch's Used count must
                 // stay at 2, so no allowance is spent for nothing.
-                Gwt(!cappedWorld.TryHarvest(
+                Verify(!cappedWorld.TryHarvest(
                         1, capPatch, capMaterial, out var cappedGrant, out _)
                     && cappedWorld.Snapshot().HarvestPatches
                         .Single(p => p.Key == capPatch).Used == 2,
@@ -506,7 +506,7 @@ internal static class LabValidation
 
         // Pieces whose stored max health differs from the current rules keep their health
         // ratio under the current maximum; pending timers are shifted onto this world's clock.
-        var clock = session.World.Now - original.Now;
+        var clockDelta = session.World.Now - original.Now;
         var migratedLegacyScale = 0;
         foreach (var piece in original.Pieces)
         {
@@ -521,8 +521,8 @@ internal static class LabValidation
                 piece.Health = expected * healthRatio;
                 migratedLegacyScale++;
             }
-            if (piece.ConstructionDuration > 0f) piece.ConstructionStartedAt += clock;
-            if (piece.IsCollapsePending) piece.CollapseDueTime += clock;
+            if (piece.ConstructionDuration > 0f) piece.ConstructionStartedAt += clockDelta;
+            if (piece.IsCollapsePending) piece.CollapseDueTime += clockDelta;
         }
         // Now is aligned only after the timers are shifted, so the snapshot's clock matches the
         // adjusted timers.
