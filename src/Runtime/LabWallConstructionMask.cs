@@ -188,19 +188,19 @@ internal static class LabWallConstructionMask
             // The expected cut height in the mask's 0..1 height scale. Pixels whose expected
             // height falls at or below it must be drawn.
             float threshold = (0.6f - edge) * 1.6666667f + 0.5f - 0.22221667f;
-            // Columns 17..110 stay inside the quad's ±0.8 extent on the 128-pixel target.
-            for (int column = 17; column < 111; column++)
+            // Rows 17..110 stay inside the quad's ±0.8 extent on the 128-pixel target.
+            for (int row = 17; row < 111; row++)
             {
-                float coordinate = 2 * (column + 0.5f) / 128 - 1;
-                // Clip-space coordinate x maps to a height of (0.64 - x) / 0.9. At column 64, x ≈
+                float coordinate = 2 * (row + 0.5f) / 128 - 1;
+                // Clip-space coordinate x maps to a height of (0.64 - x) / 0.9. At row 64, x ≈
                 // 0.0078, which gives about 0.702.
                 float expected = Mathf.Clamp01((0.64f - coordinate) / 0.9f);
                 // Samples within 0.002 of the threshold are skipped, because rounding on the GPU
                 // may fall on either side there.
                 if (Mathf.Abs(expected - threshold) < 0.002f) continue;
-                // The index is column * 128 + 64, so this reads a vertical line of pixels at the
-                // image centre column, and the loop variable walks image rows.
-                bool drawn = pixels[column * 128 + 64].r > 128;
+                // The index is row * 128 + 64, so this reads a vertical line of pixels at the
+                // image centre column.
+                bool drawn = pixels[row * 128 + 64].r > 128;
                 if (drawn != expected <= threshold)
                     throw new InvalidOperationException($"Wall mask GPU mismatch at phase {phase}, height {coordinate:F3}");
                 if (drawn) built++; else withheld++;
