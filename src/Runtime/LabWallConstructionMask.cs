@@ -304,10 +304,10 @@ internal static class LabWallConstructionMask
 
     private static MeshRenderer AddSurface(Transform parent, Mesh mesh, Material[] materials)
     {
-        var renderer = new GameObject(mesh.name) { layer = CaptureLayer };
-        renderer.transform.SetParent(parent, false);
-        renderer.AddComponent<MeshFilter>().sharedMesh = mesh;
-        var presentation = renderer.AddComponent<MeshRenderer>();
+        var surface = new GameObject(mesh.name) { layer = CaptureLayer };
+        surface.transform.SetParent(parent, false);
+        surface.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var presentation = surface.AddComponent<MeshRenderer>();
         presentation.sharedMaterials = materials;
         presentation.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         return presentation;
