@@ -135,7 +135,7 @@ namespace PeakFortnite.Runtime
                 int changedFlashFrames = 0, brightestFrame = -1, brightestPixels = 0;
                 int glitterFrames = 0, restoredFrame = -1, doorFormingFrames = 0, doorReadyFrames = 0;
                 int doorCompletionFrames = 0;
-                double placedAt = 0;
+                double completedAt = 0;
                 byte[] previousFrame = null, previousEffectFrame = null;
                 BuildSession.LabClockLease clock = null;
                 bool placed = false;
@@ -222,7 +222,7 @@ namespace PeakFortnite.Runtime
                             {
                                 // Completion time anchors both the flash timing and the first
                                 // repair-step delay.
-                                lastComplete = written; placedAt = world.Now; stepTime = world.Now;
+                                lastComplete = written; completedAt = world.Now; stepTime = world.Now;
                             }
                             if (measureRepair && lastComplete >= 0)
                             {
@@ -261,7 +261,7 @@ namespace PeakFortnite.Runtime
                                     if (lastComplete < 0) source?.SetConstruction(wall.ConstructionProgress);
                                     else if (source != null)
                                     {
-                                        float elapsedCompletion = (float)(world.Now - placedAt);
+                                        float elapsedCompletion = (float)(world.Now - completedAt);
                                         source.SampleCompletionFlashForCapture(elapsedCompletion);
                                         flash = source.CompletionFlash;
                                         // The restored frame is the first one at least one second
