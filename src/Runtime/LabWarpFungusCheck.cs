@@ -187,7 +187,7 @@ internal static partial class LabWarpFungusCheck {
 
   static System.Collections.IEnumerator Run() {
     // Throw variants are stereo. Departure and arrival variants are six-channel.
-    var tracking = CheckVariants(ThrowCue, 5, 2);
+    var throwing = CheckVariants(ThrowCue, 5, 2);
     var departure = CheckVariants(DepartCue, 4, 6);
     var arrival = CheckVariants(ArriveCue, 4, 6);
     var scout = Character.localCharacter;
@@ -396,7 +396,7 @@ internal static partial class LabWarpFungusCheck {
             var thrown = fixture.Cues[cueCount];
             var departed = fixture.Cues[cueCount + 1];
             var arrived = fixture.Cues[cueCount + 2];
-            thrown.Verify(ThrowCue, tracking, 2, 0.4f, 1.1f, true);
+            thrown.Verify(ThrowCue, throwing, 2, 0.4f, 1.1f, true);
             departed.Verify(DepartCue, departure, 6, 0.5f, 1f, false);
             arrived.Verify(ArriveCue, arrival, 6, 0.45f, 1.1f, false);
             Check(Vector3.Distance(departed.ScoutCenter, start) < 1f && Vector3.Distance(departed.ScoutCenter, hit.Point) > 1f &&
