@@ -73,8 +73,8 @@ internal static class LabWeakSpotCheck {
             Pass(!crackAudio.Any(s=>s.clip.name.StartsWith("Crack_Spawn_",System.StringComparison.OrdinalIgnoreCase)),"Weak crack used a Bomb_console sound");
             var audio=crackAudio.Where(s=>s.spatialBlend==1&&s.outputAudioMixerGroup==SFX_Player.instance.defaultMixerGroup).ToArray();
             Pass(audio.Length!=0,"Weak crack did not use its configured source");
-            var remote=session.LocalWeakSpotView;
-            var markerPoint=remote.transform.position;var markerView=player.Head-markerPoint;var markerSize=CaptureMarkerSize(remote.gameObject,markerPoint,markerView,"weak-spot-screen");var mesh=wall.GetComponentsInChildren<MeshFilter>().Select(x=>x.sharedMesh.name).FirstOrDefault(n=>n.StartsWith("Sm_Weakpoint",System.StringComparison.OrdinalIgnoreCase))??"not found";
+            var marker=session.LocalWeakSpotView;
+            var markerPoint=marker.transform.position;var markerView=player.Head-markerPoint;var markerSize=CaptureMarkerSize(marker.gameObject,markerPoint,markerView,"weak-spot-screen");var mesh=wall.GetComponentsInChildren<MeshFilter>().Select(x=>x.sharedMesh.name).FirstOrDefault(n=>n.StartsWith("Sm_Weakpoint",System.StringComparison.OrdinalIgnoreCase))??"not found";
             Pass(markerSize.x>=12&&markerSize.y>=6,$"Weak spot outline was not clearly rendered on the wall at {markerSize} px using {mesh}");
             using(var recording=new ImpactRecording(wall,first.Point,first.Normal)){
                 // Six frames are recorded before the hit as a baseline, then frames up to 24 after
