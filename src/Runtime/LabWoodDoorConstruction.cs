@@ -163,7 +163,7 @@ internal static class LabWoodDoorConstruction
         }
 
         // The first placement takes this id because the world was checked to be empty at Start.
-        var origin = original.NextId;
+        var doorId = original.NextId;
         // Resets the counter so the first section's count starts at zero.
         checks = 0;
         var cell = new GridCell(180, 40, 180);
@@ -189,11 +189,11 @@ internal static class LabWoodDoorConstruction
             // Camera movement is turned off so the fixed view aimed at the door opening is not
             // overridden while the test runs.
             if (movement != null) movement.enabled = false;
-            var forward = character.Head;
+            var head = character.Head;
             var observer = cellWorld +
                            new Vector3(wallCenter, 1.92f, 0f);
             camera.SetPositionAndRotation(
-                forward, Quaternion.LookRotation(observer - forward));
+                head, Quaternion.LookRotation(observer - head));
 
             Check(bodies.Length != 0 && session.TerrainGrounded(spec) &&
                   session.PlacementClear(spec, session.Network.LocalActor, 0),
@@ -206,11 +206,11 @@ internal static class LabWoodDoorConstruction
             // One authority tick is expected to apply the queued command and create the visual
             // synchronously.
             session.FixedTick();
-            Check(world.Pieces.ContainsKey(origin) &&
-                  session.Visuals.ContainsKey(origin),
+            Check(world.Pieces.ContainsKey(doorId) &&
+                  session.Visuals.ContainsKey(doorId),
                   "Authority did not place the edited wall");
-            var piece = world.Pieces[origin];
-            var visual = session.Visuals[origin];
+            var piece = world.Pieces[doorId];
+            var visual = session.Visuals[doorId];
             var sections = visual.GetComponent<SourceSectionVisuals>();
             var door = visual.GetComponent<BuildDoor>();
             var frameFilter = visual.GetComponent<MeshFilter>();
