@@ -282,11 +282,11 @@ namespace PeakFortnite.Runtime
             _vertices.Clear(); _uv.Clear(); _colors.Clear(); _indices.Clear();
             var view = camera.transform;
             var acceleration = Nozzle.up * _source.AccelerationMetres;
-            var right = Vector3.ProjectOnPlane(acceleration, view.forward);
+            var streamAxis = Vector3.ProjectOnPlane(acceleration, view.forward);
             // When acceleration runs almost along the view direction the projection degenerates,
             // so the camera's up is used as the stream axis.
-            right = right.sqrMagnitude > 1e-4f ? right.normalized : view.up;
-            var refraction = Vector3.Cross(right, view.forward);
+            streamAxis = streamAxis.sqrMagnitude > 1e-4f ? streamAxis.normalized : view.up;
+            var across = Vector3.Cross(streamAxis, view.forward);
             for (var i = 0; i < _births.Length; i++)
             {
                 var age = SourceAge - _births[i];
@@ -303,7 +303,7 @@ namespace PeakFortnite.Runtime
                 // Pulls each sprite CameraOffset metres toward the camera so it sits in front of
                 // the bottle surface.
                 center += (view.position - center).normalized * _source.CameraOffset;
-                AddSprite(center, refraction * uThickness, right * vThickness, progress,
+                AddSprite(center, across * uThickness, streamAxis * vThickness, progress,
                     _sprites[i].flipU, _sprites[i].flipV);
             }
             _mesh.Clear();
@@ -314,11 +314,11 @@ namespace PeakFortnite.Runtime
             _renderer.enabled = _vertices.Count != 0;
         }
 
-        private void AddSprite(Vector3 center, Vector3 right, Vector3 up, float age, bool flipU, bool flipV)
+        private void AddSprite(Vector3 center, Vector3 right, Vector3 up, float progress, bool flipU, bool flipV)
         {
             // The progress curve selects one of 16 cells in the 4x4 atlas, clamped so a value of 1
             // stays on the last cell.
-            var frame = Mathf.Clamp((int)(_source.Curves.Progress.At(age) * AtlasColumns * AtlasColumns),
+            var frame = Mathf.Clamp((int)(_source.Curves.Progress.At(progress) * AtlasColumns * AtlasColumns),
                 0, AtlasColumns * AtlasColumns - 1);
             // Half-texel insets keep bilinear sampling from bleeding in the neighbouring cell.
             const float halfTexel = .5f / AtlasSize;
@@ -343,7 +343,7 @@ namespace PeakFortnite.Runtime
             _uv.Add(new(u0, v0)); _uv.Add(new(u1, v0));
             _uv.Add(new(u1, v1)); _uv.Add(new(u0, v1));
             var color = new Color32(255, 255, 255,
-                (byte)Mathf.RoundToInt(255 * Mathf.Clamp01(NaturalAlpha * _source.Curves.Alpha.At(age))));
+                (byte)Mathf.RoundToInt(255 * Mathf.Clamp01(NaturalAlpha * _source.Curves.Alpha.At(progress))));
             for (var i = 0; i < 4; i++) _colors.Add(color);
             _indices.Add(first); _indices.Add(first + 1); _indices.Add(first + 2);
             _indices.Add(first); _indices.Add(first + 2); _indices.Add(first + 3);
