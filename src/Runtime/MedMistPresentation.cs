@@ -34,12 +34,12 @@ namespace PeakFortnite.Runtime
             {
                 Vector3 markerCenter = marker.transform.TransformPoint(marker.localBounds.center);
                 // Target just outside the canister side, slightly below and behind its center.
-                Vector3 offset = bounds.center + new Vector3(side * (bounds.extents.x + 0.025f), -0.025f, -0.015f);
-                Vector3 worldOffset = canister.TransformPoint(offset);
+                Vector3 localTarget = bounds.center + new Vector3(side * (bounds.extents.x + 0.025f), -0.025f, -0.015f);
+                Vector3 target = canister.TransformPoint(localTarget);
                 // The marker offset is converted to a local vector on the item and added to the
                 // wrist's local position, so the marker mesh centre, not the wrist pivot, ends up
                 // at the target.
-                return wrist.localPosition + item.transform.InverseTransformVector(worldOffset - markerCenter);
+                return wrist.localPosition + item.transform.InverseTransformVector(target - markerCenter);
             }
             Transform recognizedLeft = item.transform.Find("Hand_L"), recognizedRight = item.transform.Find("Hand_R");
             MeshRenderer leftMarker = recognizedLeft != null ? recognizedLeft.GetComponentInChildren<MeshRenderer>(true) : null;
