@@ -645,13 +645,13 @@ internal sealed class NativeBuildBindingsMenu : MonoBehaviour
             // and lands on row 4.
             int crossing = first ? Mathf.Min(split + i, _rows.Count - 1) : i - split;
             PauseMenuRebindButton row = _rows[i].Button;
-            Navigation toggle = row.rebindButton.navigation;
-            toggle.mode = Navigation.Mode.Explicit;
-            toggle.selectOnUp = i > start ? _rows[i - 1].Button.rebindButton : _page!.restoreAllButton;
-            toggle.selectOnDown = i + 1 < end ? _rows[i + 1].Button.rebindButton : _page!.backButton;
-            toggle.selectOnLeft = first ? _page!.backButton : _rows[crossing].Button.resetButton;
-            toggle.selectOnRight = row.resetButton;
-            row.rebindButton.navigation = toggle;
+            Navigation rebind = row.rebindButton.navigation;
+            rebind.mode = Navigation.Mode.Explicit;
+            rebind.selectOnUp = i > start ? _rows[i - 1].Button.rebindButton : _page!.restoreAllButton;
+            rebind.selectOnDown = i + 1 < end ? _rows[i + 1].Button.rebindButton : _page!.backButton;
+            rebind.selectOnLeft = first ? _page!.backButton : _rows[crossing].Button.resetButton;
+            rebind.selectOnRight = row.resetButton;
+            row.rebindButton.navigation = rebind;
             Navigation reset = row.resetButton.navigation;
             reset.mode = Navigation.Mode.Explicit;
             reset.selectOnUp = i > start ? _rows[i - 1].Button.resetButton : _page!.restoreAllButton;
