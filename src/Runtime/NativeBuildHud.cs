@@ -299,14 +299,14 @@ sealed class NativeBuildHud : IDisposable
             // solid piece is out of reach from the character.
             var repairOffer = !target.IsConstructing ? _session.World.RepairOffer(actor, target.Id) : (0, 0);
             if (repairOffer.Item1 > 0 && !BuildAimQuery.CanReachSolidPiece(character, target.Id, _session.Reach, hit.point)) repairOffer = (0, 0);
-            bool locked = _session.World.CanEdit(actor, target.Id, out _);
+            bool editAllowed = _session.World.CanEdit(actor, target.Id, out _);
             bool logicalEdit = BuildAimQuery.Logical(_session, ray, character, out var logical, out var editPoint, hit) &&
                 logical.Id == target.Id && BuildAimQuery.CanEdit(logical.Spec, logical.Id, _session.Origin,
                     _session.Reach, character, editPoint);
             // The edit prompt needs both a passing CanEdit result and a logical aim at this very
             // piece; a failing CanEdit marks the highlight as locked.
-            RenderTarget(target, _session.World.Now, repairOffer, locked && logicalEdit,
-                !locked, logicalEdit);
+            RenderTarget(target, _session.World.Now, repairOffer, editAllowed && logicalEdit,
+                !editAllowed, logicalEdit);
             return;
         }
         if (!BuildAimQuery.Logical(_session, ray, character, out var contactPiece, out var point) || !BuildAimQuery.CanEdit(contactPiece.Spec, contactPiece.Id, _session.Origin, _session.Reach, character, point))
@@ -314,9 +314,9 @@ sealed class NativeBuildHud : IDisposable
             HideTarget();
             return;
         }
-        bool lockedContact = _session.World.CanEdit(actor, contactPiece.Id, out _);
+        bool contactEditAllowed = _session.World.CanEdit(actor, contactPiece.Id, out _);
         RenderTarget(contactPiece, _session.World.Now,
-            canEdit: !controller.Editing && lockedContact, editLocked: !lockedContact,
+            canEdit: !controller.Editing && contactEditAllowed, editLocked: !contactEditAllowed,
             showHighlight: !controller.Editing);
     }
 
