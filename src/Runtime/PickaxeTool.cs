@@ -290,15 +290,15 @@ namespace PeakFortnite.Runtime {
         }
         void UpdateMount(Transform camera, bool observer = false) {
             _camera = camera;
-            Transform model = null;
+            Transform hand = null;
             // The rig counts as third person once its camera is at least 0.7 from the pivot.
             // Observer renders are always treated that way.
             bool detached = observer || (ToolCameraRig.IsActive && Vector3.Distance(ToolCameraRig.CameraPosition, ToolCameraRig.PivotPosition) >= .7f);
             var local = Character.localCharacter;
             // Third person needs the right-hand bodypart. Without it, the model stays on the
             // camera.
-            if (detached && local != null && local.refs != null && local.refs.ragdoll != null && local.refs.ragdoll.partDict.TryGetValue(BodypartType.Hand_R, out Bodypart part) && part != null) model = part.transform;
-            bool thirdPerson = model != null; Transform mount = thirdPerson ? model : camera;
+            if (detached && local != null && local.refs != null && local.refs.ragdoll != null && local.refs.ragdoll.partDict.TryGetValue(BodypartType.Hand_R, out Bodypart part) && part != null) hand = part.transform;
+            bool thirdPerson = hand != null; Transform mount = thirdPerson ? hand : camera;
             // The model is re-parented only when the mount or mode changes, and the layer is
             // refreshed with it.
             if (_mount != mount || _thirdPerson != thirdPerson || _model.transform.parent != mount) {
