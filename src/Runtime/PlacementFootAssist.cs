@@ -477,12 +477,12 @@ namespace PeakFortnite.Runtime
                         "Structure transform is invalid");
                 foreach (var shape in body)
                 {
-                    var obstacle = shape.Collider;
+                    var bodyCollider = shape.Collider;
                     if (!PlacementFootAssist.ValidPose(shape))
                         return Fail(out reason,
                             "Player collision transform is invalid");
                     if (!OverlapsBounds(shape, Vector3.zero, source)) continue;
-                    if (!Primitive(obstacle))
+                    if (!Primitive(bodyCollider))
                         return Fail(out reason,
                             "Player collision shape is unsupported");
                     if (!Penetration(
@@ -535,10 +535,10 @@ namespace PeakFortnite.Runtime
                 foreach (var source in sources)
                     foreach (var shape in body)
                     {
-                        var obstacle = shape.Collider;
+                        var bodyCollider = shape.Collider;
                         var offset = Vector3.up * lift;
                         if (!OverlapsBounds(shape, offset, source)) continue;
-                        if (!Primitive(obstacle))
+                        if (!Primitive(bodyCollider))
                             return Fail(out reason,
                                 "Player collision shape is unsupported");
                         if (!Penetration(
@@ -610,10 +610,10 @@ namespace PeakFortnite.Runtime
             foreach (var source in sources) candidate_set.Add(source.Collider);
             foreach (var shape in body)
             {
-                var obstacle = shape.Collider;
+                var bodyCollider = shape.Collider;
                 // A non-primitive or invalid body shape cannot be checked, so the path is treated
                 // as blocked.
-                if (!Primitive(obstacle)
+                if (!Primitive(bodyCollider)
                     || !PlacementFootAssist.ValidPose(shape))
                     return false;
                 foreach (var hit in Sweep(
@@ -622,7 +622,7 @@ namespace PeakFortnite.Runtime
                 {
                     var collider = hit.collider;
                     if (IgnoreObstacle(
-                        obstacle,
+                        bodyCollider,
                         collider,
                         candidate_set,
                         own,
@@ -658,7 +658,7 @@ namespace PeakFortnite.Runtime
                     foreach (var collider in overlaps)
                     {
                         if (IgnoreObstacle(
-                            obstacle,
+                            bodyCollider,
                             collider,
                             candidate_set,
                             own,
