@@ -36,18 +36,18 @@ namespace PeakFortnite.Runtime
                 bool foot,
                 bool trunk = false)
             {
-                this.Collider = collider;
-                this.LowerLeg = lower;
-                this.Foot = foot;
-                this.Trunk = trunk;
+                Collider = collider;
+                LowerLeg = lower;
+                Foot = foot;
+                Trunk = trunk;
                 PlacementFootAssist.PhysicsPose(
                     collider,
-                    out this.Position,
-                    out this.Rotation,
-                    out this.Matrix);
-                this.Scale = collider.transform.lossyScale;
-                this.Bounds = new Bounds();
-                this.Bounds = PlacementFootAssist.BodyBounds(this);
+                    out Position,
+                    out Rotation,
+                    out Matrix);
+                Scale = collider.transform.lossyScale;
+                Bounds = new Bounds();
+                Bounds = PlacementFootAssist.BodyBounds(this);
             }
         }
 
@@ -77,12 +77,12 @@ namespace PeakFortnite.Runtime
 
             internal SourceShape(MeshCollider collider, bool footOnly = false)
             {
-                this.Collider = collider;
-                this.Bounds = PlacementFootAssist.WorldBounds(collider);
-                this._footOnly = footOnly;
+                Collider = collider;
+                Bounds = PlacementFootAssist.WorldBounds(collider);
+                _footOnly = footOnly;
                 var geometry = SourceBuildingAssets.ReadGeometry(collider.sharedMesh);
-                this.Vertices = geometry.Vertices;
-                this.Triangles = geometry.Triangles;
+                Vertices = geometry.Vertices;
+                Triangles = geometry.Triangles;
             }
         }
 
