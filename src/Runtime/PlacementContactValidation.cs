@@ -9,7 +9,7 @@ namespace PeakFortnite.Runtime
         internal static string Run()
         {
             // checks counts each layer match plus each accepted upper placement.
-            int checks = 0, upperConeChecks = 0;
+            int checks = 0, upperConeMismatches = 0;
             var origin = new Vector3(410, 2300, -310);
             foreach (var kind in new[] { PieceKind.Wall, PieceKind.Ramp })
             foreach (var material in new[] { BuildMaterial.Wood, BuildMaterial.Brick, BuildMaterial.Metal })
@@ -58,13 +58,13 @@ namespace PeakFortnite.Runtime
                         // computed point.
                         if (!mesh.Raycast(new Ray(point + outside * 2f, -outside), out var hit, 4f))
                             throw new Exception("Original full contact ray missed: " + kind + " " + material + " " + rotation);
-                        foreach (var roofSpec in new[] { PieceKind.Floor, PieceKind.Roof })
+                        foreach (var requestedKind in new[] { PieceKind.Floor, PieceKind.Roof })
                         {
                             // A hit at quarter height must pick the support's own layer, and a hit
                             // at three-quarter height must pick the layer above. With a 3.84 step
                             // these are 0.96 and 2.88 above the cell base.
                             int expectedY = supportSpec.Cell.Y + (heightFactor > 0.5f ? 1 : 0);
-                            if (!PlacementMath.TryContactLayer(roofSpec, supportSpec,
+                            if (!PlacementMath.TryContactLayer(requestedKind, supportSpec,
                                                                N(hit.point), N(origin), 3.84f, out int y)
                                 || y != expectedY)
                                 throw new Exception("Source contact selected wrong lower/upper layer: "
@@ -75,20 +75,20 @@ namespace PeakFortnite.Runtime
                                 // An upper contact must also be accepted as a placement
                                 // on the selected layer.
                                 var upper = new PieceSpec(new GridCell(
-                                    supportSpec.Cell.X, y, supportSpec.Cell.Z), roofSpec,
+                                    supportSpec.Cell.X, y, supportSpec.Cell.Z), requestedKind,
                                     rotation, material);
                                 if (!world.CanPlace(1, upper, out string contactReason))
                                     throw new Exception("Upper source contact cannot attach: "
-                                                        + kind + " -> " + roofSpec + ": " + contactReason);
+                                                        + kind + " -> " + requestedKind + ": " + contactReason);
                                 checks++;
                             }
                             // Counts roof contacts whose height would floor into the wrong layer
                             // under a plain height division. Only high hits are counted, so low
                             // hits never add to this total.
-                            if (roofSpec == PieceKind.Roof && heightFactor > 0.5f
+                            if (requestedKind == PieceKind.Roof && heightFactor > 0.5f
                                 && Mathf.FloorToInt((hit.point.y - origin.y)
                                                     / 3.84f + .04f) != expectedY)
-                                upperConeChecks++;
+                                upperConeMismatches++;
                         }
                     }
                 }
@@ -96,10 +96,10 @@ namespace PeakFortnite.Runtime
             }
             // The old upper-cone count is diagnostic only, and every one of its
             // 24 failures must be on the upper side.
-            if (upperConeChecks != 24)
+            if (upperConeMismatches != 24)
                 throw new Exception("Contact fixture did not reproduce all24 old upper-cone failures");
             return "PASS source-contact placement: checks=" + checks + " original wall/ramp hulls=24"
-                   + " oldUpperConeMismatches=" + upperConeChecks
+                   + " oldUpperConeMismatches=" + upperConeMismatches
                    + "; materials3/rotations4/low+high; public footage-backed half-height rule;"
                    + " exact midpoint, edited shapes and full native selection formula remain unverified";
         }
