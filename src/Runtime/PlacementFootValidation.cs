@@ -90,10 +90,10 @@ namespace PeakFortnite.Runtime
 					candidate,
 					candidate.transform.position,
 					candidate.transform.rotation,
-					out Vector3 ownershipDirection,
-					out float ownershipDistance) &&
-					ownershipDistance > .015f &&
-					ownershipDirection.y > .9f;
+					out Vector3 penetrationDirection,
+					out float penetrationDistance) &&
+					penetrationDistance > .015f &&
+					penetrationDirection.y > .9f;
 				// The query-variant results go into the failure message and the summary, so a
 				// failure shows whether the collider's active or enabled state mattered.
 				string variantReason = QueryVariants(candidate, foot);
