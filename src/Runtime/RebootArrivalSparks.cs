@@ -173,10 +173,10 @@ internal sealed class RebootArrivalSparks
         while (spark.Simulated + Step <= elapsed)
         {
             spark.Simulated += Step;
-            var unreal = origin + spark.Position; // Unity metres.
+            var world = origin + spark.Position; // Unity metres.
             // Metres become centimetres with y and z swapped and z negated; the random offset
             // decorrelates particles sampling the same place.
-            var uv = (new Vector3(unreal.x, -unreal.z, unreal.y) * 100
+            var uv = (new Vector3(world.x, -world.z, world.y) * 100
                 + new Vector3(2662.40f, 512, 1515.52f) * Random01(spark)) * 12.5f + new Vector3(500, 500, 0);
             var field = SampleField(uv / 1000);
             // The field sample is mapped back with the inverse axis swap so acceleration is in
