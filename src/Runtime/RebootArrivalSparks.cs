@@ -51,8 +51,8 @@ internal sealed class RebootArrivalSparks
         }
 
         /// <summary>
-        /// Sparks live at most 2.4 seconds, so three seconds past the emission window covers every
-        /// lifetime.
+        /// Sparks live at most 3 seconds (0.6 plus a span of up to 2.4), so three seconds past the
+        /// emission window covers every lifetime.
         /// </summary>
         internal float End => Duration + 3f;
     }
