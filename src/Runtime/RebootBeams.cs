@@ -142,8 +142,8 @@ internal sealed class RebootBeams : MonoBehaviour
             // Negative cycles at start-up occupy slots but stay invisible.
             var active = cycle >= 0 && age >= 0f && age < lifetime;
             if (active) ActiveCount++;
-            var size = _profile.SizeCm.Min; var max = _profile.SizeCm.Max;
-            var scale = new Vector2(Mathf.Lerp(size.X, max.X, Random01(cycle, 2)), Mathf.Lerp(size.Y, max.Y, Random01(cycle, 3))) * .01f;
+            var min = _profile.SizeCm.Min; var max = _profile.SizeCm.Max;
+            var scale = new Vector2(Mathf.Lerp(min.X, max.X, Random01(cycle, 2)), Mathf.Lerp(min.Y, max.Y, Random01(cycle, 3))) * .01f;
             var position = Vector3.Lerp(_profile.PositionCm[0].Unity, _profile.PositionCm[1].Unity, Random01(cycle, 4)) * .01f
                 + _profile.VelocityCmPerSecond.Unity * (age * .01f);
             var tint = _profile.Color;
