@@ -121,9 +121,9 @@ internal sealed class RebootCardPreview : MonoBehaviour
                 preview.transform.rotation);
             // Dividing the wanted scale by the current lossy scale cancels the parent scale so the
             // card matches the held size.
-            var invertedParent = visual.transform.lossyScale;
-            visual.transform.localScale = new Vector3(RebootCardPresentation.CardScale / invertedParent.x,
-                RebootCardPresentation.CardScale / invertedParent.y, RebootCardPresentation.CardScale / invertedParent.z);
+            var lossyScale = visual.transform.lossyScale;
+            visual.transform.localScale = new Vector3(RebootCardPresentation.CardScale / lossyScale.x,
+                RebootCardPresentation.CardScale / lossyScale.y, RebootCardPresentation.CardScale / lossyScale.z);
             if (material != null) visual.GetComponent<Renderer>().sharedMaterial = material;
             foreach (var renderer in renderers) renderer.forceRenderingOff = true;
         }
