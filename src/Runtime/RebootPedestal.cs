@@ -103,14 +103,14 @@ internal sealed class RebootPedestal : MonoBehaviour
         if (!ChestReplacement.Finite(elapsed) || elapsed < 0) { _surface.enabled = false; _light.enabled = false; LiveGlowCount = 0; return; }
         // Flares are emitted every GlowInterval; at elapsed 2.0 with interval 0.9, emission 2
         // started at 1.8 and the previous emission 1 at 0.9.
-        int first = Mathf.FloorToInt(elapsed / _profile.GlowInterval);
+        int current = Mathf.FloorToInt(elapsed / _profile.GlowInterval);
         LiveGlowCount = 0;
         bool anyVisible = false;
         for (int slot = 0; slot < 2; slot++)
         {
             // Slot 0 holds the previous emission and slot 1 the current one; a lifetime of at most
             // two intervals guarantees no older emission is still alive.
-            int emission = first - 1 + slot;
+            int emission = current - 1 + slot;
             float age = elapsed - emission * _profile.GlowInterval;
             // Negative emissions, before the first interval, are never live.
             bool live = emission >= 0 && age >= 0 && age < _profile.AdapterLifetimeSeconds;
