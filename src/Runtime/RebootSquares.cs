@@ -89,39 +89,39 @@ internal sealed class RebootSquares : MonoBehaviour
         marker.transform.localScale = (startup ? _profile.StartupScale : _profile.PedestalScale).Scale;
         try
         {
-            var v = marker.AddComponent<RebootSquares>();
-            v._layer = startup ? _profile.Startup : _profile.Pedestal;
+            var squares = marker.AddComponent<RebootSquares>();
+            squares._layer = startup ? _profile.Startup : _profile.Pedestal;
             // Continuous Pedestal squares overlap, so an age window cannot recover a unique
             // spawn index. Keep a persistent ring bounded by their simultaneous lifetime.
-            v.Capacity = v._layer.Duration > 0f
-                ? v._layer.Burst + Mathf.FloorToInt(v._layer.Rate * v._layer.Duration)
-                : Mathf.CeilToInt(v._layer.Lifetime.Max * v._layer.Rate);
+            squares.Capacity = squares._layer.Duration > 0f
+                ? squares._layer.Burst + Mathf.FloorToInt(squares._layer.Rate * squares._layer.Duration)
+                : Mathf.CeilToInt(squares._layer.Lifetime.Max * squares._layer.Rate);
             // Four vertices and six indices per particle, two triangles sharing corners 0 and 2.
-            int vertexCount = v.Capacity * 4;
-            v._positions = new Vector3[vertexCount];
-            v._uv = new Vector2[vertexCount]; v._sizes = new Vector2[vertexCount]; v._colors = new Color[vertexCount];
-            int[] triangles = new int[v.Capacity * 6];
-            for (int p = 0; p < v.Capacity; p++)
+            int vertexCount = squares.Capacity * 4;
+            squares._positions = new Vector3[vertexCount];
+            squares._uv = new Vector2[vertexCount]; squares._sizes = new Vector2[vertexCount]; squares._colors = new Color[vertexCount];
+            int[] triangles = new int[squares.Capacity * 6];
+            for (int p = 0; p < squares.Capacity; p++)
             {
                 int vertex = p * 4, triangle = p * 6;
-                v._uv[vertex] = Vector2.zero; v._uv[vertex + 1] = Vector2.right;
-                v._uv[vertex + 2] = Vector2.one; v._uv[vertex + 3] = Vector2.up;
+                squares._uv[vertex] = Vector2.zero; squares._uv[vertex + 1] = Vector2.right;
+                squares._uv[vertex + 2] = Vector2.one; squares._uv[vertex + 3] = Vector2.up;
                 triangles[triangle] = vertex; triangles[triangle + 1] = vertex + 1; triangles[triangle + 2] = vertex + 2;
                 triangles[triangle + 3] = vertex; triangles[triangle + 4] = vertex + 2; triangles[triangle + 5] = vertex + 3;
             }
-            v._mesh = new Mesh { name = marker.name + " / bounded quads" };
+            squares._mesh = new Mesh { name = marker.name + " / bounded quads" };
             // Vertex, colour and uv2 arrays are rewritten every frame, so the mesh is marked
             // dynamic.
-            v._mesh.MarkDynamic();
-            v._mesh.vertices = v._positions; v._mesh.uv = v._uv; v._mesh.triangles = triangles;
-            marker.AddComponent<MeshFilter>().sharedMesh = v._mesh;
-            v._surface = marker.AddComponent<MeshRenderer>();
-            v._surface.sharedMaterial = _material;
-            v._surface.shadowCastingMode = ShadowCastingMode.Off;
-            v._surface.receiveShadows = false;
-            v._started = Time.time;
-            v.SetAge(0f);
-            return v;
+            squares._mesh.MarkDynamic();
+            squares._mesh.vertices = squares._positions; squares._mesh.uv = squares._uv; squares._mesh.triangles = triangles;
+            marker.AddComponent<MeshFilter>().sharedMesh = squares._mesh;
+            squares._surface = marker.AddComponent<MeshRenderer>();
+            squares._surface.sharedMaterial = _material;
+            squares._surface.shadowCastingMode = ShadowCastingMode.Off;
+            squares._surface.receiveShadows = false;
+            squares._started = Time.time;
+            squares.SetAge(0f);
+            return squares;
         }
         catch
         {
