@@ -76,16 +76,16 @@ namespace PeakFortnite.Runtime
         private static void RestoreScreenUVs(Mesh mesh, Material[] materials)
         {
             var screen = new HashSet<int>();
-            var renderer = new HashSet<int>();
+            var body = new HashSet<int>();
             for (int index = 0; index < mesh.subMeshCount; index++)
             {
                 int[] indices = mesh.GetIndices(index);
                 if (materials[index].shader.name == "PeakFortnite/RebootScreenURP") screen.UnionWith(indices);
-                else renderer.UnionWith(indices);
+                else body.UnionWith(indices);
             }
             // Flipping V is only safe when screen vertices are not shared with other submeshes,
             // otherwise the body texture would flip too.
-            if (screen.Count == 0 || screen.Overlaps(renderer)) throw new InvalidOperationException("The original Reboot screen must have dedicated UV vertices");
+            if (screen.Count == 0 || screen.Overlaps(body)) throw new InvalidOperationException("The original Reboot screen must have dedicated UV vertices");
             Vector2[] uv = mesh.uv;
             // Each screen vertex index appears once in the set, so every V is flipped exactly
             // once; a value of 0.25 becomes 0.75.
