@@ -174,8 +174,8 @@ namespace PeakFortnite.Runtime
 
         private static bool TryPlatformOffset(RespawnChest native, Collider platform, Vector3 centered, Quaternion facing, Vector3 up, out float offset)
         {
-            var first = float.PositiveInfinity;
-            var last = float.NegativeInfinity;
+            var lowest = float.PositiveInfinity;
+            var highest = float.NegativeInfinity;
             offset = 0f;
             foreach (Vector3 wheel in _wheelContacts)
             {
@@ -203,13 +203,13 @@ namespace PeakFortnite.Runtime
                     }
                 }
                 if (float.IsNegativeInfinity(wheelSupport)) return false;
-                first = Mathf.Min(first, wheelSupport);
-                last = Mathf.Max(last, wheelSupport);
+                lowest = Mathf.Min(lowest, wheelSupport);
+                highest = Mathf.Max(highest, wheelSupport);
                 offset += wheelSupport;
             }
             // All four supports must agree within 2 cm; otherwise the van stays at anchor height
             // instead of rocking.
-            if (last - first > 0.02f) return false;
+            if (highest - lowest > 0.02f) return false;
             offset /= _wheelContacts.Length;
             return true;
         }
