@@ -178,16 +178,16 @@ internal sealed class RocketpackAudio : MonoBehaviour
             var code = new List<CodeInstruction>(instructions);
             var nativeSound = AccessTools.Field(typeof(Peak.RocketFX), nameof(Peak.RocketFX.fireSFX));
             var setActive = AccessTools.Method(typeof(GameObject), nameof(GameObject.SetActive));
-            int ground = code.FindIndex(item =>
+            int fieldLoad = code.FindIndex(item =>
                 item.opcode == System.Reflection.Emit.OpCodes.Ldfld
                 && Equals(item.operand, nativeSound));
             // Rewrites only the exact pattern ldarg.0, ldfld fireSFX, ldc.i4.1, call SetActive.
             // Any other shape leaves the method unchanged.
-            if (ground < 1
-                || ground + 2 >= code.Count
-                || code[ground - 1].opcode != System.Reflection.Emit.OpCodes.Ldarg_0
-                || code[ground + 1].opcode != System.Reflection.Emit.OpCodes.Ldc_I4_1
-                || !code[ground + 2].Calls(setActive))
+            if (fieldLoad < 1
+                || fieldLoad + 2 >= code.Count
+                || code[fieldLoad - 1].opcode != System.Reflection.Emit.OpCodes.Ldarg_0
+                || code[fieldLoad + 1].opcode != System.Reflection.Emit.OpCodes.Ldc_I4_1
+                || !code[fieldLoad + 2].Calls(setActive))
             {
                 Debug.LogWarning("RocketFX fire audio call changed. Using native flight audio.");
                 return code;
@@ -195,10 +195,10 @@ internal sealed class RocketpackAudio : MonoBehaviour
 
             // ldarg.0 and the bool stay on the stack, so the static replacement receives (this,
             // true).
-            code[ground].opcode = System.Reflection.Emit.OpCodes.Nop;
-            code[ground].operand = null;
-            code[ground + 2].opcode = System.Reflection.Emit.OpCodes.Call;
-            code[ground + 2].operand =
+            code[fieldLoad].opcode = System.Reflection.Emit.OpCodes.Nop;
+            code[fieldLoad].operand = null;
+            code[fieldLoad + 2].opcode = System.Reflection.Emit.OpCodes.Call;
+            code[fieldLoad + 2].operand =
                 AccessTools.Method(typeof(RocketpackAudio), nameof(ActivateFireAudio));
             return code;
         }

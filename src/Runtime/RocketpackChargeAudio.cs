@@ -282,29 +282,29 @@ internal sealed class RocketpackChargeAudio : MonoBehaviour
                 new[] { typeof(bool) });
             var replacement = AccessTools.Method(typeof(RocketpackChargeAudio),
                 nameof(ActivateFuseAudio));
-            int ground = code.FindIndex(item =>
+            int fieldLoad = code.FindIndex(item =>
                 item.opcode == OpCodes.Ldfld && Equals(item.operand, sound));
             // Requires exactly one litSFX load so that the rewrite is unambiguous. Otherwise
             // native audio stays.
             if (sound is null || setActive is null || replacement is null
-                || ground < 1 || ground + 2 >= code.Count
+                || fieldLoad < 1 || fieldLoad + 2 >= code.Count
                 || code.Count(item =>
                     item.opcode == OpCodes.Ldfld && Equals(item.operand, sound)) != 1
-                || code[ground - 1].opcode != OpCodes.Ldarg_0
-                || code[ground + 1].opcode != OpCodes.Ldc_I4_1
-                || !code[ground + 2].Calls(setActive))
+                || code[fieldLoad - 1].opcode != OpCodes.Ldarg_0
+                || code[fieldLoad + 1].opcode != OpCodes.Ldc_I4_1
+                || !code[fieldLoad + 2].Calls(setActive))
             {
                 Debug.LogWarning("RocketFX fuse audio call changed. Using native fuse audio.");
                 return code;
             }
-            code[ground].opcode = OpCodes.Nop;
-            code[ground].operand = null;
+            code[fieldLoad].opcode = OpCodes.Nop;
+            code[fieldLoad].operand = null;
             // Swaps the constant true for normalizedTime. The call becomes ActivateFuseAudio(this,
             // normalizedTime).
-            code[ground + 1].opcode = OpCodes.Ldarg_1;
-            code[ground + 1].operand = null;
-            code[ground + 2].opcode = OpCodes.Call;
-            code[ground + 2].operand = replacement;
+            code[fieldLoad + 1].opcode = OpCodes.Ldarg_1;
+            code[fieldLoad + 1].operand = null;
+            code[fieldLoad + 2].opcode = OpCodes.Call;
+            code[fieldLoad + 2].operand = replacement;
             return code;
         }
     }
