@@ -246,10 +246,10 @@ internal static class SourceBuildingLods
             _originalMaterials = renderer.sharedMaterials;
             // Moves the catalog centre into the piece's local space using the same offset, mirror
             // across x = 5.12, and quarter turns about (2.56, 0, 2.56) that the mesh uses.
-            var mesh = new Vector3(model.Center[0], model.Center[1], model.Center[2]) + offset;
-            if (mirror) mesh.x = 5.12f - mesh.x;
+            var center = new Vector3(model.Center[0], model.Center[1], model.Center[2]) + offset;
+            if (mirror) center.x = 5.12f - center.x;
             var pivot = new Vector3(2.56f, 0f, 2.56f);
-            _localCenter = pivot + Quaternion.Euler(0f, rotation * 90f, 0f) * (mesh - pivot);
+            _localCenter = pivot + Quaternion.Euler(0f, rotation * 90f, 0f) * (center - pivot);
             // Static pieces compute the world centre once; moving ones recompute it from the
             // transform on each read.
             _settledCenter = filter.transform.TransformPoint(_localCenter);
