@@ -173,7 +173,7 @@ internal sealed class TiedBalloonPresentation : MonoBehaviour
     }
 
     // Interpolates the authored deployment frames for the current age.
-    private void ApplyDeployment(Vector3 start, Vector3 end, Vector3 delta, Quaternion tether, Quaternion shell)
+    private void ApplyDeployment(Vector3 end, Vector3 start, Vector3 delta, Quaternion tether, Quaternion shell)
     {
         DeployTrack track = _deploy;
         // An age of 1/3 s gives frame 10.0. b is clamped so that the last frame blends with
@@ -186,12 +186,12 @@ internal sealed class TiedBalloonPresentation : MonoBehaviour
         {
             Transform bone = _joints[joint].Bone;
             int i = a * bones + joint, next = b * bones + joint;
-            Vector3 position = end;
+            Vector3 position = start;
             if (!_joints[joint].Shell)
             {
                 float along = Mathf.Clamp01(_joints[joint].Along + Mathf.Lerp(track.Along[i], track.Along[next], mix));
                 Vector3 side = _joints[joint].Side + Vector3.Lerp(ReadSide(track.Sides, i), ReadSide(track.Sides, next), mix);
-                position = start + delta * along + tether * side;
+                position = end + delta * along + tether * side;
             }
             Quaternion pose = Quaternion.Slerp(ReadTurn(track.Rotations, i), ReadTurn(track.Rotations, next), mix);
             bone.SetPositionAndRotation(position, (_joints[joint].Shell ? shell : tether) * pose * _joints[joint].Basis);
