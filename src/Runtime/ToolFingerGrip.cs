@@ -85,8 +85,7 @@ namespace PeakFortnite.Runtime {
                 }
                 // poses[handIndex].inverse is the hand's bind-time transform in renderer space, so
                 // bindInHand is the hand's bind orientation in body space.
-                var invert = poses[handIndex].inverse;
-                var bindInHand = rendererToBody * invert;
+                var bindInHand = rendererToBody * poses[handIndex].inverse;
                 // nativeLocal is the finger's bind orientation relative to its hand.
                 var nativeLocal = poses[handIndex] * poses[index].inverse;
                 int parentIndex = System.Array.IndexOf(
