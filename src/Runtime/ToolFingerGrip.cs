@@ -84,8 +84,8 @@ namespace PeakFortnite.Runtime {
                     return null;
                 }
                 // poses[handIndex].inverse is the hand's bind-time transform in renderer space, so
-                // bindInHand is the hand's bind orientation in body space.
-                var bindInHand = rendererToBody * poses[handIndex].inverse;
+                // handInBody is the hand's bind orientation in body space.
+                var handInBody = rendererToBody * poses[handIndex].inverse;
                 // nativeLocal is the finger's bind orientation relative to its hand.
                 var nativeLocal = poses[handIndex] * poses[index].inverse;
                 int parentIndex = System.Array.IndexOf(
@@ -95,7 +95,7 @@ namespace PeakFortnite.Runtime {
                 // Shear and mirroring are not representable by a Quaternion,
                 // so such matrices are rejected.
                 if (
-                    !ProperRotation(bindInHand) ||
+                    !ProperRotation(handInBody) ||
                     !ProperRotation(nativeLocal)
                 ) {
                     return null;
@@ -106,7 +106,7 @@ namespace PeakFortnite.Runtime {
                     Hand = hand,
                     Index = i,
                     Depth = depth,
-                    HandBodyReference = bindInHand.rotation.normalized,
+                    HandBodyReference = handInBody.rotation.normalized,
                     BindInHand = nativeLocal.rotation.normalized,
                     BindLocal = parentIndex >= 0
                         ? (poses[parentIndex] * poses[index].inverse)
