@@ -538,12 +538,12 @@ public static partial class ToolPoseRig
         // Fingers are posed only for clips that have finger data. A failure disposes of the visual
         // rig and blocks it, as in the pickaxe path.
         if (!Enabled || _lease == null || !Eligible(_lease.Character)) return;
-        var clip = SelectClip(out float frame); var clipName = SourceFingerPoses.Find(clip?.Name);
-        if (clipName == null) return;
+        var clip = SelectClip(out float frame); var fingerClip = SourceFingerPoses.Find(clip?.Name);
+        if (fingerClip == null) return;
         if (_visualRig == null && !_visualBlocked && !ToolVisualGripRig.TryCreate(_lease.Character,
                 _lease.Left.Constraint, _lease.Right.Constraint, _lease.Left.UpperLength, _lease.Left.LowerLength,
                 _lease.Right.UpperLength, _lease.Right.LowerLength, out _visualRig, out _visualStatus, false)) _visualBlocked = true;
-        if (_visualRig != null && !_visualRig.ApplyFingersOnly(clipName, frame, out _visualStatus))
+        if (_visualRig != null && !_visualRig.ApplyFingersOnly(fingerClip, frame, out _visualStatus))
         { _visualRig.Dispose(); _visualRig = null; _visualBlocked = true; }
     }
 
