@@ -158,7 +158,7 @@ namespace PeakFortnite.Runtime
 
             var leftData = left.data;
             var rightData = right.data;
-            bool Chain(Transform a, Transform z, Transform m) { return a != null && z != null && m != null && z.IsChildOf(a) && m.IsChildOf(z); }
+            bool Chain(Transform root, Transform mid, Transform tip) { return root != null && mid != null && tip != null && mid.IsChildOf(root) && tip.IsChildOf(mid); }
             if (!Chain(leftData.root, leftData.mid, leftData.tip) || !Chain(rightData.root, rightData.mid, rightData.tip)
                 || leftData.root == rightData.root || leftData.root.IsChildOf(rightData.root) || rightData.root.IsChildOf(leftData.root))
                 return false;
