@@ -319,10 +319,10 @@ namespace PeakFortnite.Runtime
                 // The mid joint's bind origin is expressed in the root's bind space, which gives
                 // the root-to-mid offset in root-local units. TransformVector then applies the
                 // root's current world scale.
-                var rootPosition = binds[r].MultiplyPoint3x4(binds[m].inverse.MultiplyPoint3x4(Vector3.zero));
-                var midPosition = binds[m].MultiplyPoint3x4(binds[t].inverse.MultiplyPoint3x4(Vector3.zero));
-                measuredUpper = root.TransformVector(rootPosition).magnitude;
-                measuredLower = mid.TransformVector(midPosition).magnitude;
+                var midInRoot = binds[r].MultiplyPoint3x4(binds[m].inverse.MultiplyPoint3x4(Vector3.zero));
+                var tipInMid = binds[m].MultiplyPoint3x4(binds[t].inverse.MultiplyPoint3x4(Vector3.zero));
+                measuredUpper = root.TransformVector(midInRoot).magnitude;
+                measuredLower = mid.TransformVector(tipInMid).magnitude;
                 // Measurements are accepted only if both segments are finite and longer than 2 cm,
                 // and the whole arm is shorter than 3 m. Otherwise the next renderer is tried.
                 return !float.IsNaN(measuredUpper) && !float.IsInfinity(measuredUpper) && !float.IsNaN(measuredLower) && !float.IsInfinity(measuredLower)
