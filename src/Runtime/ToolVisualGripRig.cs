@@ -361,22 +361,22 @@ namespace PeakFortnite.Runtime
                     || !source.TryGetComponent<MeshFilter>(out var sourceMesh) || !registered.Add(source)) return;
                 var proxyObject = Ensure(source.transform).gameObject;
                 var filter = proxyObject.AddComponent<MeshFilter>();
-                var renderer2 = proxyObject.AddComponent<MeshRenderer>();
+                var proxyRenderer = proxyObject.AddComponent<MeshRenderer>();
                 // The proxy starts disabled. Show enables it only once it has copied the source's
                 // mesh and materials.
-                renderer2.enabled = false;
-                renderer2.shadowCastingMode = source.shadowCastingMode;
-                renderer2.receiveShadows = source.receiveShadows;
-                renderer2.lightProbeUsage = source.lightProbeUsage;
-                renderer2.lightProbeProxyVolumeOverride = source.lightProbeProxyVolumeOverride;
-                renderer2.reflectionProbeUsage = source.reflectionProbeUsage;
-                renderer2.probeAnchor = source.probeAnchor;
-                renderer2.renderingLayerMask = source.renderingLayerMask;
-                renderer2.sortingLayerID = source.sortingLayerID;
-                renderer2.sortingOrder = source.sortingOrder;
-                renderer2.motionVectorGenerationMode = source.motionVectorGenerationMode;
-                renderer2.allowOcclusionWhenDynamic = source.allowOcclusionWhenDynamic;
-                _headMeshes.Add(new HeadMeshLease { Source = source, Proxy = renderer2, SourceMesh = sourceMesh, ProxyMesh = filter });
+                proxyRenderer.enabled = false;
+                proxyRenderer.shadowCastingMode = source.shadowCastingMode;
+                proxyRenderer.receiveShadows = source.receiveShadows;
+                proxyRenderer.lightProbeUsage = source.lightProbeUsage;
+                proxyRenderer.lightProbeProxyVolumeOverride = source.lightProbeProxyVolumeOverride;
+                proxyRenderer.reflectionProbeUsage = source.reflectionProbeUsage;
+                proxyRenderer.probeAnchor = source.probeAnchor;
+                proxyRenderer.renderingLayerMask = source.renderingLayerMask;
+                proxyRenderer.sortingLayerID = source.sortingLayerID;
+                proxyRenderer.sortingOrder = source.sortingOrder;
+                proxyRenderer.motionVectorGenerationMode = source.motionVectorGenerationMode;
+                proxyRenderer.allowOcclusionWhenDynamic = source.allowOcclusionWhenDynamic;
+                _headMeshes.Add(new HeadMeshLease { Source = source, Proxy = proxyRenderer, SourceMesh = sourceMesh, ProxyMesh = filter });
             }
             Add(hide.headRend);
             if (hide.face != null) foreach (var r in hide.face.GetComponentsInChildren<MeshRenderer>(true)) Add(r);
