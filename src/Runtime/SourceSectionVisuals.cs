@@ -673,7 +673,7 @@ namespace PeakFortnite.Runtime
             // the mesh keeps its own.
             Vector3[] normals = _restNormals.Length == count ? ReservePoseBuffer(ref _poseNormals, count) : null;
             Vector4[] tangents = _restTangents.Length == count ? ReservePoseBuffer(ref _poseTangents, count) : null;
-            Vector3 pivot = _wholeMeshBreakup ? (Vector3)(_poseSource.bounds.center) : default;
+            Vector3 pivot = _wholeMeshBreakup ? _poseSource.bounds.center : default;
             for (int i = 0; i < count; ++i)
             {
                 int sectionId = _vertexSections[i];
