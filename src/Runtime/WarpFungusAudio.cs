@@ -90,9 +90,8 @@ internal sealed class WarpFungusAudio : MonoBehaviour
         {
             var sendWarp = AccessTools.Method(typeof(PhotonView), nameof(PhotonView.RPC),
                 new[] { typeof(string), typeof(RpcTarget), typeof(object[]) });
-            var result = ReplaceSingleCall(instructions, sendWarp, typeof(AcceptedImpact),
+            return ReplaceSingleCall(instructions, sendWarp, typeof(AcceptedImpact),
                 nameof(SendWarp), true, out _);
-            return result;
         }
 
         private static void SendWarp(PhotonView view, string name, RpcTarget targets,
@@ -166,9 +165,8 @@ internal sealed class WarpFungusAudio : MonoBehaviour
         {
             var sourcePlay = AccessTools.Method(typeof(SFX_Instance), nameof(SFX_Instance.Play),
                 new[] { typeof(Vector3) });
-            var result = ReplaceSingleCall(instructions, sourcePlay, typeof(NativePoof),
+            return ReplaceSingleCall(instructions, sourcePlay, typeof(NativePoof),
                 nameof(PlaySound), false, out _soundCallPatched);
-            return result;
         }
 
         private static void PlaySound(SFX_Instance stock, Vector3 position)
@@ -196,9 +194,8 @@ internal sealed class WarpFungusAudio : MonoBehaviour
         {
             var sourcePlay = AccessTools.Method(typeof(SFX_Instance), nameof(SFX_Instance.Play),
                 new[] { typeof(Vector3), typeof(Transform) });
-            var result = ReplaceSingleCall(instructions, sourcePlay, typeof(NativeThrow),
+            return ReplaceSingleCall(instructions, sourcePlay, typeof(NativeThrow),
                 nameof(PlaySound), false, out _);
-            return result;
         }
 
         private static void PlaySound(SFX_Instance stock, Vector3 position, Transform follow)
