@@ -44,7 +44,7 @@ public static class ToolVisualArmMath
         var axis = (target - root) / c;
         var pole = hint - root; pole -= axis * System.Numerics.Vector3.Dot(pole, axis);
         // When the hint lies on the root-target line, the current elbow's bend plane is used
-        // instead. Line 40 then picks an arbitrary perpendicular so the pole is never zero.
+        // instead. The next line then picks an arbitrary perpendicular so the pole is never zero.
         if (pole.LengthSquared() < 1e-10f) { pole = elbow - root; pole -= axis * System.Numerics.Vector3.Dot(pole, axis); }
         if (pole.LengthSquared() < 1e-10f) pole = System.Numerics.Vector3.Cross(axis, Math.Abs(axis.Y) < 0.9f ? System.Numerics.Vector3.UnitY : System.Numerics.Vector3.UnitX);
         pole = System.Numerics.Vector3.Normalize(pole);
