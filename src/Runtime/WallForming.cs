@@ -248,9 +248,9 @@ namespace PeakFortnite.Runtime
                 // Placed positions can exceed the asset's local bounds.
                 // Keep a finite, conservative cull volume on the receiving mesh.
                 Bounds bounds = mesh.bounds;
-                // Adds 16 m to each horizontal extent and 25 m to the vertical one. A 4 m wall
-                // therefore culls as a 36 m box, so the sections don't pop out of view while they
-                // fly to their placed positions.
+                // Expand grows the size by 16 m horizontally and 25 m vertically, half on each
+                // side. A 4 m wide wall therefore culls as a 20 m wide box, so the sections don't
+                // pop out of view while they fly to their placed positions.
                 bounds.Expand(new Vector3(16f, 25f, 16f));
                 forming.bounds = bounds;
                 if (meshOwner != null)
