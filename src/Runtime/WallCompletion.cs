@@ -232,7 +232,7 @@ internal sealed class WallCompletion : MonoBehaviour
                     }
                     else
                     {
-                        // Burst sprites grow from about 0.98 to about 6.1 times their size over
+                        // Burst sprites grow from about 1.08 to about 6.16 times their size over
                         // their life.
                         float scale = Mathf.Lerp(0.95547414f, 6.157645f, (life + 0.024700645f) * 0.9831443f);
                         shape.x *= scale;
