@@ -255,8 +255,8 @@ namespace PeakFortnite.Runtime
             float fade = Mathf.Clamp01(ping / .045f)
                 * (1f - Mathf.InverseLerp(.18f, .3f, ping));
             AnimateLayer(2, Vector3.one * 1.5f, 0f, Red, .65f * fade);
-            // The core pulses 59 times starting at 0.3 s. Its alpha is 1 only while age is under
-            // 0.3.
+            // The core pulses 59 times starting at 0.3 s. Its alpha is 1 only during the first
+            // 0.3 s of each 0.5 s pulse.
             float core = PulseAge(age, .3f, 59);
             AnimateLayer(3, Vector3.one * .75f * Mathf.Lerp(1f, .7f, core / .3f),
                 0f, Red, core < .3f ? 1f : 0f, 5);
