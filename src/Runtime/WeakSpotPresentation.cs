@@ -17,7 +17,7 @@ namespace PeakFortnite.Runtime
             "S_Impact", "SM_ImpactMesh"
         };
         /// <summary>
-        /// Indexed in parallel with Names. Show uses index 4 and 5 for impacts and 0 to 3 for
+        /// Indexed in parallel with Names. Show uses indices 4, 5 and 0 for impacts and 0 to 3 for
         /// markers.
         /// </summary>
         private static readonly Mesh[] Meshes = new Mesh[Names.Length];
