@@ -109,7 +109,7 @@ namespace PeakFortnite.Runtime
             internal float LastPoseTime = float.NegativeInfinity;
         }
         private static readonly Dictionary<string, SourceRigidSections> Catalog = new(StringComparer.Ordinal);
-        // Retained source positions/normals/UVs keyed by section vertex map.
+        // Retained source positions/normals/tangents/indices keyed by section vertex map.
         private sealed class RestMesh
         {
             internal readonly Vector3[] Vertices;
