@@ -197,7 +197,7 @@ namespace PeakFortnite.Runtime
             // with its owner.
             if (meshOwner != null || !Meshes.TryGetValue(mesh, out Mesh forming))
             {
-                var proxies = new Vector4[source.Sections.Length];
+                var placedPivots = new Vector4[source.Sections.Length];
                 var movement = new Vector4[source.Sections.Length];
                 foreach (SourceRigidSection section in source.Sections)
                 {
@@ -206,7 +206,7 @@ namespace PeakFortnite.Runtime
                     // Section ids index the arrays directly, so ids must lie in
                     // 0..Sections.Length-1. An id outside that range throws
                     // IndexOutOfRangeException.
-                    proxies[section.Id] = new Vector4(placedOriginal.x, placedOriginal.y,
+                    placedPivots[section.Id] = new Vector4(placedOriginal.x, placedOriginal.y,
                         placedOriginal.z, section.RawUV1[0]);
                     if (reflected)
                     {
@@ -226,7 +226,7 @@ namespace PeakFortnite.Runtime
                     // VertexSections must have at least vertexCount entries, with each entry a
                     // valid section id. If not, this throws instead of skipping the vertex.
                     int section = source.VertexSections[i];
-                    uv3[i] = proxies[section];
+                    uv3[i] = placedPivots[section];
                     uv5[i] = movement[section];
                 }
                 forming = UnityEngine.Object.Instantiate(mesh);
