@@ -41,7 +41,7 @@ namespace PeakFortnite.Core {
             var events = new MeleeEvents();
             if (double.IsNaN(now) || double.IsInfinity(now) || Phase == MeleePhase.Unequipped) return events;
             // The equip animation locks input for 0.331 seconds.
-            if (Phase == MeleePhase.Equip && Age(now) >= 0.331f) Phase = MeleePhase.Idle;
+            if (Phase == MeleePhase.Equip && Age(now) >= SourceMeleeTiming.EquipDelay) Phase = MeleePhase.Idle;
             if (Phase == MeleePhase.Swing) {
                 float age = Age(now);
                 // Sound and contact each fire once per swing, guarded by their flags, even when
