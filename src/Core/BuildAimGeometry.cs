@@ -185,19 +185,19 @@ namespace PeakFortnite.Core
             if (!IsFinite(ab) || !IsFinite(ac) || !IsFinite(ap)) {
                 return float.PositiveInfinity;
             }
-            // Cross product in double; its squared length aV is four times the squared triangle
-            // area.
+            // Cross product in double; its squared length crossLengthSq is four times the squared
+            // triangle area.
             double cx = ((double)ab.Y * ac.Z - (double)ab.Z * ac.Y);
             double cy = ((double)ab.Z * ac.X - (double)ab.X * ac.Z);
             double cz = ((double)ab.X * ac.Y - (double)ab.Y * ac.X);
-            double aV = cx * cx + cy * cy + cz * cz;
+            double crossLengthSq = cx * cx + cy * cy + cz * cz;
 
             // Degenerate (sliver) triangle: distance is min of three edge segments.
             double abDot = Dot(ab, ab), acDot = Dot(ac, ac);
             // Relative threshold: a triangle whose squared area is tiny next to its edge lengths
             // is treated as a line, avoiding division by a near-zero denominator later.
-            double trickNeg = 1e-24 * Math.Max(abDot * acDot, 1e-40);
-            if (aV <= trickNeg) {
+            double sliverLimit = 1e-24 * Math.Max(abDot * acDot, 1e-40);
+            if (crossLengthSq <= sliverLimit) {
                 return Math.Min(SegmentDistance(p, a, b),
                          Math.Min(SegmentDistance(p, b, c), SegmentDistance(p, c, a)));
             }
