@@ -17,13 +17,13 @@ namespace PeakFortnite.Core {
                                                Vector3 player, out Vector3 origin) {
             origin = default(Vector3);
             if (!Finite(camera) || !Finite(direction) || !Finite(player)) return false;
-            float length = direction.LengthSquared();
-            if (!Finite(length) || length < 1e-10f) return false;
+            float lengthSquared = direction.LengthSquared();
+            if (!Finite(lengthSquared) || lengthSquared < 1e-10f) return false;
             // Near-vertical aim (within 15 degrees of the pole, sin^2(15 deg))
             // blends the vertical component into the projection axis.
             Vector3 horizontal = new Vector3(direction.X, 0, direction.Z);
             // 0.0669873 is sin squared of 15 degrees, compared against the squared lengths.
-            float threshold = length * 0.0669873f, l2 = horizontal.LengthSquared();
+            float threshold = lengthSquared * 0.0669873f, l2 = horizontal.LengthSquared();
             if (l2 < threshold) {
                 float t = 1f - MathF.Sqrt(l2 / threshold);
                 // Smoothstep weight: zero at the 15-degree edge and full straight up, so the blend
