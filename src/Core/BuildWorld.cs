@@ -534,7 +534,7 @@ namespace PeakFortnite.Core
                 var constructed = piece.Spec.Copy();
                 constructed.EditMask = piece.ConstructionMask;
                 constructed.EditCode = piece.ConstructionCode;
-                if (!ValidSpec(constructed, out var specification) || !SourceLifecycleProfiles.TryGet(constructed, out var profile) ||
+                if (!ValidSpec(constructed, out _) || !SourceLifecycleProfiles.TryGet(constructed, out var profile) ||
                     !profile.InitialHealthFraction.HasValue || piece.ConstructionDuration != profile.BuildTime ||
                     Math.Abs(piece.ConstructionHealthBudget - profile.MaxHealth * (1f - profile.InitialHealthFraction.Value)) > 0.0001f)
                     return Fail("Construction source profile or frozen budget mismatch.", out reason);
