@@ -91,7 +91,7 @@ namespace PeakFortnite.Tests.Jobs
                 Assert.True(Controller.Active);
                 Assert.StartsWith("Builder ready", Session.Notice);
 
-                // A wood wall, looking ahead and down: a preview, then G places it.
+                // A wood wall, looking ahead and down: a preview, then the left mouse button places it.
                 Choose(PieceKind.Wall, BuildMaterial.Wood);
                 Look(0f, -20f);
                 Assert.Equal(PieceKind.Wall, Assert.Single(Tags(preview: true)).Kind);

@@ -38,8 +38,8 @@ namespace PeakFortnite.Tests.Jobs
 
         /// <summary>
         /// A wood wall (or the kind given) placed through the host one cell ahead of the character
-        /// (its face 2.56 in front of the head) and G as the select key; Dispose puts the world,
-        /// keys, tools, view and character back.
+        /// (its face 2.56 in front of the head); Dispose puts the world, keys, tools, view and
+        /// character back.
         /// </summary>
         sealed class PlacedWall : IDisposable
         {
