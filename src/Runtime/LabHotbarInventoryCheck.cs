@@ -82,7 +82,7 @@ internal static class LabHotbarInventoryCheck
         GameObject? pickup = null;
         bool construction = false;
         var camera = MainCamera.instance.transform;
-        var cameraTransform = camera.position; var cameraRotation = camera.rotation;
+        var cameraPosition = camera.position; var cameraRotation = camera.rotation;
         try
         {
             int checks = 0;
@@ -222,7 +222,7 @@ internal static class LabHotbarInventoryCheck
             // unequip before emptying slots, and re-equip the original slot last.
             controller.StowTools();
             if (construction) LabBuildingDemo.Reset(session);
-            camera.SetPositionAndRotation(cameraTransform, cameraRotation);
+            camera.SetPositionAndRotation(cameraPosition, cameraRotation);
             if (pickup != null) PhotonNetwork.Destroy(pickup);
             items.EquipSlotRpc(-1, -1); items.currentSelectedSlot = Zorro.Core.Optionable<byte>.None;
             foreach (var slot in storageSlots) owner.player.EmptySlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID), true);
