@@ -146,7 +146,7 @@ internal static class LabHandSkinInfluence
         {
             // Baked vertices are in the renderer's local space, so the difference is taken to
             // world space to report metres including the renderer's scale.
-            var d = ((Component)native).transform.TransformVector(a - b).magnitude;
+            var d = native.transform.TransformVector(a - b).magnitude;
             if (float.IsNaN(d) || float.IsInfinity(d)) throw new System.InvalidOperationException("Nonfinite baked skin data");
             return d;
         }
