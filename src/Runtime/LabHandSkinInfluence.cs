@@ -187,7 +187,8 @@ internal static class LabHandSkinInfluence
     private static bool Cleanup(SkinnedMeshRenderer native, Mesh mesh, Transform originalRoot, Transform[] original, NativeState[] states)
     {
         if (native == null || native.sharedMesh != mesh || native.rootBone != originalRoot || !native.bones.SequenceEqual(original)) return false;
-        // Exact equality, not approximate, so any write to a native bone counts as a change.
+        // Unity's == on Vector3 and Quaternion allows a tiny tolerance, so a write to a native bone
+        // counts as a change unless it stays within float noise.
         return states.All(s => s.Bone != null && s.Bone.localPosition == s.Position && s.Bone.localRotation == s.Rotation && s.Bone.localScale == s.Scale);
     }
 }
