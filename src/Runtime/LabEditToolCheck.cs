@@ -174,7 +174,7 @@ internal static class LabEditToolCheck {
                   BuildAimQuery.CanEdit(edited.Spec, edited.Id, session.Origin,
                       session.Reach, character, editAim),
                 "full-surface hover agrees with host reach and foreground validation");
-            // Only this cancel is counted as EditCancel by the check at 324. The later
+            // Only this cancel is counted as EditCancel by the final cue count check. The later
             // CancelEdit(true, false) is expected not to add one.
             controller.CancelEdit(true, true);
             Check(emittedCues.Count(a => a == "EditCancel") == 1,
