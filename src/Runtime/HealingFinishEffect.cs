@@ -312,7 +312,7 @@ namespace PeakFortnite.Runtime
                     point = _headJoint != null ? _headJoint.transform.TransformPoint(_headJoint.anchor) : Vector3.Lerp(_torso.position, anchor.position, .65f);
                 // Profile offsets are stored as (x forward, y right, z up) in centimetres; they
                 // are swizzled to Unity's (x, y, z) = (y, z, x) and scaled to metres. The light
-                // position at 263 uses the same swizzle.
+                // position above uses the same swizzle.
                 Vector3 decalPosition = point + rigRotation * new Vector3(offset.y, offset.z, offset.x) * .01f;
                 Draw(_decals[i], TowardCamera(view, decalPosition, _profile.DecalCameraOffsetCm), facing, _profile.DecalSizeCm, _profile.DecalSizeCm, mark, pan * .05f);
             }
