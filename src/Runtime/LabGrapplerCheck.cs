@@ -88,7 +88,7 @@ internal static class LabGrapplerCheck
                 // only the new hull occupies.
                 Bounds both = collider.bounds;
                 both.Encapsulate(surface.bounds);
-                int oldGeometry = 0, newGeometry = 0;
+                int surfaceHits = 0, referenceOnlyHits = 0;
                 foreach (Vector3 axis in new[] { Vector3.up, Vector3.right })
                 {
                     Vector3 square = axis == Vector3.up ? Vector3.right : Vector3.up;
@@ -102,12 +102,12 @@ internal static class LabGrapplerCheck
                         Vector3 start = both.center + square * (Vector3.Dot(both.size, square) * (x / 16f - .5f))
                             + Vector3.forward * (both.size.z * (y / 16f - .5f)) - axis * 2f;
                         Ray ray = new(start, axis);
-                        bool hitCopy = collider.Raycast(ray, out RaycastHit _, 4f);
-                        bool hitOriginal = surface.Raycast(ray, out RaycastHit _, 4f);
-                        if (hitOriginal) oldGeometry++;
-                        if (hitCopy && !hitOriginal)
+                        bool hitReference = collider.Raycast(ray, out RaycastHit _, 4f);
+                        bool hitSurface = surface.Raycast(ray, out RaycastHit _, 4f);
+                        if (hitSurface) surfaceHits++;
+                        if (hitReference && !hitSurface)
                         {
-                            newGeometry++;
+                            referenceOnlyHits++;
                             // In volume that only the old hull covers, no collider in the scene
                             // may still resolve to this item.
                             Check(!Physics.RaycastAll(ray, 4f).Any(h => h.collider.GetComponentInParent<Item>() == item), "Ray through the original-only volume still finds the item");
@@ -117,7 +117,7 @@ internal static class LabGrapplerCheck
                 }
                 // Unless each hull hits something the other misses at least once, the ray test
                 // proves nothing about the replacement.
-                Check(oldGeometry > 0 && newGeometry > 0, "Could not distinguish the new hitbox from the original");
+                Check(surfaceHits > 0 && referenceOnlyHits > 0, "Could not distinguish the new hitbox from the original");
 
                 // The reference copy is hidden so it cannot block the carry and fire checks that
                 // follow.
