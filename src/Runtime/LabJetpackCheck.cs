@@ -137,7 +137,7 @@ namespace PeakFortnite.Runtime
             fixture.poses = fixture.bodies.Select(body => (body.position, body.rotation,
                 body.linearVelocity, body.angularVelocity)).ToArray();
             Vector3 flightAnchor = new Vector3(55, 18, 40);
-            GameObject footing = null; Backpack jetpack = null; string result;
+            GameObject footing = null; Backpack jetpack = null;
             try
             {
                 // This confirms the stock loop and both emitters exist before any cue assertions.
@@ -315,8 +315,7 @@ namespace PeakFortnite.Runtime
                     && audio.BoostStop == null && audio.FuelOut == null
                     && fixture.native.jetpackLoop.isPlaying is false,
                     "A dry native Jetpack re-equip or jump replayed source or stock boost audio.");
-                result = "PASS native Jetpack: original boost start, fueled stop and depletion, shared start/stop admission, stock loop/emitters and fuel, silent slot 3, disable and dry re-equip";
-                _result = result;
+                _result = "PASS native Jetpack: original boost start, fueled stop and depletion, shared start/stop admission, stock loop/emitters and fuel, silent slot 3, disable and dry re-equip";
             }
             finally
             {
