@@ -96,7 +96,7 @@ namespace PeakFortnite.Runtime
             }
             internal bool ReadyGrounded()
             { return scout.data.isGrounded && scout.data.sinceJump >= 0.3f; }
-            internal bool EmptySlot() { return slot.backpackType == BackpackSlot.BackpackType.Jetpack; }
+            internal bool WearsJetpack() { return slot.backpackType == BackpackSlot.BackpackType.Jetpack; }
             internal bool Held() { return scout.data.currentItem is Backpack item && item.backpackType == BackpackSlot.BackpackType.Jetpack; }
             internal bool GroundedEmpty()
             { return scout.data.isGrounded && scout.data.sinceJump >= 0.3f && scout.data.currentItem == null; }
@@ -173,7 +173,7 @@ namespace PeakFortnite.Runtime
                 Check(jetpack != null && jetpack.backpackType == BackpackSlot.BackpackType.Jetpack
                     && jetpack.GetComponent<JetpackItem>()?.startingFuel == 100, "The native Jetpack item or initial fuel differs.");
                 jetpack.Wear(fixture.scout);
-                yield return Until(fixture.EmptySlot);
+                yield return Until(fixture.WearsJetpack);
                 // The guid is taken once the slot holds the jetpack. It identifies this exact
                 // instance after the drop and re-wear, and during cleanup.
                 fixture.fixtureId = fixture.slot.data.guid;
