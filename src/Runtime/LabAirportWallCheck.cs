@@ -197,21 +197,21 @@ namespace PeakFortnite.Runtime
                     session.Reconcile();
                     Physics.SyncTransforms();
                     PieceSpec far = null;
-                    float chosenWorldAge = 0f;
+                    float chosenRise = 0f;
                     int selectedOverPitch = 0;
                     // Raise the player up to 1.4 m in 0.35 m steps and look up 12 to 54 degrees in
                     // 2 degree steps. The first valid far preview at Y = 1 whose ray misses the
                     // near lower wall is chosen.
-                    foreach (float age in new[] { 0f, 0.35f, 0.7f, 1.05f, 1.4f })
+                    foreach (float rise in new[] { 0f, 0.35f, 0.7f, 1.05f, 1.4f })
                     {
                         for (int pitch = 12; pitch <= 54; pitch += 2)
                         {
-                            Move(PointAt(0.6f) + Vector3.up * age, -pitch);
+                            Move(PointAt(0.6f) + Vector3.up * rise, -pitch);
                             PieceSpec candidate = CurrentPreview();
                             if (candidate != null && candidate.Cell.X == farWall.Cell.X && candidate.Cell.Z == farWall.Cell.Z && candidate.Cell.Y == 1 &&
                                 (bool)Valid.GetValue(controller) &&
                                 !BuildAimGeometry.Intersect(nearWall, Sys(origin), PlacementMath.CellSize, PlacementMath.WallHeight, Sys(camera.position), Sys(camera.forward), out _, out _))
-                            { far = candidate; chosenWorldAge = age; selectedOverPitch = pitch; break; }
+                            { far = candidate; chosenRise = rise; selectedOverPitch = pitch; break; }
                         }
                         if (far != null) break;
                     }
@@ -236,10 +236,10 @@ namespace PeakFortnite.Runtime
                     // handoffPitch 0 means "not found". This works because the sweep starts at 12
                     // degrees.
                     int nearCrossings = 0, handoffPitch = 0;
-                    float handoffWorldAge = 0f;
-                    foreach (float worldAge in new[] { 0f, 0.7f, 1.4f })
+                    float handoffRise = 0f;
+                    foreach (float rise in new[] { 0f, 0.7f, 1.4f })
                     {
-                        Move(PointAt(0.6f) + Vector3.up * worldAge, 0f);
+                        Move(PointAt(0.6f) + Vector3.up * rise, 0f);
                         foreach (PieceSpec support in new[] { nearUpper, farUpper })
                         {
                             string supportError2 = null;
@@ -254,7 +254,7 @@ namespace PeakFortnite.Runtime
                         // stated in the result.
                         for (int pitch = 12; pitch <= 54; pitch++)
                         {
-                            Move(PointAt(0.6f) + Vector3.up * worldAge, -pitch);
+                            Move(PointAt(0.6f) + Vector3.up * rise, -pitch);
                             PieceSpec candidate = CurrentPreview();
                             if (candidate == null || !(bool)Valid.GetValue(controller)) continue;
                             if (candidate.Cell == nearUpper.Cell) nearAngles.Add(pitch);
@@ -274,23 +274,23 @@ namespace PeakFortnite.Runtime
                             {
                                 // Choosing far here would mean the preview passed through a
                                 // visible near wall.
-                                if (candidate.Cell == farUpper.Cell) throw new InvalidOperationException($"Preview skipped a clear adjacent upper wall at rise {worldAge:F2} m and pitch {pitch}°");
+                                if (candidate.Cell == farUpper.Cell) throw new InvalidOperationException($"Preview skipped a clear adjacent upper wall at rise {rise:F2} m and pitch {pitch}°");
                                 if (candidate.Cell == nearUpper.Cell)
                                 {
                                     nearCrossings++;
                                     hiddenNearAngles.Add(pitch);
                                     // Keep the first crossing pose so the near preview can be
                                     // rebuilt and submitted from exactly that view.
-                                    if (handoffPitch == 0) { handoffWorldAge = worldAge; handoffPitch = pitch; }
+                                    if (handoffPitch == 0) { handoffRise = rise; handoffPitch = pitch; }
                                 }
                             }
                         }
-                        coPresentSweep.Add($"rise {worldAge:F2} m: near={DescribeAngles(nearAngles)}, far={DescribeAngles(farAngles)}, selected near face crossed before aim point={DescribeAngles(hiddenNearAngles)}");
+                        coPresentSweep.Add($"rise {rise:F2} m: near={DescribeAngles(nearAngles)}, far={DescribeAngles(farAngles)}, selected near face crossed before aim point={DescribeAngles(hiddenNearAngles)}");
                     }
                     // Without at least one crossing, the near-over-far rule was never tested.
                     if (nearCrossings == 0) throw new InvalidOperationException("Upper wall sweep did not exercise a reticle crossing the near face");
 
-                    Move(PointAt(0.6f) + Vector3.up * handoffWorldAge, -handoffPitch);
+                    Move(PointAt(0.6f) + Vector3.up * handoffRise, -handoffPitch);
                     PieceSpec hidden = CurrentPreview();
                     GridCell? hiddenCell = hidden == null ? null : (GridCell?)hidden.Cell;
                     if (hiddenCell != nearUpper.Cell || !(bool)Valid.GetValue(controller))
@@ -306,7 +306,7 @@ namespace PeakFortnite.Runtime
                     _expectedNear = hidden.Copy();
                     // Go back to the pose where far was chosen, so the request is built from the
                     // same aim.
-                    Move(PointAt(0.6f) + Vector3.up * chosenWorldAge, -selectedOverPitch);
+                    Move(PointAt(0.6f) + Vector3.up * chosenRise, -selectedOverPitch);
                     if (!session.Request(session.CreatePlacementRequest(far)))
                         throw new InvalidOperationException("Intentional far wall placement request did not submit");
                     _expectedFar = far.Copy();
@@ -315,7 +315,7 @@ namespace PeakFortnite.Runtime
                     // host can commit.
                     _restoreSnapshot = restore;
                     return $"PASS Airport live preview: ramp {ramp.Cell}, seven forward/back samples stayed on {nearWall.Cell}; old snap alternated: {string.Join(" | ", rejected)}. " +
-                        $"Aiming {selectedOverPitch}° up from {chosenWorldAge:F2} m above the starting height selected supported far wall {far.Cell}. " +
+                        $"Aiming {selectedOverPitch}° up from {chosenRise:F2} m above the starting height selected supported far wall {far.Cell}. " +
                         "Submitted both preview walls through normal host placement.\n" +
                         $"PASS 129 upper wall samples with both slots supported, empty and in reach ({nearUpper.Cell} and {farUpper.Cell}). Angles in degrees up.\n" +
                         $"{nearCrossings} reticle crossings preferred the near wall. Both chosen upper slots were sent to authority.\n" + string.Join("\n", coPresentSweep) +
