@@ -283,7 +283,7 @@ internal static class LabAppleCheck
       Check(replacementCue?.Anchor == held.transform,
             "The original bite did not follow " + prefab);
       float started = Time.realtimeSinceStartup;
-      float firstWaveEnded = 0f;
+      float bothWavesHeardAt = 0f;
       float finishDeadline = started + timeoutSeconds;
       while (held != null && !context.completed &&
              Time.realtimeSinceStartup < finishDeadline)
@@ -291,7 +291,7 @@ internal static class LabAppleCheck
         held.ContinueUsePrimary();
         // Records the time of the first frame on which both bite waves are audibly playing. It is
         // recorded once, then no longer checked.
-        if (firstWaveEnded == 0f)
+        if (bothWavesHeardAt == 0f)
         {
           AudioSource[] sources = FortniteCuePlayer.PlaybackSources(replacementCue);
           if (sources.Length == 2 && sources.All(
@@ -299,14 +299,14 @@ internal static class LabAppleCheck
                            voice.outputAudioMixerGroup != null) &&
               sources.Any(voice => voice.clip.name == "Item_Durrable_Burger_01") &&
               sources.Any(voice => voice.clip.name == "new_health_get"))
-            firstWaveEnded = Time.realtimeSinceStartup - started;
+            bothWavesHeardAt = Time.realtimeSinceStartup - started;
         }
         yield return null;
       }
       // Both bite waves must be playing no earlier than 0.3222 s and before 0.8 s after use
       // starts.
       Check(context.completed &&
-                firstWaveEnded is >= .32220608f and < .8f,
+                bothWavesHeardAt is >= .32220608f and < .8f,
             prefab + " did not finish native eating or play both source waves in the expected window.");
       // Yields one extra frame after the finish callback, so the consume-and-spawn step and the
       // slot change can land before the peel and hunger checks run.
@@ -330,7 +330,7 @@ internal static class LabAppleCheck
             "Completed use did not apply native hunger recovery and consume " + prefab);
       Check(LastPlayed(stockSound) == stockLastPlayed,
             "Stock bite duplicated the original cue: " + prefab);
-      report($"{prefab} ID {context.id}, 1.20 s cast, bite {firstWaveEnded:F3} s, " +
+      report($"{prefab} ID {context.id}, 1.20 s cast, bite {bothWavesHeardAt:F3} s, " +
              $"hunger {hungerBeforeCompletedUse:F3} to {hungerAfter:F3}, cancelled cleanly, " +
              $"no stock duplicate, {otherPrefab} isolated{peelResult}; " +
              $"pickup layers {pickupOffset * 1000f:F1} ms apart, drop layers {dropOffset * 1000f:F1} ms apart, " +
