@@ -155,7 +155,7 @@ internal static class LabBandagesCheck
                   bandagePresentation.ReplacesNativeCompletion == admittedAtStart &&
                   feedback.sfxUsed == source,
                 "Bandages did not preserve stock identity and expected source admission for " + mixExperiment + ".");
-            bool stockSongObserved = false;
+            bool mixSwitched = false;
             // Allows the full stock cast time plus 5 s before giving up, so a stalled cast ends
             // the loop and fails the check after it instead of hanging.
             float primaryDeadline = Time.unscaledTime + bandages.usingTimePrimary + 5f;
@@ -163,10 +163,10 @@ internal static class LabBandagesCheck
             {
                 // Flips the mix once, partway through the cast. After the flip the native
                 // completion must be back in charge and must not have fired early.
-                if (!stockSongObserved && bandages.castProgress >= 0.43f)
+                if (!mixSwitched && bandages.castProgress >= 0.43f)
                 {
                     FortniteAudio.MixVolume = admittedAtStart ? 0f : 1f;
-                    stockSongObserved = true;
+                    mixSwitched = true;
                     check(!bandagePresentation.ReplacesNativeCompletion && feedback.sfxUsed == source &&
                           _stockCompletion.Calls == 0,
                         "Bandages selected stock too early or lost it after " + mixExperiment + ".");
@@ -176,7 +176,7 @@ internal static class LabBandagesCheck
                 bandages.ContinueUsePrimary();
                 yield return null;
             }
-            check(stockSongObserved && completed && slot.IsEmpty() &&
+            check(mixSwitched && completed && slot.IsEmpty() &&
                   Mathf.Abs(afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) -
                             Mathf.Max(0f, 0.6f - expectedRecovery)) <= 0.025f,
                 "Bandages did not finish native treatment and consume the item after " + mixExperiment + ".");
