@@ -214,7 +214,7 @@ internal static class LabBandagesCheck
             if (!condition) throw new InvalidOperationException(message);
         }
         void HeldCompletion() => completed = true;
-        void CheckTp(string label)
+        void Capture(string label)
         {
             LabSceneCapture.Run(null, "bandages-" + label);
             shots.Add(LabSceneCapture.LastPath);
@@ -325,7 +325,7 @@ internal static class LabBandagesCheck
 
             // Secondary use admits the source cue without touching the stock
             // primary completion; cancelling it must stop the cue.
-            CheckTp("held-first");
+            Capture("held-first");
             heldItem.StartUseSecondary();
             var secondaryPlayback = heldPresentation.UsePlayback;
             Check(heldItem.isUsingSecondary && secondaryPlayback?.Active == true &&
@@ -344,7 +344,7 @@ internal static class LabBandagesCheck
             _cameraOverride = true;
             yield return new WaitForSecondsRealtime(0.35f);
             Check(ToolCameraRig.IsActive, "The native third-person carry camera did not engage");
-            CheckTp("held-third");
+            Capture("held-third");
             // Injury is set before the cast so early healing at 0.43 progress can be detected.
             afflictions.SetStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.6f, true);
             heldItem.StartUsePrimary();
@@ -367,7 +367,7 @@ internal static class LabBandagesCheck
             // Allows 0.02 drift from 0.6. Any treatment step would go well past that.
             Check(Mathf.Abs(afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury) - 0.6f) <= 0.02f,
                 "Bandages healed before the stock primary cast completed");
-            CheckTp("wrap-third");
+            Capture("wrap-third");
             // Cancelling must also return the wrap bone to within 0.001 of rest, which is tighter
             // than the 0.005 movement threshold used above.
             heldItem.CancelUsePrimary();
