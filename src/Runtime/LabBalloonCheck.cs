@@ -201,7 +201,7 @@ internal static class LabBalloonCheck
                 // StickyCactus component is disabled. Only the sphere is then live as a contact.
                 obstruction.SetActive(false);
                 obstruction.transform.position = collider.bounds.center;
-                var stickyFixture = (StickyCactus)obstruction.AddComponent<StickyCactus>();
+                var stickyFixture = obstruction.AddComponent<StickyCactus>();
                 stickyFixture.enabled = false;
                 var probe = obstruction.AddComponent<SphereCollider>();
                 probe.radius = 0.07f;
