@@ -352,12 +352,12 @@ namespace PeakFortnite.Runtime
             Vector3 right = new Vector3(sample.Velocity[0], sample.Velocity[1], 0f).normalized;
             if (right.sqrMagnitude < .5f) throw new InvalidDataException("AirStreaks velocity does not define the sampled screen alignment.");
             // The sprite center is moved half the sprite's height along its screen direction.
-            Vector3 cameraPosition = position + right * (sample.Size[1] * .5f);
+            Vector3 spriteCenter = position + right * (sample.Size[1] * .5f);
             // This is the view distance minus the sprite's diagonal, as a lower bound on the
             // nearest sprite depth. It must stay above 2.56 m.
             float viewDistance = 5f - new Vector2(sample.Size[0], sample.Size[1]).magnitude;
             if (viewDistance <= .1f * 25.6f) throw new InvalidOperationException("The AirStreaks fixture did not neutralize the source camera fade.");
-            string result = DrawSourceSprite(path, sample, "air-p0-t0.100.rgba-half", "AirStreaks", cameraPosition, 5f, Mathf.Atan2(right.x, right.y) * Mathf.Rad2Deg, ParticleSystemRenderSpace.Facing);
+            string result = DrawSourceSprite(path, sample, "air-p0-t0.100.rgba-half", "AirStreaks", spriteCenter, 5f, Mathf.Atan2(right.x, right.y) * Mathf.Rad2Deg, ParticleSystemRenderSpace.Facing);
             return "PASS isolated source Balloon AirStreaks: one original particle at 100 ms, four original maps baked into linear RGBAHalf; " +
                 result + ". Camera view 5 m, conservative nearest depth " + viewDistance.ToString("F3") + " m: source camera/depth fades are neutral. " +
                 "Source world-time phase is zero at spawn. Unity supplies billboard rasterization and exposure.";
