@@ -505,11 +505,11 @@ namespace PeakFortnite.Runtime
                 surface.layer = layer; surface.transform.localScale = Vector3.one * 6f;
                 black.SetColor("_BaseColor", Color.black); black.SetFloat("_Cull", 0f); black.SetFloat("_ZWrite", 1f);
                 surface.GetComponent<Renderer>().sharedMaterial = black;
-                byte[] redGreen = new byte[sample.Width * sample.Height * 2];
+                byte[] maskHalves = new byte[sample.Width * sample.Height * 2];
                 // Each source pixel is 8 bytes (four half floats). Bytes 6 and 7 are the fourth
                 // half, and they are copied as the single RHalf channel of the mask.
-                for (int index = 0; index < redGreen.Length / 2; index++) { redGreen[index * 2] = rgba[index * 8 + 6]; redGreen[index * 2 + 1] = rgba[index * 8 + 7]; }
-                mask.LoadRawTextureData(redGreen); mask.Apply(false, true);
+                for (int index = 0; index < maskHalves.Length / 2; index++) { maskHalves[index * 2] = rgba[index * 8 + 6]; maskHalves[index * 2 + 1] = rgba[index * 8 + 7]; }
+                mask.LoadRawTextureData(maskHalves); mask.Apply(false, true);
                 ring.layer = layer; ring.transform.position = center;
                 Renderer ringRenderer = ring.GetComponent<Renderer>();
                 int PeakAt(float gap)
