@@ -370,9 +370,9 @@ namespace PeakFortnite.Runtime
                 // This predicts the vertical speed after this step from the accumulated forces
                 // plus gravity. For example, with mass 2, a step of 0.02 and a predicted -6 m/s,
                 // an upward force of 100 N brings the result to exactly -5.
-                float gravity = body.GetAccumulatedForce(delta).y / body.mass +
+                float acceleration = body.GetAccumulatedForce(delta).y / body.mass +
                     (body.useGravity ? UnityEngine.Physics.gravity.y : 0f);
-                float predicted = body.linearVelocity.y + gravity * delta;
+                float predicted = body.linearVelocity.y + acceleration * delta;
                 if (predicted < -SourceFallSpeed)
                     body.AddForce(Vector3.up * ((-SourceFallSpeed - predicted) * body.mass / delta), ForceMode.Force);
             }
