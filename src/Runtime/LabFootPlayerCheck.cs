@@ -535,13 +535,13 @@ internal static class LabFootPlayerCheck
                 }
             // Baseline case: both pieces commit, both are charged (20 wood), and no foot lift is
             // applied (serial unchanged).
-            bool correction = later && Replies.Count == 2 && floorReply?.PieceId > 0 && rampReply?.PieceId > 0 &&
+            bool baseline = later && Replies.Count == 2 && floorReply?.PieceId > 0 && rampReply?.PieceId > 0 &&
                 _session.World.Pieces.Count == 2 && debit == 20 && serialDelta == 0 && retained;
             // Safe-rejection case: the ramp is refused (PieceId 0), only the floor is charged
             // (10), exactly one lift is applied, and the feet end within 6 mm of the floor.
-            bool ramp = later && Replies.Count == 2 && floorReply?.PieceId > 0 && rampReply?.PieceId == 0 &&
+            bool safeRejection = later && Replies.Count == 2 && floorReply?.PieceId > 0 && rampReply?.PieceId == 0 &&
                 _session.World.Pieces.Count == 1 && debit == 10 && serialDelta == 1 && retained && floorDepth <= .006f;
-            bool ok = expectSafe ? ramp : correction;
+            bool ok = expectSafe ? safeRejection : baseline;
             return (ok ? "PASS" : "FAIL") + $" native foot batch {(expectSafe ? "safe rejection" : "baseline gap reproduced")}: " +
                 $"floor={floorReply?.PieceId}/{floorReply?.Reason}, ramp={rampReply?.PieceId}/{rampReply?.Reason}, replies={Replies.Count}, " +
                 $"pieces={_session.World.Pieces.Count}, debit={debit}, lift serial delta={serialDelta}, " +
