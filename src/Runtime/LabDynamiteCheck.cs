@@ -162,8 +162,8 @@ namespace PeakFortnite.Runtime
                     && Vector4.Distance(originalSourceMaterial.GetColor("_BaseColor"), Color.white) < 0.001f
                     && mapNames.Select(name => cookedSourceMaterial.GetTexture(name)).SequenceEqual(maps),
                     "Native cook tint did not reach the original Dynamite maps on a private material");
-                Check(AccessTools.Field(typeof(ItemCooking), "renderers").GetValue(cooking) is Renderer[] casts
-                    && casts.Contains(native), "Native cooking did not select the stock renderer " + native.name);
+                Check(AccessTools.Field(typeof(ItemCooking), "renderers").GetValue(cooking) is Renderer[] cookRenderers
+                    && cookRenderers.Contains(native), "Native cooking did not select the stock renderer " + native.name);
                 // The expected cooked tint is the stock tint multiplied per channel by the stage-1
                 // cook colour. For example, a stock tint of (1, 0.8, 0.6) times a cook colour of
                 // (0.5, 0.5, 0.5) gives (0.5, 0.4, 0.3).
@@ -411,8 +411,8 @@ namespace PeakFortnite.Runtime
                     $"{DescribeNativePose(local, camera)}. Frames {firstFrame} and {viewFrame}");
                 string scoutFrame = CaptureScout(local, surface);
                 // Stock Dynamite lights itself while held. This waits up to 2 s for the lit flag.
-                float stowCheckPointSeconds = Time.unscaledTime + 2f;
-                while (!native.GetData<BoolItemData>(DataEntryKey.Lit).Value && Time.unscaledTime < stowCheckPointSeconds)
+                float litDeadline = Time.unscaledTime + 2f;
+                while (!native.GetData<BoolItemData>(DataEntryKey.Lit).Value && Time.unscaledTime < litDeadline)
                 {
                     yield return null;
                 }
@@ -444,7 +444,7 @@ namespace PeakFortnite.Runtime
                 Check(heldSources.Any(source => source.loop && source.clip.name == "TNT_Fuse_Loop01")
                     && heldSources.Any(source => !source.loop && source.clip.name.StartsWith("TNT_Ignite_", StringComparison.Ordinal)),
                     "The held cooking cue lost the original ignition/loop layers");
-                string heldLoop = heldSources.Single(source => !source.loop).clip.name;
+                string heldIgnition = heldSources.Single(source => !source.loop).clip.name;
 
                 // The warning must begin at least 0.25 s before the fuse runs out. Otherwise the
                 // wait ends, and the following check fails.
@@ -468,7 +468,7 @@ namespace PeakFortnite.Runtime
                 Check(warning.clip.name.StartsWith("TNT_Fuse_Warning", StringComparison.Ordinal)
                     && warning.pitch is > 0.9f and < 1.05f && warning.volume > 0,
                     "The original warning wave or rising pitch/volume envelope did not play");
-                string held = warning.clip.name;
+                string warningClip = warning.clip.name;
                 // The fuse value is sampled before the throw. After the throw the fuse must be
                 // lower than this, which shows it was not reset.
                 float observedFuse = native.GetData<FloatItemData>(DataEntryKey.Fuel).Value;
@@ -569,8 +569,8 @@ namespace PeakFortnite.Runtime
                 _result = $"PASS native Dynamite original held/pickup bodies, 512² material maps, " +
                     $"Scout grip gaps {rightGripGap:F3}/{leftGripGap:F3} m, native first-person source pixels {firstPersonPixels:N0}, " +
                     $"stock fuse {dynamitePrefab.startingFuseTime:F2}s, " +
-                    "charged throw and one native explosion with network cleanup; held " + heldLoop + "+TNT_Fuse_Loop01, " +
-                    $"warning {held} at {warningStarted:F3}s remaining and ended on throw, spatial projectile TNT_Fuse_Loop01, " +
+                    "charged throw and one native explosion with network cleanup; held " + heldIgnition + "+TNT_Fuse_Loop01, " +
+                    $"warning {warningClip} at {warningStarted:F3}s remaining and ended on throw, spatial projectile TNT_Fuse_Loop01, " +
                     "timed blast " + blast + $"; stock stage-one cook tint verified and heat blast {heatBlast}; " +
                     $"pre-cook renderer/tint caches null {renderersReset}/{tintsReset}; " +
                     $"four duplicate native audio components silenced per explosion; {groundFrame}; first={firstFrame}; Scout={scoutFrame}";
