@@ -500,12 +500,12 @@ internal static class LabHeldWeakSpotCheck
             var editAction = BuildBindings.GetAction("Fortnite_Edit");
             var repairLabel = BuildBindings.Label("Fortnite_Repair");
             var editLabel = BuildBindings.Label("Fortnite_Edit");
-            var repairPrompt = $"{editLabel}  Edit";
+            var editPrompt = $"{editLabel}  Edit";
             checker.Aim(repairView);
             checker.Input(new[] { Key.B });
             checker.Assert(checker.controller.Active && !checker.controller.PickaxeEquipped, "Builder input did not suspend the pickaxe for repair");
             checker.Input(new Key[0]);
-            checker.Hud(secondId, $"{repairLabel}  Repair ({quote} metal)", repairPrompt);
+            checker.Hud(secondId, $"{repairLabel}  Repair ({quote} metal)", editPrompt);
             var nativeProof = LabSceneCapture.WithHud("native-ui");
             try
             {
@@ -523,7 +523,7 @@ internal static class LabHeldWeakSpotCheck
                 editAction.ApplyBindingOverride("<Keyboard>/f");
                 repairAction.ApplyBindingOverride("<Keyboard>/h");
             }
-            checker.Hud(secondId, $"{repairLabel}  Repair ({quote} metal)", repairPrompt);
+            checker.Hud(secondId, $"{repairLabel}  Repair ({quote} metal)", editPrompt);
             // Aiming through the opening must clear the target HUD, both with a surface behind it
             // and with the cover box behind it.
             checker.Aim(windowPoint);
@@ -570,7 +570,7 @@ internal static class LabHeldWeakSpotCheck
                 // The inventory is set to 0 and then 1 to check the unaffordable and partial
                 // prompts. The finally block puts back the original amount before the real repair.
                 inventory.Set(BuildMaterial.Metal, 0);
-                checker.Hud(secondId, "Need metal to repair", repairPrompt);
+                checker.Hud(secondId, "Need metal to repair", editPrompt);
                 checker.Input(new[] { Key.H });
                 checker.Input(new Key[0]);
                 checker.session.FixedTick();
@@ -578,7 +578,7 @@ internal static class LabHeldWeakSpotCheck
                     session.Notice.IndexOf("Not enough material", System.StringComparison.OrdinalIgnoreCase) >= 0,
                     "The host did not reject the unaffordable repair with the frame unchanged");
                 inventory.Set(BuildMaterial.Metal, 1);
-                checker.Hud(secondId, $"{repairLabel}  Partial repair (1 metal)", repairPrompt);
+                checker.Hud(secondId, $"{repairLabel}  Partial repair (1 metal)", editPrompt);
             }
             finally { inventory.Set(BuildMaterial.Metal, originalMetal); }
             yield return new WaitForSecondsRealtime(0.1f);
@@ -603,7 +603,7 @@ internal static class LabHeldWeakSpotCheck
             checker.Assert(second.IsRepairing, "The live wall must still be repairing during the HUD interruption check");
             // Matches the HUD's formula: progress is truncated, so 0.437 shows as REPAIRING 43%.
             var repairingPrompt = $"REPAIRING {Mathf.FloorToInt((float)second.RepairProgress(world.Now) * 100f)}%";
-            checker.Hud(secondId, repairingPrompt, repairPrompt);
+            checker.Hud(secondId, repairingPrompt, editPrompt);
             var hud = GUIManager.instance.hudCanvas;
             checker.Assert(hud != null && hud.enabled, "The native HUD canvas is unavailable for the interruption check");
             var beforeHidden = second.Health;
@@ -615,7 +615,7 @@ internal static class LabHeldWeakSpotCheck
                     "Hiding the HUD changed authoritative repair or material state");
             }
             finally { hud.enabled = true; }
-            checker.Hud(secondId, repairingPrompt, repairPrompt);
+            checker.Hud(secondId, repairingPrompt, editPrompt);
             // Damaging the first wall by 75 to 350 gives a second repair target. One metal should
             // bring it back only to 425, short of full.
             checker.Assert(world.TryDamage(local, firstId, 75, out _) && first.Health == 350f && world.RepairQuote(local, firstId) > 1, "The first wall did not reach a partial repair test state");
@@ -640,7 +640,7 @@ internal static class LabHeldWeakSpotCheck
             checker.Input(new[] { Key.B });
             checker.Input(new Key[0]);
             checker.Assert(!checker.controller.Active && checker.controller.PickaxeEquipped, "Leaving repair mode did not restore the pickaxe");
-            checker.Hud(firstId, "", repairPrompt);
+            checker.Hud(firstId, "", editPrompt);
 
             _result = $"PASS native held weak spot: {checker.checks} checks. " +
                 "Held 1/2/1 swings hit the first wall for 75, redirected during windup, then hit the second wall for 75 and 150. " +
