@@ -336,9 +336,9 @@ private static IEnumerator Run(BuildSession session, bool captureMaterials) {
     yield return new WaitUntil(() => root == null && floorRoot == null, TimeSpan.FromSeconds(5), () => { });
     Check(root == null && floorRoot == null, "Destruction visuals were not released");
 
-    var metalPieces = new[] { BuildMaterial.Brick, BuildMaterial.Metal };
-    for (int index = 0; index < metalPieces.Length; index++) {
-        var material = metalPieces[index];
+    var wallMaterials = new[] { BuildMaterial.Brick, BuildMaterial.Metal };
+    for (int index = 0; index < wallMaterials.Length; index++) {
+        var material = wallMaterials[index];
         var materialSpec = spec.Copy();
         materialSpec.Material = material;
         Check(SourceLifecycleProfiles.TryGet(materialSpec, out var profile),
