@@ -330,10 +330,10 @@ internal static class LabAudioOverlapCheck
             groundObject.AddComponent<BoxCollider>().size = new Vector3(6.12f, 0.4f, 6.12f);
             // Offset that moves the head to 1.75 m above the cell centre; every ragdoll body is
             // shifted by the same amount, so the pose is kept.
-            var validationAim = validationAnchor + new Vector3(2.56f, 1.75f, 2.56f) - head;
+            var bodyOffset = validationAnchor + new Vector3(2.56f, 1.75f, 2.56f) - head;
             for (var i = 0; i < privateBodies.Length; i++)
             {
-                privateBodies[i].position = bodyPositions[i] + validationAim;
+                privateBodies[i].position = bodyPositions[i] + bodyOffset;
                 privateBodies[i].gameObject.transform.position = privateBodies[i].position;
                 privateBodies[i].linearVelocity = Vector3.zero;
             }
@@ -539,7 +539,7 @@ internal static class LabAudioOverlapCheck
             FortniteCuePlayer.CuePlayback? replacedTail = null;
             FortniteCuePlayer.CuePlayback? delayedTail = null;
             FortniteCuePlayer.CuePlayback? activeTail = null;
-            var sceneConst = SceneManager.GetActiveScene();
+            var labScene = SceneManager.GetActiveScene();
             var transitionScene = default(Scene);
             // Ids past both fixture walls, so these groups cannot clash with the live pieces.
             var oldWoodId = metalId + 1;
@@ -609,7 +609,7 @@ internal static class LabAudioOverlapCheck
                 // The lab scene is made active again before the transition scene is unloaded.
                 if (transitionScene.IsValid())
                 {
-                    SceneManager.SetActiveScene(sceneConst);
+                    SceneManager.SetActiveScene(labScene);
                     SceneManager.UnloadSceneAsync(transitionScene);
                 }
                 FortniteConstructionAudio.End(oldWoodId);
