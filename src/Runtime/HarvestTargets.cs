@@ -12,7 +12,7 @@ public static class HarvestTargets
     /// Shared scratch buffer for the non-allocating raycast; a result count equal to its length is
     /// treated as possibly truncated, so TryAim falls back to RaycastAll.
     /// </summary>
-    private static readonly RaycastHit[] AimHits = new RaycastHit[32];
+    private static readonly RaycastHit[] AimHits = new RaycastHit[AimHitBufferCapacity];
 
     /// <summary>
     /// One indexed renderer with the build material resolved at scan time and whether it counts as
