@@ -435,9 +435,9 @@ public static class HarvestTargets
                     || !renderer.gameObject.activeInHierarchy)
                 continue;
             Bounds bounds = renderer.bounds;
-            if (!bounds.IntersectRay(ray, out float entry_))
+            if (!bounds.IntersectRay(ray, out float entryDistance))
                 continue;
-            if (entry_ > obstruction + 0.01f)
+            if (entryDistance > obstruction + 0.01f)
                 continue;
             if (renderer.GetComponentInParent<Luggage>() != null)
                 continue;
