@@ -138,8 +138,8 @@ namespace PeakFortnite.Runtime
                 // margin.
                 bounds.Expand(bounds.size.magnitude * 0.08f);
                 foreach (var (obj, _) in home) obj.layer = 31;
-                var right = t.TransformDirection(new Vector3(-0.65f, 0.65f, -1f));
-                ChestValidationCapture.Run(surface.gameObject, label, right, 6f, 960, 250, 0.08f,
+                var viewDirection = t.TransformDirection(new Vector3(-0.65f, 0.65f, -1f));
+                ChestValidationCapture.Run(surface.gameObject, label, viewDirection, 6f, 960, 250, 0.08f,
                     int.MinValue, bounds);
             }
             finally
@@ -563,8 +563,8 @@ finally {
                 slot => slot.itemSlotID < 3 && slot.IsEmpty());
             var flareSlotUsed = false;
             var launchSpeed = 0f;
-            var muzzleRays = 0;
-            var originalFlareHits = 0;
+            var flareRays = 0;
+            var sourceFlareHits = 0;
             var oldOnlyFlareHits = 0;
 try {
             oldFlareRoot = new GameObject("Private original rescue flare collider");
@@ -611,10 +611,10 @@ try {
                 {
                     var ray = new Ray(bounds.center + axis + side * sideExtent * (x / 16f - 0.5f) +
                         up * upExtent * (y / 16f - 0.5f), -axis);
-                    muzzleRays++;
+                    flareRays++;
                     // Only rays that hit the old rod but miss the new gun are checked. They must
                     // not select the gun through any other collider.
-                    if (body.Raycast(ray, out _, 2f)) originalFlareHits++;
+                    if (body.Raycast(ray, out _, 2f)) sourceFlareHits++;
                     else if (oldFlareShell.Raycast(ray, out _, 2f))
                     {
                         oldOnlyFlareHits++;
@@ -624,7 +624,7 @@ try {
                     }
                 }
             }
-            checks = Require(originalFlareHits > 0 && oldOnlyFlareHits > 0, checks,
+            checks = Require(sourceFlareHits > 0 && oldOnlyFlareHits > 0, checks,
                 "Flare ray fixture did not distinguish the source gun from the rod");
             oldFlareRoot.SetActive(false);
             ChestValidationCapture.Run(presentation.Surface.gameObject,
@@ -785,8 +785,8 @@ finally {
             var observeHealing = LabSceneCapture.ShowChanges;
             for (var typeIndex = 0; typeIndex < healingPrefabs.Length; typeIndex++)
             {
-                var (prefabName, modelPath, meshPath, cueAction,
-                        attachmentLabel) = healingPrefabs[typeIndex];
+                var (prefabName, groundMesh, heldMesh, cueAction,
+                        captureLabel) = healingPrefabs[typeIndex];
                 GameObject healingRoot = null;
                 try
                 {
@@ -798,7 +798,7 @@ finally {
                     checks = Require(healingView != null && healingView.Surface is MeshRenderer &&
                         healing.mainRenderer == healingView.Surface &&
                         ((MeshFilter)healingView.Surface.GetComponent(typeof(MeshFilter))).sharedMesh.name ==
-                            modelPath, checks,
+                            groundMesh, checks,
                         prefabName + " did not load its original ground mesh");
                     var healingColliders = healing.colliders.ToArray();
                     checks = Require(healingColliders.Length > 0 && healingColliders.All(body =>
@@ -810,14 +810,14 @@ finally {
                     // Holding must switch the surface to the skinned held prop with at least 7
                     // bones and a use pose.
                     checks = Require(healingView.Surface is SkinnedMeshRenderer animatedSurface &&
-                        animatedSurface.sharedMesh.name == meshPath && animatedSurface.bones.Length >= 7 &&
+                        animatedSurface.sharedMesh.name == heldMesh && animatedSurface.bones.Length >= 7 &&
                         healing.mainRenderer == animatedSurface &&
                         healingView.HasUsePose, checks,
                         prefabName + " did not load its original animated held prop");
                     checks = Require(FortniteCuePlayer.ValidateAction(cueAction) == 1, checks,
                         prefabName + " lost its original use cue");
                     if (observeHealing)
-                        CaptureHealingProp((SkinnedMeshRenderer)healingView.Surface, attachmentLabel + "-equipped");
+                        CaptureHealingProp((SkinnedMeshRenderer)healingView.Surface, captureLabel + "-equipped");
                     healing.StartUsePrimary();
                     var healingPlayback = healingView.UsePlayback;
                     var healingUseDeadline = Time.unscaledTime + 5f;
@@ -839,7 +839,7 @@ finally {
                             healingView.JugDrips.BlueLive > 0 && healingView.JugDrips.GreenLive > 0, checks,
                             "Drinking the jug did not emit both source drip layers");
                     }
-                    if (observeHealing) CaptureHealingUse(healing, healingView, attachmentLabel + "-in-use");
+                    if (observeHealing) CaptureHealingUse(healing, healingView, captureLabel + "-in-use");
                     setState.Invoke(healing, new object[] { ItemState.InBackpack, null });
                     checks = Require(!healingPlayback.Active && healingPlayback.Stopped &&
                         healingColliders.All(body => !body.enabled) &&
@@ -852,7 +852,7 @@ finally {
                     checks = Require(healing.colliders.SequenceEqual(healingColliders) &&
                         healingColliders.All(body => body.enabled) && healing.rig.useGravity &&
                         ((MeshFilter)healingView.Surface.GetComponent(typeof(MeshFilter)))
-                            .sharedMesh.name == modelPath, checks,
+                            .sharedMesh.name == groundMesh, checks,
                         prefabName + " drop did not restore the original ground mesh and native physics");
                 }
                 finally
@@ -865,7 +865,7 @@ finally {
             LabItemSwapCheck._result = $"PASS source item swaps: {umbrellaVariants} native umbrella variants, " +
                 $"Slap Juice, Firework Flare Gun, Chug Jug and Med Kit, {checks} checks; " +
                 $"drink {observedRays} rays/{bottleSourceHits} source hits/{oldOnlyHits} old-only misses, " +
-                $"flare {muzzleRays} rays/{originalFlareHits} source hits/{oldOnlyFlareHits} old-only misses; " +
+                $"flare {flareRays} rays/{sourceFlareHits} source hits/{oldOnlyFlareHits} old-only misses; " +
                 $"matched collision, native toggles, held/stow/drop, drink consumption/status recovery and " +
                 $"first-cook body tint, source audio, solid muzzle obstruction and trigger clearance, " +
                 $"one lit flare at {launchSpeed:F2} m/s (native full throw), " +
