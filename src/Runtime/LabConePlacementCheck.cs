@@ -584,7 +584,7 @@ internal static class LabConePlacementCheck
                 int samples = 0, shallow = 0, crowded = 0, solverRefused = 0, outOfBand = 0;
                 var measuredFoot = 0f;
                 var measuredBody = 0f;
-                var ignored = new Dictionary<string, int>();
+                var solverReasons = new Dictionary<string, int>();
                 GameObject experimentQueryRoot = null;
                 try
                 {
@@ -622,8 +622,8 @@ internal static class LabConePlacementCheck
                                 solverRefused++;
                                 // A null reason is counted under the empty key so the tally never
                                 // throws.
-                                ignored.TryGetValue(reason ?? "", out var count);
-                                ignored[reason ?? ""] = count + 1;
+                                solverReasons.TryGetValue(reason ?? "", out var count);
+                                solverReasons[reason ?? ""] = count + 1;
                             }
                             else if (lift <= 0.012f || lift > 0.25f)
                             {
@@ -647,7 +647,7 @@ internal static class LabConePlacementCheck
                 Check(eligible, $"No shallow eligible {material} stance in {samples} measured edge samples. "
                     + $"Too shallow={shallow}, body={crowded}, solver={solverRefused}, lift-band={outOfBand}. "
                     + FormattableString.Invariant($"Deepest foot/body={measuredFoot:F4}/{measuredBody:F4} m. ")
-                    + string.Join(", ", ignored.Select(pair => $"{pair.Key} ({pair.Value})")));
+                    + string.Join(", ", solverReasons.Select(pair => $"{pair.Key} ({pair.Value})")));
                 var originalEdge = selected;
                 var settledEligible = false;
                 var retainedMove = 0f;
