@@ -778,8 +778,7 @@ internal static class LabConePlacementCheck
                     + $"applied={applied:F4} m, ignored pairs={ignoredCone.Length} ({string.Join(", ", ignoredCone)}). "
                     + diagnostics);
 
-                var moveY = scout.Center.z;
-                _destination = new Vector3(basis.x - 1.2f, 0f, moveY);
+                _destination = new Vector3(basis.x - 1.2f, 0f, scout.Center.z);
                 _walking = true;
                 var walkBy = Time.realtimeSinceStartupAsDouble + 3d;
                 // The character walks until the torso is 0.65 m west of the cell, with a 3 s
