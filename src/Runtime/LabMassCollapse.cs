@@ -871,10 +871,10 @@ namespace PeakFortnite.Runtime
                         {
                             if (requireSide)
                             {
-                                var heavy = Physics.OverlapCapsule(lower, upper, 0.23f, mask,
+                                var blocker = Physics.OverlapCapsule(lower, upper, 0.23f, mask,
                                     QueryTriggerInteraction.Ignore).FirstOrDefault();
-                                reasons.Add("approach intersects " + (heavy != null
-                                    ? heavy.name : "terrain"));
+                                reasons.Add("approach intersects " + (blocker != null
+                                    ? blocker.name : "terrain"));
                             }
                             continue;
                         }
