@@ -572,11 +572,11 @@ internal sealed class FortniteHealingPresentation : MonoBehaviour
             + _held.transform.localRotation * Vector3.Scale(DrinkRim, _held.transform.localScale);
         // The rim offset is rotated by the tilt and the look rotation, then subtracted, so the
         // tilted rim, not the jug origin, lands 0.13 in front of the mouth point.
-        var localMouth = Mouth(holder) + look.forward * 0.13f - lookRotation * (_drinkTilt * rimOffset);
+        var mouthTarget = Mouth(holder) + look.forward * 0.13f - lookRotation * (_drinkTilt * rimOffset);
 
         // With a tilt of 0 the hold stays at the idle position. At full tilt it sits at the mouth
         // target in look-local space.
-        _item.defaultPos = Vector3.Lerp(_idleHoldPosition, look.InverseTransformPoint(localMouth), tilt);
+        _item.defaultPos = Vector3.Lerp(_idleHoldPosition, look.InverseTransformPoint(mouthTarget), tilt);
         if (ChugJugDrips.InWindow(progress))
         {
             var pivot = _held.transform;
