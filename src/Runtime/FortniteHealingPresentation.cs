@@ -774,12 +774,12 @@ internal sealed class FortniteHealingPresentation : MonoBehaviour
         _idleHoldPosition = _item.defaultPos;
         _idleHoldForward = _item.defaultForward;
 
-        float scaledRadius = LongestSide(bounds.size) * scale;
+        float scaledSize = LongestSide(bounds.size) * scale;
         // The bounds grow by 0.6 so the animated parts of the prop stay inside the culling volume.
         bounds.Expand(0.6f);
         held.localBounds = bounds;
         _gripsFitted = true;
-        return scaledRadius;
+        return scaledSize;
     }
 
     /// <summary>
@@ -1166,9 +1166,9 @@ internal sealed class FortniteHealingPresentation : MonoBehaviour
 
                 // Fit the same original skinned render proxy native item animation drives. The native
                 // skeleton owns the articulated hands; only their root transforms move to this grip.
-                float grip = healing.FitHeldGrip(skinned);
+                float heldSize = healing.FitHeldGrip(skinned);
                 if (!jug) healing._treatment = new MedKitUsePose(healing._poses, healing._bones, __instance.transform);
-                FitDropped(healing._dropped, bounds, grip);
+                FitDropped(healing._dropped, bounds, heldSize);
                 healing.RefreshSurface();
                 // The native meshes are hidden only after every step succeeds, so a failure leaves
                 // the stock item visible.
