@@ -69,7 +69,7 @@ sealed class DynamiteFuseAudio : MonoBehaviour
             if (Cue == "DynamiteHeldFuse")
             {
                 _fadingHeld = Playback;
-                _fadingHeld.FadeOut(0.25f);
+                _fadingHeld.FadeOut(DynamiteAudio.HeldFadeOutSeconds);
             }
             else Playback.Stop();
         }
@@ -86,7 +86,7 @@ sealed class DynamiteFuseAudio : MonoBehaviour
         var remaining = dynamite.GetData<FloatItemData>((DataEntryKey)10);
         // The warning only plays when more than 0 and at most 1.25 remains.
         if (remaining == null || remaining.Value <= 0f
-            || remaining.Value > 1.25f) return;
+            || remaining.Value > DynamiteAudio.WarningSecondsRemaining) return;
         _warned = true;
         if (!DynamiteAudio.TryStart(
             "DynamiteWarning", held.position, out var playback, false)) return;
