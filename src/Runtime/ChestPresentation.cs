@@ -370,7 +370,7 @@ namespace PeakFortnite.Runtime
     /// <summary>
     /// Containers that use the supply search time take 0.8 seconds to search.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(Luggage), nameof(Luggage.GetInteractTime))] internal static class SourceSupplySearchTime { private static void Postfix(Luggage __instance, ref float __result) { if (ChestReplacement.UsesSupplySearchTime(__instance)) __result = .8f; } }
+    [HarmonyLib.HarmonyPatch(typeof(Luggage), nameof(Luggage.GetInteractTime))] internal static class SourceSupplySearchTime { private static void Postfix(Luggage __instance, ref float __result) { if (ChestReplacement.UsesSupplySearchTime(__instance)) __result = ChestReplacement.SupplySearchSeconds; } }
     [HarmonyLib.HarmonyPatch(typeof(Luggage), "OnCharacterRegistered")] internal static class SourceChestDamageSync { private static void Postfix(Luggage __instance, Character newCharacter) => __instance.GetComponent<ChestPresentation>()?.SyncDamage(newCharacter); }
     /// <summary>
     /// The cast on a cursed container is skipped once it is open, so a cast that lands after a
