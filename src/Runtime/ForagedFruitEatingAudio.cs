@@ -206,6 +206,11 @@ namespace PeakFortnite.Runtime
                     && owner.Playback != null && __instance.TryGetComponent<ItemUseFeedback>(out var feedback))
                 { __state = (feedback, feedback.sfxUsed); feedback.sfxUsed = null; }
             }
+
+            private static void Postfix((ItemUseFeedback feedback, SFX_Instance sound) __state)
+            {
+                if (__state.feedback != null) __state.feedback.sfxUsed = __state.sound;
+            }
         }
     }
     // Checks that edit, construction and legacy sources all play through
