@@ -189,10 +189,10 @@ public sealed class BuildSession : IDisposable
         Network.Tick();
         var scene = SceneManager.GetActiveScene();
         string sceneName = _scene;
-        // A changed handle reloads the name; Reset runs below when the handle or the name differs.
+        // A changed handle reloads the name, and Reset runs below; a new name always comes with a new handle.
         bool sceneChanged = scene.handle != _sceneHandle;
         if (sceneChanged) (_sceneHandle, sceneName) = (scene.handle, scene.name);
-        if (sceneChanged || sceneName != _scene)
+        if (sceneChanged)
         {
             _scene = sceneName;
             Reset();
@@ -361,7 +361,7 @@ public sealed class BuildSession : IDisposable
             string sceneName = _scene;
             bool sceneChanged = scene.handle != _sceneHandle;
             if (sceneChanged) (_sceneHandle, sceneName) = (scene.handle, scene.name);
-            if (sceneChanged || sceneName != _scene)
+            if (sceneChanged)
             {
                 _scene = sceneName;
                 Reset();

@@ -107,7 +107,7 @@ namespace PeakFortnite.Runtime {
             string sceneName = _scene; bool sceneChanged = (int)scene.handle != _sceneHandle; if (sceneChanged) { _sceneHandle = (int)scene.handle; sceneName = scene.name; }
             // A new scene or a different local character invalidates the model and the hidden
             // renderers, so everything is unequipped and torn down before any use this tick.
-            if (sceneChanged || _scene != sceneName || (_character != null && _character != character)) { _scene = sceneName; SetEquipped(false); _buildHandsHidden = false; RestoreHeldRenderers(); DestroyModelAssets(); }
+            if (sceneChanged || (_character != null && _character != character)) { _scene = sceneName; SetEquipped(false); _buildHandsHidden = false; RestoreHeldRenderers(); DestroyModelAssets(); }
             _character = character;
             // All of these must hold for the model to show or swing. Losing any one of them
             // (unconscious, loading, unfocused, no camera) stops the combo below.
