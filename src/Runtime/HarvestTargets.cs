@@ -604,7 +604,7 @@ public static class HarvestTargets
             }
             if (float.IsPositiveInfinity(best))
                 return false;
-            point = world.GetPoint(best);
+            point = renderer.transform.TransformPoint(local.GetPoint(best));
             // Normals are transformed by the inverse transpose to stay perpendicular under
             // non-uniform scale, then flipped to face the ray.
             normal = renderer.transform.worldToLocalMatrix.transpose
@@ -615,9 +615,11 @@ public static class HarvestTargets
         }
 
         Bounds bounds = renderer.bounds;
-        // The fallback ellipsoid is shrunk to 80% of the bounds extents. A zero extent would
-        // divide by zero, and that is filtered only for foliage.
+        // The fallback ellipsoid is shrunk to 80% of the bounds extents. A zero extent, such as
+        // a flat plane's, has no ellipsoid to hit.
         Vector3 extents = bounds.extents * 0.8f;
+        if (extents.x <= 0f || extents.y <= 0f || extents.z <= 0f)
+            return false;
         // A foliage bounding sphere can be hundreds of metres wide around one
         // distant frond. If its exact mesh was rejected, never mine it as canopy.
         if (foliage && (bounds.size.magnitude > 8f || extents.x < 0.03f

@@ -119,6 +119,40 @@ namespace PeakFortnite.Tests.Jobs
         }
 
         [Fact]
+        public void Scenery_seen_only_by_its_mesh_is_hit_on_its_surface()
+        {
+            // Far from the scene, no collider: only the visual index can hit these.
+            GameObject Visual(PrimitiveType type, Vector3 position, float scale)
+            {
+                var visual = GameObject.CreatePrimitive(type);
+                visual.name = "SteelPipe";
+                UnityEngine.Object.DestroyImmediate(visual.GetComponent<Collider>());
+                visual.transform.position = position;
+                visual.transform.localScale = Vector3.one * scale;
+                return visual;
+            }
+            var cube = Visual(PrimitiveType.Cube, new Vector3(520f, 500f, 500f), 2f);
+            var plane = Visual(PrimitiveType.Plane, new Vector3(500f, 500f, 500f), 1f);
+            try
+            {
+                // A scaled readable mesh: its top face is 1 m up, 4 m below the eye.
+                plane.GetComponent<MeshFilter>().mesh.UploadMeshData(true);
+                HarvestTargets.Reset();
+                Assert.True(HarvestTargets.TryAim(new Ray(new Vector3(520f, 505f, 500f), Vector3.down), 10f, out var hit));
+                Assert.Equal(4f, hit.distance, 3);
+                Assert.Equal(501f, hit.point.y, 3);
+                // A flat plane without a readable mesh has no ellipsoid to hit.
+                Assert.False(HarvestTargets.TryAim(new Ray(new Vector3(500f, 502f, 500f), Vector3.down), 10f, out _));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(cube);
+                UnityEngine.Object.DestroyImmediate(plane);
+                HarvestTargets.Reset();
+            }
+        }
+
+        [Fact]
         public void Swinging_at_a_wall_damages_it_and_its_weak_spot_doubles_the_damage()
         {
             Vector3 feet = Scout.transform.position;
