@@ -135,9 +135,9 @@ namespace PeakFortnite.Tests.Jobs
             var plane = Visual(PrimitiveType.Plane, new Vector3(500f, 500f, 500f), 1f);
             try
             {
-                // A scaled readable mesh: its top face is 1 m up, 4 m below the eye.
                 plane.GetComponent<MeshFilter>().mesh.UploadMeshData(true);
                 HarvestTargets.Reset();
+                // A scaled readable mesh: its top face is 1 m up, 4 m below the eye.
                 Assert.True(HarvestTargets.TryAim(new Ray(new Vector3(520f, 505f, 500f), Vector3.down), 10f, out var hit));
                 Assert.Equal(4f, hit.distance, 3);
                 Assert.Equal(501f, hit.point.y, 3);
